@@ -195,4 +195,10 @@ namespace IxtaTix
             return Parse(text, path);
         }
     }
+
+    // Строка маппинга: набор, свойство и параметр Revit.
+    public class MapProp
+    {
+        public string Pset = "", Name = "", Param = "";
+    }
 }

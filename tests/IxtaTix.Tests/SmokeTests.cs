@@ -1,0 +1,13 @@
+using Xunit;
+
+namespace IxtaTix.Tests
+{
+    public class SmokeTests
+    {
+        [Fact]
+        public void IfcNamesKnowTheWallEntity()
+        {
+            Assert.Contains("IfcWall", IfcNames.Entities);
+        }
+    }
+}
