@@ -1,0 +1,52 @@
+using System;
+using System.Reflection;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using Autodesk.Revit.UI;
+
+namespace IxtaTix
+{
+    /// <summary>
+    /// Точка входа надстройки: панель на ленте Revit с кнопкой для каждого окна.
+    /// </summary>
+    public class App : IExternalApplication
+    {
+        // имя кнопки, подпись, класс команды (Commands.cs)
+        static readonly string[][] Buttons =
+        {
+            new[] { "Help", "Справка", "IxtaTix.HelpCommand" },
+        };
+
+        // закрывает сохранённое главное окно при выходе из Revit (задаёт MainCommand)
+        internal static Action CloseMain;
+
+        public Result OnStartup(UIControlledApplication app)
+        {
+            RibbonPanel panel = app.CreateRibbonPanel("IxtaTix");
+            string asm = Assembly.GetExecutingAssembly().Location;
+            foreach (string[] b in Buttons) panel.AddItem(new PushButtonData(b[0], b[1], asm, b[2]));
+            return Result.Succeeded;
+        }
+
+        public Result OnShutdown(UIControlledApplication app)
+        {
+            if (CloseMain != null) CloseMain();
+            return Result.Succeeded;
+        }
+
+        /// <summary>
+        /// PNG, встроенный в сборку (logo.png, helplogo.png); size — ширина в пикселях, 0 — как есть.
+        /// </summary>
+        public static ImageSource Png(string name, int size = 0)
+        {
+            var img = new BitmapImage();
+            img.BeginInit();
+            img.StreamSource = Assembly.GetExecutingAssembly().GetManifestResourceStream(name);
+            img.CacheOption = BitmapCacheOption.OnLoad;
+            if (size > 0) img.DecodePixelWidth = size;
+            img.EndInit();
+            img.Freeze();
+            return img;
+        }
+    }
+}
