@@ -60,8 +60,6 @@ namespace IxtaTix
         }
 
         // ---- Единицы ----
-        public enum Kind { Length, Area, Volume, Angle, YesNo, String }
-
         public static bool IsKind(Definition d, Kind k)
         {
             try
@@ -82,7 +80,7 @@ namespace IxtaTix
 
         public static double ToSi(double v, Kind k)
         {
-            // Any kind other than Angle, Volume or Area, including YesNo and String, converts as a
+            // Any kind other than Angle, Volume or Area, including YesNo and Text, converts as a
             // length in meters.
             ForgeTypeId u =
                   k == Kind.Angle ? UnitTypeId.Degrees
