@@ -212,7 +212,7 @@ namespace Autodesk.Revit.DB
         }
 
         /// <summary>Merges the committed transactions of the group into one.</summary>
-        public TransactionStatus Assimilate() { Close(); return status = TransactionStatus.Committed; }
+        public TransactionStatus Assimilate() { Close(); doc.ForgetIfClosed(); return status = TransactionStatus.Committed; }
 
         /// <summary>Undoes every transaction committed in the group.</summary>
         public TransactionStatus RollBack()
@@ -229,7 +229,6 @@ namespace Autodesk.Revit.DB
             if (doc.tx != null) throw new InvalidOperationException("A transaction of the group is still open.");
             if (doc.groups.LastOrDefault() != this) throw new InvalidOperationException("An inner group is still open.");
             doc.groups.Remove(this);
-            doc.ForgetIfClosed();
         }
 
         public void Dispose() { if (status == TransactionStatus.Started) RollBack(); }
