@@ -20,18 +20,18 @@ namespace IxtaTix
         // закрывает сохранённое главное окно при выходе из Revit (задаёт MainCommand)
         internal static Action CloseMain;
 
-        public Result OnStartup(UIControlledApplication app)
+        public Autodesk.Revit.UI.Result OnStartup(UIControlledApplication app)
         {
             RibbonPanel panel = app.CreateRibbonPanel("IxtaTix");
             string asm = Assembly.GetExecutingAssembly().Location;
             foreach (string[] b in Buttons) panel.AddItem(new PushButtonData(b[0], b[1], asm, b[2]));
-            return Result.Succeeded;
+            return Autodesk.Revit.UI.Result.Succeeded;
         }
 
-        public Result OnShutdown(UIControlledApplication app)
+        public Autodesk.Revit.UI.Result OnShutdown(UIControlledApplication app)
         {
             if (CloseMain != null) CloseMain();
-            return Result.Succeeded;
+            return Autodesk.Revit.UI.Result.Succeeded;
         }
 
         /// <summary>

@@ -9,10 +9,10 @@ namespace IxtaTix
     [Transaction(TransactionMode.Manual)]
     public class HelpCommand : IExternalCommand
     {
-        public Result Execute(ExternalCommandData data, ref string message, ElementSet elements)
+        public Autodesk.Revit.UI.Result Execute(ExternalCommandData data, ref string message, ElementSet elements)
         {
             new HelpWindow().ShowDialog();
-            return Result.Succeeded;
+            return Autodesk.Revit.UI.Result.Succeeded;
         }
     }
 }
