@@ -557,18 +557,4 @@ namespace IxtaTix
         }
     }
 
-    public class WriteError : Exception
-    {
-        public WriteError(string m) : base(m) { }
-    }
-
-    /// <summary>Per-element outcome for Write.</summary>
-    public class WriteStats
-    {
-        public int Written;
-        public int Ok;
-        public int Cleared;
-        public int Failed;
-        public int NoParam;
-    }
 }
