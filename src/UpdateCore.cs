@@ -137,6 +137,7 @@ finally { if ($mutex) { if ($own) { try { $mutex.ReleaseMutex() } catch { } } $m
         }
         public static bool IsAllowedSource(string url, bool allowLoopback = false) {
             Uri u; if (!BasicOk(url, out u)) return false;
+            if (allowLoopback && IsLoopback(u)) return true;
             // Only https on its default port 443 passes; an explicit non-default port is rejected
             // even for an allowed host.
             if (u.Scheme != Uri.UriSchemeHttps || !u.IsDefaultPort) return false;    // порт имитировать нельзя
@@ -155,7 +156,10 @@ finally { if ($mutex) { if ($own) { try { $mutex.ReleaseMutex() } catch { } } $m
         }
         public static string EffectiveManifestUrl(out bool allowLoopback) {
             allowLoopback = false;
-            return ManifestUrl;
+            string env = (Environment.GetEnvironmentVariable(EnvOverride) ?? "").Trim();
+            if (env.Length == 0) return ManifestUrl;
+            Uri u; allowLoopback = Uri.TryCreate(env, UriKind.Absolute, out u) && IsLoopback(u);
+            return env;
         }
 
         // ----------------------------------------------------------------- manifest
