@@ -15,4 +15,14 @@ namespace IxtaTix
             return Autodesk.Revit.UI.Result.Succeeded;
         }
     }
+
+    [Transaction(TransactionMode.Manual)]
+    public class UpdateCommand : IExternalCommand
+    {
+        public Autodesk.Revit.UI.Result Execute(ExternalCommandData data, ref string message, ElementSet elements)
+        {
+            new UpdateWindow(data.Application.Application.VersionNumber).ShowDialog();
+            return Autodesk.Revit.UI.Result.Succeeded;
+        }
+    }
 }
