@@ -315,6 +315,9 @@ namespace IxtaTix
             return name == "Name" ? el.Name : null;
         }
 
+        // IDS names entities in upper case (IFCWALL); a file that writes IfcWall is read too.
+        static bool IsEntity(El el, IdsFacet f) => f.Name.Test((el.Ifc ?? "").ToUpperInvariant()) || f.Name.Test(el.Ifc ?? "");
+
         // Predefined type as IDS sees it: USERDEFINED takes ObjectType.
         static string PredefOf(El el) =>
             el.Predefined == "USERDEFINED" && el.Attrs.TryGetValue("ObjectType", out string ot) && !string.IsNullOrEmpty(ot) ? ot : el.Predefined;
@@ -342,7 +345,7 @@ namespace IxtaTix
             switch (f.Kind)
             {
                 case "entity":
-                    return f.Name.Test((el.Ifc ?? "").ToUpperInvariant()) && (f.Predefined == null || f.Predefined.Test(PredefOf(el) ?? ""));
+                    return IsEntity(el, f) && (f.Predefined == null || f.Predefined.Test(PredefOf(el) ?? ""));
                 case "attribute":
                     string a = AttrOf(el, f.Name.Simple ?? "");
                     if (f.Name.Simple == null) return el.Attrs.Any(kv => f.Name.Test(kv.Key) && !string.IsNullOrEmpty(kv.Value) && (f.Value == null || f.Value.Test(kv.Value)));
@@ -370,8 +373,9 @@ namespace IxtaTix
             return f.Kind;
         }
 
-        // IFCWALL → IfcWall is not recoverable, so names keep IDS spelling with an Ifc prefix: IfcWALL.
-        static string Ifc(IdsValue v) => v.Simple != null && v.Simple.StartsWith("IFC", StringComparison.OrdinalIgnoreCase) ? "Ifc" + v.Simple.Substring(3) : v.ToString();
+        // IFCWALL → IfcWall through the schema names; an unknown name stays as written.
+        static string Ifc(IdsValue v) => v.Simple == null ? v.ToString()
+            : IfcNames.Entities.FirstOrDefault(e => string.Equals(e, v.Simple, StringComparison.OrdinalIgnoreCase)) ?? v.Simple;
 
         // ---------------------------------------------------------------- requirements
 
@@ -450,7 +454,7 @@ namespace IxtaTix
 
         static void CheckEntity(El el, IdsFacet f, List<string> errs)
         {
-            if (!f.Name.Test((el.Ifc ?? "").ToUpperInvariant()))
+            if (!IsEntity(el, f))
                 errs.Add("Класс " + el.Ifc + " не подходит: нужен " + Ifc(f.Name));
             else if (f.Predefined != null && !f.Predefined.Test(PredefOf(el) ?? ""))
                 errs.Add("Тип IFC (PredefinedType) «" + (PredefOf(el) ?? "") + "» не подходит: нужен " + f.Predefined.Want());

@@ -1,0 +1,152 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace IxtaTix.Tests
+{
+    public class IdsTests
+    {
+        // ErrDetail.KindOf cannot load under Mono (WPF brushes): the same opening words, in its order.
+        static string KindOf(string e)
+        {
+            if (e.StartsWith("Нет параметра")) return "NoParam";
+            if (e.StartsWith("Не заполнен") || e.Contains("параметр пуст")) return "Empty";
+            if (e.StartsWith("Нет набора свойств") || e.StartsWith("Нет свойства") || e.StartsWith("Нет в маппинге")
+                || (e.StartsWith("Свойство") && e.Contains("не выгружается"))) return "NoMap";
+            if (e.StartsWith("Класс") || e.StartsWith("Тип IFC")) return "Cls";
+            if (e.StartsWith("Нет нужного материала") || e.StartsWith("Нет нужной классификации")) return "Mat";
+            return "Value";
+        }
+
+        const string Head = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<ids xmlns=\"http://standards.buildingsmart.org/IDS\" xmlns:xs=\"http://www.w3.org/2001/XMLSchema\">"
+            + "<info><title>Тест IDS</title></info><specifications>";
+
+        static string Sv(string v) => "<simpleValue>" + v + "</simpleValue>";
+
+        static string Prop(string pset, string name, string card, string value = "") =>
+            "<property cardinality=\"" + card + "\"><propertySet>" + Sv(pset) + "</propertySet><baseName>" + Sv(name) + "</baseName>" + value + "</property>";
+
+        const string WallsIds = Head
+            + "<specification name=\"Стены\" ifcVersion=\"IFC4\" description=\"Огнестойкость стен\">"
+            + "<applicability minOccurs=\"1\" maxOccurs=\"unbounded\"><entity><name><simpleValue>IFCWALL</simpleValue></name></entity></applicability>"
+            + "<requirements>"
+            + "<property dataType=\"IFCLABEL\" cardinality=\"required\"><propertySet><simpleValue>Pset_WallCommon</simpleValue></propertySet>"
+            + "<baseName><simpleValue>FireRating</simpleValue></baseName>"
+            + "<value><xs:restriction base=\"xs:string\"><xs:enumeration value=\"REI60\"/><xs:enumeration value=\"REI90\"/></xs:restriction></value></property>"
+            + "<property cardinality=\"prohibited\"><propertySet><simpleValue>Pset_WallCommon</simpleValue></propertySet><baseName><simpleValue>Old</simpleValue></baseName></property>"
+            + "<partOf relation=\"IFCRELCONTAINEDINSPATIALSTRUCTURE\"><entity><name><simpleValue>IFCBUILDINGSTOREY</simpleValue></name></entity></partOf>"
+            + "</requirements></specification>"
+            + "<specification name=\"Двери\" ifcVersion=\"IFC4\"><applicability minOccurs=\"0\"><entity><name><simpleValue>IFCDOOR</simpleValue></name></entity></applicability>"
+            + "<requirements><property cardinality=\"required\"><propertySet><simpleValue>Pset_DoorCommon</simpleValue></propertySet><baseName><simpleValue>FireExit</simpleValue></baseName></property></requirements>"
+            + "</specification></specifications></ids>";
+
+        static IdsFile LoadText(string xml)
+        {
+            string p = Path.Combine(Path.GetTempPath(), "ixtatix_ids_" + Guid.NewGuid().ToString("N") + ".ids");
+            File.WriteAllText(p, xml);
+            try { return Ids.Load(p); } finally { File.Delete(p); }
+        }
+
+        static El Wall(string id, string fire, bool miss = false, string old = null)
+        {
+            var el = new El { Id = id, Uid = "u" + id, Ifc = "IfcWall", Name = "Стена:" + id, Category = "Стены", CatId = "-2000011" };
+            var ps = new Dictionary<string, object>();
+            if (fire != null) ps["FireRating"] = fire;
+            if (old != null) ps["Old"] = old;
+            if (ps.Count > 0) el.Ps["Pset_WallCommon"] = ps;
+            if (miss) el.Miss.Add("Pset_WallCommon\tFireRating");
+            return el;
+        }
+
+        static Mapping Map() => Mapping.Parse(
+            "PropertySet:\tPset_WallCommon\tI\tIfcWall\n\tFireRating\tLabel\tОгнестойкость\n\tOld\tLabel\tСтарый\n"
+            + "PropertySet:\tPset_DoorCommon\tI\tIfcDoor\n\tHandicap\tLabel\tДля МГН\n");
+
+        [Fact]
+        public void RunFindsExactlyTheFailingElements()
+        {
+            IdsFile f = LoadText(WallsIds);
+            Assert.Equal("Тест IDS", f.Title);
+            Assert.Equal(new[] { "partOf (требования)" }, f.Specs[0].Unsupported);
+            Assert.Equal(new[] { "IFCDOOR", "IFCWALL" }, f.GetNeeds().Classes.OrderBy(x => x));
+
+            var els = new List<El> {
+                Wall("1", "REI60"), Wall("2", "EI30"), Wall("3", null, miss: true), Wall("4", null), Wall("5", "REI90", old: "x"),
+                new El { Id = "6", Ifc = "IfcDoor", CatId = "-2000023", Name = "Дверь" } };
+            var model = new Model("М1", els, null) { Mapping = Map() };
+            var fr = new List<double>();
+            RunResult rr = Ids.Run(new List<Tuple<IdsFile, List<Model>>> { Tuple.Create(f, new List<Model> { model }) },
+                (m, x) => fr.Add(x), () => false);
+
+            Result walls = rr.Results[0], doors = rr.Results[1];
+            Assert.Equal(new[] { "2", "3", "4", "5" }, walls.Items.Select(i => i.Id));
+            Assert.Equal(5, walls.Total); Assert.Equal(1, walls.Passed); Assert.False(walls.Ok); Assert.True(walls.Mandatory);
+            Assert.Equal(2, walls.Requirements);
+            Assert.Contains(walls.Notes, n => n.Contains("partOf"));
+            var kinds = walls.Items.Select(i => KindOf(i.Errs.Single())).ToList();
+            Assert.Equal(new[] { "Value", "NoParam", "Empty", "Value" }, kinds);
+            Assert.Contains("«Огнестойкость»", walls.Items[1].Errs[0]);
+            Assert.Contains("очистите параметр «Старый»", walls.Items[3].Errs[0]);
+            Assert.Equal("NoMap", KindOf(doors.Items.Single().Errs.Single()));
+
+            Assert.Equal(6, rr.Checked); Assert.Equal(5, rr.FailedCount); Assert.Equal(2, rr.Specs); Assert.Equal(2, rr.SpecsFailed);
+            Assert.Equal(Tuple.Create(f.Label, "Стены"), Tuple.Create(rr.Elements["М1|2"].Entries[0].Item1, rr.Elements["М1|2"].Entries[0].Item2));
+            Assert.Equal(1.0, fr.Last()); Assert.True(fr.All(x => x >= 0 && x <= 1));
+        }
+
+        [Fact]
+        public void MalformedFilesRaiseIdsError()
+        {
+            Assert.Throws<IdsError>(() => LoadText("<ids><info>"));
+            Assert.Throws<IdsError>(() => LoadText("<?xml version=\"1.0\"?><ids><specifications/></ids>"));
+            Assert.Throws<IdsError>(() => LoadText(Head + "<specification name=\"x\"><requirements><property><baseName>" + Sv("A") + "</baseName></property></requirements></specification></specifications></ids>"));
+            Assert.Throws<IdsError>(() => LoadText(Head + "<specification name=\"x\"><requirements><attribute><name>" + Sv("Name")
+                + "</name><value><xs:restriction><xs:pattern value=\"(\"/></xs:restriction></value></attribute></requirements></specification></specifications></ids>"));
+        }
+
+        [Fact]
+        public void RestrictionsAndNeeds()
+        {
+            string r(string body) => "<value><xs:restriction base=\"xs:double\">" + body + "</xs:restriction></value>";
+            IdsFile f = LoadText(Head + "<specification name=\"Все\"><applicability>" + Prop("P", "Load", "required", r("<xs:minInclusive value=\"2\"/><xs:maxExclusive value=\"5\"/>"))
+                + "</applicability><requirements>" + Prop("P", "Code", "required", "<value><xs:restriction base=\"xs:string\"><xs:pattern value=\"[A-Z]{2}\\d\"/></xs:restriction></value>")
+                + Prop("P", "Flag", "optional", "<value>" + Sv("true") + "</value>")
+                + "<attribute><name>" + Sv("GlobalId") + "</name></attribute><material/></requirements></specification></specifications></ids>");
+            Needs n = f.GetNeeds();
+            Assert.Null(n.Classes); Assert.True(n.Guid); Assert.True(n.Material); Assert.False(n.Classification);
+
+            El E(string id, double load, string code, object flag) {
+                var el = new El { Id = id, Ifc = "IfcSlab", Materials = new List<string> { "Бетон" } };
+                el.Attrs["GlobalId"] = "g" + id;
+                el.Ps["P"] = new Dictionary<string, object> { { "Load", load }, { "Code", code }, { "Flag", flag } };
+                return el;
+            }
+            var els = new List<El> { E("1", 2.0, "AB1", true), E("2", 4.9, "ab1", true), E("3", 3, "AB1", false), E("4", 5.0, "x", false), E("5", 1.9, "x", 1L) };
+            RunResult rr = Ids.Run(new List<Tuple<IdsFile, List<Model>>> { Tuple.Create(f, new List<Model> { new Model("М", els, null) }) }, null, null);
+            Result res = rr.Results[0];
+            Assert.Equal(3, res.Total);
+            Assert.Equal(new[] { "2", "3" }, res.Items.Select(i => i.Id));
+            Assert.StartsWith("Неверное значение «ab1» в свойстве P.Code", res.Items[0].Errs.Single());
+            Assert.Equal("Неверное значение «false» в свойстве P.Flag: нужно «true»", res.Items[1].Errs.Single());
+        }
+
+        [Fact]
+        public void RunPollsCancel()
+        {
+            IdsFile f = LoadText(WallsIds);
+            var pairs = new List<Tuple<IdsFile, List<Model>>> { Tuple.Create(f, new List<Model> { new Model("М", new List<El> { Wall("1", "REI60") }, null) }) };
+            Assert.Throws<CancelledException>(() => Ids.Run(pairs, null, () => true));
+        }
+
+        [Fact]
+        public void ElementTextPrefixesLabelAndCuts()
+        {
+            var entries = new List<Tuple<string, string, List<string>>> {
+                Tuple.Create("A", "Стены\n  наружные", new List<string> { "e1", "e2" }), Tuple.Create("B", "Двери", new List<string> { "e3" }) };
+            Assert.Equal("[A] Стены наружные: e1; e2\n[B] Двери: e3", Ids.ElementText(entries, true, 4000));
+            Assert.Equal("Стены наружные: e1; e2\nДве…", Ids.ElementText(entries, false, 27));
+        }
+    }
+}
