@@ -25,4 +25,14 @@ namespace IxtaTix
             return Autodesk.Revit.UI.Result.Succeeded;
         }
     }
+
+    [Transaction(TransactionMode.Manual)]
+    public class MapCheckCommand : IExternalCommand
+    {
+        public Autodesk.Revit.UI.Result Execute(ExternalCommandData data, ref string message, ElementSet elements)
+        {
+            new MapCheckWindow(data.Application).ShowDialog();
+            return Autodesk.Revit.UI.Result.Succeeded;
+        }
+    }
 }
