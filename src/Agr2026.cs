@@ -421,6 +421,7 @@ namespace IxtaTix
             var byName = new Dictionary<string, Result>();
             var order = new List<string>();
             var groups = new Dictionary<string, Dictionary<string, int>>();
+            var a = new RunState { byName = byName, models = models, order = order, groups = groups, rr = rr };
             foreach (var m in models)
             {
                 // ModelOf may return null; then only selection blocks without a model apply.
@@ -434,15 +435,15 @@ namespace IxtaTix
                     // Skipped elements are not recorded, and their storey names are not checked.
                     if (!skip)
                     {
-                        var spec = Spec(ResultName(tbl, el.Ifc), tbl != null ? "Обязательные свойства и правила заполнения по табл. " + tbl.Id + " (" + tbl.Name + ")." : "Минимальный набор атрибутов для элементов вне табл. 5.4 (табл. 5.5).", ref byName, ref order, ref groups);
-                        Record(spec, m, el, errs, ref rr);
+                        var spec = EnsureResult(ResultName(tbl, el.Ifc), tbl != null ? "Обязательные свойства и правила заполнения по табл. " + tbl.Id + " (" + tbl.Name + ")." : "Минимальный набор атрибутов для элементов вне табл. 5.4 (табл. 5.5).", ref a);
+                        Record(spec, m, el, errs, ref a);
                         // имена уровней проверяются отдельной группой (п. 4.8.8)
                         if (sn && string.Equals(el.Ifc, "IfcBuildingStorey", StringComparison.OrdinalIgnoreCase))
                         {
                             // A non-empty Name attribute takes precedence; el.Name is the
                             // fallback, and the name is trimmed before checking.
                             var nm = (el.Attrs.TryGetValue("Name", out var n) && !string.IsNullOrEmpty(n) ? n : el.Name ?? "").Trim();
-                            Record(Spec("Имена уровней (табл. 4.3)", "Секция_Номер_Наименование_Назначение_Отметка — 5 полей, отметка обязательна.", ref byName, ref order, ref groups), m, el, nm.Length > 0 ? StoreyNameErrors(nm) : new List<string> { "Имя уровня не задано" }, ref rr);
+                            Record(EnsureResult("Имена уровней (табл. 4.3)", "Секция_Номер_Наименование_Назначение_Отметка — 5 полей, отметка обязательна.", ref a), m, el, nm.Length > 0 ? StoreyNameErrors(nm) : new List<string> { "Имя уровня не задано" }, ref a);
                         }
                     }
                 }

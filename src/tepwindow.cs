@@ -14,7 +14,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.IFC;
 using Autodesk.Revit.UI;
 using Microsoft.Win32;
-using Report;
+using static IxtaTix.Report;
 
 namespace IxtaTix
 {
