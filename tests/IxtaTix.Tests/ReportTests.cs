@@ -4,6 +4,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Xml.Linq;
+using Autodesk.Revit.DB;
 using Xunit;
 
 namespace IxtaTix.Tests
@@ -22,19 +23,28 @@ namespace IxtaTix.Tests
         static string[][] Rows(XDocument sheet) => sheet.Descendants(S + "row")
             .Select(r => r.Elements(S + "c").Select(c => string.Concat(c.Descendants(S + "t").Select(t => t.Value)) + (string)c.Element(S + "v")).ToArray()).ToArray();
 
+        // Проверки модели на стенде: два неразмещённых помещения, одно с площадью 0, осей нет.
         static RunResult Run()
         {
-            var els = new List<El> {
-                new El { Id = "101", Ifc = "IfcBuildingStorey", Name = "С01_1_Этаж_основной_0,000", Category = "Уровни" },
-                new El { Id = "102", Ifc = "IfcBuildingStorey", Name = "Этаж <1>", Category = "Уровни" } };
-            return Agr2026.Run(new List<Model> { new Model("Дом_АР_АГР", els, null) }, true, true);
+            var doc = new Document("АР");
+            Level l1 = doc.AddLevel("С01_1_этаж_основной_0,000", 0);
+            doc.AddView(ViewType.FloorPlan, "План 1", l1);
+            doc.AddRoom("101", "Кухня", l1, 150);
+            doc.AddRoom("102", "Санузел", l1, 0, placed: false);
+            doc.AddRoom("103", "Кладовая <Б>", l1, 0, placed: false);
+            doc.AddRoom("104", "Холл", l1, 0);
+            var opts = new QOpts();
+            return QualityRules.Run(new List<Tuple<string, QData>> { Tuple.Create(doc.Title, Quality.Collect(doc, opts)) }, opts);
         }
+
+        static Item Room(RunResult res, string name) => res.Results.SelectMany(r => r.Items).Single(i => i.Name == name);
 
         [Fact]
         public void RunReportsNameResultsAndFailingElements()
         {
             RunResult res = Run();
-            var meta = new ReportMeta { Title = "Проверка «Дом»", Date = "01.12.2025 10:00", Models = { "Дом_АР_АГР" },
+            string id = Room(res, "103 Кладовая <Б>").Id;
+            var meta = new ReportMeta { Title = "Проверка «АР»", Date = "01.12.2025 10:00", Models = { "АР" },
                 Findings = { Tuple.Create("warning", "Версия IFC не IFC4") } };
 
             var parts = Parts(Report.BuildXlsx(res, meta));
@@ -42,15 +52,15 @@ namespace IxtaTix.Tests
                 parts["xl/workbook.xml"].Descendants(S + "sheet").Select(x => (string)x.Attribute("name")));
             string[][] items = Rows(parts["xl/worksheets/sheet2.xml"]);
             Assert.Contains("ElementId", items[0]);
-            string[] bad = items.Single(r => r.Contains("102"));
-            Assert.Contains("Этаж <1>", bad);
-            Assert.Contains(bad, c => c.Contains("Запрещённые символы"));
+            string[] bad = items.Single(r => r.Contains(id));
+            Assert.Contains("103 Кладовая <Б>", bad);
+            Assert.Contains("Помещение не размещено — в IFC не попадёт", bad);
             Assert.Equal(res.Results.Count + 1, Rows(parts["xl/worksheets/sheet1.xml"]).Length);
 
             string html = Report.BuildHtml(res, meta);
             foreach (Result r in res.Results) Assert.Contains(r.Name, html);
-            Assert.Contains("<td>102</td>", html);
-            Assert.Contains("Этаж &lt;1&gt;", html);
+            foreach (Item it in res.Results.SelectMany(r => r.Items)) Assert.Contains("<td>" + it.Id + "</td>", html);
+            Assert.Contains("103 Кладовая &lt;Б&gt;", html);
             Assert.Contains("Версия IFC не IFC4", html);
         }
 
@@ -84,20 +94,18 @@ namespace IxtaTix.Tests
         [Fact]
         public void StatusAndTypeGroupsFollowTheFilters()
         {
-            var it = new Func<string, string, Item>((id, err) => new Item { Model = "M", Id = id, Category = "Стены", Type = "Стена 200", Ifc = "IfcWall", Errs = { err } });
-            var failed = new Result { Requirements = 1, Ok = false, Total = 3, Failed = 3, Items = { it("1", "e1"), it("2", "e2"), it("3", "e1") } };
-            var passed = new Result { Requirements = 1, Ok = true, Total = 2 };
-            var na = new Result { Requirements = 1, Ok = true, Total = 0 };
-            var unchecked_ = new Result { Requirements = 0, Ok = true, Total = 4 };
-            Assert.Equal(new[] { "fail", "ok", "na", "unchecked" }, new[] { failed, passed, na, unchecked_ }.Select(Report.StatusOf));
-            Assert.Equal("fail", Report.StatusOf(new Result { Requirements = 1, Ok = false, Mandatory = true }));
+            RunResult res = Run();
+            string St(string name) => Report.StatusOf(res.Results.Single(r => r.Name == name));
+            Assert.Equal(new[] { "fail", "ok", "na" }, new[] { QualityRules.SRooms, QualityRules.SElev, QualityRules.SGrids }.Select(St));
+            Assert.Equal("unchecked", Report.StatusOf(new Result { Ok = true, Total = 4 }));
 
-            List<TypeGroup> g = Report.GroupByType(failed.Items);
+            // одинаковые ошибки одной категории — одна строка «По типам»
+            List<TypeGroup> g = Report.GroupByType(res.Results.Single(r => r.Name == QualityRules.SRooms).Items);
             Assert.Equal(2, g.Count);
-            Assert.Equal(new[] { "1", "3" }, g[0].Ids);
-            Assert.Equal(new[] { "e1" }, g[0].Errs);
-            Assert.Equal("Стена 200", g[0].Type);
-            Assert.Empty(Report.GroupByType(passed.Items));
+            Assert.Equal(new[] { Room(res, "102 Санузел").Id, Room(res, "103 Кладовая <Б>").Id }, g[0].Ids);
+            Assert.Equal(new[] { "Помещение не размещено — в IFC не попадёт" }, g[0].Errs);
+            Assert.Equal(new[] { "104 Холл" }, g[1].Items.Select(i => i.Name));
+            Assert.Empty(Report.GroupByType(res.Results.Single(r => r.Name == QualityRules.SElev).Items));
         }
     }
 }
