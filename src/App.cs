@@ -14,6 +14,7 @@ namespace IxtaTix
         // имя кнопки, подпись, класс команды (Commands.cs)
         static readonly string[][] Buttons =
         {
+            new[] { "Main", "Проверка IDS", "IxtaTix.MainCommand" },
             new[] { "MapCheck", "Проверка маппинга", "IxtaTix.MapCheckCommand" },
             new[] { "Update", "Обновления", "IxtaTix.UpdateCommand" },
             new[] { "Help", "Справка", "IxtaTix.HelpCommand" },

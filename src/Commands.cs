@@ -35,4 +35,23 @@ namespace IxtaTix
             return Autodesk.Revit.UI.Result.Succeeded;
         }
     }
+
+    // главное окно одно на сеанс: при повторном вызове обновляется список моделей
+    [Transaction(TransactionMode.Manual)]
+    public class MainCommand : IExternalCommand
+    {
+        static MainWindow kept;
+
+        public Autodesk.Revit.UI.Result Execute(ExternalCommandData data, ref string message, ElementSet elements)
+        {
+            if (kept == null)
+            {
+                kept = new MainWindow(data.Application);
+                App.CloseMain = () => { kept.ForceClose = true; kept.Close(); };
+            }
+            else kept.Reopen(data.Application);
+            kept.ShowDialog();
+            return Autodesk.Revit.UI.Result.Succeeded;
+        }
+    }
 }

@@ -16,6 +16,9 @@ using Microsoft.Win32;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
+using ToggleButton = System.Windows.Controls.Primitives.ToggleButton;
+using ContextMenu = System.Windows.Controls.ContextMenu;
+using MenuItem = System.Windows.Controls.MenuItem;
 
 namespace IxtaTix {
   public partial class MainWindow : Window {

@@ -296,14 +296,15 @@ namespace IxtaTix
             }
             if (opts.Names)
             {
-                // Unknown rule codes fall back to "agr", matching RuleTitle's fallback to the
-                // first entry.
+                // «agr2026» («Требования от 1 декабря») checks names by table 4.3; other unknown
+                // rule codes fall back to "agr", matching RuleTitle's fallback to the first entry.
+                bool t43 = opts.Rules == "agr2026";
                 string rules = opts.Rules == "moge" ? "moge" : "agr";
-                specs.Add(new SpecDef { Res = NewResult(string.Format(SNames, RuleTitle(rules)),
+                specs.Add(new SpecDef { Res = NewResult(string.Format(SNames, t43 ? "табл. 4.3" : RuleTitle(rules)),
                     "Проверяются только уровни, которые выгрузятся в IFC как этажи (параметр «Этаж здания»). Правила — как в «Проверке IFC» на сайте.",
                     "АГР/МГЭ: <Секция>_<Номер>_<Название>_<Назначение>[_<Отметка>], например «С01_1_этаж_основной_0,000». МОГЭ (ОКС): <Код уровня>_<Отметка>, например «ТЭ1_+20,000».",
                     "Уровни с «Этаж здания»", mlist), Src = "storeys", Ifc = "IfcBuildingStorey",
-                    Fn = d => PerRec(d.Storeys, s => StoreyNameErrors(s.Name, rules)) });
+                    Fn = d => PerRec(d.Storeys, s => t43 ? Agr2026.StoreyNameErrors(s.Name) : StoreyNameErrors(s.Name, rules)) });
             }
             if (opts.Overrides)
                 specs.Add(new SpecDef { Res = NewResult(SOverrides,

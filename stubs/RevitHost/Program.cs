@@ -31,7 +31,7 @@ namespace RevitHost
                         var b = item as PushButton;
                         if (b == null) continue;
                         Type cmd = asm.GetType(b.ClassName);
-                        bool isCmd = cmd != null && typeof(IExternalCommand).IsAssignableFrom(cmd);
+                        bool isCmd = cmd != null && cmd.GetInterfaces().Contains(typeof(IExternalCommand));
                         Console.WriteLine("  [" + panel.Name + "] " + b.ItemText + " -> " + b.ClassName + (isCmd ? "" : " (not an IExternalCommand)"));
                     }
                 Console.WriteLine(a.Element("Name").Value + " shutdown: " + app.OnShutdown(ui));

@@ -15,7 +15,7 @@ namespace IxtaTix.Tests
             var buttons = ui.GetRibbonPanels().SelectMany(p => p.GetItems()).Cast<PushButton>().ToList();
             Assert.Contains(buttons, b => b.ClassName == "IxtaTix.HelpCommand");
             foreach (PushButton b in buttons)
-                Assert.True(typeof(IExternalCommand).IsAssignableFrom(typeof(App).Assembly.GetType(b.ClassName)), b.ClassName);
+                Assert.Contains(typeof(IExternalCommand), typeof(App).Assembly.GetType(b.ClassName).GetInterfaces());
             Assert.Equal(Autodesk.Revit.UI.Result.Succeeded, new App().OnShutdown(ui));
         }
 
