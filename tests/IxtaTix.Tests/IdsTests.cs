@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Autodesk.Revit.DB;
 using Xunit;
 
 namespace IxtaTix.Tests
@@ -49,21 +50,6 @@ namespace IxtaTix.Tests
             try { return Ids.Load(p); } finally { File.Delete(p); }
         }
 
-        static El Wall(string id, string fire, bool miss = false, string old = null)
-        {
-            var el = new El { Id = id, Uid = "u" + id, Ifc = "IfcWall", Name = "Стена:" + id, Category = "Стены", CatId = "-2000011" };
-            var ps = new Dictionary<string, object>();
-            if (fire != null) ps["FireRating"] = fire;
-            if (old != null) ps["Old"] = old;
-            if (ps.Count > 0) el.Ps["Pset_WallCommon"] = ps;
-            if (miss) el.Miss.Add("Pset_WallCommon\tFireRating");
-            return el;
-        }
-
-        static Mapping Map() => Mapping.Parse(
-            "PropertySet:\tPset_WallCommon\tI\tIfcWall\n\tFireRating\tLabel\tОгнестойкость\n\tOld\tLabel\tСтарый\n"
-            + "PropertySet:\tPset_DoorCommon\tI\tIfcDoor\n\tHandicap\tLabel\tДля МГН\n");
-
         [Fact]
         public void RunFindsExactlyTheFailingElements()
         {
@@ -72,16 +58,26 @@ namespace IxtaTix.Tests
             Assert.Equal(new[] { "partOf (требования)" }, f.Specs[0].Unsupported);
             Assert.Equal(new[] { "IFCDOOR", "IFCWALL" }, f.GetNeeds().Classes.OrderBy(x => x));
 
-            var els = new List<El> {
-                Wall("1", "REI60"), Wall("2", "EI30"), Wall("3", null, miss: true), Wall("4", null), Wall("5", "REI90", old: "x"),
-                new El { Id = "6", Ifc = "IfcDoor", CatId = "-2000023", Name = "Дверь" } };
-            var model = new Model("М1", els, null) { Mapping = Map() };
+            // Stand-in model: wall 1 passes; 2 has a value outside the list, 3 lacks the parameter,
+            // 4 leaves it empty, 5 fills the prohibited one; the door lacks a mapping line.
+            var doc = new Document("АР");
+            Level l1 = doc.AddLevel("Этаж 1", 0);
+            ElementType wt = doc.AddType(BuiltInCategory.OST_Walls, "Basic Wall", "Наружная");
+            var ws = new[] { "REI60", "EI30", null, "", "REI90" }.Select(v => {
+                FamilyInstance w = doc.AddInstance(wt, l1);
+                if (v != null) w.SetParam("Огнестойкость", v);
+                return w; }).ToList();
+            ws[4].SetParam("Старый", "x");
+            doc.AddInstance(doc.AddType(BuiltInCategory.OST_Doors, "Дверь", "900"), l1);
+            Mapping map = TestModel.Map("PropertySet:|Pset_WallCommon|I|IfcWall", "|FireRating|Label|Огнестойкость", "|Old|Label|Старый",
+                "PropertySet:|Pset_DoorCommon|I|IfcDoor", "|Handicap|Label|Для МГН");
+            var model = new Model("М1", TestModel.Els(doc, map), null) { Mapping = map };
             var fr = new List<double>();
             RunResult rr = Ids.Run(new List<Tuple<IdsFile, List<Model>>> { Tuple.Create(f, new List<Model> { model }) },
                 (m, x) => fr.Add(x), () => false);
 
             Result walls = rr.Results[0], doors = rr.Results[1];
-            Assert.Equal(new[] { "2", "3", "4", "5" }, walls.Items.Select(i => i.Id));
+            Assert.Equal(ws.Skip(1).Select(w => w.Id.Value.ToString()), walls.Items.Select(i => i.Id));
             Assert.Equal(5, walls.Total); Assert.Equal(1, walls.Passed); Assert.False(walls.Ok); Assert.True(walls.Mandatory);
             Assert.Equal(2, walls.Requirements);
             Assert.Contains(walls.Notes, n => n.Contains("partOf"));
@@ -92,7 +88,7 @@ namespace IxtaTix.Tests
             Assert.Equal("NoMap", KindOf(doors.Items.Single().Errs.Single()));
 
             Assert.Equal(6, rr.Checked); Assert.Equal(5, rr.FailedCount); Assert.Equal(2, rr.Specs); Assert.Equal(2, rr.SpecsFailed);
-            Assert.Equal(Tuple.Create(f.Label, "Стены"), Tuple.Create(rr.Elements["М1|2"].Entries[0].Item1, rr.Elements["М1|2"].Entries[0].Item2));
+            Assert.Equal(Tuple.Create(f.Label, "Стены"), Tuple.Create(rr.Elements["М1|" + walls.Items[0].Id].Entries[0].Item1, rr.Elements["М1|" + walls.Items[0].Id].Entries[0].Item2));
             Assert.Equal(1.0, fr.Last()); Assert.True(fr.All(x => x >= 0 && x <= 1));
         }
 
@@ -136,7 +132,7 @@ namespace IxtaTix.Tests
         public void RunPollsCancel()
         {
             IdsFile f = LoadText(WallsIds);
-            var pairs = new List<Tuple<IdsFile, List<Model>>> { Tuple.Create(f, new List<Model> { new Model("М", new List<El> { Wall("1", "REI60") }, null) }) };
+            var pairs = new List<Tuple<IdsFile, List<Model>>> { Tuple.Create(f, new List<Model> { new Model("М", new List<El> { new El { Id = "1", Ifc = "IfcWall" } }, null) }) };
             Assert.Throws<CancelledException>(() => Ids.Run(pairs, null, () => true));
         }
 
