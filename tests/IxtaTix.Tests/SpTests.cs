@@ -1,0 +1,82 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Text;
+using Xunit;
+
+namespace IxtaTix.Tests
+{
+    public class SpTests
+    {
+        static readonly byte[] Png = { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 1, 2, 3 };
+
+        // report-result.zip: report.json plus the image it names, in a folder as the service packs it
+        static byte[] ReportZip()
+        {
+            string json = @"{""models"": [""House_AR.ifc""], ""totalErrors"": 2, ""rules"": [
+              {""name"": ""Атрибуты стен"", ""groups"": [
+                {""title"": ""Стены: RUS_Material"", ""status"": ""fail"", ""ifcClass"": ""IfcWall"",
+                 ""issues"": [{""kind"": ""attr"", ""text"": ""Нет значения RUS_Material"", ""image"": ""img/1.png"",
+                   ""refs"": [{""model"": ""House_AR.ifc"", ""guid"": ""0123456789abcdefghijkl"", ""name"": ""Стена:Наружная 250:101""},
+                              {""model"": ""House_AR.ifc"", ""revitId"": 4242, ""name"": ""Стена:Наружная 250:4242""}]}],
+                 ""reqs"": [{""prop"": ""RUS_Material"", ""optional"": false, ""enum"": [""Бетон"", ""Кирпич""]}],
+                 ""filters"": [{""pset"": ""RUS"", ""prop"": ""RUS_Object"", ""value"": null}]}]}]}";
+            var ms = new MemoryStream();
+            using (var za = new ZipArchive(ms, ZipArchiveMode.Create, true))
+            {
+                using (var w = new StreamWriter(za.CreateEntry("result/report.json").Open(), new UTF8Encoding(false))) w.Write(json);
+                using (var s = za.CreateEntry("result/img/1.png").Open()) s.Write(Png, 0, Png.Length);
+            }
+            return ms.ToArray();
+        }
+
+        static void AssertReport(SpReport rep)
+        {
+            Assert.Equal(new[] { "House_AR.ifc" }, rep.Models);
+            Assert.Equal(2, rep.TotalErrors);
+            var g = rep.Rules.Single().Groups.Single();
+            Assert.Equal("IfcWall", g.IfcClass);
+            Assert.Equal(new[] { "Бетон", "Кирпич" }, g.Reqs.Single().Enum);
+            Assert.Null(g.Filters.Single().Item3);
+            var refs = g.Issues.Single().Refs;
+            Assert.Equal("0123456789abcdefghijkl", refs[0].Guid);
+            Assert.Equal(4242, refs[1].RevitId);
+            Assert.NotEqual(refs[0].Key, refs[1].Key);
+            Assert.Equal(Png, rep.Images["img/1.png"]);
+        }
+
+        [Fact]
+        public void LoadsReportFromZipAndFromLink()
+        {
+            byte[] zip = ReportZip();
+            string path = Path.Combine(Path.GetTempPath(), "report-result-" + Guid.NewGuid().ToString("N") + ".zip");
+            File.WriteAllBytes(path, zip);
+            try { AssertReport(SpParser.Load(path)); }
+            finally { File.Delete(path); }
+
+            using (var srv = new IxtaTix.Stubs.SpServer(zip, TimeSpan.FromSeconds(30)))
+            {
+                AssertReport(SpParser.Load(srv.Url));
+                var ex = Assert.ThrowsAny<Exception>(() => SpParser.Load(srv.Url.Replace("report-result", "nothing")));
+                Assert.StartsWith("не удалось скачать отчёт", ex.Message);
+            }
+        }
+
+        [Fact]
+        public void UnreadableSourcesGiveReadableErrors()
+        {
+            var ex = Assert.ThrowsAny<Exception>(() => SpParser.Load(Path.Combine(Path.GetTempPath(), "нет-такого.zip")));
+            Assert.StartsWith("файл не найден", ex.Message);
+
+            string path = Path.Combine(Path.GetTempPath(), "not-a-zip-" + Guid.NewGuid().ToString("N") + ".zip");
+            File.WriteAllText(path, "<html>login</html>");
+            try
+            {
+                ex = Assert.ThrowsAny<Exception>(() => SpParser.Load(path));
+                Assert.StartsWith("это не zip-архив отчёта", ex.Message);
+            }
+            finally { File.Delete(path); }
+        }
+    }
+}
