@@ -3,6 +3,8 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Text;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
 using Xunit;
 
 namespace IxtaTix.Tests
@@ -77,6 +79,52 @@ namespace IxtaTix.Tests
                 Assert.StartsWith("это не zip-архив отчёта", ex.Message);
             }
             finally { File.Delete(path); }
+        }
+        // House_AR: two walls of type «Наружная 250», one with a stored IfcGUID
+        static SpRevit Model(out Element w1, out Element w2)
+        {
+            var doc = new Document("House_AR");
+            Level l1 = doc.AddLevel("01_Этаж", 0.0);
+            ElementType wt = doc.AddType(BuiltInCategory.OST_Walls, "Базовая стена", "Наружная 250");
+            w1 = doc.AddInstance(wt, l1);
+            w1.SetParam(BuiltInParameter.IFC_GUID, "0123456789abcdefghijkl");
+            w1.SetParam("RUS_Object", "1");
+            w1.SetParam("RUS_Material", "Дерево");
+            w2 = doc.AddInstance(wt, l1);
+            w2.SetParam("RUS_Object", "1");
+            w2.SetParam("RUS_Material", "Бетон");
+            return new SpRevit(new UIApplication(doc));
+        }
+
+        [Fact]
+        public void FindsReportElementsByGuidAndByRevitIdWithNameCheck()
+        {
+            Element w1, w2;
+            var rv = Model(out w1, out w2);
+            var byGuid = rv.Find(new SpRef { Model = "House_AR.ifc", Guid = "0123456789abcdefghijkl" });
+            Assert.Equal(w1.Id, byGuid.El.Id);
+            Assert.Equal("host", byGuid.Model.Kind);
+
+            long id = Rvt.Id(w2);
+            Assert.Equal(w2.Id, rv.Find(new SpRef { Model = "House_AR.ifc", RevitId = id, Name = "Базовая стена:Наружная 250:" + id }).El.Id);
+            // the same Id under another element's name is not taken
+            Assert.Null(rv.Find(new SpRef { Model = "House_AR.ifc", RevitId = id, Name = "Окно:900x1500:" + id }));
+        }
+
+        [Fact]
+        public void CheckGroupsFlagsValueOutsideEnumeration()
+        {
+            Element w1, w2;
+            var rv = Model(out w1, out w2);
+            var g = new SpGroup { Title = "Стены", Status = "fail", IfcClass = "IfcWall" };
+            g.Reqs.Add(new SpReq { Prop = "RUS_Material", Enum = { "Бетон", "Кирпич" } });
+            g.Filters.Add(Tuple.Create("RUS", "RUS_Object", (string)null));
+            var checks = rv.CheckGroups(new[] { g }, rv.Models)[g];
+            Assert.Equal(2, checks.Count);
+            var bad = checks.Single(c => c.Problems > 0);
+            Assert.Equal(w1.Id, bad.Hit.El.Id);
+            Assert.Equal("value", bad.Results.Single().Status);
+            Assert.Equal("Дерево", bad.Results.Single().Value);
         }
     }
 }
