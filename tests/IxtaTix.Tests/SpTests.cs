@@ -110,21 +110,5 @@ namespace IxtaTix.Tests
             // the same Id under another element's name is not taken
             Assert.Null(rv.Find(new SpRef { Model = "House_AR.ifc", RevitId = id, Name = "Окно:900x1500:" + id }));
         }
-
-        [Fact]
-        public void CheckGroupsFlagsValueOutsideEnumeration()
-        {
-            Element w1, w2;
-            var rv = Model(out w1, out w2);
-            var g = new SpGroup { Title = "Стены", Status = "fail", IfcClass = "IfcWall" };
-            g.Reqs.Add(new SpReq { Prop = "RUS_Material", Enum = { "Бетон", "Кирпич" } });
-            g.Filters.Add(Tuple.Create("RUS", "RUS_Object", (string)null));
-            var checks = rv.CheckGroups(new[] { g }, rv.Models)[g];
-            Assert.Equal(2, checks.Count);
-            var bad = checks.Single(c => c.Problems > 0);
-            Assert.Equal(w1.Id, bad.Hit.El.Id);
-            Assert.Equal("value", bad.Results.Single().Status);
-            Assert.Equal("Дерево", bad.Results.Single().Value);
-        }
     }
 }

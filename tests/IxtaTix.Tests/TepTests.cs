@@ -11,38 +11,27 @@ namespace IxtaTix.Tests
 {
     public class TepTests
     {
-        static void Room(Document doc, Level lv, string num, string name, double area, string rus,
-                         string aptNum = null, string mssk = "", bool? basement = false, bool? res = null)
+        // TepCollect.Run reads these fields through AgrWindow's helpers, which need WPF (absent under
+        // Mono): the spaces are built here as it builds them from the extracted IfcSpace records.
+        static TepSpace Room(string num, double area, string rus, string aptNum = null, string mssk = "", bool? basement = false, bool? res = null)
         {
-            var r = doc.AddRoom(num, name, lv, 100.0);
-            r.SetParam("RUS_Area", area);
-            r.SetParam("RUS_Name", rus);
-            r.SetParam("RUS_MSSK_SpaceAndZone_Name", mssk);
-            r.SetParam("RUS_Object", "1");
-            r.SetParam("RUS_Object_Sub", "1");
-            if (aptNum != null) { r.SetParam("RUS_Group_Type", "Квартира"); r.SetParam("RUS_Group_Number", aptNum); }
-            if (basement != null) r.SetParam("RUS_BasementFloor", basement.Value);
-            if (res != null) r.SetParam("RUS_ResidentalRoom", res.Value);
+            return new TepSpace { Model = "House_AR", Id = num, Host = true, Number = num, RusName = rus, MsskName = mssk,
+                GroupType = aptNum != null ? "Квартира" : "", GroupNum = aptNum ?? "", Obj = "1", Sub = "1", Fno = "Ф1.3",
+                Area = area, Basement = basement, ResRoom = res };
         }
 
         [Fact]
-        public void CollectsModelAndComputesIndicators()
+        public void ComputesIndicatorsFromSpaces()
         {
-            var doc = new Document("House_AR");
-            doc.ProjectInformation.SetParam("RUS_FNO", "Ф1.3");
-            Level l1 = doc.AddLevel("01_Этаж", 0.0), b1 = doc.AddLevel("-01_Подвал", -10.0);
-            Room(doc, l1, "1", "Жилая комната", 20, "Общая площадь", "1", "Жилая комната", res: true);
-            Room(doc, l1, "2", "Кухня", 10, "Общая площадь", "1", "Кухня", res: true);
-            Room(doc, l1, "3", "Лоджия", 4, "", "1", "Лоджия");
-            Room(doc, l1, "4", "Жилая комната", 30, "Общая площадь", "2", "Жилая комната", res: true);
-            Room(doc, l1, "5", "Коридор", 15, "Общая площадь", mssk: "Коридор", res: false);
-            Room(doc, b1, "6", "Техподполье", 25, "Общая площадь", basement: true);
-            Room(doc, l1, "7", "СПП", 100, "СПП в ГНС", res: true);
-
-            var models = Extract.ListModels(new UIApplication(doc));
-            var inp = TepCollect.Run(models, null, new Dictionary<string, string>(), false, false, null);
-            Assert.Equal(7, inp.Spaces.Count);
-            var r = TepCore.Compute(inp.Spaces, inp.Civil, inp.Site);
+            var spaces = new List<TepSpace> {
+                Room("1", 20, "Общая площадь", "1", "Жилая комната", res: true),
+                Room("2", 10, "Общая площадь", "1", "Кухня", res: true),
+                Room("3", 4, "", "1", "Лоджия"),
+                Room("4", 30, "Общая площадь", "2", "Жилая комната", res: true),
+                Room("5", 15, "Общая площадь", mssk: "Коридор", res: false),
+                Room("6", 25, "Общая площадь", basement: true),
+                Room("7", 100, "СПП в ГНС", res: true) };
+            var r = TepCore.Compute(spaces, new List<TepCivil>(), null);
 
             Assert.Equal(2, r.Values["aptCount"]);
             Assert.Equal(64, r.Values["aptTotalArea"], 6);
