@@ -16,6 +16,8 @@ namespace IxtaTix
         {
             new[] { "Main", "Проверка IDS", "IxtaTix.MainCommand" },
             new[] { "MapCheck", "Проверка маппинга", "IxtaTix.MapCheckCommand" },
+            new[] { "Sp", "Анализ СтроимПросто", "IxtaTix.SpCommand" },
+            new[] { "Tep", "ТЭП", "IxtaTix.TepCommand" },
             new[] { "Update", "Обновления", "IxtaTix.UpdateCommand" },
             new[] { "Help", "Справка", "IxtaTix.HelpCommand" },
         };

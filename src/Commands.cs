@@ -54,4 +54,27 @@ namespace IxtaTix
             return Autodesk.Revit.UI.Result.Succeeded;
         }
     }
+
+    [Transaction(TransactionMode.Manual)]
+    public class TepCommand : IExternalCommand
+    {
+        public Autodesk.Revit.UI.Result Execute(ExternalCommandData data, ref string message, ElementSet elements)
+        {
+            new TepWindow(data.Application).ShowDialog();
+            return Autodesk.Revit.UI.Result.Succeeded;
+        }
+    }
+
+    // окно отчёта немодальное и одно: действия в Revit идут через ExternalEvent
+    [Transaction(TransactionMode.Manual)]
+    public class SpCommand : IExternalCommand
+    {
+        public Autodesk.Revit.UI.Result Execute(ExternalCommandData data, ref string message, ElementSet elements)
+        {
+            if (SpWindow.Current != null) { SpWindow.Current.Activate(); return Autodesk.Revit.UI.Result.Succeeded; }
+            SpWindow.Current = new SpWindow(data.Application);
+            SpWindow.Current.Show();
+            return Autodesk.Revit.UI.Result.Succeeded;
+        }
+    }
 }
