@@ -144,7 +144,6 @@ namespace Autodesk.Revit.DB
         }
         public bool Contains(Category category) { return category != null && items.Any(c => c.Id == category.Id); }
         public bool IsEmpty { get { return items.Count == 0; } }
-        public int Size { get { return items.Count; } }
         public IEnumerator GetEnumerator() { return items.GetEnumerator(); }
     }
 
@@ -156,10 +155,7 @@ namespace Autodesk.Revit.DB
         TransactionStatus status = TransactionStatus.Uninitialized;
         int mark;
 
-        public Transaction(Document document, string name) { doc = document; Name = name; }
-        public string Name { get; }
-        public TransactionStatus GetStatus() { return status; }
-        public bool HasStarted() { return status == TransactionStatus.Started; }
+        public Transaction(Document document, string name) { doc = document; }
 
         public TransactionStatus Start()
         {
@@ -197,10 +193,8 @@ namespace Autodesk.Revit.DB
         TransactionStatus status = TransactionStatus.Uninitialized;
         int mark;
 
-        public TransactionGroup(Document document, string name) { doc = document; Name = name; }
-        public string Name { get; }
+        public TransactionGroup(Document document, string name) { doc = document; }
         public bool HasStarted() { return status == TransactionStatus.Started; }
-        public TransactionStatus GetStatus() { return status; }
 
         public TransactionStatus Start()
         {
@@ -271,7 +265,6 @@ namespace Autodesk.Revit.DB
         public FilteredElementCollector OfClass(Type type) { return Where(type.IsInstanceOfType); }
         public FilteredElementCollector OfCategory(BuiltInCategory category) { return Where(e => e.Category != null && e.Category.Id.Value == (long)category); }
         public FilteredElementCollector WhereElementIsNotElementType() { return Where(e => !(e is ElementType)); }
-        public FilteredElementCollector WhereElementIsElementType() { return Where(e => e is ElementType); }
         public FilteredElementCollector WherePasses(ElementFilter filter) { return Where(filter.PassesFilter); }
 
         IEnumerable<Element> Run()
@@ -318,8 +311,6 @@ namespace Autodesk.Revit.DB
         internal readonly List<KeyValuePair<InternalDefinition, Binding>> entries = new List<KeyValuePair<InternalDefinition, Binding>>();
 
         internal BindingMap(Document doc) { this.doc = doc; }
-
-        public int Size { get { return entries.Count; } }
 
         int Find(Definition d)
         {
@@ -392,8 +383,6 @@ namespace Autodesk.Revit.ApplicationServices
     public partial class DocumentSet : IEnumerable
     {
         internal readonly List<Document> items = new List<Document>();
-        public int Size { get { return items.Count; } }
-        public bool IsEmpty { get { return items.Count == 0; } }
         public IEnumerator GetEnumerator() { return items.ToList().GetEnumerator(); }
     }
 }

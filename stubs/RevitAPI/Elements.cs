@@ -203,7 +203,6 @@ namespace Autodesk.Revit.DB
 
     public partial class XYZ
     {
-        public XYZ() { }
         public XYZ(double x, double y, double z) { X = x; Y = y; Z = z; }
         public double X { get; }
         public double Y { get; }
@@ -212,7 +211,6 @@ namespace Autodesk.Revit.DB
         public static XYZ operator -(XYZ a, XYZ b) { return new XYZ(a.X - b.X, a.Y - b.Y, a.Z - b.Z); }
         public static XYZ operator *(XYZ a, double k) { return new XYZ(a.X * k, a.Y * k, a.Z * k); }
         public static XYZ operator /(XYZ a, double k) { return new XYZ(a.X / k, a.Y / k, a.Z / k); }
-        public override string ToString() { return "(" + X + ", " + Y + ", " + Z + ")"; }
     }
 
     public partial class BoundingBoxXYZ

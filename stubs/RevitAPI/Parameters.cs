@@ -156,8 +156,6 @@ namespace Autodesk.Revit.DB
     {
         readonly List<Parameter> items;
         internal ParameterSet(IEnumerable<Parameter> ps) { items = ps.ToList(); }
-        public int Size { get { return items.Count; } }
-        public bool IsEmpty { get { return items.Count == 0; } }
         public IEnumerator GetEnumerator() { return items.GetEnumerator(); }
     }
 

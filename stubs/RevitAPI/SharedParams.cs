@@ -23,10 +23,9 @@ namespace Autodesk.Revit.DB
     public partial class ExternalDefinition : Definition
     {
         internal ExternalDefinition(string name, ForgeTypeId spec, Guid guid, string description, DefinitionGroup group)
-            : base(name, spec, GroupTypeId.Data, StorageOf(spec)) { GUID = guid; Description = description; OwnerGroup = group; }
+            : base(name, spec, GroupTypeId.Data, StorageOf(spec)) { GUID = guid; Description = description; }
         public Guid GUID { get; }
         public string Description { get; }
-        public DefinitionGroup OwnerGroup { get; }
     }
 
     public partial class DefinitionFile

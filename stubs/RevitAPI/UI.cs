@@ -87,7 +87,7 @@ namespace Autodesk.Revit.UI
     public enum ExternalEventRequest { Accepted, Pending, Denied, TimedOut }
 
     /// <summary>Raise() queues the handler; Revit runs it when idle — here ExternalEvent.RunPending(ui) does.</summary>
-    public partial class ExternalEvent : IDisposable
+    public partial class ExternalEvent
     {
         static readonly List<ExternalEvent> raised = new List<ExternalEvent>();
         readonly IExternalEventHandler handler;
@@ -106,8 +106,6 @@ namespace Autodesk.Revit.UI
             }
         }
 
-        public bool IsPending { get { lock (raised) return raised.Contains(this); } }
-
         /// <summary>Test building: runs every raised handler once, as Revit does when idle. Returns how many ran.</summary>
         public static int RunPending(UIApplication app)
         {
@@ -116,8 +114,6 @@ namespace Autodesk.Revit.UI
             foreach (var e in now) e.handler.Execute(app);
             return now.Count;
         }
-
-        public void Dispose() { lock (raised) raised.Remove(this); }
     }
 
     // ---- add-in entry points ----
@@ -148,7 +144,6 @@ namespace Autodesk.Revit.UI
         public ElementSet() { }
         public bool Insert(Element element) { if (items.Contains(element)) return false; items.Add(element); return true; }
         public int Size { get { return items.Count; } }
-        public bool IsEmpty { get { return items.Count == 0; } }
         public IEnumerator GetEnumerator() { return items.GetEnumerator(); }
     }
 
@@ -235,7 +230,6 @@ namespace Autodesk.Revit.UI
         public string Name { get; }
         public string ItemText { get; set; }
         public string ToolTip { get; set; }
-        public bool Enabled { get; set; } = true;
     }
 
     public partial class PushButton : RibbonItem

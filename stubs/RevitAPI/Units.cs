@@ -9,7 +9,6 @@ namespace Autodesk.Revit.DB
         public ForgeTypeId() { TypeId = ""; }
         public ForgeTypeId(string typeId) { TypeId = typeId ?? ""; }
         public string TypeId { get; }
-        public bool Empty() { return TypeId.Length == 0; }
 
         public static bool operator ==(ForgeTypeId a, ForgeTypeId b)
         {
