@@ -81,6 +81,9 @@ namespace IxtaTix {
             } catch (Exception) {
             }
             Language = XmlLanguage.GetLanguage("ru-RU");
+            // Общие ключи темы окон: акцентный цвет и стиль кнопок-«чипов».
+            Resources["Accent"] = ErrDetail.Accent;
+            Resources["Chip"] = new Style(typeof(RadioButton), (Style)FindResource(typeof(System.Windows.Controls.Primitives.ToggleButton)));
             Image logo = FindName("logoImg") as Image;
             if (logo != null) {
                 try {
