@@ -246,6 +246,7 @@ namespace IxtaTix
             table.Dt.DefaultView.RowFilter = f.Length == 0 ? "" : "h_st = '" + f + "'";
         }
         private List<DataRow> SelRows() { return grid.SelectedItems.OfType<DataRowView>().Select(v => v.Row).ToList(); }
+        private static bool ToBool(object v) { return v is bool && (bool)v; }
 
         // ── ручной выбор кода ──
         private void OnRowSelected(object s, SelectionChangedEventArgs e)
