@@ -16,6 +16,10 @@ namespace IxtaTix
         {
             new[] { "Main", "Проверка IDS", "IxtaTix.MainCommand" },
             new[] { "MapCheck", "Проверка маппинга", "IxtaTix.MapCheckCommand" },
+            new[] { "Buildings", "Корпуса и секции", "IxtaTix.BuildingsCommand" },
+            new[] { "LevelPlans", "Планы по уровню", "IxtaTix.LevelPlansCommand" },
+            new[] { "ElemCodes", "Коды МССК элементов", "IxtaTix.ElemCodesCommand" },
+            new[] { "RoomCodes", "Коды МССК помещений", "IxtaTix.RoomCodesCommand" },
             new[] { "Sp", "Анализ СтроимПросто", "IxtaTix.SpCommand" },
             new[] { "Tep", "ТЭП", "IxtaTix.TepCommand" },
             new[] { "Update", "Обновления", "IxtaTix.UpdateCommand" },

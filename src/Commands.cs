@@ -77,4 +77,44 @@ namespace IxtaTix
             return Autodesk.Revit.UI.Result.Succeeded;
         }
     }
+
+    [Transaction(TransactionMode.Manual)]
+    public class BuildingsCommand : IExternalCommand
+    {
+        public Autodesk.Revit.UI.Result Execute(ExternalCommandData data, ref string message, ElementSet elements)
+        {
+            new BuildingsWindow(data.Application).ShowDialog();
+            return Autodesk.Revit.UI.Result.Succeeded;
+        }
+    }
+
+    [Transaction(TransactionMode.Manual)]
+    public class LevelPlansCommand : IExternalCommand
+    {
+        public Autodesk.Revit.UI.Result Execute(ExternalCommandData data, ref string message, ElementSet elements)
+        {
+            new LevelPlansWindow(data.Application).ShowDialog();
+            return Autodesk.Revit.UI.Result.Succeeded;
+        }
+    }
+
+    [Transaction(TransactionMode.Manual)]
+    public class ElemCodesCommand : IExternalCommand
+    {
+        public Autodesk.Revit.UI.Result Execute(ExternalCommandData data, ref string message, ElementSet elements)
+        {
+            new ElemCodesWindow(data.Application).ShowDialog();
+            return Autodesk.Revit.UI.Result.Succeeded;
+        }
+    }
+
+    [Transaction(TransactionMode.Manual)]
+    public class RoomCodesCommand : IExternalCommand
+    {
+        public Autodesk.Revit.UI.Result Execute(ExternalCommandData data, ref string message, ElementSet elements)
+        {
+            new RoomCodesWindow(data.Application).ShowDialog();
+            return Autodesk.Revit.UI.Result.Succeeded;
+        }
+    }
 }
