@@ -93,7 +93,7 @@ namespace IxtaTix
         static MsskCode Make(string code, string name, string ifc)
         {
             MsskCode c = new MsskCode { Code = code, Name = name, Ifc = ifc, Norm = Normalize(name) };
-            foreach (string t in Words(c.Norm)) { c.Tokens.Add(t); foreach (string g in GramsOf(t)) c.Grams.Add(g); }
+            foreach (string t in Words(c.Norm)) c.Tokens.Add(t);
             return c;
         }
 

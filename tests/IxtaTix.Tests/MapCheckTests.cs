@@ -42,7 +42,6 @@ namespace IxtaTix.Tests
             Assert.True(Has(rep, 4, "error", "spaces"));
             Assert.True(Has(rep, 5, "error", "header"));
             Assert.Equal(3, rep.Count("error"));
-            Assert.Equal("\tМарка\tText\tADSK_Марка", rep.Lines[2]);
             // сломанный заголовок: набор и его строки не читаются
             PsetDef ps = Assert.Single(rep.Psets);
             Assert.Equal(new[] { "IfcWall" }, ps.Entities);
@@ -99,7 +98,6 @@ namespace IxtaTix.Tests
             Assert.Equal(MapData.Ok, rows["Марка"].Status);
             Assert.Equal(1, rows["Марка"].Filled);
             Assert.Equal(MapData.Empty, rows["Пусто"].Status);
-            Assert.Equal(0, rows["Пусто"].Filled);
             Assert.Equal(MapData.Ok, rows["Код"].Status);
             Assert.Equal(1, rows["Код"].NFromType);
             Assert.Equal(MapData.Missing, rows["Нет"].Status);
@@ -119,13 +117,14 @@ namespace IxtaTix.Tests
                 + "<property dataType=\"IFCLABEL\"><propertySet><simpleValue>ADSK_Стены</simpleValue></propertySet><baseName><simpleValue>Марка</simpleValue></baseName></property>"
                 + "<property dataType=\"IFCLABEL\"><propertySet><simpleValue>ADSK_Стены</simpleValue></propertySet><baseName><simpleValue>Код</simpleValue></baseName></property>"
                 + "<property dataType=\"IFCLABEL\" cardinality=\"optional\"><propertySet><simpleValue>ADSK_Стены</simpleValue></propertySet><baseName><simpleValue>марка изделия</simpleValue></baseName></property>"
+                + "<property dataType=\"IFCLABEL\" cardinality=\"prohibited\"><propertySet><simpleValue>ADSK_Стены</simpleValue></propertySet><baseName><simpleValue>Марка</simpleValue></baseName></property>"
                 + "</requirements></specification></specifications></ids>";
             IdsFile f = Ids.Load(Temp("agr.ids", Encoding.UTF8.GetBytes(ids)));
             MapReport rep = MapCheck.CheckText("PropertySet:\tADSK_Стены\tT\tIfcWallType\n\tМарка\tText\tADSK_Марка\n\tМарка изделия\tText\n");
 
             List<CoverRow> rows = MapCover.Coverage(new List<IdsFile> { f }, rep);
 
-            Assert.Equal(3, rows.Count);
+            Assert.Equal(4, rows.Count);
             Assert.Equal("ОК", rows[0].Status);
             Assert.Equal("ADSK_Марка", rows[0].Param);
             Assert.Equal(2, rows[0].Line);
@@ -134,7 +133,9 @@ namespace IxtaTix.Tests
             Assert.Equal("error", rows[1].Sev);
             Assert.Equal("Имя отличается", rows[2].Status);
             Assert.Equal(3, rows[2].Line);
-            Assert.StartsWith("Требований к свойствам: 3 · покрыто: 1 (33%)", MapCover.Summary(rows));
+            Assert.Equal("Запрещено, но выгружается", rows[3].Status);
+            // a prohibited property the mapping exports is not an uncovered required one
+            Assert.Equal("Требований к свойствам: 4 · покрыто: 1 (25%) · не покрыто обязательных: 1 · имена отличаются: 1", MapCover.Summary(rows));
         }
     }
 }

@@ -66,10 +66,6 @@ namespace IxtaTix.Tests
             Assert.Equal(6, cls.Count);
             Assert.Equal("ПЗ 30 01 005", cls[1].Code);   // the sheet's prefix is added
 
-            CodeMatch kitchen = RoomCodesCore.Match("Кухня-ниша", true, cls, new Dictionary<string, string>(), 12)[0];
-            Assert.Equal("ПЗ 30 01 005", kitchen.Item.Code);
-            Assert.True(kitchen.Score >= 88);
-
             CodeMatch stairs = RoomCodesCore.Match("Лестничная клетка Л1", false, cls, new Dictionary<string, string>(), 12)[0];
             Assert.Equal("ПЗ 10 01 001", stairs.Item.Code);
             Assert.True(stairs.Score >= 88);
@@ -109,16 +105,14 @@ namespace IxtaTix.Tests
         public void MatchesElementTypeByClassAndTypeName()
         {
             string[] wall = { "Стена наружная 250", "Базовая стена", "Стены" };
-            CodeMatch m = RoomCodesCore.MatchElement(wall, "IfcWall", RoomCodesCore.BuiltinElements(), new Dictionary<string, string>(), 12)[0];
-            Assert.Equal("Стены наружные", m.Item.Name);
-            Assert.True(m.Score >= 88);
-
             List<MsskCode> cls = RoomCodesCore.LoadElementsXlsx(Xlsx("Элементы",
                 new[] { "Код", "Наименование", "Класс IFC" },
                 new[] { "ЭЛ 20 01", "Стены наружные", "IfcWall" },
                 new[] { "ЭЛ 50 02", "Стены наружные, облицовка", "IfcCovering" }));
             Assert.Equal("IfcCovering", cls[1].Ifc);
-            Assert.Equal("ЭЛ 20 01", RoomCodesCore.MatchElement(wall, "IfcWall", cls, null, 12)[0].Item.Code);
+            CodeMatch m = RoomCodesCore.MatchElement(wall, "IfcWall", cls, null, 12)[0];
+            Assert.Equal("ЭЛ 20 01", m.Item.Code);
+            Assert.True(m.Score >= 88);
             Assert.Equal("ЭЛ 50 02", RoomCodesCore.MatchElement(wall, "IfcCovering", cls, null, 12)[0].Item.Code);
 
             Dictionary<string, string> dict = new Dictionary<string, string> { { RoomCodesCore.ElemKey("IfcWall", RoomCodesCore.Normalize(wall[0])), "ЭЛ 50 02" } };

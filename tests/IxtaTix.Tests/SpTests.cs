@@ -80,6 +80,7 @@ namespace IxtaTix.Tests
             }
             finally { File.Delete(path); }
         }
+
         // House_AR: two walls of type «Наружная 250», one with a stored IfcGUID
         static SpRevit Model(out Element w1, out Element w2)
         {
