@@ -290,14 +290,9 @@ namespace IxtaTix
             return null;
         }
 
-        /// <summary>
-        /// Whether a value fits an IFC data type, from El.Types when the extraction filled it,
-        /// otherwise from the kind of value: booleans, integers, text, or real measures.
-        /// </summary>
-        static bool TypeFits(El el, string pset, string prop, object v, string dt)
+        // Whether a value fits an IFC data type by its kind: booleans, integers, text, or real measures.
+        static bool TypeFits(object v, string dt)
         {
-            if (el.Types.TryGetValue(pset + "\t" + prop, out string t) && !string.IsNullOrEmpty(t))
-                return string.Equals(t, dt, StringComparison.OrdinalIgnoreCase);
             if (dt == "IFCBOOLEAN" || dt == "IFCLOGICAL") return v is bool;
             if (dt == "IFCINTEGER" || dt == "IFCCOUNTMEASURE") return v is long;
             if (dt.EndsWith("LABEL") || dt.EndsWith("TEXT") || dt.EndsWith("IDENTIFIER") || dt == "IFCDESCRIPTIVEMEASURE"
@@ -336,8 +331,7 @@ namespace IxtaTix
             return outp;
         }
 
-        static bool Fits(El el, IdsFacet f, string pset, string prop, object v) =>
-            (f.DataType.Length == 0 || TypeFits(el, pset, prop, v, f.DataType)) && (f.Value == null || f.Value.Test(v));
+        static bool Fits(IdsFacet f, object v) => (f.DataType.Length == 0 || TypeFits(v, f.DataType)) && (f.Value == null || f.Value.Test(v));
 
         // Applicability: the element matches every facet.
         static bool Applies(El el, IdsFacet f)
@@ -351,7 +345,7 @@ namespace IxtaTix
                     if (f.Name.Simple == null) return el.Attrs.Any(kv => f.Name.Test(kv.Key) && !string.IsNullOrEmpty(kv.Value) && (f.Value == null || f.Value.Test(kv.Value)));
                     return !string.IsNullOrEmpty(a) && (f.Value == null || f.Value.Test(a));
                 case "property":
-                    return PropsOf(el, f).Any(p => Fits(el, f, p.Item1, p.Item2, p.Item3));
+                    return PropsOf(el, f).Any(p => Fits(f, p.Item3));
                 case "classification":
                     return el.Classifications.Any(c => (f.System == null || f.System.Test(c.Sys)) && (f.Value == null || f.Value.Test(c.Val)));
                 case "material":
@@ -379,12 +373,9 @@ namespace IxtaTix
 
         // ---------------------------------------------------------------- requirements
 
-        static string ParamOf(El el, IMappingHints mapping, string pset, string prop)
-        {
-            if (mapping == null) return null;
-            var mp = mapping.PropsFor(el.Ifc).FirstOrDefault(x => x.Pset == pset && x.Name == prop);
-            return mp != null && !string.IsNullOrEmpty(mp.Param) ? mp.Param : null;
-        }
+        // Every property the element has was read through a mapping line of its class.
+        static string ParamOf(El el, IMappingHints mapping, string pset, string prop) =>
+            mapping.PropsFor(el.Ifc).FirstOrDefault(x => x.Pset == pset && x.Name == prop)?.Param;
 
         /// <summary>
         /// A required property the element lacks, worded as Agr2026.MissingText: no mapping line,
@@ -392,11 +383,8 @@ namespace IxtaTix
         /// </summary>
         static string MissingProp(El el, IdsFacet f, IMappingHints mapping)
         {
-            string pn = f.Pset + "." + f.Name;
-            if (mapping == null)
-                return el.Ps.Keys.Any(f.Pset.Test) ? "Нет свойства " + pn : "Нет набора свойств " + f.Pset + " (свойство " + pn + ")";
             var rows = mapping.PropsFor(el.Ifc).Where(x => f.Pset.Test(x.Pset) && f.Name.Test(x.Name)).ToList();
-            if (rows.Count == 0) return "Свойство " + pn + " не выгружается: в файле маппинга нет строки для " + (string.IsNullOrEmpty(el.Ifc) ? "?" : el.Ifc);
+            if (rows.Count == 0) return "Свойство " + f.Pset + "." + f.Name + " не выгружается: в файле маппинга нет строки для " + (string.IsNullOrEmpty(el.Ifc) ? "?" : el.Ifc);
             var miss = rows.FirstOrDefault(x => el.Miss.Contains(x.Pset + "\t" + x.Name));
             if (miss != null) return "Нет параметра «" + miss.Param + "» — из него выгружается свойство " + miss.Pset + "." + miss.Name;
             return "Не заполнен параметр «" + rows[0].Param + "» — из него выгружается свойство " + rows[0].Pset + "." + rows[0].Name;
@@ -408,11 +396,10 @@ namespace IxtaTix
             if (f.Cardinality == "prohibited")
             {
                 // Prohibited fails where the facet would pass: the property is there (with the value, if one is given).
-                foreach (var p in found.Where(p => Fits(el, f, p.Item1, p.Item2, p.Item3)))
+                foreach (var p in found.Where(p => Fits(f, p.Item3)))
                 {
-                    string par = ParamOf(el, mapping, p.Item1, p.Item2);
                     errs.Add("Свойство " + p.Item1 + "." + p.Item2 + " должно отсутствовать" + (f.Value != null ? " со значением «" + Text(p.Item3) + "»" : "")
-                        + (par != null ? " — очистите параметр «" + par + "»" : ""));
+                        + " — очистите параметр «" + ParamOf(el, mapping, p.Item1, p.Item2) + "»");
                 }
                 return;
             }
@@ -424,11 +411,10 @@ namespace IxtaTix
             foreach (var p in found)
             {
                 string pn = p.Item1 + "." + p.Item2, par = ParamOf(el, mapping, p.Item1, p.Item2);
-                if (f.DataType.Length > 0 && !TypeFits(el, p.Item1, p.Item2, p.Item3, f.DataType))
-                    errs.Add("Свойство " + pn + " должно иметь тип " + f.DataType + ", а выгружается как " + (el.Types.TryGetValue(p.Item1 + "\t" + p.Item2, out string t) ? t : KindText(p.Item3))
-                        + (par != null ? " (параметр «" + par + "»)" : ""));
+                if (f.DataType.Length > 0 && !TypeFits(p.Item3, f.DataType))
+                    errs.Add("Свойство " + pn + " должно иметь тип " + f.DataType + ", а выгружается как " + KindText(p.Item3) + " в параметре «" + par + "»");
                 else if (f.Value != null && !f.Value.Test(p.Item3))
-                    errs.Add("Неверное значение «" + Text(p.Item3) + "»" + (par != null ? " в параметре «" + par + "» (свойство " + pn + ")" : " в свойстве " + pn) + ": нужно " + f.Value.Want());
+                    errs.Add("Неверное значение «" + Text(p.Item3) + "» в параметре «" + par + "» (свойство " + pn + "): нужно " + f.Value.Want());
             }
         }
 
@@ -525,7 +511,7 @@ namespace IxtaTix
                     {
                         Ids = file.Label, Name = s.Name, Description = s.Description, Instructions = s.Instructions,
                         Applicability = s.Applicability.Count > 0 ? string.Join("; ", s.Applicability.Select(Describe)) : "все элементы",
-                        Requirements = blind ? 0 : s.Requirements.Count + (s.Prohibited ? 1 : 0),
+                        Requirements = blind ? 0 : s.Requirements.Count + (s.Prohibited || s.Mandatory ? 1 : 0),
                         Mandatory = s.Mandatory, Models = pair.Item2.Select(m => m.Name).ToList()
                     };
                     if (s.Unsupported.Count > 0)

@@ -205,20 +205,9 @@ namespace IxtaTix
             return BuildXlsx(new List<Sheet> { specs, items, info });
         }
 
+        // Имена листов задают вызывающие: короткие, разные, без []:*?/\.
         public static byte[] BuildXlsx(List<Sheet> sheets)
         {
-            var names = new List<string>();
-            foreach (Sheet s in sheets)
-            {
-                // имя листа Excel: до 31 символа, без []:*?/\, не пустое и не повторяется
-                string n = new string((s.Name ?? "").Select(c => "[]:*?/\\".IndexOf(c) >= 0 ? '_' : c).ToArray()).Trim('\'');
-                if (n.Length == 0) n = "Лист" + (names.Count + 1);
-                if (n.Length > 31) n = n.Substring(0, 31);
-                string b = n;
-                for (int k = 2; names.Any(x => string.Equals(x, n, StringComparison.OrdinalIgnoreCase)); k++)
-                    n = (b.Length > 27 ? b.Substring(0, 27) : b) + " (" + k + ")";
-                names.Add(n);
-            }
             using (var ms = new MemoryStream())
             {
                 using (var zip = new ZipArchive(ms, ZipArchiveMode.Create, true))
@@ -233,7 +222,7 @@ namespace IxtaTix
                     for (int i = 1; i <= sheets.Count; i++)
                     {
                         ct.Append("<Override PartName=\"/xl/worksheets/sheet").Append(i).Append(".xml\" ContentType=\"application/vnd.openxmlformats-officedocument.spreadsheetml.worksheet+xml\"/>");
-                        wb.Append("<sheet name=\"").Append(H(names[i - 1])).Append("\" sheetId=\"").Append(i).Append("\" r:id=\"rId").Append(i).Append("\"/>");
+                        wb.Append("<sheet name=\"").Append(H(sheets[i - 1].Name)).Append("\" sheetId=\"").Append(i).Append("\" r:id=\"rId").Append(i).Append("\"/>");
                         rels.Append("<Relationship Id=\"rId").Append(i).Append("\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/worksheet\" Target=\"worksheets/sheet").Append(i).Append(".xml\"/>");
                         Part(zip, "xl/worksheets/sheet" + i + ".xml", SheetXml(sheets[i - 1]));
                     }
@@ -282,18 +271,13 @@ namespace IxtaTix
         {
             var sb = new StringBuilder("<worksheet xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\">");
             sb.Append("<sheetViews><sheetView workbookViewId=\"0\"><pane ySplit=\"1\" topLeftCell=\"A2\" activePane=\"bottomLeft\" state=\"frozen\"/></sheetView></sheetViews>");
-            if (s.Widths != null && s.Widths.Length > 0)
-            {
-                sb.Append("<cols>");
-                for (int i = 0; i < s.Widths.Length; i++)
-                    sb.Append("<col min=\"").Append(i + 1).Append("\" max=\"").Append(i + 1).Append("\" width=\"").Append(s.Widths[i]).Append("\" customWidth=\"1\"/>");
-                sb.Append("</cols>");
-            }
-            sb.Append("<sheetData>");
-            var header = s.Header ?? new string[0];
-            RowXml(sb, 1, header, 1);
+            sb.Append("<cols>");
+            for (int i = 0; i < s.Widths.Length; i++)
+                sb.Append("<col min=\"").Append(i + 1).Append("\" max=\"").Append(i + 1).Append("\" width=\"").Append(s.Widths[i]).Append("\" customWidth=\"1\"/>");
+            sb.Append("</cols><sheetData>");
+            RowXml(sb, 1, s.Header, 1);
             int n = 2;
-            foreach (var r in s.Rows) RowXml(sb, n++, r.Item1 ?? new object[0], r.Item2 >= 2 && r.Item2 <= 5 ? r.Item2 : 0);
+            foreach (var r in s.Rows) RowXml(sb, n++, r.Item1, r.Item2);
             sb.Append("</sheetData></worksheet>");
             return sb.ToString();
         }
@@ -305,15 +289,11 @@ namespace IxtaTix
             {
                 string at = "<c r=\"" + Col(i) + row + "\"" + (style != 0 ? " s=\"" + style + "\"" : "");
                 object v = cells[i];
-                if (v == null || v is DBNull) { if (style != 0) sb.Append(at).Append("/>"); continue; }
+                if (v == null) { if (style != 0) sb.Append(at).Append("/>"); continue; }
                 if (v is bool) { sb.Append(at).Append(" t=\"b\"><v>").Append((bool)v ? 1 : 0).Append("</v></c>"); continue; }
-                if (v is double || v is float || v is decimal)
-                {
-                    double d = Convert.ToDouble(v, Inv);
-                    if (!double.IsNaN(d) && !double.IsInfinity(d)) { sb.Append(at).Append("><v>").Append(d.ToString("R", Inv)).Append("</v></c>"); continue; }
-                }
-                else if (v is int || v is long || v is short || v is byte || v is uint || v is ulong || v is ushort || v is sbyte)
-                { sb.Append(at).Append("><v>").Append(Convert.ToString(v, Inv)).Append("</v></c>"); continue; }
+                // NaN and infinities have no number form in SpreadsheetML and go out as text.
+                if ((v is double d && !double.IsNaN(d) && !double.IsInfinity(d)) || v is int || v is long)
+                { sb.Append(at).Append("><v>").Append(v is double x ? x.ToString("R", Inv) : Convert.ToString(v, Inv)).Append("</v></c>"); continue; }
                 sb.Append(at).Append(" t=\"inlineStr\"><is><t xml:space=\"preserve\">").Append(H(Convert.ToString(v, Inv))).Append("</t></is></c>");
             }
             sb.Append("</row>");

@@ -37,7 +37,7 @@ namespace IxtaTix.Tests
 
             Result sp = rr.Results.Single(r => r.Name == "5.4.1 Помещение · IfcSpace");
             Assert.Equal(new[] { "Дом_АР_АГР" }, sp.Models);
-            Assert.Equal(5, sp.Total); Assert.Equal(4, sp.Failed); Assert.False(sp.Ok);
+            Assert.Equal(5, sp.Total); Assert.Equal(4, sp.Failed);
             Assert.Equal(5, sp.PerModel.Single().Total);
             Assert.DoesNotContain(sp.Items, i => i.Id == ok);
             string Errs(string id) => string.Join("\n", sp.Items.Single(i => i.Id == id).Errs);

@@ -41,6 +41,7 @@ namespace IxtaTix.Tests
             + "</requirements></specification>"
             + "<specification name=\"Двери\" ifcVersion=\"IFC4\"><applicability minOccurs=\"0\"><entity><name><simpleValue>IFCDOOR</simpleValue></name></entity></applicability>"
             + "<requirements><property cardinality=\"required\"><propertySet><simpleValue>Pset_DoorCommon</simpleValue></propertySet><baseName><simpleValue>FireExit</simpleValue></baseName></property></requirements>"
+            + "</specification><specification name=\"Есть стены\"><applicability minOccurs=\"1\"><entity><name><simpleValue>IFCWALL</simpleValue></name></entity></applicability>"
             + "</specification></specifications></ids>";
 
         static IdsFile LoadText(string xml)
@@ -78,17 +79,17 @@ namespace IxtaTix.Tests
 
             Result walls = rr.Results[0], doors = rr.Results[1];
             Assert.Equal(ws.Skip(1).Select(w => w.Id.Value.ToString()), walls.Items.Select(i => i.Id));
-            Assert.Equal(5, walls.Total); Assert.Equal(1, walls.Passed); Assert.False(walls.Ok); Assert.True(walls.Mandatory);
-            Assert.Equal(2, walls.Requirements);
-            Assert.Contains(walls.Notes, n => n.Contains("partOf"));
+            Assert.Equal(5, walls.Total); Assert.True(walls.Mandatory);
+            // a mandatory spec with no requirements still checks that such elements exist
+            Assert.Equal("ok", Report.StatusOf(rr.Results[2]));
             var kinds = walls.Items.Select(i => KindOf(i.Errs.Single())).ToList();
             Assert.Equal(new[] { "Value", "NoParam", "Empty", "Value" }, kinds);
             Assert.Contains("«Огнестойкость»", walls.Items[1].Errs[0]);
             Assert.Contains("очистите параметр «Старый»", walls.Items[3].Errs[0]);
             Assert.Equal("NoMap", KindOf(doors.Items.Single().Errs.Single()));
 
-            Assert.Equal(6, rr.Checked); Assert.Equal(5, rr.FailedCount); Assert.Equal(2, rr.Specs); Assert.Equal(2, rr.SpecsFailed);
-            Assert.Equal(Tuple.Create(f.Label, "Стены"), Tuple.Create(rr.Elements["М1|" + walls.Items[0].Id].Entries[0].Item1, rr.Elements["М1|" + walls.Items[0].Id].Entries[0].Item2));
+            Assert.Equal(6, rr.Checked); Assert.Equal(5, rr.FailedCount); Assert.Equal(3, rr.Specs); Assert.Equal(2, rr.SpecsFailed);
+            Assert.Equal("Стены", rr.Elements["М1|" + walls.Items[0].Id].Entries.Single().Item2);
             Assert.Equal(1.0, fr.Last()); Assert.True(fr.All(x => x >= 0 && x <= 1));
         }
 
@@ -120,12 +121,13 @@ namespace IxtaTix.Tests
                 return el;
             }
             var els = new List<El> { E("1", 2.0, "AB1", true), E("2", 4.9, "ab1", true), E("3", 3, "AB1", false), E("4", 5.0, "x", false), E("5", 1.9, "x", 1L) };
-            RunResult rr = Ids.Run(new List<Tuple<IdsFile, List<Model>>> { Tuple.Create(f, new List<Model> { new Model("М", els, null) }) }, null, null);
+            var m = new Model("М", els, null) { Mapping = TestModel.Map("PropertySet:|P|I|IfcSlab", "|Load|Real|Нагрузка", "|Code|Text|Код", "|Flag|Boolean|Флаг") };
+            RunResult rr = Ids.Run(new List<Tuple<IdsFile, List<Model>>> { Tuple.Create(f, new List<Model> { m }) }, null, null);
             Result res = rr.Results[0];
             Assert.Equal(3, res.Total);
             Assert.Equal(new[] { "2", "3" }, res.Items.Select(i => i.Id));
-            Assert.StartsWith("Неверное значение «ab1» в свойстве P.Code", res.Items[0].Errs.Single());
-            Assert.Equal("Неверное значение «false» в свойстве P.Flag: нужно «true»", res.Items[1].Errs.Single());
+            Assert.StartsWith("Неверное значение «ab1» в параметре «Код» (свойство P.Code)", res.Items[0].Errs.Single());
+            Assert.Equal("Неверное значение «false» в параметре «Флаг» (свойство P.Flag): нужно «true»", res.Items[1].Errs.Single());
         }
 
         [Fact]

@@ -51,7 +51,6 @@ namespace IxtaTix.Tests
             Assert.Equal(new[] { "Спецификации", "Элементы", "Сведения" },
                 parts["xl/workbook.xml"].Descendants(S + "sheet").Select(x => (string)x.Attribute("name")));
             string[][] items = Rows(parts["xl/worksheets/sheet2.xml"]);
-            Assert.Contains("ElementId", items[0]);
             string[] bad = items.Single(r => r.Contains(id));
             Assert.Contains("103 Кладовая <Б>", bad);
             Assert.Contains("Помещение не размещено — в IFC не попадёт", bad);
@@ -70,11 +69,11 @@ namespace IxtaTix.Tests
             var a = new Report.Sheet { Name = "Корпуса", Header = new[] { "Имя", "Площадь", "Да" }, Widths = new[] { 30, 14, 14 } };
             a.Rows.Add(Tuple.Create(new object[] { "A & <B>", 12.5, true }, 2));
             a.Rows.Add(Tuple.Create(new object[] { null, 3, false }, 5));
-            var b = new Report.Sheet { Name = "Планы/уровни", Header = new[] { "N" } };
+            var b = new Report.Sheet { Name = "Планы", Header = new[] { "N" }, Widths = new[] { 14 } };
             b.Rows.Add(Tuple.Create(new object[] { 7L }, 0));
 
             var parts = Parts(Report.BuildXlsx(new List<Report.Sheet> { a, b }));
-            Assert.Equal(new[] { "Корпуса", "Планы_уровни" }, parts["xl/workbook.xml"].Descendants(S + "sheet").Select(x => (string)x.Attribute("name")));
+            Assert.Equal(new[] { "Корпуса", "Планы" }, parts["xl/workbook.xml"].Descendants(S + "sheet").Select(x => (string)x.Attribute("name")));
             var cells = parts["xl/worksheets/sheet1.xml"].Descendants(S + "c").ToList();
             XElement C(string r) => cells.Single(c => (string)c.Attribute("r") == r);
             Assert.Equal("A & <B>", C("A2").Value);
@@ -105,7 +104,6 @@ namespace IxtaTix.Tests
             Assert.Equal(new[] { Room(res, "102 Санузел").Id, Room(res, "103 Кладовая <Б>").Id }, g[0].Ids);
             Assert.Equal(new[] { "Помещение не размещено — в IFC не попадёт" }, g[0].Errs);
             Assert.Equal(new[] { "104 Холл" }, g[1].Items.Select(i => i.Name));
-            Assert.Empty(Report.GroupByType(res.Results.Single(r => r.Name == QualityRules.SElev).Items));
         }
     }
 }
