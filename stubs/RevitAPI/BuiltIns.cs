@@ -7,26 +7,24 @@ using System.Text.RegularExpressions;
 
 namespace Autodesk.Revit.DB
 {
-    public enum StorageType { None = 0, Integer = 1, Double = 2, String = 3, ElementId = 4 }
+    public enum StorageType { Integer = 1, Double = 2, String = 3, ElementId = 4 }
 
     public enum BuiltInParameter
     {
         INVALID = -1,
         ELEM_CATEGORY_PARAM = -1100100, ELEM_CATEGORY_PARAM_MT, ELEM_FAMILY_PARAM, ELEM_TYPE_PARAM,
         ELEM_FAMILY_AND_TYPE_PARAM, ALL_MODEL_TYPE_NAME, ALL_MODEL_MARK, ALL_MODEL_DESCRIPTION,
-        ALL_MODEL_INSTANCE_COMMENTS, ALL_MODEL_TYPE_COMMENTS, UNIFORMAT_CODE, PROJECT_NAME,
+        UNIFORMAT_CODE, PROJECT_NAME,
         IFC_EXPORT_ELEMENT_AS, IFC_EXPORT_ELEMENT_TYPE_AS, IFC_EXPORT_ELEMENT, IFC_EXPORT_ELEMENT_TYPE,
         IFC_EXPORT_PREDEFINEDTYPE, IFC_EXPORT_PREDEFINEDTYPE_TYPE, IFC_GUID, IFC_NAME,
-        LEVEL_IS_BUILDING_STORY, LEVEL_ELEV, ROOM_NUMBER, ROOM_NAME, ROOM_AREA,
+        LEVEL_IS_BUILDING_STORY, ROOM_NUMBER, ROOM_NAME,
         SCHEDULE_LEVEL_PARAM, LEVEL_PARAM, FAMILY_LEVEL_PARAM, STAIRS_BASE_LEVEL_PARAM,
         ROOF_BASE_LEVEL_PARAM, ROOF_CONSTRAINT_LEVEL_PARAM, STAIRS_RAILING_BASE_LEVEL_PARAM,
         FAMILY_BASE_LEVEL_PARAM, INSTANCE_REFERENCE_LEVEL_PARAM, RBS_START_LEVEL_PARAM,
-        HOST_AREA_COMPUTED, HOST_VOLUME_COMPUTED,
     }
 
     public enum BuiltInCategory
     {
-        INVALID = -1,
         OST_Rooms = -2000160,
         OST_MEPSpaces = -2100100, OST_Areas, OST_Walls, OST_Floors, OST_Roofs, OST_Ceilings, OST_Doors, OST_Windows,
         OST_Columns, OST_StructuralColumns, OST_StructuralFraming, OST_StructuralFoundation,
@@ -60,7 +58,7 @@ namespace Autodesk.Revit.DB
 
         static BuiltIns()
         {
-            var S = StorageType.String; var I = StorageType.Integer; var E = StorageType.ElementId; var D = StorageType.Double;
+            var S = StorageType.String; var I = StorageType.Integer; var E = StorageType.ElementId;
             var export = new[] { "By Type", "Export", "Don't Export" };
             P(BuiltInParameter.ELEM_CATEGORY_PARAM, "Category", E, null, true);
             P(BuiltInParameter.ELEM_CATEGORY_PARAM_MT, "Category", E, null, true);
@@ -70,8 +68,6 @@ namespace Autodesk.Revit.DB
             P(BuiltInParameter.ALL_MODEL_TYPE_NAME, "Type Name", S, SpecTypeId.String.Text, true);
             P(BuiltInParameter.ALL_MODEL_MARK, "Mark", S, SpecTypeId.String.Text);
             P(BuiltInParameter.ALL_MODEL_DESCRIPTION, "Description", S, SpecTypeId.String.Text);
-            P(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS, "Comments", S, SpecTypeId.String.Text);
-            P(BuiltInParameter.ALL_MODEL_TYPE_COMMENTS, "Type Comments", S, SpecTypeId.String.Text);
             P(BuiltInParameter.UNIFORMAT_CODE, "Assembly Code", S, SpecTypeId.String.Text);
             P(BuiltInParameter.PROJECT_NAME, "Project Name", S, SpecTypeId.String.Text);
             P(BuiltInParameter.IFC_EXPORT_ELEMENT_AS, "Export to IFC As", S, SpecTypeId.String.Text);
@@ -83,12 +79,8 @@ namespace Autodesk.Revit.DB
             P(BuiltInParameter.IFC_GUID, "IfcGUID", S, SpecTypeId.String.Text);
             P(BuiltInParameter.IFC_NAME, "IFC Name", S, SpecTypeId.String.Text);
             P(BuiltInParameter.LEVEL_IS_BUILDING_STORY, "Building Story", I, SpecTypeId.Boolean.YesNo);
-            P(BuiltInParameter.LEVEL_ELEV, "Elevation", D, SpecTypeId.Length, true);
             P(BuiltInParameter.ROOM_NUMBER, "Number", S, SpecTypeId.String.Text);
             P(BuiltInParameter.ROOM_NAME, "Name", S, SpecTypeId.String.Text);
-            P(BuiltInParameter.ROOM_AREA, "Area", D, SpecTypeId.Area, true);
-            P(BuiltInParameter.HOST_AREA_COMPUTED, "Area", D, SpecTypeId.Area, true);
-            P(BuiltInParameter.HOST_VOLUME_COMPUTED, "Volume", D, SpecTypeId.Volume, true);
             foreach (var b in new[] { BuiltInParameter.SCHEDULE_LEVEL_PARAM, BuiltInParameter.LEVEL_PARAM, BuiltInParameter.FAMILY_LEVEL_PARAM,
                                       BuiltInParameter.FAMILY_BASE_LEVEL_PARAM, BuiltInParameter.INSTANCE_REFERENCE_LEVEL_PARAM })
                 P(b, "Level", E);

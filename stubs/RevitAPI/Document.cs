@@ -23,13 +23,12 @@ namespace Autodesk.Revit.DB
         internal readonly List<TransactionGroup> groups = new List<TransactionGroup>();
 
         public string Title { get; }
-        /// <summary>Empty for an unsaved document. Settable for tests.</summary>
-        public string PathName { get; set; } = "";
+        /// <summary>Empty for an unsaved document.</summary>
+        public string PathName { get; } = "";
         public bool IsLinked { get; internal set; }
-        /// <summary>Settable for tests.</summary>
-        public bool IsFamilyDocument { get; set; }
-        /// <summary>Settable for tests: a read-only document refuses transactions.</summary>
-        public bool IsReadOnly { get; set; }
+        public bool IsFamilyDocument { get; }
+        /// <summary>A read-only document refuses transactions.</summary>
+        public bool IsReadOnly { get; }
         public bool IsWorkshared { get; internal set; }
         public Autodesk.Revit.ApplicationServices.Application Application { get; internal set; }
         public ProjectInfo ProjectInformation { get; private set; }
@@ -128,8 +127,6 @@ namespace Autodesk.Revit.DB
             var bic = (BuiltInCategory)(int)categoryId.Value;
             return Enum.IsDefined(typeof(BuiltInCategory), bic) ? document.Cat(bic) : null;
         }
-
-        public static Category GetCategory(Document document, BuiltInCategory categoryId) { return GetCategory(document, new ElementId(categoryId)); }
     }
 
     public partial class CategorySet : IEnumerable
@@ -147,7 +144,7 @@ namespace Autodesk.Revit.DB
         public IEnumerator GetEnumerator() { return items.GetEnumerator(); }
     }
 
-    public enum TransactionStatus { Uninitialized = 0, Started = 1, RolledBack = 2, Committed = 3, Pending = 4, Error = 5, Proceed = 6 }
+    public enum TransactionStatus { Uninitialized = 0, Started = 1, RolledBack = 2, Committed = 3 }
 
     public partial class Transaction : IDisposable
     {
@@ -291,7 +288,7 @@ namespace Autodesk.Revit.DB
     public abstract partial class ElementBinding : Binding
     {
         internal ElementBinding(CategorySet categories) { Categories = categories ?? new CategorySet(); }
-        public CategorySet Categories { get; set; }
+        public CategorySet Categories { get; }
     }
 
     public partial class InstanceBinding : ElementBinding
@@ -396,6 +393,5 @@ namespace Autodesk.Revit.Creation
         internal Application() { }
         public CategorySet NewCategorySet() { return new CategorySet(); }
         public InstanceBinding NewInstanceBinding(CategorySet categorySet) { return new InstanceBinding(categorySet); }
-        public TypeBinding NewTypeBinding(CategorySet categorySet) { return new TypeBinding(categorySet); }
     }
 }

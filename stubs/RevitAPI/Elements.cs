@@ -11,7 +11,6 @@ namespace Autodesk.Revit.DB
     {
         public ElementId(long id) { Value = id; }
         public ElementId(BuiltInCategory id) { Value = (long)id; }
-        public ElementId(BuiltInParameter id) { Value = (long)id; }
         public long Value { get; }
         public static ElementId InvalidElementId { get; } = new ElementId(-1L);
 
@@ -65,14 +64,14 @@ namespace Autodesk.Revit.DB
         }
 
         public ElementId LevelId { get; internal set; } = ElementId.InvalidElementId;
-        public ElementId OwnerViewId { get; internal set; } = ElementId.InvalidElementId;
+        internal ElementId OwnerViewId = ElementId.InvalidElementId;
         public bool ViewSpecific { get { return OwnerViewId != ElementId.InvalidElementId; } }
         public Location Location { get; internal set; }
 
-        /// <summary>Settable for tests; a new element gets the first workset of a workshared document.</summary>
-        public WorksetId WorksetId { get; set; }
-        /// <summary>Settable for tests: the group (any element) this element belongs to.</summary>
-        public ElementId GroupId { get; set; } = ElementId.InvalidElementId;
+        /// <summary>A new element gets the first workset of a workshared document.</summary>
+        public WorksetId WorksetId { get; }
+        /// <summary>The group this element belongs to.</summary>
+        public ElementId GroupId { get; } = ElementId.InvalidElementId;
         /// <summary>A new model element is created in the last phase of the document (if any).</summary>
         public ElementId CreatedPhaseId { get; set; }
         public ElementId DemolishedPhaseId { get; set; } = ElementId.InvalidElementId;
@@ -150,11 +149,6 @@ namespace Autodesk.Revit.DB
         public ICollection<ElementId> GetGridIds() { return grids.ToList(); }
     }
 
-    public partial class Material : Element
-    {
-        internal Material(Document doc, string name) : base(doc, doc.Cat(BuiltInCategory.OST_Materials), name) { CreatedPhaseId = ElementId.InvalidElementId; }
-    }
-
     public partial class Phase : Element
     {
         internal Phase(Document doc, string name) : base(doc, null, name) { CreatedPhaseId = ElementId.InvalidElementId; }
@@ -209,7 +203,6 @@ namespace Autodesk.Revit.DB
         public double Z { get; }
         public static XYZ operator +(XYZ a, XYZ b) { return new XYZ(a.X + b.X, a.Y + b.Y, a.Z + b.Z); }
         public static XYZ operator -(XYZ a, XYZ b) { return new XYZ(a.X - b.X, a.Y - b.Y, a.Z - b.Z); }
-        public static XYZ operator *(XYZ a, double k) { return new XYZ(a.X * k, a.Y * k, a.Z * k); }
         public static XYZ operator /(XYZ a, double k) { return new XYZ(a.X / k, a.Y / k, a.Z / k); }
     }
 
@@ -219,31 +212,11 @@ namespace Autodesk.Revit.DB
         public XYZ Max { get; set; }
     }
 
-    /// <summary>Origin plus basis vectors. Tests make link transforms with CreateTranslation / CreateRotation.</summary>
+    /// <summary>Links in the stand-in are placed unmoved: every link transform is the identity.</summary>
     public partial class Transform
     {
-        public XYZ Origin { get; private set; } = new XYZ(0, 0, 0);
-        public XYZ BasisX { get; private set; } = new XYZ(1, 0, 0);
-        public XYZ BasisY { get; private set; } = new XYZ(0, 1, 0);
-        public XYZ BasisZ { get; private set; } = new XYZ(0, 0, 1);
         public static Transform Identity { get { return new Transform(); } }
-
-        public static Transform CreateTranslation(XYZ v) { return new Transform { Origin = v }; }
-
-        /// <summary>Rotation by angle (radians) about an axis through the origin.</summary>
-        public static Transform CreateRotation(XYZ axis, double angle)
-        {
-            double n = Math.Sqrt(axis.X * axis.X + axis.Y * axis.Y + axis.Z * axis.Z);
-            double x = axis.X / n, y = axis.Y / n, z = axis.Z / n, c = Math.Cos(angle), s = Math.Sin(angle), t = 1 - c;
-            return new Transform
-            {
-                BasisX = new XYZ(t * x * x + c, t * x * y + s * z, t * x * z - s * y),
-                BasisY = new XYZ(t * x * y - s * z, t * y * y + c, t * y * z + s * x),
-                BasisZ = new XYZ(t * x * z + s * y, t * y * z - s * x, t * z * z + c),
-            };
-        }
-
-        public XYZ OfPoint(XYZ p) { return Origin + BasisX * p.X + BasisY * p.Y + BasisZ * p.Z; }
+        public XYZ OfPoint(XYZ p) { return new XYZ(p.X, p.Y, p.Z); }
     }
 
     public static partial class ExportUtils

@@ -5,7 +5,7 @@
 // How a test builds a model (units are Revit's internal ones: feet, ft², ft³, radians;
 // UnitUtils.ConvertToInternalUnits(3.0, UnitTypeId.Meters) gives feet from metres):
 //
-//   var doc = new Document("House_AR");                     // own Application; doc.PathName = @"C:\m\House_AR.rvt" to "save" it
+//   var doc = new Document("House_AR");                     // own Application
 //   var other = new Document("House_KR", doc.Application);  // a second open document of the same session
 //   doc.ProjectInformation.SetParam(BuiltInParameter.PROJECT_NAME, "Дом");
 //   Level l1 = doc.AddLevel("01_Этаж", 0.0);                // storey: LEVEL_IS_BUILDING_STORY = 1 (pass false for 0)
@@ -15,36 +15,23 @@
 //   w.SetParam(BuiltInParameter.ALL_MODEL_MARK, "W1");       // built-in: storage from the parameter (string/int/double/ElementId)
 //   w.SetParam("RUS_Object", "Корпус 1");                    // a family (own) parameter; storage from the value, or pass a spec:
 //   w.SetParam("Толщина", 0.82, SpecTypeId.Length);          //   Double in feet; bool → Yes/No integer
-//   w.SetBoundingBox(new XYZ(0, 0, 0), new XYZ(10, 1, 9));
-//   w.SetMaterials(doc.AddMaterial("Бетон"));
-//   SpatialElement r = doc.AddRoom("101", "Кухня", l1, 150.0);  // Room, area in ft²; placed: false → unplaced (no Location, area 0);
-//                                                                // category OST_Areas gives an Area, OST_MEPSpaces a space
-//   Element mass = doc.AddElement(BuiltInCategory.OST_Mass, "Корпус А", l1);   // any other element of a category
-//   Element tag = doc.AddElement(BuiltInCategory.OST_GenericModel, "Tag", null, plan);  // view-specific (owned by a view)
+//   SpatialElement r = doc.AddRoom("101", "Кухня", l1, 150.0);  // Room, area in ft²; placed: false → unplaced (no Location, area 0)
 //   InternalDefinition p = doc.AddProjectParameter("ADSK_Марка", SpecTypeId.String.Text, true, BuiltInCategory.OST_Walls);
 //   doc.AddSharedParameter("IDS_Ошибки", SpecTypeId.String.Text, true, BuiltInCategory.OST_Walls);   // shared (has a GUID)
 //       → every wall instance now has the parameter (type binding when instance = false → wall types); w.SetParam("ADSK_Марка", "A")
 //   ViewPlan plan = (ViewPlan)doc.AddView(ViewType.FloorPlan, "План 1", l1);   // first view added becomes doc.ActiveView
 //   View3D v3 = (View3D)doc.AddView(ViewType.ThreeD, "3D");  plan.Hide(w);      // hidden elements leave the view's collector
-//   doc.AddView(ViewType.AreaPlan, "Зоны 1", l1, doc.AddAreaScheme("Общая"));  // template: true for a view template
-//   Grid g = doc.AddGrid("1"); doc.AddMultiSegmentGrid("A", doc.AddGrid("A1"), doc.AddGrid("A2"));
+//   Grid g = doc.AddGrid("1");
 //   Phase ph = doc.AddPhase("Новая конструкция");           // elements made later are created in the last phase;
 //                                                           // el.CreatedPhaseId / DemolishedPhaseId are settable
-//   WorksetId ws = doc.AddWorkset("Корпус 1"); w.WorksetId = ws;   // first workset makes the document workshared
-//   w.GroupId = doc.AddElement(BuiltInCategory.OST_IOSModelGroups, "Группа 1").Id;
-//   RevitLinkInstance li = doc.AddLink(linkDoc, Transform.CreateTranslation(new XYZ(100, 0, 0)));  // linkDoc.IsLinked, joins doc.Application.Documents
-//   doc.AddLink(null, null, "Unloaded.rvt");                // a link that is not loaded
-//   var sc = new Schema(guid, "Cfg", new Field("MapField", typeof(string)));    // ExtensibleStorage
-//   var en = new Entity(sc); en.Set("MapField", "{...}"); doc.AddDataStorage(en);
-//   var ui = new UIApplication(doc);                        // ActiveUIDocument = doc; ui.ActiveUIDocument.Selection.SetElementIds(...)
-//   ExternalEvent.RunPending(ui);                           // runs handlers whose events were Raise()d (Revit does it when idle)
+//   RevitLinkInstance li = doc.AddLink(linkDoc);            // linkDoc.IsLinked, joins doc.Application.Documents
+//   var ui = new UIApplication(doc);                        // ActiveUIDocument = doc
 //
 // Every document starts with its ProjectInformation, a 3D ViewFamilyType and the "<Solid fill>" pattern.
 // Category ids equal (long)BuiltInCategory; OST_Rooms = -2000160, other numbers are the stand-in's own.
 using System;
 using System.Linq;
 using Autodesk.Revit.DB.Architecture;
-using Autodesk.Revit.DB.ExtensibleStorage;
 
 namespace Autodesk.Revit.DB
 {
@@ -73,7 +60,6 @@ namespace Autodesk.Revit.DB
         {
             if (elements.Any(x => x is Level && x.name == name)) throw new ArgumentException("A level «" + name + "» exists.");
             var l = Add(new Level(this, name, elevation) { CreatedPhaseId = ElementId.InvalidElementId });
-            l.Computed(BuiltInParameter.LEVEL_ELEV, () => l.Elevation);
             l.SetParam(BuiltInParameter.LEVEL_IS_BUILDING_STORY, storey);
             return l;
         }
@@ -97,58 +83,23 @@ namespace Autodesk.Revit.DB
             return e;
         }
 
-        public Element AddElement(BuiltInCategory category, string name, Level level = null, View ownerView = null)
+        public SpatialElement AddRoom(string number, string name, Level level, double area, bool placed = true)
         {
-            var e = Add(new Element(this, Cat(category), name));
-            Place(e, level);
-            if (ownerView != null) e.OwnerViewId = ownerView.Id;
-            return e;
-        }
-
-        public SpatialElement AddRoom(string number, string name, Level level, double area,
-                                      BuiltInCategory category = BuiltInCategory.OST_Rooms, bool placed = true)
-        {
-            SpatialElement s = category == BuiltInCategory.OST_Rooms ? new Room(this, name)
-                : category == BuiltInCategory.OST_Areas ? new Area(this, name)
-                : new SpatialElement(this, Cat(category), name);
-            Add(s);
+            var s = Add(new Room(this, name));
             if (placed) { Place(s, level); s.Area = area; }
             else if (level != null) s.LevelId = level.Id;
             s.SetParam(BuiltInParameter.ROOM_NUMBER, number);
             s.SetParam(BuiltInParameter.ROOM_NAME, name);
-            s.Computed(BuiltInParameter.ROOM_AREA, () => s.Area);
             return s;
         }
 
         public Grid AddGrid(string name) { var g = Add(new Grid(this, name)); g.Location = new Location(); return g; }
-
-        public MultiSegmentGrid AddMultiSegmentGrid(string name, params Grid[] segments)
-        {
-            var m = Add(new MultiSegmentGrid(this, name));
-            m.grids.AddRange(segments.Select(s => s.Id));
-            return m;
-        }
-
-        public Material AddMaterial(string name) { return Add(new Material(this, name)); }
-
-        public FillPatternElement AddFillPattern(string name, bool solid) { return Add(new FillPatternElement(this, name, solid)); }
 
         public Phase AddPhase(string name)
         {
             var p = Add(new Phase(this, name));
             AddPhaseId(p.Id);
             return p;
-        }
-
-        /// <summary>The first workset makes the document workshared and takes in every element made so far.</summary>
-        public WorksetId AddWorkset(string name)
-        {
-            var w = new Workset(new WorksetId(worksets.Count + 1), name);
-            worksets.Add(w);
-            if (!IsWorkshared)
-                foreach (var e in elements) e.WorksetId = w.Id;
-            IsWorkshared = true;
-            return w.Id;
         }
 
         public InternalDefinition AddProjectParameter(string name, ForgeTypeId spec, bool instance, params BuiltInCategory[] categories)
@@ -171,38 +122,28 @@ namespace Autodesk.Revit.DB
             return d;
         }
 
-        public AreaScheme AddAreaScheme(string name) { return Add(new AreaScheme(this, name)); }
-
-        /// <summary>Plans (FloorPlan, CeilingPlan, EngineeringPlan, AreaPlan) are ViewPlan, ThreeD is View3D.</summary>
-        public View AddView(ViewType type, string name, Level level = null, AreaScheme scheme = null, bool template = false)
+        /// <summary>ThreeD gives a View3D, every plan type a ViewPlan.</summary>
+        public View AddView(ViewType type, string name, Level level = null)
         {
             if (type == ViewType.Schedule) throw new ArgumentException("Schedules are made with ViewSchedule.CreateSchedule.");
             View v;
-            if (type == ViewType.FloorPlan || type == ViewType.CeilingPlan || type == ViewType.EngineeringPlan || type == ViewType.AreaPlan)
-                v = new ViewPlan(this, type, name, template) { GenLevel = level, AreaScheme = type == ViewType.AreaPlan ? scheme : null };
-            else if (type == ViewType.ThreeD)
-                v = new View3D(this, name, template) { typeId = elements.OfType<ViewFamilyType>().First().Id };
+            if (type == ViewType.ThreeD)
+                v = new View3D(this, name) { typeId = elements.OfType<ViewFamilyType>().First().Id };
             else
-                v = new View(this, type, name, template);
+                v = new ViewPlan(this, type, name) { GenLevel = level };
             string clash = NameClash(v, name);
             if (clash != null) throw new ArgumentException(clash);
             Add(v);
-            if (ActiveView == null && !template) ActiveView = v;
+            if (ActiveView == null) ActiveView = v;
             return v;
         }
 
-        /// <summary>Places a link to another document (null: a link that is not loaded).</summary>
-        public RevitLinkInstance AddLink(Document linked, Transform transform = null, string name = null)
+        /// <summary>Places a link to another document.</summary>
+        public RevitLinkInstance AddLink(Document linked)
         {
-            string n = name ?? (linked != null ? linked.Title + ".rvt" : "link.rvt");
-            var type = Add(new RevitLinkType(this, n));
-            var li = Add(new RevitLinkInstance(this, n) { typeId = type.Id, transform = transform, Location = new Location() });
-            if (linked != null)
-            {
-                linked.IsLinked = true;
-                Adopt(linked);
-                li.linked = linked;
-            }
+            var li = Add(new RevitLinkInstance(this, linked.Title + ".rvt") { Location = new Location(), linked = linked });
+            linked.IsLinked = true;
+            Adopt(linked);
             return li;
         }
 
@@ -214,13 +155,6 @@ namespace Autodesk.Revit.DB
             d.Application = Application;
             Application.Documents.items.Add(d);
             foreach (var l in d.elements.OfType<RevitLinkInstance>().Where(x => x.linked != null)) Adopt(l.linked);
-        }
-
-        public DataStorage AddDataStorage(params Entity[] entities)
-        {
-            var s = Add(new DataStorage(this));
-            s.entities.AddRange(entities);
-            return s;
         }
     }
 
@@ -244,7 +178,7 @@ namespace Autodesk.Revit.DB
         /// Test building: sets a parameter by name (a bound project/shared one, or one the element has);
         /// otherwise adds an own (family) parameter whose storage comes from spec or from the value.
         /// </summary>
-        public Parameter SetParam(string name, object value, ForgeTypeId spec = null, bool readOnly = false)
+        public Parameter SetParam(string name, object value, ForgeTypeId spec = null)
         {
             var p = LookupParameter(name);
             if (p == null)
@@ -254,15 +188,11 @@ namespace Autodesk.Revit.DB
                     : value is double || value is float ? StorageType.Double
                     : value is ElementId || value is Element ? StorageType.ElementId
                     : value is int || value is long || value is short ? StorageType.Integer : StorageType.String;
-                ps.Add(p = new Parameter(this, new InternalDefinition(name, spec, GroupTypeId.Data, st) { id = Document.NewId() }, readOnly));
+                ps.Add(p = new Parameter(this, new InternalDefinition(name, spec, GroupTypeId.Data, st) { id = Document.NewId() }, false));
             }
             if (p.IsComputed) throw new InvalidOperationException(name + " is computed by the model.");
             p.Put(value);
             return p;
         }
-
-        public void SetBoundingBox(XYZ min, XYZ max) { box = new BoundingBoxXYZ { Min = min, Max = max }; }
-
-        public void SetMaterials(params Material[] items) { materials.AddRange(items.Select(m => m.Id)); }
     }
 }

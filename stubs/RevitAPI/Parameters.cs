@@ -42,15 +42,14 @@ namespace Autodesk.Revit.DB
 
         internal InternalDefinition(string name, ForgeTypeId spec, ForgeTypeId group, StorageType storage) : base(name, spec, group, storage) { }
 
-        public BuiltInParameter BuiltInParameter { get { return bip; } }
         public ElementId Id { get { return id; } }
-        public bool VariesAcrossGroups { get; private set; }
+        bool varies;
 
         public ICollection<ElementId> SetAllowVaryBetweenGroups(Document doc, bool allowVaryBetweenGroups)
         {
-            bool old = VariesAcrossGroups;
-            doc.Changed(() => VariesAcrossGroups = old);
-            VariesAcrossGroups = allowVaryBetweenGroups;
+            bool old = varies;
+            doc.Changed(() => varies = old);
+            varies = allowVaryBetweenGroups;
             return new List<ElementId>();
         }
     }
@@ -125,7 +124,6 @@ namespace Autodesk.Revit.DB
         public bool Set(string value) { return StorageType == StorageType.String && Write(value); }
         public bool Set(int value) { return StorageType == StorageType.Integer && Write(value); }
         public bool Set(double value) { return StorageType == StorageType.Double && Write(value); }
-        public bool Set(ElementId value) { return StorageType == StorageType.ElementId && Write(value); }
 
         bool Write(object v)
         {

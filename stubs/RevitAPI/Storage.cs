@@ -1,6 +1,5 @@
 // Stands in for Revit 2024: ExtensibleStorage (Schema, Field, Entity, ContainerType, DataStorage)
-// and Element.GetEntity. Schemas are registered for the whole session, as in Revit. Tests make
-// them with the stand-in's own constructors: new Schema(guid, name, fields), new Field(name, type).
+// and Element.GetEntity. Schemas are registered for the whole session, as in Revit.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -12,8 +11,8 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
 
     public partial class Field
     {
-        /// <summary>Test building. For a Map field, valueType is the dictionary's value type.</summary>
-        public Field(string fieldName, Type valueType, ContainerType containerType = ContainerType.Simple)
+        /// <summary>For a Map field, valueType is the dictionary's value type.</summary>
+        internal Field(string fieldName, Type valueType, ContainerType containerType = ContainerType.Simple)
         {
             FieldName = fieldName; ValueType = valueType; ContainerType = containerType;
         }
@@ -28,16 +27,13 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         static readonly Dictionary<Guid, Schema> registry = new Dictionary<Guid, Schema>();
         readonly List<Field> fields;
 
-        /// <summary>Test building: makes and registers a schema (replacing one with the same GUID).</summary>
-        public Schema(Guid guid, string schemaName, params Field[] fields)
+        /// <summary>Makes and registers a schema (replacing one with the same GUID).</summary>
+        internal Schema(Guid guid, params Field[] fields)
         {
-            GUID = guid; SchemaName = schemaName; this.fields = fields.ToList();
+            this.fields = fields.ToList();
             foreach (var f in fields) f.Schema = this;
             lock (registry) registry[guid] = this;
         }
-
-        public Guid GUID { get; }
-        public string SchemaName { get; }
 
         public static Schema Lookup(Guid guid)
         {
@@ -53,7 +49,7 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         readonly Dictionary<string, object> values = new Dictionary<string, object>();
 
         public Entity() { }
-        public Entity(Schema schema) { Schema = schema; }
+        internal Entity(Schema schema) { Schema = schema; }
         public Schema Schema { get; }
         public bool IsValid() { return Schema != null; }
 
@@ -63,12 +59,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
             if (field == null || field.Schema != Schema) throw new ArgumentException("The field does not belong to the entity's schema.");
             object v;
             return values.TryGetValue(field.FieldName, out v) ? (T)v : default(T);
-        }
-
-        public void Set<T>(string fieldName, T value)
-        {
-            if (Schema == null || Schema.GetField(fieldName) == null) throw new ArgumentException("No field «" + fieldName + "» in the schema.");
-            values[fieldName] = value;
         }
     }
 

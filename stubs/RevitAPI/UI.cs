@@ -1,9 +1,9 @@
 // Stands in for Revit 2024's RevitAPIUI: UIApplication, UIDocument, UIView, Selection, ExternalEvent,
 // the add-in entry points (IExternalApplication, IExternalCommand, ExternalCommandData, Result,
 // ElementSet), the ribbon (UIControlledApplication, RibbonPanel, PushButtonData, PushButton) and
-// Autodesk.Revit.Attributes. Tests: new UIApplication(doc); ExternalEvent.RunPending(ui) runs raised events.
+// Autodesk.Revit.Attributes. Tests: new UIApplication(doc). The stand-in draws nothing: ShowElements
+// only checks its ids, zooming does nothing.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
@@ -47,14 +47,10 @@ namespace Autodesk.Revit.UI
             }
         }
 
-        /// <summary>The ids of the last ShowElements call (in Revit: zoomed to in a view).</summary>
-        public IList<ElementId> Shown { get; private set; } = new List<ElementId>();
-
         public void ShowElements(ICollection<ElementId> elementIds)
         {
             if (elementIds.Count == 0 || elementIds.Any(id => Document.GetElement(id) == null))
                 throw new ArgumentException("No element to show, or an id is not an element of the document.");
-            Shown = elementIds.ToList();
         }
 
         /// <summary>The active view is always open.</summary>
@@ -70,12 +66,8 @@ namespace Autodesk.Revit.UI
     {
         internal UIView(ElementId viewId) { ViewId = viewId; }
         public ElementId ViewId { get; }
-
-        /// <summary>Corners of the last zoom rectangle; null after ZoomToFit.</summary>
-        public XYZ[] Zoom { get; private set; }
-
-        public void ZoomAndCenterRectangle(XYZ viewCorner1, XYZ viewCorner2) { Zoom = new[] { viewCorner1, viewCorner2 }; }
-        public void ZoomToFit() { Zoom = null; }
+        public void ZoomAndCenterRectangle(XYZ viewCorner1, XYZ viewCorner2) { }
+        public void ZoomToFit() { }
     }
 
     public interface IExternalEventHandler
@@ -84,9 +76,9 @@ namespace Autodesk.Revit.UI
         string GetName();
     }
 
-    public enum ExternalEventRequest { Accepted, Pending, Denied, TimedOut }
+    public enum ExternalEventRequest { Accepted, Pending }
 
-    /// <summary>Raise() queues the handler; Revit runs it when idle — here ExternalEvent.RunPending(ui) does.</summary>
+    /// <summary>Raise() queues the handler for Revit to run when idle; the stand-in never runs it.</summary>
     public partial class ExternalEvent
     {
         static readonly List<ExternalEvent> raised = new List<ExternalEvent>();
@@ -104,15 +96,6 @@ namespace Autodesk.Revit.UI
                 raised.Add(this);
                 return ExternalEventRequest.Accepted;
             }
-        }
-
-        /// <summary>Test building: runs every raised handler once, as Revit does when idle. Returns how many ran.</summary>
-        public static int RunPending(UIApplication app)
-        {
-            List<ExternalEvent> now;
-            lock (raised) { now = raised.ToList(); raised.Clear(); }
-            foreach (var e in now) e.handler.Execute(app);
-            return now.Count;
         }
     }
 
@@ -133,58 +116,33 @@ namespace Autodesk.Revit.UI
 
     public partial class ExternalCommandData
     {
-        /// <summary>Test building.</summary>
-        public ExternalCommandData(UIApplication application) { Application = application; }
+        internal ExternalCommandData(UIApplication application) { Application = application; }
         public UIApplication Application { get; }
     }
 
-    public partial class ElementSet : IEnumerable
+    public partial class ElementSet
     {
-        readonly List<Element> items = new List<Element>();
-        public ElementSet() { }
-        public bool Insert(Element element) { if (items.Contains(element)) return false; items.Add(element); return true; }
-        public int Size { get { return items.Count; } }
-        public IEnumerator GetEnumerator() { return items.GetEnumerator(); }
     }
 
     // ---- ribbon ----
 
-    /// <summary>What Revit hands an add-in at startup. Panels made without a tab go to the Add-Ins tab.</summary>
+    /// <summary>What Revit hands an add-in at startup. The add-in's panels go to the Add-Ins tab.</summary>
     public partial class UIControlledApplication
     {
-        const string AddIns = "Add-Ins";
-        readonly List<string> tabs = new List<string>();
-        readonly List<KeyValuePair<string, RibbonPanel>> panels = new List<KeyValuePair<string, RibbonPanel>>();
+        readonly List<RibbonPanel> panels = new List<RibbonPanel>();
 
         /// <summary>Test building.</summary>
-        public UIControlledApplication() { ControlledApplication = new Autodesk.Revit.ApplicationServices.ControlledApplication(); }
+        public UIControlledApplication() { }
 
-        public Autodesk.Revit.ApplicationServices.ControlledApplication ControlledApplication { get; }
-
-        public void CreateRibbonTab(string tabName)
+        public RibbonPanel CreateRibbonPanel(string panelName)
         {
-            if (string.IsNullOrEmpty(tabName) || tabName == AddIns || tabs.Contains(tabName)) throw new ArgumentException("The tab «" + tabName + "» already exists.");
-            tabs.Add(tabName);
-        }
-
-        public RibbonPanel CreateRibbonPanel(string panelName) { return Panel(AddIns, panelName); }
-
-        public RibbonPanel CreateRibbonPanel(string tabName, string panelName)
-        {
-            if (!tabs.Contains(tabName)) throw new ArgumentException("There is no tab «" + tabName + "».");
-            return Panel(tabName, panelName);
-        }
-
-        RibbonPanel Panel(string tab, string name)
-        {
-            if (panels.Any(p => p.Key == tab && p.Value.Name == name)) throw new ArgumentException("The panel «" + name + "» already exists.");
-            var p = new RibbonPanel(name);
-            panels.Add(new KeyValuePair<string, RibbonPanel>(tab, p));
+            if (panels.Any(p => p.Name == panelName)) throw new ArgumentException("The panel «" + panelName + "» already exists.");
+            var p = new RibbonPanel(panelName);
+            panels.Add(p);
             return p;
         }
 
-        public List<RibbonPanel> GetRibbonPanels() { return GetRibbonPanels(AddIns); }
-        public List<RibbonPanel> GetRibbonPanels(string tabName) { return panels.Where(p => p.Key == tabName).Select(p => p.Value).ToList(); }
+        public List<RibbonPanel> GetRibbonPanels() { return panels.ToList(); }
     }
 
     public partial class RibbonPanel
@@ -210,33 +168,29 @@ namespace Autodesk.Revit.UI
     {
         internal RibbonItemData(string name) { Name = name; }
         public string Name { get; }
-        public string ToolTip { get; set; }
     }
 
     public partial class PushButtonData : RibbonItemData
     {
         public PushButtonData(string name, string text, string assemblyName, string className) : base(name)
         {
-            Text = text; AssemblyName = assemblyName; ClassName = className;
+            Text = text; ClassName = className;
         }
         public string Text { get; set; }
-        public string AssemblyName { get; set; }
         public string ClassName { get; set; }
     }
 
     public abstract partial class RibbonItem
     {
-        internal RibbonItem(string name, string text, string toolTip) { Name = name; ItemText = text; ToolTip = toolTip; }
+        internal RibbonItem(string name, string text) { Name = name; ItemText = text; }
         public string Name { get; }
         public string ItemText { get; set; }
-        public string ToolTip { get; set; }
     }
 
     public partial class PushButton : RibbonItem
     {
-        internal PushButton(PushButtonData d) : base(d.Name, d.Text, d.ToolTip) { ClassName = d.ClassName; AssemblyName = d.AssemblyName; }
+        internal PushButton(PushButtonData d) : base(d.Name, d.Text) { ClassName = d.ClassName; }
         public string ClassName { get; }
-        public string AssemblyName { get; }
     }
 }
 
@@ -247,7 +201,6 @@ namespace Autodesk.Revit.UI.Selection
     {
         readonly Document doc;
         List<ElementId> ids = new List<ElementId>();
-        List<Reference> refs = new List<Reference>();
 
         internal Selection(Document doc) { this.doc = doc; }
 
@@ -256,37 +209,23 @@ namespace Autodesk.Revit.UI.Selection
         public void SetElementIds(ICollection<ElementId> elementIds)
         {
             ids = elementIds.Where(i => doc.GetElement(i) != null).Distinct().ToList();
-            refs = ids.Select(i => new Reference(doc.GetElement(i))).ToList();
         }
 
         /// <summary>A link reference selects the link instance among the element ids.</summary>
         public void SetReferences(IList<Reference> references)
         {
-            refs = references.ToList();
-            ids = refs.Select(r => r.ElementId).Distinct().ToList();
+            ids = references.Select(r => r.ElementId).Distinct().ToList();
         }
-
-        public IList<Reference> GetReferences() { return refs.ToList(); }
-    }
-}
-
-namespace Autodesk.Revit.ApplicationServices
-{
-    public partial class ControlledApplication
-    {
-        internal ControlledApplication() { }
-        public string VersionNumber { get { return "2024"; } }
     }
 }
 
 namespace Autodesk.Revit.Attributes
 {
-    public enum TransactionMode { Manual = 1, ReadOnly = 2 }
+    public enum TransactionMode { Manual = 1 }
 
     [AttributeUsage(AttributeTargets.Class, Inherited = false)]
     public partial class TransactionAttribute : Attribute
     {
-        public TransactionAttribute(TransactionMode mode) { Mode = mode; }
-        public TransactionMode Mode { get; }
+        public TransactionAttribute(TransactionMode mode) { }
     }
 }

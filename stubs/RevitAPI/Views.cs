@@ -7,17 +7,13 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public enum ViewType
-    {
-        Undefined, FloorPlan, CeilingPlan, EngineeringPlan, AreaPlan, Elevation, Section, Detail, ThreeD, Schedule,
-        DraftingView, DrawingSheet, Legend,
-    }
+    public enum ViewType { FloorPlan, CeilingPlan, EngineeringPlan, AreaPlan, ThreeD, Schedule }
 
-    public enum ViewFamily { Invalid, ThreeDimensional, FloorPlan, CeilingPlan, AreaPlan, StructuralPlan, Section, Elevation, Schedule }
+    public enum ViewFamily { ThreeDimensional }
 
     public partial class Document
     {
-        /// <summary>The view active in the UI; the first graphical view a test adds becomes active.</summary>
+        /// <summary>The view active in the UI; the first view a test adds becomes active.</summary>
         public View ActiveView { get; internal set; }
 
         partial void ViewNameClash(Element e, string name, ref string clash)
@@ -41,9 +37,9 @@ namespace Autodesk.Revit.DB
         readonly HashSet<long> hidden = new HashSet<long>();
         readonly Dictionary<long, OverrideGraphicSettings> overrides = new Dictionary<long, OverrideGraphicSettings>();
 
-        internal View(Document doc, ViewType type, string name, bool template) : base(doc, doc.Cat(BuiltInCategory.OST_Views), name)
+        internal View(Document doc, ViewType type, string name) : base(doc, doc.Cat(BuiltInCategory.OST_Views), name)
         {
-            ViewType = type; IsTemplate = template; CreatedPhaseId = ElementId.InvalidElementId;
+            ViewType = type; CreatedPhaseId = ElementId.InvalidElementId;
         }
 
         public bool IsTemplate { get; }
@@ -58,12 +54,6 @@ namespace Autodesk.Revit.DB
             overrides[elementId.Value] = overrideGraphicSettings;
         }
 
-        public OverrideGraphicSettings GetElementOverrides(ElementId elementId)
-        {
-            OverrideGraphicSettings o;
-            return overrides.TryGetValue(elementId.Value, out o) ? o : new OverrideGraphicSettings();
-        }
-
         /// <summary>Test building: hides elements in this view (its collector no longer returns them).</summary>
         public void Hide(params Element[] items) { foreach (var e in items) hidden.Add(e.Id.Value); }
 
@@ -75,10 +65,10 @@ namespace Autodesk.Revit.DB
 
     public partial class ViewPlan : View
     {
-        internal ViewPlan(Document doc, ViewType type, string name, bool template) : base(doc, type, name, template) { }
+        internal ViewPlan(Document doc, ViewType type, string name) : base(doc, type, name) { }
         public Level GenLevel { get; internal set; }
         /// <summary>Null unless the view is an area plan.</summary>
-        public AreaScheme AreaScheme { get; internal set; }
+        public AreaScheme AreaScheme { get; }
     }
 
     public partial class AreaScheme : Element
@@ -97,13 +87,13 @@ namespace Autodesk.Revit.DB
         BoundingBoxXYZ section;
         bool boxOn;
 
-        internal View3D(Document doc, string name, bool template) : base(doc, ViewType.ThreeD, name, template) { }
+        internal View3D(Document doc, string name) : base(doc, ViewType.ThreeD, name) { }
 
         public static View3D CreateIsometric(Document document, ElementId viewFamilyTypeId)
         {
             var vft = document.GetElement(viewFamilyTypeId) as ViewFamilyType;
             if (vft == null || vft.ViewFamily != ViewFamily.ThreeDimensional) throw new ArgumentException("viewFamilyTypeId is not a 3D view family type.");
-            var v = new View3D(document, document.FreeViewName(ViewType.ThreeD, "3D View 1"), false);
+            var v = new View3D(document, document.FreeViewName(ViewType.ThreeD, "3D View 1"));
             v.typeId = vft.Id;
             return document.Created(v);
         }
@@ -120,41 +110,30 @@ namespace Autodesk.Revit.DB
             Document.Changed(() => section = old);
             section = new BoundingBoxXYZ { Min = boundingBox.Min, Max = boundingBox.Max };
         }
-
-        public BoundingBoxXYZ GetSectionBox() { return section == null ? null : new BoundingBoxXYZ { Min = section.Min, Max = section.Max }; }
     }
 
+    /// <summary>The stand-in draws nothing: colours and graphic settings are taken and not read back.</summary>
     public partial class Color
     {
-        public Color(byte red, byte green, byte blue) { Red = red; Green = green; Blue = blue; }
-        public byte Red { get; }
-        public byte Green { get; }
-        public byte Blue { get; }
+        public Color(byte red, byte green, byte blue) { }
     }
 
     public partial class OverrideGraphicSettings
     {
         public OverrideGraphicSettings() { }
-        public Color ProjectionLineColor { get; private set; }
-        public Color CutLineColor { get; private set; }
-        public ElementId SurfaceForegroundPatternId { get; private set; } = ElementId.InvalidElementId;
-        public Color SurfaceForegroundPatternColor { get; private set; }
-        public ElementId CutForegroundPatternId { get; private set; } = ElementId.InvalidElementId;
-        public Color CutForegroundPatternColor { get; private set; }
-
-        public OverrideGraphicSettings SetProjectionLineColor(Color color) { ProjectionLineColor = color; return this; }
-        public OverrideGraphicSettings SetCutLineColor(Color color) { CutLineColor = color; return this; }
-        public OverrideGraphicSettings SetSurfaceForegroundPatternId(ElementId fillPatternId) { SurfaceForegroundPatternId = fillPatternId; return this; }
-        public OverrideGraphicSettings SetSurfaceForegroundPatternColor(Color color) { SurfaceForegroundPatternColor = color; return this; }
-        public OverrideGraphicSettings SetCutForegroundPatternId(ElementId fillPatternId) { CutForegroundPatternId = fillPatternId; return this; }
-        public OverrideGraphicSettings SetCutForegroundPatternColor(Color color) { CutForegroundPatternColor = color; return this; }
+        public OverrideGraphicSettings SetProjectionLineColor(Color color) { return this; }
+        public OverrideGraphicSettings SetCutLineColor(Color color) { return this; }
+        public OverrideGraphicSettings SetSurfaceForegroundPatternId(ElementId fillPatternId) { return this; }
+        public OverrideGraphicSettings SetSurfaceForegroundPatternColor(Color color) { return this; }
+        public OverrideGraphicSettings SetCutForegroundPatternId(ElementId fillPatternId) { return this; }
+        public OverrideGraphicSettings SetCutForegroundPatternColor(Color color) { return this; }
     }
 
     // ---- schedules ----
 
     public partial class ViewSchedule : View
     {
-        internal ViewSchedule(Document doc, string name, ElementId categoryId) : base(doc, ViewType.Schedule, name, false)
+        internal ViewSchedule(Document doc, string name, ElementId categoryId) : base(doc, ViewType.Schedule, name)
         {
             Definition = new ScheduleDefinition(this, categoryId);
         }
@@ -200,9 +179,8 @@ namespace Autodesk.Revit.DB
         readonly Document doc;
         readonly string name;
         double width = 0.1;
-        internal ScheduleField(Document doc, ScheduleFieldId id, ElementId parameterId, string name) { this.doc = doc; FieldId = id; ParameterId = parameterId; this.name = name; }
+        internal ScheduleField(Document doc, ScheduleFieldId id, string name) { this.doc = doc; FieldId = id; this.name = name; }
         public ScheduleFieldId FieldId { get; }
-        public ElementId ParameterId { get; }
         public string GetName() { return name; }
         /// <summary>Feet.</summary>
         public double GridColumnWidth
@@ -212,11 +190,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public enum ScheduleFilterType
-    {
-        Equal, NotEqual, GreaterThan, GreaterThanOrEqual, LessThan, LessThanOrEqual, Contains, NotContains,
-        BeginsWith, NotBeginsWith, EndsWith, NotEndsWith, HasParameter, HasValue, HasNoValue,
-    }
+    public enum ScheduleFilterType { NotEqual, HasValue }
 
     public partial class ScheduleFilter
     {
@@ -318,7 +292,7 @@ namespace Autodesk.Revit.DB
             if (!GetSchedulableFields().Any(s => s.ParameterId == schedulableField.ParameterId))
                 throw new ArgumentException("The field cannot be added to this schedule.");
             Edit();
-            var f = new ScheduleField(Doc, new ScheduleFieldId(nextField++), schedulableField.ParameterId, schedulableField.GetName(Doc));
+            var f = new ScheduleField(Doc, new ScheduleFieldId(nextField++), schedulableField.GetName(Doc));
             fields.Add(f);
             return f;
         }
