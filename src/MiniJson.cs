@@ -2,7 +2,7 @@
  * A small JSON reader and writer for the settings files and the update manifest. Parse gives
  * Dictionary<string, object> for objects, List<object> for arrays, double for every number, and
  * string, bool or null; it throws FormatException on bad input. Write serialises dictionaries,
- * any list, strings, bools, numbers and null; indent 0 writes one line.
+ * any list, strings, bools, double, long and null; indent 0 writes one line.
  */
 using System;
 using System.Collections;
@@ -163,17 +163,14 @@ namespace IxtaTix
             if (v == null) { sb.Append("null"); return; }
             if (v is string) { Quote(sb, (string)v); return; }
             if (v is bool) { sb.Append((bool)v ? "true" : "false"); return; }
-            if (v is double || v is float)
+            if (v is double)
             {
-                double d = Convert.ToDouble(v, Inv);
+                double d = (double)v;
                 // NaN и бесконечность в JSON не записать.
                 sb.Append(double.IsNaN(d) || double.IsInfinity(d) ? "null" : d.ToString("R", Inv));
                 return;
             }
-            if (v is int || v is long || v is short || v is byte || v is uint || v is ulong || v is decimal)
-            {
-                sb.Append(Convert.ToString(v, Inv)); return;
-            }
+            if (v is long) { sb.Append(((long)v).ToString(Inv)); return; }
             var dict = v as IDictionary;
             if (dict != null)
             {

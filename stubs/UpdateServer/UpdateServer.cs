@@ -24,9 +24,9 @@ namespace UpdateServer
 {
     public sealed class Server : IDisposable
     {
-        public const string Id = "IxtaTix";
-        public readonly int Port;
-        public readonly string Version;
+        const string Id = "IxtaTix";
+        readonly int Port;
+        readonly string Version;
         public readonly byte[] Zip;
         public readonly string Sha256;
         readonly TcpListener listener;
@@ -36,11 +36,11 @@ namespace UpdateServer
         public string ManifestUrl { get { return "http://127.0.0.1:" + Port + "/latest.json"; } }
         public string ZipUrl { get { return "http://127.0.0.1:" + Port + "/" + Id + "-" + Version + ".zip"; } }
 
-        /// <summary>packageDir null: the folder "package" beside UpdateServer.exe; port 0: any free port.</summary>
-        public Server(string packageDir = null, int port = 0, string version = "1.0.1", int lifetimeSeconds = 600)
+        /// <summary>Serves the folder "package" beside UpdateServer.exe; port 0: any free port.</summary>
+        public Server(int port = 0, string version = "1.0.1", int lifetimeSeconds = 600)
         {
             Version = version;
-            Zip = Pack(packageDir ?? Path.Combine(Path.GetDirectoryName(new Uri(typeof(Server).Assembly.CodeBase).LocalPath), "package"));
+            Zip = Pack(Path.Combine(Path.GetDirectoryName(new Uri(typeof(Server).Assembly.CodeBase).LocalPath), "package"));
             using (var sha = SHA256.Create()) Sha256 = string.Concat(sha.ComputeHash(Zip).Select(b => b.ToString("x2")));
             listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
@@ -124,7 +124,7 @@ namespace UpdateServer
         {
             int port = args.Length > 0 ? int.Parse(args[0]) : 8765;
             int minutes = args.Length > 1 ? int.Parse(args[1]) : 60;
-            using (var srv = new Server(null, port, args.Length > 2 ? args[2] : "1.0.1", minutes * 60))
+            using (var srv = new Server(port, args.Length > 2 ? args[2] : "1.0.1", minutes * 60))
             {
                 Console.WriteLine("Update server stand-in: " + srv.ManifestUrl);
                 Console.WriteLine("Package " + srv.ZipUrl + "  sha256 " + srv.Sha256 + "  size " + srv.Zip.Length);

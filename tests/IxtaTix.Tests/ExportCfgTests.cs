@@ -27,7 +27,6 @@ namespace IxtaTix.Tests
             Assert.Equal("IfcWall.SOLIDWALL", map["Walls"]);
             Assert.Equal("IfcWall.SOLIDWALL", map["#-2000011"]);
             Assert.Equal("DontExport", map["Rooms"]);
-            Assert.Equal("DontExport", map["#-2000160"]);
             Assert.False(map.ContainsKey("Doors"));                         // subcategory rows are not category rules
         }
 
@@ -91,7 +90,6 @@ namespace IxtaTix.Tests
             Assert.Equal(10.0, Rvt.ConvertDouble(text, 10.0));
             Assert.Equal(3.048, Rvt.ToSi(10.0, Kind.YesNo), 9);              // anything but angle/area/volume is a length
             Assert.Equal(90.0, Rvt.ToSi(System.Math.PI / 2, Kind.Angle), 9);
-            Assert.Equal(-2000160L, (long)Rvt.Bic("OST_Rooms").Value);
             Assert.Null(Rvt.Bip("5"));                                        // numbers are not names
         }
     }

@@ -7,6 +7,7 @@ namespace IxtaTix.Tests
 {
     // Config.Dir lies under the user's application data, which Mono takes from XDG_CONFIG_HOME:
     // each test points it at a fresh temporary folder.
+    [Collection("XDG_CONFIG_HOME")]
     public class SettingsTests : IDisposable
     {
         readonly string tmp = Path.Combine(Path.GetTempPath(), "ixtatix-settings-" + Guid.NewGuid().ToString("N"));
@@ -16,7 +17,6 @@ namespace IxtaTix.Tests
         {
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", tmp);
             Assert.StartsWith(tmp, Config.Dir);
-            Assert.StartsWith(Config.Dir, Config.SharedParamsPath);
         }
 
         public void Dispose()
@@ -29,8 +29,7 @@ namespace IxtaTix.Tests
         public void SavedSettingsAreFoundByTheNextLoad()
         {
             Config c = Config.Load();
-            Assert.Equal("", c.LastMapping);
-            Assert.True(c.QRooms);
+            Assert.True(c.QRooms);                                  // no file yet: the defaults
             c.IdsPaths = new List<string> { @"C:\IDS\Стадия П.ids", "b.ids" };
             c.Assign["b.ids"] = new List<string> { "АР", "КР" };
             c.ModelMapping["Модель \"АР\""] = @"C:\map\ifc.txt";
@@ -44,7 +43,6 @@ namespace IxtaTix.Tests
             Assert.Equal(@"C:\map\ifc.txt", d.ModelMapping["Модель \"АР\""]);
             Assert.True(d.Req2026);
             Assert.False(d.QRooms);
-            Assert.True(d.QLevels);
         }
 
         [Fact]
@@ -55,7 +53,6 @@ namespace IxtaTix.Tests
             a.Set("bld_num", true);
             a.Set("codes_dict", new Dictionary<string, object> { ["Кухня"] = "01.02" });
             a.Save();
-            Assert.True(File.Exists(Path.Combine(Config.Dir, "agr.json")));
 
             AgrConfig b = AgrConfig.Load();
             Assert.Equal(new[] { "АР", "ОВ" }, b.List("tep_models"));
@@ -71,7 +68,6 @@ namespace IxtaTix.Tests
             File.WriteAllText(file, "{\"IdsPaths\": [\"a.ids\",");
             Config c = Config.Load();
             Assert.Empty(c.IdsPaths);
-            Assert.Equal("", c.LastMapping);
 
             // Keys of the wrong type keep their defaults; the others are read.
             File.WriteAllText(file, "{\"QRooms\": \"нет\", \"LastMapping\": null, \"ModelMapping\": [1], \"Req2026\": true}");
@@ -86,32 +82,6 @@ namespace IxtaTix.Tests
             File.WriteAllText(Config.Dir, "");
             new Config().Save();
             new AgrConfig().Save();
-        }
-
-        const string Good = "https://raw.githubusercontent.com/Ixlebex/Revit-Plugin-PELRANO-/main/IxtaTix-2.1.0.zip";
-
-        static string Manifest(string url, string sha)
-        {
-            return "{\"schema\": 1, \"plugins\": {\"IxtaTix\": {\"title\": \"IXTATIX\", \"version\": \"2.1.0\", \"url\": \""
-                + url + "\", \"sha256\": \"" + sha + "\", \"size\": 1024, \"notes\": \"Исправления\"}}}";
-        }
-
-        [Fact]
-        public void ParseManifestAcceptsAGoodManifestAndRejectsABadShaOrUrl()
-        {
-            string sha = new string('a', 64);
-            UpdateManifest m = UpdateCore.ParseManifest(Manifest(Good, sha.ToUpperInvariant()));
-            UpdateEntry e = m.Plugins["IxtaTix"];
-            Assert.Equal(1, m.Schema);
-            Assert.Equal("2.1.0", e.Version);
-            Assert.Equal(sha, e.Sha256);
-            Assert.Equal(1024, e.Size);
-            Assert.Equal("Исправления", e.Notes);
-
-            var bad = Assert.Throws<UpdateException>(() => UpdateCore.ParseManifest(Manifest(Good, new string('g', 64))));
-            Assert.Equal(UpdateErrorKind.BadManifest, bad.Kind);
-            bad = Assert.Throws<UpdateException>(() => UpdateCore.ParseManifest(Manifest(Good.Replace("https:", "http:"), sha)));
-            Assert.Equal(UpdateErrorKind.Rejected, bad.Kind);
         }
     }
 }

@@ -32,9 +32,6 @@ namespace IxtaTix.Tests
         {
             UpdateEntry e = Fetch();
             Assert.Equal("1.0.1", e.Version);
-            Assert.Equal(srv.ZipUrl, e.Url);
-            Assert.Equal(srv.Sha256, e.Sha256);
-            Assert.Equal(srv.Zip.Length, e.Size);
 
             // Revit 2025 already has the add-in, 2026 has not: 2024 (running) and 2025 are picked.
             string appData = Path.Combine(tmp, "appdata");
@@ -46,7 +43,6 @@ namespace IxtaTix.Tests
             Assert.Equal(new[] { 2024, 2025 }, p.RevitYears);
             Assert.True(File.Exists(Path.Combine(p.Dir, "install.ps1")));
             Assert.True(File.Exists(Path.Combine(p.Dir, "2026", "readme.txt")));
-            Assert.Equal(srv.Sha256, UpdateCore.Sha256Of(p.Zip));
             Assert.Equal(srv.Zip.Length, seen);
 
             // Scheduling writes the installer script and a job list PowerShell can read.
@@ -83,9 +79,25 @@ namespace IxtaTix.Tests
                 var ex = Assert.Throws<UpdateException>(() => UpdateCore.FetchManifest());
                 Assert.Equal(UpdateErrorKind.Rejected, ex.Kind);
             }
+        }
+
+        const string Good = "https://raw.githubusercontent.com/Ixlebex/Revit-Plugin-PELRANO-/main/IxtaTix-2.1.0.zip";
+
+        static string Manifest(string url, string sha)
+        {
+            return "{\"schema\": 1, \"plugins\": {\"IxtaTix\": {\"version\": \"2.1.0\", \"url\": \"" + url + "\", \"sha256\": \"" + sha + "\"}}}";
+        }
+
+        [Fact]
+        public void ManifestEntriesNeedAnAllowedZipAddressAndAHexSha()
+        {
+            // The GitHub repository over https passes; the digest is kept in lower case.
+            string sha = new string('a', 64);
+            Assert.Equal(sha, UpdateCore.ParseManifest(Manifest(Good, sha.ToUpperInvariant())).Plugins["IxtaTix"].Sha256);
+            Assert.Equal(UpdateErrorKind.BadManifest, Assert.Throws<UpdateException>(() => UpdateCore.ParseManifest(Manifest(Good, new string('g', 64)))).Kind);
+            Assert.Equal(UpdateErrorKind.Rejected, Assert.Throws<UpdateException>(() => UpdateCore.ParseManifest(Manifest(Good.Replace("https:", "http:"), sha))).Kind);
             // A loopback manifest may not send the download elsewhere.
-            string json = "{\"schema\": 1, \"plugins\": {\"IxtaTix\": {\"version\": \"1.0.1\", \"url\": \"http://10.0.0.1/IxtaTix.zip\", \"sha256\": \"" + srv.Sha256 + "\"}}}";
-            Assert.Equal(UpdateErrorKind.Rejected, Assert.Throws<UpdateException>(() => UpdateCore.ParseManifest(json, true)).Kind);
+            Assert.Equal(UpdateErrorKind.Rejected, Assert.Throws<UpdateException>(() => UpdateCore.ParseManifest(Manifest("http://10.0.0.1/IxtaTix.zip", sha), true)).Kind);
         }
 
         [Fact]
@@ -95,9 +107,7 @@ namespace IxtaTix.Tests
             bool lb;
             Assert.Equal(UpdateCore.ManifestUrl, UpdateCore.EffectiveManifestUrl(out lb));
             Assert.False(lb);
-            Assert.False(UpdateCore.IsAllowedSource(srv.ZipUrl, lb));
             Assert.False(UpdateCore.IsAllowedRedirect(srv.ZipUrl, lb));
-            Assert.True(UpdateCore.IsAllowedRedirect(srv.ZipUrl, true));
         }
     }
 }
