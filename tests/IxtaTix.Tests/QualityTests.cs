@@ -51,6 +51,23 @@ namespace IxtaTix.Tests
         }
 
         [Fact]
+        public void CleanModelPassesEveryCheck()
+        {
+            var doc = new Document("АР");
+            Level l1 = doc.AddLevel("С01_1_этаж_основной_0,000", 0);
+            doc.AddView(ViewType.FloorPlan, "План 1", l1);
+            doc.AddRoom("101", "Кухня", l1, 150);
+            doc.AddGrid("1");
+            doc.AddGrid("А");
+            doc.AddInstance(doc.AddType(BuiltInCategory.OST_Walls, "Basic Wall", "200"), l1);
+
+            RunResult r = Check(doc, "agr");
+            Assert.Equal(6, r.Results.Count);
+            Assert.All(r.Results, x => Assert.True(x.Ok, x.Name));
+            Assert.Empty(r.Elements);
+        }
+
+        [Fact]
         public void MergeAddsResultsAndRecountsTheSummary()
         {
             var doc = new Document("АР");
