@@ -25,6 +25,8 @@
 //   Phase ph = doc.AddPhase("Новая конструкция");           // elements made later are created in the last phase;
 //                                                           // el.CreatedPhaseId / DemolishedPhaseId are settable
 //   RevitLinkInstance li = doc.AddLink(linkDoc);            // linkDoc.IsLinked, joins doc.Application.Documents
+//   var sc = new Schema(guid, new Field("MapField", typeof(string)));   // extensible storage
+//   var en = new Entity(sc); en.Set("MapField", "{...}"); doc.AddDataStorage(en);
 //   var ui = new UIApplication(doc);                        // ActiveUIDocument = doc
 //
 // Every document starts with its ProjectInformation, a 3D ViewFamilyType and the "<Solid fill>" pattern.
@@ -32,6 +34,7 @@
 using System;
 using System.Linq;
 using Autodesk.Revit.DB.Architecture;
+using Autodesk.Revit.DB.ExtensibleStorage;
 
 namespace Autodesk.Revit.DB
 {
@@ -145,6 +148,13 @@ namespace Autodesk.Revit.DB
             linked.IsLinked = true;
             Adopt(linked);
             return li;
+        }
+
+        public DataStorage AddDataStorage(params Entity[] entities)
+        {
+            var s = Add(new DataStorage(this));
+            s.entities.AddRange(entities);
+            return s;
         }
 
         /// <summary>Moves a document and the documents it links into this session.</summary>

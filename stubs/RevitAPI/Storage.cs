@@ -1,5 +1,6 @@
 // Stands in for Revit 2024: ExtensibleStorage (Schema, Field, Entity, ContainerType, DataStorage)
-// and Element.GetEntity. Schemas are registered for the whole session, as in Revit.
+// and Element.GetEntity. Schemas are registered for the whole session, as in Revit. Tests make
+// them with the stand-in's own constructors: new Schema(guid, fields), new Field(name, type).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -12,7 +13,7 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
     public partial class Field
     {
         /// <summary>For a Map field, valueType is the dictionary's value type.</summary>
-        internal Field(string fieldName, Type valueType, ContainerType containerType = ContainerType.Simple)
+        public Field(string fieldName, Type valueType, ContainerType containerType = ContainerType.Simple)
         {
             FieldName = fieldName; ValueType = valueType; ContainerType = containerType;
         }
@@ -28,7 +29,7 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         readonly List<Field> fields;
 
         /// <summary>Makes and registers a schema (replacing one with the same GUID).</summary>
-        internal Schema(Guid guid, params Field[] fields)
+        public Schema(Guid guid, params Field[] fields)
         {
             this.fields = fields.ToList();
             foreach (var f in fields) f.Schema = this;
@@ -49,7 +50,7 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         readonly Dictionary<string, object> values = new Dictionary<string, object>();
 
         public Entity() { }
-        internal Entity(Schema schema) { Schema = schema; }
+        public Entity(Schema schema) { Schema = schema; }
         public Schema Schema { get; }
         public bool IsValid() { return Schema != null; }
 
@@ -59,6 +60,13 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
             if (field == null || field.Schema != Schema) throw new ArgumentException("The field does not belong to the entity's schema.");
             object v;
             return values.TryGetValue(field.FieldName, out v) ? (T)v : default(T);
+        }
+
+        /// <summary>Test building.</summary>
+        public void Set<T>(string fieldName, T value)
+        {
+            if (Schema == null || Schema.GetField(fieldName) == null) throw new ArgumentException("No field «" + fieldName + "» in the schema.");
+            values[fieldName] = value;
         }
     }
 

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.ExtensibleStorage;
 using Xunit;
 
 namespace IxtaTix.Tests
@@ -31,10 +32,23 @@ namespace IxtaTix.Tests
         }
 
         [Fact]
-        public void SettingWithUserPsetsOffIsAnError()
+        public void StoredSettingWithUserPsetsOffIsAnError()
         {
-            var cfg = ExportCfg.ParseJson("{\"Name\":\"IFC2x3 CV\",\"IFCVersion\":21,\"ExportUserDefinedPsets\":false,"
+            // the IFC exporter keeps its settings in the project: a JSON record and an older key/value map
+            var json = new Schema(new System.Guid("C2A3E6FE-CE51-4F35-8FF1-20C34567B687"), new Field("MapField", typeof(string)));
+            var map = new Schema(new System.Guid("DCB88B13-594F-44F6-8F5D-AE9477305AC3"), new Field("MapField", typeof(string), ContainerType.Map));
+            var a = new Entity(json);
+            a.Set("MapField", "{\"Name\":\"IFC2x3 CV\",\"IFCVersion\":21,\"ExportUserDefinedPsets\":false,"
                 + "\"VisibleElementsInCurrentView\":true,\"ExportRoomsInView\":false,\"ActivePhase\":-1}");
+            var b = new Entity(map);
+            b.Set<IDictionary<string, string>>("MapField", new Dictionary<string, string> { ["Name"] = "IFC4 RV", ["IFCVersion"] = "25" });
+            var doc = new Document("АР");
+            doc.AddDataStorage(a);
+            doc.AddDataStorage(b);
+            List<ExportConfig> stored = ExportCfgRvt.ReadConfigs(doc);
+            Assert.Equal(new[] { "IFC2x3 CV", "IFC4 RV" }, stored.Select(c => c.Name));
+
+            var cfg = ExportCfgRvt.FindConfig(stored, "IFC2x3 CV");
             var ctx = new FindingContext { HasRooms = true, NeedsSpaces = true, ViewName = "3D IFC" };
             var found = ExportCfg.Findings(cfg, ctx).ToDictionary(f => f.Code, f => f.Sev);
 
