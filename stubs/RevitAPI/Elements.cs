@@ -30,7 +30,6 @@ namespace Autodesk.Revit.DB
     {
         internal string name;
         internal ElementId typeId = ElementId.InvalidElementId;
-        internal BoundingBoxXYZ box;
         internal List<ElementId> materials = new List<ElementId>();
 
         internal Element(Document doc, Category cat, string name)
@@ -78,10 +77,8 @@ namespace Autodesk.Revit.DB
 
         public ElementId GetTypeId() { return typeId; }
 
-        public BoundingBoxXYZ get_BoundingBox(View view)
-        {
-            return box == null ? null : new BoundingBoxXYZ { Min = box.Min, Max = box.Max };
-        }
+        /// <summary>The stand-in's elements have no geometry.</summary>
+        public BoundingBoxXYZ get_BoundingBox(View view) { return null; }
 
         public ICollection<ElementId> GetMaterialIds(bool returnPaintMaterials) { return materials.ToList(); }
 
