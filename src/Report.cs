@@ -56,6 +56,12 @@ namespace IxtaTix
             return groups;
         }
 
+        // Сведения о проверке, общие для HTML и XLSX.
+        static List<Tuple<string, string>> MetaRows(ReportMeta meta) => new List<Tuple<string, string>> {
+            Tuple.Create("Программа", meta.Product), Tuple.Create("Дата", meta.Date),
+            Tuple.Create("Модели", string.Join("; ", meta.Models)), Tuple.Create("IDS", string.Join("; ", meta.Ids)),
+            Tuple.Create("Маппинг", meta.Mapping), Tuple.Create("Что проверяется", meta.Scope), Tuple.Create("Классы по категориям", meta.Catmap) };
+
         static string StatusText(string st) => st == "fail" ? "С ошибками" : st == "ok" ? "Без ошибок" : st == "na" ? "Не применимо" : "Не проверено";
 
         // ────────── HTML
@@ -101,13 +107,7 @@ namespace IxtaTix
               .Append("h2{margin-top:28px;border-bottom:1px solid #ddd}.meta td:first-child{color:#555}ul{margin:4px 0}\n</style></head><body>\n");
             sb.Append("<h1>").Append(H(meta.Title)).Append("</h1>\n<table class=\"meta\">");
             void Row(string k, string v) { if (!string.IsNullOrEmpty(v)) sb.Append("<tr><td>").Append(H(k)).Append("</td><td>").Append(H(v)).Append("</td></tr>"); }
-            Row("Программа", meta.Product);
-            Row("Дата", meta.Date);
-            Row("Модели", string.Join("; ", meta.Models));
-            Row("IDS", string.Join("; ", meta.Ids));
-            Row("Маппинг", meta.Mapping);
-            Row("Что проверяется", meta.Scope);
-            Row("Классы по категориям", meta.Catmap);
+            foreach (var m in MetaRows(meta)) Row(m.Item1, m.Item2);
             Row("Элементов с ошибками", res.FailedCount + " из " + res.Checked);
             Row("Спецификаций с ошибками", res.SpecsFailed + " из " + res.Applicable);
             sb.Append("</table>\n");
@@ -189,13 +189,7 @@ namespace IxtaTix
             var info = new Sheet { Name = "Сведения", Header = new[] { "Параметр", "Значение" }, Widths = new[] { 30, 80 } };
             void Add(string k, object v, int fill = 0) { info.Rows.Add(Tuple.Create(new object[] { k, v }, fill)); }
             Add("Отчёт", meta.Title);
-            Add("Программа", meta.Product);
-            Add("Дата", meta.Date);
-            Add("Модели", string.Join("; ", meta.Models));
-            Add("IDS", string.Join("; ", meta.Ids));
-            Add("Маппинг", meta.Mapping);
-            Add("Что проверяется", meta.Scope);
-            Add("Классы по категориям", meta.Catmap);
+            foreach (var m in MetaRows(meta)) Add(m.Item1, m.Item2);
             Add("Проверено элементов", res.Checked);
             Add("Элементов с ошибками", res.FailedCount);
             Add("Спецификаций", res.Specs);
