@@ -562,10 +562,8 @@ namespace IxtaTix
                 }
             }
             progress?.Invoke("IDS: готово", 1);
-            var a = rr.Results.Where(r => r.Total > 0 || r.Mandatory).ToList();
-            rr.Specs = rr.Results.Count; rr.Applicable = a.Count; rr.SpecsFailed = a.Count(r => !r.Ok);
-            rr.Checked = rr.CheckedKeys.Count; rr.FailedCount = rr.Elements.Count;
-            return rr;
+            // the summary counters as QualityRules.Merge counts them for every merged run
+            return QualityRules.Merge(null, rr);
         }
 
         // ---------------------------------------------------------------- display
