@@ -368,8 +368,12 @@ namespace IxtaTix
         }
 
         // IFCWALL → IfcWall through the schema names; an unknown name stays as written.
-        static string Ifc(IdsValue v) => v.Simple == null ? v.ToString()
-            : IfcNames.Entities.FirstOrDefault(e => string.Equals(e, v.Simple, StringComparison.OrdinalIgnoreCase)) ?? v.Simple;
+        static string Ifc(IdsValue v)
+        {
+            if (v.Simple == null) return v.ToString();
+            string e = MapCheck.ResolveEntity(v.Simple.ToLowerInvariant());
+            return e.Length > 0 ? e : v.Simple;
+        }
 
         // ---------------------------------------------------------------- requirements
 
