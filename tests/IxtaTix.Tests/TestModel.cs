@@ -1,6 +1,9 @@
 using System.Collections.Generic;
 using Autodesk.Revit.DB;
 
+// Mono's type loader can crash when test classes load the add-in's types on several threads at once.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace IxtaTix.Tests
 {
     // Shared test helpers: a mapping file written with '|' for tabs, and the El records that
