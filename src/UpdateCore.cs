@@ -79,7 +79,7 @@ try {
     }
     Start-Sleep -Seconds 2
     L 'Revit закрыт, начинаю установку.'
-    $list = @(Get-Content -LiteralPath $Jobs -Raw -Encoding UTF8 | ConvertFrom-Json)
+    $list = Get-Content -LiteralPath $Jobs -Raw -Encoding UTF8 | ConvertFrom-Json
     foreach ($j in $list) {
         $fresh = $null
         try {

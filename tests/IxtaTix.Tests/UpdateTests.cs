@@ -32,6 +32,10 @@ namespace IxtaTix.Tests
         {
             UpdateEntry e = Fetch();
             Assert.Equal("1.0.1", e.Version);
+            // «Проверить» finds the running add-in by its assembly name; 1.0.1 is newer.
+            InstalledInfo ii = UpdateCore.DetectInstalled(UpdateCore.Known[0], "2024", AppDomain.CurrentDomain.GetAssemblies(), tmp);
+            Assert.Equal("1.0.0", ii.Best);
+            Assert.True(UpdateCore.CompareVersions(e.Version, ii.Best) > 0);
 
             // Revit 2025 already has the add-in, 2026 has not: 2024 (running) and 2025 are picked.
             string appData = Path.Combine(tmp, "appdata");
