@@ -211,7 +211,7 @@ namespace IxtaTix
         }
 
         /// <summary>Выделение и центрирование в текущем виде: элементы модели — прямо (SetElementIds+ShowElements),
-        /// из связей — ссылками CreateLinkReference с приближением к их габариту.</summary>
+        /// из связей — ссылками CreateLinkReference (вместе со ссылками на элементы модели) с приближением к их габариту.</summary>
         public string Show(List<SpHit> hits)
         {
             UIDocument ui = uiapp.ActiveUIDocument;
@@ -230,8 +230,9 @@ namespace IxtaTix
             {
                 try
                 {
-                    Rvt.SelectReferences(ui, links.Select(h =>
-                        new Reference(h.El).CreateLinkReference(h.Link)).ToList());
+                    // SetReferences replaces the selection, so the active model's hits go with it.
+                    Rvt.SelectReferences(ui, hits.Where(h => h.Host).Select(h => new Reference(h.El)).Concat(links.Select(h =>
+                        new Reference(h.El).CreateLinkReference(h.Link))).ToList());
                 }
                 catch (Exception) { }
                 ZoomTo(links);

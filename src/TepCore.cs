@@ -251,7 +251,16 @@ namespace IxtaTix
                     log.Add(tag + ": " + (old == null ? "(нет тега)" : old.Length == 0 ? "(пусто)" : old) + " → " + text);
                 }
             }
-            return doc.OuterXml;
+            // Written in the declared encoding, so characters it lacks stay character references (&#178;).
+            var decl = doc.FirstChild as XmlDeclaration;
+            Encoding enc = decl != null && decl.Encoding.Length > 0 ? Encoding.GetEncoding(decl.Encoding) : new UTF8Encoding(false);
+            using (var ms = new MemoryStream())
+            {
+                using (var w = XmlWriter.Create(ms, new XmlWriterSettings { Encoding = enc, OmitXmlDeclaration = decl == null, NewLineHandling = NewLineHandling.None }))
+                    doc.Save(w);
+                int skip = enc.GetPreamble().Length;
+                return enc.GetString(ms.ToArray(), skip, (int)ms.Length - skip);
+            }
         }
 
         /// <summary>Копия файла рядом: «имя.xml.bak» (прежняя копия заменяется).</summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -110,6 +111,22 @@ namespace IxtaTix.Tests
             Assert.Equal(w2.Id, rv.Find(new SpRef { Model = "House_AR.ifc", RevitId = id, Name = "Базовая стена:Наружная 250:" + id }).El.Id);
             // the same Id under another element's name is not taken
             Assert.Null(rv.Find(new SpRef { Model = "House_AR.ifc", RevitId = id, Name = "Окно:900x1500:" + id }));
+        }
+
+        [Fact]
+        public void ShowKeepsHostAndLinkedHitsSelectedTogether()
+        {
+            var doc = new Document("House_AR");
+            var kr = new Document("House_KR", doc.Application);
+            Element w = doc.AddInstance(doc.AddType(BuiltInCategory.OST_Walls, "Базовая стена", "Наружная 250"), doc.AddLevel("01_Этаж", 0.0));
+            Element c = kr.AddInstance(kr.AddType(BuiltInCategory.OST_StructuralColumns, "Колонна", "400x400"), kr.AddLevel("01_Этаж", 0.0));
+            c.SetParam(BuiltInParameter.IFC_GUID, "0123456789abcdefghijkl");
+            RevitLinkInstance li = doc.AddLink(kr);
+            var ui = new UIApplication(doc);
+            var rv = new SpRevit(ui);
+            var hits = new List<SpHit> { rv.Find(new SpRef { Model = "House_AR.ifc", RevitId = Rvt.Id(w) }), rv.Find(new SpRef { Model = "House_KR.ifc", Guid = "0123456789abcdefghijkl" }) };
+            Assert.Equal("Выделено: 2 (из связей 1)", rv.Show(hits));
+            Assert.Equal(new[] { w.Id, li.Id }, ui.ActiveUIDocument.Selection.GetElementIds());
         }
     }
 }

@@ -81,5 +81,15 @@ namespace IxtaTix.Tests
             }
             finally { File.Delete(path); }
         }
+
+        [Fact]
+        public void CharactersTheDeclaredEncodingLacksStayCharacterReferences()
+        {
+            // Latin-1: Mono's windows-1251 encoder ignores the XmlWriter's character-reference fallback.
+            string xml = "<?xml version=\"1.0\" encoding=\"iso-8859-1\"?>\n<ArchitecturalUrbanPlanningSolution>\n" +
+                "  <aptCount>3</aptCount>\n  <note>&#8470; 1</note>\n</ArchitecturalUrbanPlanningSolution>";
+            string updated = TepCore.WriteXml(xml, new Dictionary<string, double> { { "aptCount", 2 } }, new List<string>());
+            Assert.Equal(xml.Replace("&#8470;", "&#x2116;").Replace(">3<", ">2<"), updated);
+        }
     }
 }
