@@ -237,6 +237,8 @@ namespace IxtaTix {
 
     public void Reopen(UIApplication app) {
       uiapp = app;
+      // Settings and file lists are read again: «Проверка маппинга» shares and saves them too.
+      cfg = Config.Load(); LoadFiles(); mapErrCache.Clear();
       // The UIApplication is replaced first, and a failing refresh is swallowed so the window
       // still opens.
       try { RefreshModels(); } catch { }   // связи могли подгрузить без перезагрузки

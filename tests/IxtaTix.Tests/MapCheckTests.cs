@@ -29,6 +29,7 @@ namespace IxtaTix.Tests
             string text = "# маппинг\r\n"
                 + "PropertySet:\tADSK_Стены\tI\tIfcWall,IfcWal\r\n"
                 + "\tМарка\tText\tADSK_Марка\r\n"
+                + "\tPropertySetVersion\tText\tADSK_Версия\r\n"
                 + "    Код    Text    ADSK_Код\r\n"
                 + "Propertyset:\tADSK_Перекрытия\tT\tIfcSlab\r\n"
                 + "\tX\tText\r\n";
@@ -39,13 +40,14 @@ namespace IxtaTix.Tests
             Assert.Equal("Windows-1251", rep.Encoding);
             Assert.True(Has(rep, 0, "warning", "encoding"));
             Assert.True(Has(rep, 2, "error", "class"));
-            Assert.True(Has(rep, 4, "error", "spaces"));
-            Assert.True(Has(rep, 5, "error", "header"));
+            Assert.True(Has(rep, 5, "error", "spaces"));
+            Assert.True(Has(rep, 6, "error", "header"));
             Assert.Equal(3, rep.Count("error"));
             // сломанный заголовок: набор и его строки не читаются
             PsetDef ps = Assert.Single(rep.Psets);
             Assert.Equal(new[] { "IfcWall" }, ps.Entities);
-            Assert.Equal("ADSK_Марка", ps.Props.Single(p => !p.Junk).Param);
+            // a tab-indented «PropertySet…» is a property, as in Mapping.Parse
+            Assert.Equal(new[] { "ADSK_Марка", "ADSK_Версия" }, ps.Props.Where(p => !p.Junk).Select(p => p.Param));
             Assert.Equal(0, rep.Sorted().First().Line);
         }
 
