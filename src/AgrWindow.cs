@@ -528,9 +528,9 @@ namespace IxtaTix {
                         if (!long.TryParse(value, out iv)) {
                             return "параметр «" + name + "» целочисленный, значение «" + value + "» не число";
                         }
-                        // Values outside the int range overflow silently in this cast. Parsing
-                        // uses the current culture.
-                        p.Set((int)iv);
+                        // Values outside the int range throw here and are reported, not wrapped.
+                        // Parsing uses the current culture.
+                        p.Set(checked((int)iv));
                         break;
                     case StorageType.Double:
                         double dv;

@@ -370,9 +370,10 @@ namespace IxtaTix
             }
 
             string pdfExp = BipStr(el, "IFC_EXPORT_PREDEFINEDTYPE").ToUpperInvariant();
-            string instClass, instSfx;
-            SplitClass(ClassAs(el, false), out instClass, out instSfx);
-            if (instClass.Length > 0 && NotExported(instClass)) return false;
+            string instClass, instSfx, instText = ClassAs(el, false);
+            SplitClass(instText, out instClass, out instSfx);
+            // The no-export words are matched before SplitClass adds its "Ifc" prefix.
+            if (instClass.Length > 0 && NotExported(instText.Trim())) return false;
 
             if (instClass.Length > 0)
             {
@@ -387,7 +388,7 @@ namespace IxtaTix
             if (ti.Cls.Length > 0)
             {
                 string v = ti.Cls.ToLowerInvariant();
-                if (v == "ifcnotexported" || v == "dontexport") return false;
+                if (v == "ifcnotexported" || v == "ifcdontexport") return false;
                 cls = ti.Cls;
                 // An explicit instance predefined type beats the type's own predefined parameter,
                 // which beats the suffix after the dot in the type class.

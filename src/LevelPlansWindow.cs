@@ -356,7 +356,8 @@ namespace IxtaTix
                 foreach (var t in list)
                 {
                     if (Convert.ToString(t.Item1["h_st"], Inv) != "error") continue;
-                    try { t.Item2.Name = Convert.ToString(t.Item1["view"], Inv); } catch { }
+                    // If another plan took the old name meanwhile, the table shows the name kept.
+                    try { t.Item2.Name = Convert.ToString(t.Item1["view"], Inv); } catch { t.Item1["view"] = t.Item2.Name; }
                 }
                 tx.Commit();
             }

@@ -103,6 +103,10 @@ namespace IxtaTix
             // changed while the window was hidden.
             uiapp = app;
             try { RefreshModels(); } catch (Exception) { }
+            // Export settings, findings and text parameters are read again from the active document.
+            catmapCache.Clear();
+            InitExportPanel();
+            FillParamCombo(paramCombo.Text ?? "");
         }
 
         /// <summary>
@@ -440,6 +444,7 @@ namespace IxtaTix
             {
                 try { mappings[f] = Mapping.Load(f); }
                 catch (Exception ex) { failed.Add(Path.GetFileName(f) + " — " + ex.Message); continue; }
+                mapErrCache.Remove(f);   // the file may have been fixed since it was counted
                 if (!cfg.MappingPaths.Contains(f)) cfg.MappingPaths.Add(f);
             }
             FillMappingList();
@@ -726,6 +731,8 @@ namespace IxtaTix
 
             Busy(true);
             var sc = CurScope();
+            // A cancelled or failed run puts the last finished run's results back, as the grid shows them.
+            var lastRes = res; var lastNames = modelByName;
             try
             {
                 var used = new HashSet<string>();
@@ -799,8 +806,8 @@ namespace IxtaTix
                     res = QualityRules.Merge(res, QualityRules.Run(part, q));
                 }
             }
-            catch (Exception ex) when (ex is CancelledByUser || ex is CancelledException) { Status("Отменено"); return; }
-            catch (Exception ex) { Status("Ошибка"); Msg("Непредвиденная ошибка: " + ex.Message); return; }
+            catch (Exception ex) when (ex is CancelledByUser || ex is CancelledException) { res = lastRes; modelByName = lastNames; Status("Отменено"); return; }
+            catch (Exception ex) { res = lastRes; modelByName = lastNames; Status("Ошибка"); Msg("Непредвиденная ошибка: " + ex.Message); return; }
             finally { Busy(false); }
 
             // This is built only after a successful run. Findings come from the last
@@ -1127,10 +1134,10 @@ namespace IxtaTix
             if (!ShowOpen(dlg)) { readyExport = false; FillCatCombo(); readyExport = true; return; }
             int rows;
             try { rows = ExportCfgRvt.FileCategoryTable(dlg.FileName).Count; }
-            catch (Exception ex) { Msg("Не удалось прочитать таблицу: " + ex.Message); return; }
+            catch (Exception ex) { Msg("Не удалось прочитать таблицу: " + ex.Message); readyExport = false; FillCatCombo(); readyExport = true; return; }
             // A file with no rows is rejected, so an empty table is never stored as the category
-            // source.
-            if (rows == 0) { Msg("В файле не найдено ни одной строки «Категория<Tab><Tab>Класс IFC»."); return; }
+            // source; the combo goes back to the source in use.
+            if (rows == 0) { Msg("В файле не найдено ни одной строки «Категория<Tab><Tab>Класс IFC»."); readyExport = false; FillCatCombo(); readyExport = true; return; }
             cfg.CatmapFile = dlg.FileName;
             cfg.CatmapSrc = "file";
             catmapCache.Clear();
@@ -1160,7 +1167,7 @@ namespace IxtaTix
         {
             int? n;
             // Each path is checked once. A failed check is cached as null, so it is not retried
-            // until the window is recreated.
+            // until the file is added or loaded again.
             if (!mapErrCache.TryGetValue(path, out n)) { try { n = 0 + MapCheck.CheckFile(path).Count("error"); } catch (Exception) { n = null; } mapErrCache[path] = n; }
             return n;
         }
@@ -1219,6 +1226,7 @@ namespace IxtaTix
             var path = c.UserPsetsFile;
             try { mappings[path] = Mapping.Load(path); }
             catch (MappingError ex) { Msg("Не удалось загрузить маппинг: " + ex.Message); return; }
+            mapErrCache.Remove(path);
             if (!cfg.MappingPaths.Contains(path)) cfg.MappingPaths.Add(path);
             // Only host models receive the mapping from the export config.
             foreach (var mi in models) if (mi.Kind == "host") mi.MappingPath = path;

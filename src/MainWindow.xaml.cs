@@ -238,10 +238,12 @@ namespace IxtaTix {
     public void Reopen(UIApplication app) {
       uiapp = app;
       // Settings and file lists are read again: «Проверка маппинга» shares and saves them too.
-      cfg = Config.Load(); LoadFiles(); mapErrCache.Clear();
+      cfg = Config.Load(); LoadFiles(); mapErrCache.Clear(); catmapCache.Clear();
       // The UIApplication is replaced first, and a failing refresh is swallowed so the window
       // still opens.
       try { RefreshModels(); } catch { }   // связи могли подгрузить без перезагрузки
+      // The active document may have changed: its export settings and text parameters are read again.
+      InitExportPanel(); FillParamCombo(paramCombo.Text ?? "");
     }
 
     // ────────── общее
@@ -565,6 +567,7 @@ namespace IxtaTix {
       foreach (string path in dlg.FileNames) {
         // A path already in the list gets its parsed mapping replaced but is not listed twice.
         try { mappings[path] = Mapping.Load(path); } catch (Exception ex) { bad.Add(Path.GetFileName(path) + " — " + ex.Message); continue; }
+        mapErrCache.Remove(path);   // the file may have been fixed since it was counted
         if (!cfg.MappingPaths.Contains(path)) cfg.MappingPaths.Add(path);
       }
       // RefreshMatrixMapping updates the cells in place, so ticks in the matrix stay.
@@ -789,7 +792,9 @@ namespace IxtaTix {
     }
 
     void UpdateRunHint() {
-      // The hint depends only on which of the two file lists are empty.
+      // «Требования от 1 декабря» keep their own hint; otherwise it depends only on which of the
+      // two file lists are empty.
+      if (tglReq2026.IsChecked == true) { SyncReq2026(); return; }
       if (cfg.IdsPaths.Count == 0 && cfg.MappingPaths.Count == 0)
         runHint.Text = "Добавьте IDS-файлы и файл маппинга справа — или отметьте у моделей «Проверки».";
       else if (cfg.IdsPaths.Count == 0)
@@ -903,6 +908,8 @@ namespace IxtaTix {
       // The scope is computed once from the host document and the export setting and shared by all
       // extractions.
       Tuple<Scope, string> scope = CurScope();
+      // A cancelled or failed run puts the last finished run's results back, as the grid shows them.
+      RunResult lastRes = res; Dictionary<string, ModelInfo> lastNames = modelByName;
       try {
         Dictionary<string, string> uniqOf = new Dictionary<string, string>();
         HashSet<string> used = new HashSet<string>();
@@ -1000,8 +1007,8 @@ namespace IxtaTix {
           // Quality results are merged last, on top of IDS and requirement results.
           res = QualityRules.Merge(res, QualityRules.Run(qdata, qopt));
         }
-      } catch (Exception ex) when (ex is CancelledByUser || ex is CancelledException) { Status("Отменено"); return; }
-        catch (Exception ex) { Status("Ошибка"); Msg("Непредвиденная ошибка: " + ex.Message); return; }
+      } catch (Exception ex) when (ex is CancelledByUser || ex is CancelledException) { res = lastRes; modelByName = lastNames; Status("Отменено"); return; }
+        catch (Exception ex) { res = lastRes; modelByName = lastNames; Status("Ошибка"); Msg("Непредвиденная ошибка: " + ex.Message); return; }
       finally { Busy(false); }
       // Built only after a finished run, because the cancel and error paths return before this
       // point.
@@ -1348,8 +1355,8 @@ namespace IxtaTix {
       // The file is parsed before it is accepted; on error or with zero category rows the previous
       // choice stays.
       try { n = ExportCfgRvt.FileCategoryTable(dlg.FileName).Count; }
-      catch (Exception ex) { Msg("Не удалось прочитать таблицу: " + ex.Message); return; }
-      if (n == 0) { Msg("В файле не найдено ни одной строки «Категория<Tab><Tab>Класс IFC»."); return; }
+      catch (Exception ex) { Msg("Не удалось прочитать таблицу: " + ex.Message); readyExport = false; FillCatCombo(); readyExport = true; return; }
+      if (n == 0) { Msg("В файле не найдено ни одной строки «Категория<Tab><Tab>Класс IFC»."); readyExport = false; FillCatCombo(); readyExport = true; return; }
       cfg.CatmapFile = dlg.FileName;
       cfg.CatmapSrc = "file";
       catmapCache.Clear();
@@ -1434,6 +1441,7 @@ namespace IxtaTix {
       // Only MappingError is caught here.
       try { mappings[path] = Mapping.Load(path); }
       catch (MappingError ex) { Msg("Не удалось загрузить маппинг: " + ex.Message); return; }
+      mapErrCache.Remove(path);
       if (!cfg.MappingPaths.Contains(path)) cfg.MappingPaths.Add(path);
       // Only the host model gets this mapping; links keep theirs.
       foreach (ModelInfo m in models)

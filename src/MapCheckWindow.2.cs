@@ -384,9 +384,10 @@ public partial class MapCheckWindow : Window {
         if (rep == null) { Msg("Сначала выполните проверку."); return; }
         SaveFileDialog dlg = new SaveFileDialog { Title = "Сохранить отчёт", Filter = "CSV (*.csv)|*.csv", FileName = "Маппинг_синтаксис.csv" };
         if (dlg.ShowDialog(this) != true) return;
-        WriteCsv(dlg.FileName, new[] { "Строка", "Важность", "Код", "Что не так", "Строка файла" },
+        try { WriteCsv(dlg.FileName, new[] { "Строка", "Важность", "Код", "Что не так", "Строка файла" },
             rep.Sorted().Select(i => new object[] { i.Line > 0 ? i.Line.ToString(CultureInfo.InvariantCulture) : "", Sev.Title(i.Sev), i.Code, i.Msg,
-                i.Line > 0 && i.Line <= rep.Lines.Length ? MapCheck.Show(rep.Lines[i.Line - 1]) : "" }));
+                i.Line > 0 && i.Line <= rep.Lines.Length ? MapCheck.Show(rep.Lines[i.Line - 1]) : "" })); }
+        catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException) { Msg("Не удалось сохранить CSV (файл открыт в Excel или нет доступа к папке): " + ex.Message); return; }
         Status("Сохранено: " + dlg.FileName);
     }
     #endregion
@@ -494,11 +495,12 @@ public partial class MapCheckWindow : Window {
         if (res == null) { Msg("Сначала проверьте выгрузку данных."); return; }
         SaveFileDialog dlg = new SaveFileDialog { Title = "Сохранить отчёт", Filter = "CSV (*.csv)|*.csv", FileName = "Маппинг_выгрузка.csv" };
         if (dlg.ShowDialog(this) != true) return;
-        WriteCsv(dlg.FileName, new[] { "Класс IFC", "Набор", "Свойство", "Параметр Revit", "Тип", "I/T", "Элементов", "Заполнено",
+        try { WriteCsv(dlg.FileName, new[] { "Класс IFC", "Набор", "Свойство", "Параметр Revit", "Тип", "I/T", "Элементов", "Заполнено",
             "Нет параметра", "Пусто", "Не тот тип", "Статус", "Строка", "Пояснение", "ElementId (до 200)" },
             res.Rows.Select(r => new object[] { r.Entity, r.Pset, r.Prop, r.Param, r.DType, r.Scope, r.N, r.Prop.Length > 0 ? (object)r.Filled : "",
                 r.NMissing, r.NEmpty, r.NBad, r.Status,
-                r.Line > 0 ? (object)r.Line : "", r.Note, string.Join(", ", r.Items.Take(200).Select(i => i.Key.Id)) }));
+                r.Line > 0 ? (object)r.Line : "", r.Note, string.Join(", ", r.Items.Take(200).Select(i => i.Key.Id)) })); }
+        catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException) { Msg("Не удалось сохранить CSV (файл открыт в Excel или нет доступа к папке): " + ex.Message); return; }
         Status("Сохранено: " + dlg.FileName);
     }
 
@@ -640,8 +642,9 @@ public partial class MapCheckWindow : Window {
         if (cover == null || cover.Count == 0) { Msg("Сначала выполните проверку с выбранными IDS."); return; }
         SaveFileDialog dlg = new SaveFileDialog { Title = "Сохранить отчёт", Filter = "CSV (*.csv)|*.csv", FileName = "Маппинг_покрытие_IDS.csv" };
         if (dlg.ShowDialog(this) != true) return;
-        WriteCsv(dlg.FileName, new[] { "IDS", "Спецификация", "Класс IFC", "Набор", "Свойство", "По IDS", "Статус", "Строка маппинга", "Параметр Revit", "Пояснение" },
-            cover.Select(r => new object[] { r.Ids, r.Spec, r.Cls, r.Pset, r.Prop, r.Card, r.Status, r.Line > 0 ? r.Line.ToString(CultureInfo.InvariantCulture) : "", r.Param, r.Note }));
+        try { WriteCsv(dlg.FileName, new[] { "IDS", "Спецификация", "Класс IFC", "Набор", "Свойство", "По IDS", "Статус", "Строка маппинга", "Параметр Revit", "Пояснение" },
+            cover.Select(r => new object[] { r.Ids, r.Spec, r.Cls, r.Pset, r.Prop, r.Card, r.Status, r.Line > 0 ? r.Line.ToString(CultureInfo.InvariantCulture) : "", r.Param, r.Note })); }
+        catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException) { Msg("Не удалось сохранить CSV (файл открыт в Excel или нет доступа к папке): " + ex.Message); return; }
         Status("Сохранено: " + dlg.FileName);
     }
     #endregion

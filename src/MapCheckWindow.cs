@@ -475,12 +475,13 @@ public partial class MapCheckWindow : Window
     if (dlg.ShowDialog(this) != true) return;
     // Exports every issue regardless of the severity checkboxes, and adds the Code column that the
     // grid lacks.
-    WriteCsv(dlg.FileName, ["Строка", "Важность", "Код", "Что не так", "Строка файла"],
+    try { WriteCsv(dlg.FileName, ["Строка", "Важность", "Код", "Что не так", "Строка файла"],
       rep.Sorted().Select(i => new object[]
       {
         i.Line > 0 ? i.Line.ToString(CultureInfo.InvariantCulture) : "", Sev.Title(i.Sev), i.Code, i.Msg,
         i.Line > 0 && i.Line <= rep.Lines.Length ? MapCheck.Show(rep.Lines[i.Line - 1]) : ""
-      }));
+      })); }
+    catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException) { Msg("Не удалось сохранить CSV (файл открыт в Excel или нет доступа к папке): " + ex.Message); return; }
     Status("Сохранено: " + dlg.FileName);
   }
 
@@ -614,7 +615,7 @@ public partial class MapCheckWindow : Window
     if (dlg.ShowDialog(this) != true) return;
     // Writes all rows regardless of the filters, with element ids capped at 200 per row; Filled
     // stays empty for whole-set rows.
-    WriteCsv(dlg.FileName,
+    try { WriteCsv(dlg.FileName,
       ["Класс IFC", "Набор", "Свойство", "Параметр Revit", "Тип", "I/T", "Элементов", "Заполнено", "Нет параметра", "Пусто", "Не тот тип", "Статус", "Строка", "Пояснение", "ElementId (до 200)"],
       res.Rows.Select(r => new object[]
       {
@@ -633,7 +634,8 @@ public partial class MapCheckWindow : Window
         r.Line > 0 ? r.Line : "",
         r.Note,
         string.Join(", ", r.Items.Take(200).Select(i => i.Key.Id))
-      }));
+      })); }
+    catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException) { Msg("Не удалось сохранить CSV (файл открыт в Excel или нет доступа к папке): " + ex.Message); return; }
     Status("Сохранено: " + dlg.FileName);
   }
 
@@ -795,13 +797,14 @@ public partial class MapCheckWindow : Window
     if (dlg.ShowDialog(this) != true) return;
     // Exports every coverage row regardless of filters, and adds the mapping line and Revit
     // parameter columns that the grid lacks.
-    WriteCsv(dlg.FileName, ["IDS", "Спецификация", "Класс IFC", "Набор", "Свойство", "По IDS", "Статус", "Строка маппинга", "Параметр Revit", "Пояснение"],
+    try { WriteCsv(dlg.FileName, ["IDS", "Спецификация", "Класс IFC", "Набор", "Свойство", "По IDS", "Статус", "Строка маппинга", "Параметр Revit", "Пояснение"],
       cover.Select(r => new object[]
       {
         r.Ids, r.Spec, r.Cls, r.Pset, r.Prop, r.Card, r.Status,
         r.Line > 0 ? r.Line.ToString(CultureInfo.InvariantCulture) : "",
         r.Param, r.Note
-      }));
+      })); }
+    catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException) { Msg("Не удалось сохранить CSV (файл открыт в Excel или нет доступа к папке): " + ex.Message); return; }
     Status("Сохранено: " + dlg.FileName);
   }
 }

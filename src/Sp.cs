@@ -225,7 +225,8 @@ namespace IxtaTix
                 hostOk = hostIds.Count;
             }
             // Link references are only tried when Rvt.CanSelectLinked allows it. Zooming still
-            // happens even if the selection call throws.
+            // happens even if the selection call throws; linked hits count only once selected.
+            int linkOk = 0;
             if (links.Count > 0 && Rvt.CanSelectLinked)
             {
                 try
@@ -233,6 +234,7 @@ namespace IxtaTix
                     // SetReferences replaces the selection, so the active model's hits go with it.
                     Rvt.SelectReferences(ui, hits.Where(h => h.Host).Select(h => new Reference(h.El)).Concat(links.Select(h =>
                         new Reference(h.El).CreateLinkReference(h.Link))).ToList());
+                    linkOk = links.Count;
                 }
                 catch (Exception) { }
                 ZoomTo(links);
@@ -240,8 +242,9 @@ namespace IxtaTix
             // These hits are neither in the active model nor in a link. They cannot be selected
             // from here, so the message only counts them.
             int otherModels = hits.Count(h => !h.Host && h.Link == null);
-            int ok = hostOk + links.Count;
-            string msg = "Выделено: " + ok + (links.Count > 0 ? " (из связей " + links.Count + ")" : "");
+            int ok = hostOk + linkOk;
+            string msg = "Выделено: " + ok + (linkOk > 0 ? " (из связей " + linkOk + ")" : "");
+            if (linkOk < links.Count) msg += " · из связей не выделено: " + (links.Count - linkOk);
             if (otherModels > 0) msg += " · в открытых моделях (не связях): " + otherModels + " — откройте их";
             return msg;
         }
@@ -330,10 +333,10 @@ namespace IxtaTix
             using (Transaction t = new Transaction(doc, "PELRANO: подсветка замечаний"))
             {
                 t.Start();
-                long vkey = Rvt.Id(view.Id);
+                Tuple<string, long> vkey = Tuple.Create(doc.Title, Rvt.Id(view.Id));
                 HashSet<long> keep;
-                // Ids are recorded per view key so ClearHighlight can reset exactly what was
-                // coloured. Only ids whose override succeeded are recorded.
+                // Ids are recorded per document and view so ClearHighlight can reset exactly what
+                // was coloured. Only ids whose override succeeded are recorded.
                 if (!highlighted.TryGetValue(vkey, out keep)) highlighted[vkey] = keep = new HashSet<long>();
                 foreach (ElementId id in ids)
                 {
@@ -352,9 +355,13 @@ namespace IxtaTix
             using (Transaction t = new Transaction(doc, "PELRANO: снять подсветку"))
             {
                 t.Start();
-                foreach (KeyValuePair<long, HashSet<long>> kv in highlighted)
+                // Only the active document's records are reset; other open projects keep theirs.
+                foreach (KeyValuePair<Tuple<string, long>, HashSet<long>> kv in highlighted.Where(k => k.Key.Item1 == doc.Title).ToList())
                 {
-                    View v = doc.GetElement(Rvt.EId(kv.Key)) as View;
+                    // Tracking is dropped even for entries that fail to reset, so they will not be
+                    // retried.
+                    highlighted.Remove(kv.Key);
+                    View v = doc.GetElement(Rvt.EId(kv.Key.Item2)) as View;
                     if (v == null) continue;
                     foreach (long id in kv.Value)
                     {
@@ -364,19 +371,16 @@ namespace IxtaTix
                         catch (Exception) { }
                     }
                 }
-                // Tracking is cleared even for entries that failed to reset, so they will not be
-                // retried.
-                highlighted.Clear();
                 t.Commit();
             }
             return "Подсветка снята: " + n;
         }
 
         /// <summary>
-        /// Static, so the record survives new SpRevit instances. It is shared across documents, and
-        /// keys are only Ids, so clearing in another document looks them up there.
+        /// Static, so the record survives new SpRevit instances. Keyed by document title and view
+        /// Id, so clearing in one project leaves another project's record alone.
         /// </summary>
-        private static readonly Dictionary<long, HashSet<long>> highlighted = new Dictionary<long, HashSet<long>>();
+        private static readonly Dictionary<Tuple<string, long>, HashSet<long>> highlighted = new Dictionary<Tuple<string, long>, HashSet<long>>();
 
         /// <summary>Проверка целиком в модели (с учётом связей): перебор не-видовых элементов, классификация
         /// по IFC/категории отображения и сопоставление с группами требований отчёта (с фильтрами-условиями).</summary>

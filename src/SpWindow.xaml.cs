@@ -419,21 +419,24 @@ namespace IxtaTix
             tepBusy = true;
             var models = ReportModels();
             var map = rv.Map;
+            var report = rep;
             Status("Сбор ТЭП по модели для сравнения…", 0.3);
             api.Run(app =>
             {
-                TepInput inp = null; TepResult res = null;
+                TepInput inp = null; TepResult res = null; string err = null;
                 try
                 {
                     inp = TepCollect.Run(models, map, cfg.CategoryMap, false, false, null);
                     res = TepCore.Compute(inp.Spaces, inp.Civil, inp.Site);
                 }
-                catch (Exception) { }
+                catch (Exception ex) { err = ex.Message; }
                 Dispatcher.BeginInvoke((Action)(() =>
                 {
-                    tepIn = inp; tepRes = res; tepBusy = false;
+                    // A result of a mapping or report replaced meanwhile is dropped, not kept as current.
+                    if (ReferenceEquals(map, rv.Map) && ReferenceEquals(report, rep)) { tepIn = inp; tepRes = res; }
+                    tepBusy = false;
                     if (cat == "Площади") Refresh();
-                    Status("ТЭП собран по моделям: " + string.Join(", ", models.Select(m => m.Title)), 1);
+                    Status(err != null ? "Не удалось собрать ТЭП: " + err : "ТЭП собран по моделям: " + string.Join(", ", models.Select(m => m.Title)), 1);
                 }));
             });
         }

@@ -353,7 +353,7 @@ namespace IxtaTix
                 r.Available = entry.Version + (string.IsNullOrEmpty(entry.Date) ? "" : " (" + entry.Date + ")");
                 r.Notes = entry.Notes;
 
-                VersionInfo inst;
+                VersionInfo inst = null;
                 // An installed string that does not parse is treated as not installed, so the
                 // release is offered.
                 bool hasInst = info.Best != null && VersionInfo.TryParse(info.Best, out inst);
@@ -411,7 +411,7 @@ namespace IxtaTix
             string text = UpdateCore.Describe(ex);
             // NoRelease clears every row. Other errors leave the rows as they were and show the
             // reason in red.
-            if (ue != null && ue.Kind == UpdateErrorKind.NoRelease)
+            if (ue != null && ue.Kind == UpdateErrorKind.NoReleases)
             {
                 statusLine.Text = "Релизы пока не опубликованы.";
                 foreach (UpdateRow r in rows)

@@ -201,8 +201,9 @@ namespace IxtaTix
             {
                 // Rebinding happens only when a new category was accepted; otherwise the binding
                 // stays untouched.
-                Rvt.Insert(doc, defn, doc.Application.Create.NewInstanceBinding(set2), true);
-                msgs.Add(doc.Title + ": параметр «" + name + "» добавлен категориям: " + string.Join(", ", added));
+                msgs.Add(Rvt.Insert(doc, defn, doc.Application.Create.NewInstanceBinding(set2), true)
+                    ? doc.Title + ": параметр «" + name + "» добавлен категориям: " + string.Join(", ", added)
+                    : doc.Title + ": Revit не добавил параметр «" + name + "» категориям: " + string.Join(", ", added));
             }
             if (refused.Count > 0)
                 msgs.Add("Категории без параметров проекта (пропущены): " +
@@ -270,7 +271,7 @@ namespace IxtaTix
                 foreach (Parameter p in ClearCandidates(doc, defn, values.Keys, checkedIds))
                 {
                     try { p.Set(""); st.Cleared++; }
-                    catch (Exception) { }
+                    catch (Exception) { st.Failed++; }
                 }
             var list = values.Select(kv => new KeyValuePair<long, string>(kv.Key, kv.Value)).ToList();
             // Checked elements without errors get okText when one is given; otherwise, when

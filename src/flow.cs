@@ -199,7 +199,11 @@ namespace IxtaTix
                     var map = ExportCfg.CategoryMap(ExportCfg.ParseLayers(Ids.ReadText(path)));
                     return Tuple.Create(map, "файл " + path);
                 }
-                catch (Exception) { }
+                catch (Exception ex)
+                {
+                    return Tuple.Create(new Dictionary<string, string>(),
+                        "файл " + path + " не прочитан (" + ex.Message + ") — встроенная таблица плагина");
+                }
             }
             return Tuple.Create(new Dictionary<string, string>(),
                 "таблица Revit не найдена — встроенная таблица плагина");

@@ -42,6 +42,10 @@ namespace IxtaTix.Tests
             FamilyInstance g = doc.AddInstance(doc.AddType(BuiltInCategory.OST_GenericModel, "Короб", "1"), l1);
             g.SetParam("IfcExportAs", "Furniture.USERDEFINED");
             doc.AddInstance(doc.AddType(BuiltInCategory.OST_Casework, "Шкаф", "600"), l1);
+            doc.AddInstance(wt, l1).SetParam("IfcExportAs", "DontExport");      // instance: not exported
+            ElementType off = doc.AddType(BuiltInCategory.OST_Walls, "Basic Wall", "Временная");
+            off.SetParam("IfcExportAs", "DontExport");                           // type: not exported
+            doc.AddInstance(off, l1);
             var catmap = new Dictionary<string, string> { ["Furniture"] = "IfcFurnishingElement", ["Casework"] = "DontExport" };
             Mapping map = TestModel.Map(
                 "PropertySet:|RusSet|I|IfcWall",

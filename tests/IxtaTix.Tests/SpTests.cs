@@ -128,5 +128,21 @@ namespace IxtaTix.Tests
             Assert.Equal("Выделено: 2 (из связей 1)", rv.Show(hits));
             Assert.Equal(new[] { w.Id, li.Id }, ui.ActiveUIDocument.Selection.GetElementIds());
         }
+
+        [Fact]
+        public void ClearingHighlightInAnotherProjectKeepsTheFirstProjectsRecord()
+        {
+            var doc = new Document("House_AR");
+            Level l1 = doc.AddLevel("01_Этаж", 0.0);
+            doc.AddView(ViewType.FloorPlan, "План 1", l1);
+            Element w = doc.AddInstance(doc.AddType(BuiltInCategory.OST_Walls, "Базовая стена", "Наружная 250"), l1);
+            var ui = new UIApplication(doc);
+            var rv = new SpRevit(ui);
+            Assert.Equal("Подсвечено в виде «План 1»: 1", rv.Highlight(new List<SpHit> { rv.Find(new SpRef { Model = "House_AR.ifc", RevitId = Rvt.Id(w) }) }, new Color(230, 40, 30)));
+            ui.ActiveUIDocument = new UIDocument(new Document("House_KR", doc.Application));
+            Assert.Equal("Подсветка снята: 0", rv.ClearHighlight());
+            ui.ActiveUIDocument = new UIDocument(doc);
+            Assert.Equal("Подсветка снята: 1", rv.ClearHighlight());
+        }
     }
 }
