@@ -794,8 +794,9 @@ namespace IxtaTix {
     void UpdateRunHint() {
       // «Требования от 1 декабря» keep their own hint; otherwise it depends only on which of the
       // two file lists are empty.
-      if (tglReq2026.IsChecked == true) { SyncReq2026(); return; }
-      if (cfg.IdsPaths.Count == 0 && cfg.MappingPaths.Count == 0)
+      if (tglReq2026.IsChecked == true)
+        runHint.Text = "Требования от 1 декабря: проверяются модели с файлом маппинга — категории и параметры по Приложениям 2–3 и правила заполнения.";
+      else if (cfg.IdsPaths.Count == 0 && cfg.MappingPaths.Count == 0)
         runHint.Text = "Добавьте IDS-файлы и файл маппинга справа — или отметьте у моделей «Проверки».";
       else if (cfg.IdsPaths.Count == 0)
         runHint.Text = "Добавьте IDS-файлы справа.";
@@ -859,8 +860,7 @@ namespace IxtaTix {
       // The tooltip explains why the combo is disabled and is removed again when the toggle is
       // off.
       rulesCombo.ToolTip = on ? "Включены «Требования от 1 декабря»: имена этажей проверяются по табл. 4.3 (5 полей, отметка обязательна)" : null;
-      // в этом режиме — своя подсказка
-      if (on) { runHint.Text = "Требования от 1 декабря: проверяются модели с файлом маппинга — категории и параметры по Приложениям 2–3 и правила заполнения."; return; }
+      // в этом режиме — своя подсказка (UpdateRunHint)
       UpdateRunHint();
     }
 

@@ -189,8 +189,8 @@ public partial class MapCheckWindow : Window {
         panelCover.Visibility = tabCover.IsChecked == true ? Visibility.Visible : Visibility.Collapsed;
     }
 
-    /// <summary>CSV в Excel по-русски: «;» и кавычки всегда, UTF-8 + BOM.</summary>
-    static void WriteCsv(string path, string[] header, IEnumerable<object[]> data) {
+    /// <summary>CSV в Excel по-русски: «;» и кавычки всегда, UTF-8 + BOM. False — файл не записан (сообщение показано).</summary>
+    bool WriteCsv(string path, string[] header, IEnumerable<object[]> data) {
         // Every field is quoted and inner quotes are doubled, so a"b;c is written as "a""b;c". The
         // semicolon then does not split it.
         Func<object, string> q = v => "\"" + Convert.ToString(v, CultureInfo.InvariantCulture).Replace("\"", "\"\"") + "\"";
@@ -198,7 +198,8 @@ public partial class MapCheckWindow : Window {
         sb.Append(string.Join(";", header.Select(q))).Append("\r\n");
         foreach (object[] row in data) sb.Append(string.Join(";", row.Select(q))).Append("\r\n");
         // The BOM lets Excel detect UTF-8 and show Cyrillic text correctly.
-        File.WriteAllText(path, sb.ToString(), new UTF8Encoding(true));
+        try { File.WriteAllText(path, sb.ToString(), new UTF8Encoding(true)); return true; }
+        catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException) { Msg("Не удалось сохранить CSV (файл открыт в Excel или нет доступа к папке): " + ex.Message); return false; }
     }
     #endregion
 
@@ -384,10 +385,9 @@ public partial class MapCheckWindow : Window {
         if (rep == null) { Msg("Сначала выполните проверку."); return; }
         SaveFileDialog dlg = new SaveFileDialog { Title = "Сохранить отчёт", Filter = "CSV (*.csv)|*.csv", FileName = "Маппинг_синтаксис.csv" };
         if (dlg.ShowDialog(this) != true) return;
-        try { WriteCsv(dlg.FileName, new[] { "Строка", "Важность", "Код", "Что не так", "Строка файла" },
+        if (!WriteCsv(dlg.FileName, new[] { "Строка", "Важность", "Код", "Что не так", "Строка файла" },
             rep.Sorted().Select(i => new object[] { i.Line > 0 ? i.Line.ToString(CultureInfo.InvariantCulture) : "", Sev.Title(i.Sev), i.Code, i.Msg,
-                i.Line > 0 && i.Line <= rep.Lines.Length ? MapCheck.Show(rep.Lines[i.Line - 1]) : "" })); }
-        catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException) { Msg("Не удалось сохранить CSV (файл открыт в Excel или нет доступа к папке): " + ex.Message); return; }
+                i.Line > 0 && i.Line <= rep.Lines.Length ? MapCheck.Show(rep.Lines[i.Line - 1]) : "" }))) return;
         Status("Сохранено: " + dlg.FileName);
     }
     #endregion
@@ -495,12 +495,11 @@ public partial class MapCheckWindow : Window {
         if (res == null) { Msg("Сначала проверьте выгрузку данных."); return; }
         SaveFileDialog dlg = new SaveFileDialog { Title = "Сохранить отчёт", Filter = "CSV (*.csv)|*.csv", FileName = "Маппинг_выгрузка.csv" };
         if (dlg.ShowDialog(this) != true) return;
-        try { WriteCsv(dlg.FileName, new[] { "Класс IFC", "Набор", "Свойство", "Параметр Revit", "Тип", "I/T", "Элементов", "Заполнено",
+        if (!WriteCsv(dlg.FileName, new[] { "Класс IFC", "Набор", "Свойство", "Параметр Revit", "Тип", "I/T", "Элементов", "Заполнено",
             "Нет параметра", "Пусто", "Не тот тип", "Статус", "Строка", "Пояснение", "ElementId (до 200)" },
             res.Rows.Select(r => new object[] { r.Entity, r.Pset, r.Prop, r.Param, r.DType, r.Scope, r.N, r.Prop.Length > 0 ? (object)r.Filled : "",
                 r.NMissing, r.NEmpty, r.NBad, r.Status,
-                r.Line > 0 ? (object)r.Line : "", r.Note, string.Join(", ", r.Items.Take(200).Select(i => i.Key.Id)) })); }
-        catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException) { Msg("Не удалось сохранить CSV (файл открыт в Excel или нет доступа к папке): " + ex.Message); return; }
+                r.Line > 0 ? (object)r.Line : "", r.Note, string.Join(", ", r.Items.Take(200).Select(i => i.Key.Id)) }))) return;
         Status("Сохранено: " + dlg.FileName);
     }
 
@@ -642,9 +641,8 @@ public partial class MapCheckWindow : Window {
         if (cover == null || cover.Count == 0) { Msg("Сначала выполните проверку с выбранными IDS."); return; }
         SaveFileDialog dlg = new SaveFileDialog { Title = "Сохранить отчёт", Filter = "CSV (*.csv)|*.csv", FileName = "Маппинг_покрытие_IDS.csv" };
         if (dlg.ShowDialog(this) != true) return;
-        try { WriteCsv(dlg.FileName, new[] { "IDS", "Спецификация", "Класс IFC", "Набор", "Свойство", "По IDS", "Статус", "Строка маппинга", "Параметр Revit", "Пояснение" },
-            cover.Select(r => new object[] { r.Ids, r.Spec, r.Cls, r.Pset, r.Prop, r.Card, r.Status, r.Line > 0 ? r.Line.ToString(CultureInfo.InvariantCulture) : "", r.Param, r.Note })); }
-        catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException) { Msg("Не удалось сохранить CSV (файл открыт в Excel или нет доступа к папке): " + ex.Message); return; }
+        if (!WriteCsv(dlg.FileName, new[] { "IDS", "Спецификация", "Класс IFC", "Набор", "Свойство", "По IDS", "Статус", "Строка маппинга", "Параметр Revit", "Пояснение" },
+            cover.Select(r => new object[] { r.Ids, r.Spec, r.Cls, r.Pset, r.Prop, r.Card, r.Status, r.Line > 0 ? r.Line.ToString(CultureInfo.InvariantCulture) : "", r.Param, r.Note }))) return;
         Status("Сохранено: " + dlg.FileName);
     }
     #endregion

@@ -244,7 +244,7 @@ public partial class MapCheckWindow : Window
 
   // ---------- файл маппинга ----------
 
-  static void WriteCsv(string path, string[] header, IEnumerable<object[]> data)
+  bool WriteCsv(string path, string[] header, IEnumerable<object[]> data)
   {
     // Every field is quoted and inner quotes are doubled, e.g. a"b becomes "a""b"; null becomes an
     // empty string. Fields are separated by semicolons, lines end with CRLF, and the file is UTF-8
@@ -253,7 +253,9 @@ public partial class MapCheckWindow : Window
     var sb = new StringBuilder();
     sb.Append(string.Join(";", header.Select(Q))).Append("\r\n");
     foreach (var row in data) sb.Append(string.Join(";", row.Select(Q))).Append("\r\n");
-    File.WriteAllText(path, sb.ToString(), new UTF8Encoding(true));
+    // A locked file or a read-only folder is reported and gives false.
+    try { File.WriteAllText(path, sb.ToString(), new UTF8Encoding(true)); return true; }
+    catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException) { Msg("Не удалось сохранить CSV (файл открыт в Excel или нет доступа к папке): " + ex.Message); return false; }
   }
 
   /// <summary>
@@ -475,13 +477,12 @@ public partial class MapCheckWindow : Window
     if (dlg.ShowDialog(this) != true) return;
     // Exports every issue regardless of the severity checkboxes, and adds the Code column that the
     // grid lacks.
-    try { WriteCsv(dlg.FileName, ["Строка", "Важность", "Код", "Что не так", "Строка файла"],
+    if (!WriteCsv(dlg.FileName, ["Строка", "Важность", "Код", "Что не так", "Строка файла"],
       rep.Sorted().Select(i => new object[]
       {
         i.Line > 0 ? i.Line.ToString(CultureInfo.InvariantCulture) : "", Sev.Title(i.Sev), i.Code, i.Msg,
         i.Line > 0 && i.Line <= rep.Lines.Length ? MapCheck.Show(rep.Lines[i.Line - 1]) : ""
-      })); }
-    catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException) { Msg("Не удалось сохранить CSV (файл открыт в Excel или нет доступа к папке): " + ex.Message); return; }
+      }))) return;
     Status("Сохранено: " + dlg.FileName);
   }
 
@@ -615,7 +616,7 @@ public partial class MapCheckWindow : Window
     if (dlg.ShowDialog(this) != true) return;
     // Writes all rows regardless of the filters, with element ids capped at 200 per row; Filled
     // stays empty for whole-set rows.
-    try { WriteCsv(dlg.FileName,
+    if (!WriteCsv(dlg.FileName,
       ["Класс IFC", "Набор", "Свойство", "Параметр Revit", "Тип", "I/T", "Элементов", "Заполнено", "Нет параметра", "Пусто", "Не тот тип", "Статус", "Строка", "Пояснение", "ElementId (до 200)"],
       res.Rows.Select(r => new object[]
       {
@@ -634,8 +635,7 @@ public partial class MapCheckWindow : Window
         r.Line > 0 ? r.Line : "",
         r.Note,
         string.Join(", ", r.Items.Take(200).Select(i => i.Key.Id))
-      })); }
-    catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException) { Msg("Не удалось сохранить CSV (файл открыт в Excel или нет доступа к папке): " + ex.Message); return; }
+      }))) return;
     Status("Сохранено: " + dlg.FileName);
   }
 
@@ -797,14 +797,13 @@ public partial class MapCheckWindow : Window
     if (dlg.ShowDialog(this) != true) return;
     // Exports every coverage row regardless of filters, and adds the mapping line and Revit
     // parameter columns that the grid lacks.
-    try { WriteCsv(dlg.FileName, ["IDS", "Спецификация", "Класс IFC", "Набор", "Свойство", "По IDS", "Статус", "Строка маппинга", "Параметр Revit", "Пояснение"],
+    if (!WriteCsv(dlg.FileName, ["IDS", "Спецификация", "Класс IFC", "Набор", "Свойство", "По IDS", "Статус", "Строка маппинга", "Параметр Revit", "Пояснение"],
       cover.Select(r => new object[]
       {
         r.Ids, r.Spec, r.Cls, r.Pset, r.Prop, r.Card, r.Status,
         r.Line > 0 ? r.Line.ToString(CultureInfo.InvariantCulture) : "",
         r.Param, r.Note
-      })); }
-    catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException) { Msg("Не удалось сохранить CSV (файл открыт в Excel или нет доступа к папке): " + ex.Message); return; }
+      }))) return;
     Status("Сохранено: " + dlg.FileName);
   }
 }
