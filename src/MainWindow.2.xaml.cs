@@ -537,7 +537,7 @@ namespace IxtaTix
             foreach (DataRow row in t.Dt.Rows)
             {
                 var v = row["chk"];
-                if (v is bool) { bool b = (bool)v; qFlags[(string)row["h_key"]] = b; }
+                if (v is bool) qFlags[(string)row["h_key"]] = (bool)v;
             }
         }
 
@@ -567,11 +567,11 @@ namespace IxtaTix
             if (!tables.TryGetValue("matrixGrid", out t)) return;
             // Only the label cells are updated in place. This keeps the rows and any unsaved
             // checkbox states.
-            var by_key = models.ToDictionary(m => m.Key);
+            var byKey = models.ToDictionary(m => m.Key);
             foreach (DataRow row in t.Dt.Rows)
             {
                 ModelInfo mi;
-                if (by_key.TryGetValue((string)row["h_key"], out mi)) { row["map"] = MappingLabel(mi); row["ids"] = IdsLabel(mi); }
+                if (byKey.TryGetValue((string)row["h_key"], out mi)) { row["map"] = MappingLabel(mi); row["ids"] = IdsLabel(mi); }
             }
             UpdateRunHint();
         }
@@ -703,18 +703,18 @@ namespace IxtaTix
         private void OnRun(object s, RoutedEventArgs e)
         {
             SaveCfg();
-            var q = QualityOpts();
+            var qopt = QualityOpts();
             // Какие модели кому идут
             var pairs = new List<Tuple<ModelInfo, List<string>>>();
             var qmodels = new List<ModelInfo>();
             foreach (var mi in models)
             {
-                var f = cfg.IdsPaths.Where(p => { HashSet<string> st; return assign.TryGetValue(p, out st) && st.Contains(mi.Title); }).ToList();
-                if (f.Count > 0) pairs.Add(Tuple.Create(mi, f));
+                var sel = cfg.IdsPaths.Where(p => { HashSet<string> st; return assign.TryGetValue(p, out st) && st.Contains(mi.Title); }).ToList();
+                if (sel.Count > 0) pairs.Add(Tuple.Create(mi, sel));
                 bool qon;
                 // Quality checks run only when at least one check is enabled in QOpts and the
                 // model's row is ticked.
-                if (q.Any && qFlags.TryGetValue(mi.Key, out qon) && qon) qmodels.Add(mi);
+                if (qopt.Any && qFlags.TryGetValue(mi.Key, out qon) && qon) qmodels.Add(mi);
             }
             if (pairs.Count == 0 && qmodels.Count == 0)
             {
@@ -730,7 +730,7 @@ namespace IxtaTix
             }
 
             Busy(true);
-            var sc = CurScope();
+            var scope = CurScope();
             // A cancelled or failed run puts the last finished run's results back, as the grid shows them.
             var lastRes = res; var lastNames = modelByName;
             try
@@ -767,17 +767,17 @@ namespace IxtaTix
                     var classes = new HashSet<string>(); bool any = false, mat = false, cls = false, guid = false;
                     foreach (var pth in pairs[k].Item2)
                     {
-                        var nd = idsFiles[pth].GetNeeds();
+                        var need = idsFiles[pth].GetNeeds();
                         // A null Classes means the IDS applies to any class. Once any file needs
                         // every class, Classes in the options becomes null, which removes the
                         // class filter for the whole model.
-                        if (nd.Classes == null) any = true; else classes.UnionWith(nd.Classes);
-                        mat |= nd.Material; cls |= nd.Classification; guid |= nd.Guid;
+                        if (need.Classes == null) any = true; else classes.UnionWith(need.Classes);
+                        mat |= need.Material; cls |= need.Classification; guid |= need.Guid;
                     }
                     var map = MappingFor(mi);
                     var o = new ExtractOptions { Mapping = map, Classes = any ? null : classes, WithMaterials = mat,
                                                  WithClassification = cls, WithGuid = guid,
-                                                 CategoryMap = Catmap(mi.Doc).Item1, Scope = sc.Item1 };
+                                                 CategoryMap = Catmap(mi.Doc).Item1, Scope = scope.Item1 };
                     // k is copied into kk so the progress lambda reads a fixed index instead of
                     // the loop variable.
                     int kk = k;
@@ -796,14 +796,14 @@ namespace IxtaTix
                 res = checks.Count > 0 ? Ids.Run(checks, (msg, fr) => Status(msg, 0.6 + 0.4 * fr), () => cancel) : null;
                 if (qmodels.Count > 0)
                 {
-                    var part = new List<Tuple<string, QData>>();
+                    var qdata = new List<Tuple<string, QData>>();
                     foreach (var mi in qmodels)
                     {
                         Status("Проверки модели: " + mi.Title);
                         if (cancel) throw new CancelledByUser();
-                        part.Add(Tuple.Create(UniqFor(mi), Quality.Collect(mi.Doc, q, Catmap(mi.Doc).Item1)));
+                        qdata.Add(Tuple.Create(UniqFor(mi), Quality.Collect(mi.Doc, qopt, Catmap(mi.Doc).Item1)));
                     }
-                    res = QualityRules.Merge(res, QualityRules.Run(part, q));
+                    res = QualityRules.Merge(res, QualityRules.Run(qdata, qopt));
                 }
             }
             catch (Exception ex) when (ex is CancelledByUser || ex is CancelledException) { res = lastRes; modelByName = lastNames; Status("Отменено"); return; }
@@ -820,7 +820,7 @@ namespace IxtaTix
                 Models = modelByName.Keys.OrderBy(x => x, StringComparer.Ordinal).ToList(),
                 Ids = res.Results.Select(r => r.Ids).Distinct().OrderBy(x => x, StringComparer.Ordinal).ToList(),
                 Mapping = string.Join("; ", pairs.Select(x => x.Item1.MappingPath).Where(x => !string.IsNullOrEmpty(x)).Distinct().OrderBy(x => x, StringComparer.Ordinal)),
-                Scope = sc.Item2, Catmap = Catmap(HostDoc).Item2,
+                Scope = scope.Item2, Catmap = Catmap(HostDoc).Item2,
                 Findings = findings.Select(f => Tuple.Create(f.Sev, f.Text)).ToList(),
             };
             ShowResults();
@@ -1168,7 +1168,7 @@ namespace IxtaTix
             int? n;
             // Each path is checked once. A failed check is cached as null, so it is not retried
             // until the file is added or loaded again.
-            if (!mapErrCache.TryGetValue(path, out n)) { try { n = 0 + MapCheck.CheckFile(path).Count("error"); } catch (Exception) { n = null; } mapErrCache[path] = n; }
+            if (!mapErrCache.TryGetValue(path, out n)) { try { n = MapCheck.CheckFile(path).Count("error"); } catch (Exception) { n = null; } mapErrCache[path] = n; }
             return n;
         }
 
@@ -1176,13 +1176,13 @@ namespace IxtaTix
         {
             var doc = HostDoc;
             var cfgSel = CurExport();
-            var hostM = models.FirstOrDefault(m => m.Kind == "host");
+            var hostModel = models.FirstOrDefault(m => m.Kind == "host");
             bool needsSpaces = false;
-            if (hostM != null) foreach (var p in cfg.IdsPaths)
+            if (hostModel != null) foreach (var p in cfg.IdsPaths)
             {
                 HashSet<string> st;
                 IdsFile f;
-                if (assign.TryGetValue(p, out st) && st.Contains(hostM.Title) && idsFiles.TryGetValue(p, out f))
+                if (assign.TryGetValue(p, out st) && st.Contains(hostModel.Title) && idsFiles.TryGetValue(p, out f))
                 {
                     var classes = f.GetNeeds().Classes;
                     // Spaces count as needed when a host IDS requires every class (Classes is
@@ -1193,7 +1193,7 @@ namespace IxtaTix
             var ctx = new FindingContext
             {
                 Configs = exportCfgs.Count, MappingErrors = MappingErrors,
-                PluginMapping = hostM?.MappingPath ?? "",
+                PluginMapping = hostModel?.MappingPath ?? "",
                 ViewName = cfgSel != null && cfgSel.ViewId != null ? ExportCfgRvt.ElementName(doc, cfgSel.ViewId.Value) : "",
                 PhaseName = cfgSel != null && cfgSel.PhaseId != null ? ExportCfgRvt.ElementName(doc, cfgSel.PhaseId.Value) : "",
                 HasRooms = ExportCfgRvt.HasRooms(doc),
@@ -1252,9 +1252,8 @@ namespace IxtaTix
             foreach (var r in res.Results)
                 foreach (var it in r.Items)
                 {
-                    var guid = "";
                     lines.Add(string.Join(";", new[] { r.Ids, OneLine(r.Name), it.Model, it.Category, it.Ifc, it.Name, it.Level,
-                                                      it.Id, string.IsNullOrEmpty(it.Uid) ? guid : it.Uid,
+                                                      it.Id, string.IsNullOrEmpty(it.Uid) ? "" : it.Uid,
                                                       string.Join(" • ", it.Errs) }.Select(q)));
                 }
             // Rows come only from result items. With none, no file dialog is shown.
@@ -1305,16 +1304,16 @@ namespace IxtaTix
             // Checked handlers can fire while InitializeComponent is still creating later
             // elements, which are still null at that point.
             if (paramCombo == null || rbNew == null) return;
-            bool mk = rbNew.IsChecked.GetValueOrDefault();
-            paramNewBox.IsEnabled = mk;
-            paramCombo.IsEnabled = !mk;
+            bool isNew = rbNew.IsChecked.GetValueOrDefault();
+            paramNewBox.IsEnabled = isNew;
+            paramCombo.IsEnabled = !isNew;
             // Очистка старых значений — только для нового параметра.
             if (chkClear != null)
             {
                 // Clearing is allowed only for a new parameter. The user's choice is kept in
                 // clearPref while an existing parameter is selected, and restored when switching
                 // back.
-                if (mk) { chkClear.IsEnabled = true; chkClear.IsChecked = clearPref; }
+                if (isNew) { chkClear.IsEnabled = true; chkClear.IsChecked = clearPref; }
                 else { if (chkClear.IsEnabled) clearPref = chkClear.IsChecked.GetValueOrDefault(); chkClear.IsChecked = false; chkClear.IsEnabled = false; }
             }
         }
@@ -1367,22 +1366,22 @@ namespace IxtaTix
         private void OnWrite(object s, RoutedEventArgs e)
         {
             if (res == null) { Msg("Сначала выполните проверку."); return; }
-            bool mk = rbNew.IsChecked.GetValueOrDefault();
-            var paramName = ((mk ? paramNewBox.Text : paramCombo.Text) ?? "").Trim();
+            bool isNew = rbNew.IsChecked.GetValueOrDefault();
+            var paramName = ((isNew ? paramNewBox.Text : paramCombo.Text) ?? "").Trim();
             if (paramName.Length == 0) { Msg("Укажите имя параметра."); return; }
             var ok = chkOk.IsChecked.GetValueOrDefault() ? (okBox.Text ?? "").Trim() : "";
-            var cleanup = mk && chkClear.IsChecked.GetValueOrDefault();
+            var cleanup = isNew && chkClear.IsChecked.GetValueOrDefault();
             var withIds = chkIdsName.IsChecked.GetValueOrDefault();
             var sched = chkSchedCat.IsChecked.GetValueOrDefault();
             var schedAll = chkSchedAll.IsChecked.GetValueOrDefault();
-            cfg.ParamMode = mk ? "new" : "existing";
+            cfg.ParamMode = isNew ? "new" : "existing";
             if ((paramNewBox.Text ?? "").Trim().Length > 0) cfg.ParamNew = paramNewBox.Text.Trim();
             cfg.ParamExisting = (paramCombo.Text ?? "").Trim();
             cfg.OkText = (okBox.Text ?? "").Trim();
             cfg.WriteOk = chkOk.IsChecked.GetValueOrDefault();
             // In existing-parameter mode the checkbox is forced off, so the remembered preference
             // is saved instead.
-            cfg.ClearOld = mk ? cleanup : clearPref;
+            cfg.ClearOld = isNew ? cleanup : clearPref;
             cfg.WithIdsName = withIds;
             cfg.SchedByCat = sched;
             cfg.SchedAll = schedAll;
@@ -1397,13 +1396,13 @@ namespace IxtaTix
                 var cn = new List<string>();
                 foreach (var x in targets.Values)
                 {
-                    var checkedHere = res.Elements.Values.Where(r => r.Model == x.Item2).Select(r => { long v; return long.TryParse(r.Id, out v) ? v : -1; }).ToList();
+                    var errIds = res.Elements.Values.Where(r => r.Model == x.Item2).Select(r => { long v; return long.TryParse(r.Id, out v) ? v : -1; }).ToList();
                     var checkedSet = new HashSet<long>();
                     // The element ids checked in this model are collected. The count shown in the
                     // prompt is what will actually be cleared, and -1 means it could not be
                     // computed.
                     foreach (var k in res.CheckedKeys.Where(kv => ModelOf(kv.Key) == x.Item2)) { long v; if (long.TryParse(IdOf(k.Key), out v)) checkedSet.Add(v); }
-                    int n; try { n = Writer.CountClearable(x.Item1.Doc, paramName, checkedHere, checkedSet); } catch (Exception) { n = -1; }
+                    int n; try { n = Writer.CountClearable(x.Item1.Doc, paramName, errIds, checkedSet); } catch (Exception) { n = -1; }
                     cn.Add(x.Item1.Title + ": " + (n >= 0 ? n.ToString(Inv) : "не удалось посчитать"));
                 }
                 clearInfo = "\n\nБудет очищено значение параметра у элементов, которых нет в этой проверке (где оно заполнено): " + string.Join("; ", cn)
@@ -1416,13 +1415,13 @@ namespace IxtaTix
             Busy(true);
             try
             {
-                foreach (var tg in targets.Values)
+                foreach (var target in targets.Values)
                 {
-                    var mi = tg.Item1;
+                    var mi = target.Item1;
                     // Item2 is the run name from UniqFor, such as "Link (2)". Records are matched
                     // by this name, not by Title, so two links with the same title do not mix
                     // their results.
-                    var uniq = tg.Item2;   // в документе может быть несколько связей с одинаковым именем
+                    var uniq = target.Item2;   // в документе может быть несколько связей с одинаковым именем
                     var doc = mi.Doc;
                     // Read-only documents are skipped before any transaction starts.
                     if (doc.IsReadOnly) { log.Add(mi.Title + ": документ открыт только для чтения — пропущен"); continue; }
@@ -1436,17 +1435,17 @@ namespace IxtaTix
                         cats.Add(r.CatId);
                     }
                     // Пометка ОК — только у элементов, проверенных под тем же именем модели.
-                    var checkedHere = new HashSet<long>(); var okSet = new HashSet<string>();
+                    var checkedHere = new HashSet<long>(); var checkedCats = new HashSet<string>();
                     foreach (var k in res.CheckedKeys.Where(kv => ModelOf(kv.Key) == uniq))
                     {
                         long v; if (!long.TryParse(IdOf(k.Key), out v)) continue;
-                        checkedHere.Add(v); okSet.Add(k.Value);
+                        checkedHere.Add(v); checkedCats.Add(k.Value);
                     }
                     // Chooses the set passed to EnsureParam. It is the categories of checked
-                    // elements (okSet) when an OK mark or cleanup is on, because those also touch
+                    // elements (checkedCats) when an OK mark or cleanup is on, because those also touch
                     // error-free elements. Otherwise it is only the categories of elements that
                     // have errors.
-                    var forOk = ok.Length > 0 || cleanup ? okSet : cats;
+                    var paramCats = ok.Length > 0 || cleanup ? checkedCats : cats;
 
                     // Всё изменение документа — одной группой транзакций: если запись
                     // не удалась, RollBack откатывает и параметр, и записанные
@@ -1461,10 +1460,10 @@ namespace IxtaTix
                             using (var tr = new Transaction(doc, "IXTATIX: параметр «" + paramName + "»"))
                             {
                                 tr.Start();
-                                var params0 = new List<string>();
-                                def = Writer.EnsureParam(doc, paramName, forOk, mk, params0);
+                                var notes = new List<string>();
+                                def = Writer.EnsureParam(doc, paramName, paramCats, isNew, notes);
                                 MustCommit(tr, "параметр");
-                                done.AddRange(params0);
+                                done.AddRange(notes);
                             }
                             WriteStats st;
                             using (var tr = new Transaction(doc, "IXTATIX: значения"))

@@ -779,7 +779,7 @@ namespace IxtaTix {
           if (!assign.TryGetValue(path, out var st2)) assign[path] = st2 = new HashSet<string>();
           // A checkable item toggles IsChecked before Click is raised, so the new state can be
           // read here.
-          if (((MenuItem)it).IsChecked) st2.Add(m.Title); else st2.Remove(m.Title);
+          if (it.IsChecked) st2.Add(m.Title); else st2.Remove(m.Title);
           // LastIds becomes exactly the IDS set of the model just edited; RefreshModels offers it
           // to a host that has none.
           cfg.LastIds = cfg.IdsPaths.Where(x => assign.TryGetValue(x, out var l) && l.Contains(m.Title)).ToList();
@@ -1234,10 +1234,10 @@ namespace IxtaTix {
       if (res == null) { Msg("Сначала выполните проверку."); return null; }
       // Characters invalid in file names become underscores, e.g. "A:B" gives "A_B"; a
       // yyyy-MM-dd_HH-mm timestamp follows in the default name.
-      string a = new string((uiapp.ActiveUIDocument.Document.Title ?? "").Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c).ToArray());
+      string docName = new string((uiapp.ActiveUIDocument.Document.Title ?? "").Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c).ToArray());
       SaveFileDialog dlg = new SaveFileDialog {
         Title = title, Filter = ext.ToUpperInvariant() + " (*." + ext + ")|*." + ext,
-        FileName = "IDS_" + a + "_" + DateTime.Now.ToString("yyyy-MM-dd_HH-mm", Inv) + "." + ext };
+        FileName = "IDS_" + docName + "_" + DateTime.Now.ToString("yyyy-MM-dd_HH-mm", Inv) + "." + ext };
       // Unlike ShowOpen, the chosen folder is not remembered.
       if (!string.IsNullOrEmpty(cfg.LastDir) && Directory.Exists(cfg.LastDir))
         dlg.InitialDirectory = cfg.LastDir;
@@ -1394,11 +1394,11 @@ namespace IxtaTix {
     void UpdateFindings() {
       Document host = HostDoc;
       ExportConfig cfgE = CurExport();
-      ModelInfo m0 = models.FirstOrDefault(m => m.Kind == "host");
+      ModelInfo hostModel = models.FirstOrDefault(m => m.Kind == "host");
       bool needsSpaces = false;
       // The host needs spaces when any IDS assigned to it accepts all classes or lists IFCSPACE.
-      if (m0 != null) foreach (string p in cfg.IdsPaths)
-        if (assign.TryGetValue(p, out var st) && st.Contains(m0.Title) && idsFiles.TryGetValue(p, out var f)) {
+      if (hostModel != null) foreach (string p in cfg.IdsPaths)
+        if (assign.TryGetValue(p, out var st) && st.Contains(hostModel.Title) && idsFiles.TryGetValue(p, out var f)) {
           HashSet<string> cls = f.GetNeeds().Classes;
           if (cls == null || cls.Contains("IFCSPACE")) needsSpaces = true;
         }
@@ -1406,7 +1406,7 @@ namespace IxtaTix {
       // mapping path.
       FindingContext ctx = new FindingContext {
         Configs = exportCfgs.Count,
-        PluginMapping = m0 != null ? m0.MappingPath ?? "" : "",
+        PluginMapping = hostModel != null ? hostModel.MappingPath ?? "" : "",
         ViewName = cfgE != null && cfgE.ViewId.HasValue ? ExportCfgRvt.ElementName(host, cfgE.ViewId) : "",
         PhaseName = cfgE != null && cfgE.PhaseId.HasValue ? ExportCfgRvt.ElementName(host, cfgE.PhaseId) : "",
         HasRooms = ExportCfgRvt.HasRooms(host),
@@ -1461,11 +1461,10 @@ namespace IxtaTix {
       List<string> rows = new List<string>();
       foreach (Result r in res.Results)
         foreach (Item it in r.Items) {
-          string uid = "";
           // One semicolon-separated record per failing item per specification, every field quoted
           // by Q, errors joined with " • "; UniqueId is empty when the item has none.
           rows.Add(string.Join(";", new[]{ r.Ids, OneLine(r.Name), it.Model, it.Category, it.Ifc, it.Name,
-            it.Level, it.Id, string.IsNullOrEmpty(it.Uid) ? uid : it.Uid, string.Join(" • ", it.Errs) }.Select(Q)));
+            it.Level, it.Id, string.IsNullOrEmpty(it.Uid) ? "" : it.Uid, string.Join(" • ", it.Errs) }.Select(Q)));
         }
       // Rows are built before the dialog, so an empty result never asks for a file.
       if (rows.Count == 0) { Msg("Ошибок нет — сохранять нечего."); return; }
@@ -1587,8 +1586,8 @@ namespace IxtaTix {
       bool isNew = rbNew.IsChecked == true;
       string paramName = ((isNew ? paramNewBox.Text : paramCombo.Text) ?? "").Trim();
       if (paramName.Length == 0) { Msg("Укажите имя параметра."); return; }
-      // An empty flag means no OK text is written.
-      string flag = chkOk.IsChecked == true ? (okBox.Text ?? "").Trim() : "";
+      // An empty okText means no OK text is written.
+      string okText = chkOk.IsChecked == true ? (okBox.Text ?? "").Trim() : "";
       // Clearing is only possible with a new parameter.
       bool cleanup = isNew && chkClear.IsChecked == true;
       bool withIdsName = chkIdsName.IsChecked == true;
@@ -1619,17 +1618,17 @@ namespace IxtaTix {
         foreach (Tuple<ModelInfo, string> t in plan.Values) {
           // Ids of elements with errors, non-numeric ones as -1, and the ids of checked elements
           // go to Writer.CountClearable with the parameter name; a failure shows as not counted.
-          List<long> mids = res.Elements.Values.Where(r => r.Model == t.Item2)
+          List<long> errIds = res.Elements.Values.Where(r => r.Model == t.Item2)
             .Select(r => { long x; return long.TryParse(r.Id, out x) ? x : -1L; }).ToList();
           HashSet<long> keep = new HashSet<long>();
           foreach (var kv in res.CheckedKeys.Where(k => ModelOf(k.Key) == t.Item2)) {
             long x; if (long.TryParse(IdOf(kv.Key), out x)) keep.Add(x);
           }
-          int n; try { n = Writer.CountClearable(t.Item1.Doc, paramName, mids, keep); } catch { n = -1; }
+          int n; try { n = Writer.CountClearable(t.Item1.Doc, paramName, errIds, keep); } catch { n = -1; }
           cparts.Add(t.Item1.Title + ": " + (n >= 0 ? n.ToString(Inv) : "не удалось посчитать"));
         }
         if (cparts.Count > 0) cleanMsg = "\n\nБудет очищено значение параметра у элементов, которых нет в этой проверке (где оно заполнено): " + string.Join("; ", cparts)
-          + ".\nУ проверенных без ошибок значение " + (flag.Length > 0 ? "заменится на «" + flag + "»." : "тоже будет очищено.");
+          + ".\nУ проверенных без ошибок значение " + (okText.Length > 0 ? "заменится на «" + okText + "»." : "тоже будет очищено.");
       }
 
       if (!Ask("Записать результат в параметр «" + paramName + "»?\n\nМодели: "
@@ -1639,9 +1638,9 @@ namespace IxtaTix {
       List<string> logs = new List<string>();
       Busy(true);
       try {
-        foreach (var plot in plan.Values) {
-          ModelInfo mi = plot.Item1;
-          string uniq = plot.Item2;
+        foreach (var target in plan.Values) {
+          ModelInfo mi = target.Item1;
+          string uniq = target.Item2;
           Document doc = mi.Doc;
           // Read-only documents are skipped and logged; the other models are still written.
           if (doc.IsReadOnly) { logs.Add(mi.Title + ": документ открыт только для чтения — пропущен"); continue; }
@@ -1663,7 +1662,7 @@ namespace IxtaTix {
             long id; if (long.TryParse(IdOf(kv.Key), out id)) { checkedIds.Add(id); checkedCats.Add(kv.Value); }
           }
           // параметр нужен категориям элементов с ошибками, а при записи «ОК» или очистке — всем проверенным
-          HashSet<string> paramCats = flag.Length > 0 || cleanup ? checkedCats : catIds;
+          HashSet<string> paramCats = okText.Length > 0 || cleanup ? checkedCats : catIds;
           // The parameter, the values and the optional schedules are separate transactions;
           // Assimilate merges them into one undo step, and any failure rolls the whole group back.
           using (TransactionGroup tg = new TransactionGroup(doc, "IXTATIX: запись результатов")) {
@@ -1683,12 +1682,12 @@ namespace IxtaTix {
               using (Transaction t = new Transaction(doc, "IXTATIX: значения")) {
                 t.Start();
                 // Progress messages and fractions go straight to Status.
-                st = Writer.WriteValues(doc, def, elTexts, checkedIds, flag, cleanup,
+                st = Writer.WriteValues(doc, def, elTexts, checkedIds, okText, cleanup,
                   (m, f) => Status(m, f));
                 MustCommit(t, "значения");
               }
               string lg = mi.Title + ": ошибки записаны у " + st.Written + " эл.";
-              if (st.Ok > 0) lg += ", «" + flag + "» — у " + st.Ok;
+              if (st.Ok > 0) lg += ", «" + okText + "» — у " + st.Ok;
               if (st.Cleared > 0) lg += ", очищено старых значений: " + st.Cleared;
               if (st.NoParam > 0) lg += ", у " + st.NoParam + " эл. нет параметра (категория не допускает параметры проекта)";
               if (st.Failed > 0) lg += ", не удалось записать: " + st.Failed + " (занято другим пользователем, в группе или только чтение)";
@@ -1699,7 +1698,7 @@ namespace IxtaTix {
                 List<string> schedDone;
                 using (Transaction ts = new Transaction(doc, "IXTATIX: спецификации")) {
                   ts.Start();
-                  schedDone = Writer.MakeSchedules(doc, paramName, catIds, schedCat, schedAll, flag, prob);
+                  schedDone = Writer.MakeSchedules(doc, paramName, catIds, schedCat, schedAll, okText, prob);
                   MustCommit(ts, "спецификации");
                 }
                 if (schedDone.Count > 0) part.Add(mi.Title + ": спецификации (" + schedDone.Count + "): " + string.Join(", ", schedDone));
