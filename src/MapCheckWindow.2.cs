@@ -93,7 +93,7 @@ public partial class MapCheckWindow : Window {
             Height = Math.Min(Height, wa.Height - 40);
             MinWidth = Math.Min(MinWidth, Width);
         } catch (Exception) { }
-        try { logoImg.Source = (ImageSource) App.Png("logo.png"); } catch (Exception) { }
+        try { logoImg.Source = App.Png("logo.png"); } catch (Exception) { }
         foreach (DataGrid g in new[] { synGrid, dataGrid, itemsGrid, coverGrid })
             g.AutoGeneratingColumn += OnGenColumn;
         try { exportCfgs = ExportCfgRvt.ReadConfigs(uiapp.ActiveUIDocument.Document); } catch (Exception) { }
@@ -351,12 +351,12 @@ public partial class MapCheckWindow : Window {
     void OnFix(object s, RoutedEventArgs e) {
         string path = CurPath();
         if (path.Length == 0 || !File.Exists(path)) { Msg("Файл не выбран или не найден."); return; }
-        bool cyrl;
+        bool fromCp1251;
         string enc;
-        string fixedText = MapCheck.FixText(MapCheck.Decode(File.ReadAllBytes(path), out enc, out cyrl), out List<KeyValuePair<int, string>> log);
+        string fixedText = MapCheck.FixText(MapCheck.Decode(File.ReadAllBytes(path), out enc, out fromCp1251), out List<KeyValuePair<int, string>> log);
         // A Windows-1251 source counts as fixable even with an empty log, because saving
         // re-encodes it to UTF-8.
-        if (log.Count == 0 && !cyrl) {
+        if (log.Count == 0 && !fromCp1251) {
             Msg("Исправлять автоматически нечего.\n\nОставшиеся проблемы (пробелы вместо табуляции, неизвестные классы и типы, сломанные заголовки) нужно поправить вручную — см. таблицу.");
             return;
         }
@@ -373,7 +373,7 @@ public partial class MapCheckWindow : Window {
         // 5".
         List<string> info = log.Take(25).Select(c => "Строка " + c.Key + ": " + c.Value).ToList();
         if (log.Count > 25) info.Add("… и ещё " + (log.Count - 25));
-        if (cyrl) info.Insert(0, "Кодировка Windows-1251 → UTF-8");
+        if (fromCp1251) info.Insert(0, "Кодировка Windows-1251 → UTF-8");
         MapReport after = MapCheck.CheckText(fixedText);
         if (Ask("Сохранено: " + dlg.FileName + "\n\n" + string.Join("\n", info) + "\n\n" +
                 "Осталось ошибок: " + after.Count("error") + ", предупреждений: " + after.Count("warning") +
@@ -458,7 +458,7 @@ public partial class MapCheckWindow : Window {
             foreach (KeyValuePair<MElem, string> it in r.Items)
                 t.Add(it.Key.Id, it.Key.Category, it.Key.Name, it.Value, it.Key.Id);
             // The 5000 threshold is only checked here; the Items list is built elsewhere.
-            if (r.Items.Count >= 5000) Status("Показаны первые " + 5000 + " элементов");
+            if (r.Items.Count >= MapData.LimitItems) Status("Показаны первые " + MapData.LimitItems + " элементов");
         }
         Bind(itemsGrid, t);
     }
@@ -569,10 +569,10 @@ public partial class MapCheckWindow : Window {
     void OnIdsChanged(object s, SelectionChangedEventArgs e) {
         if (!readyIds) return;
         int i = idsCombo.SelectedIndex;
-        List<string> ch = i >= 0 && i < idsChoices.Count ? idsChoices[i] : null;
+        List<string> choice = i >= 0 && i < idsChoices.Count ? idsChoices[i] : null;
         // This writes the same encoding that FillIdsCombo reads back. The null choice (all) is
         // saved as an empty list, and the empty choice (none) as ["-"].
-        cfg.CoverIds = ch == null ? new List<string>() : (ch.Count == 0 ? new List<string> { "-" } : ch.ToList());
+        cfg.CoverIds = choice == null ? new List<string>() : (choice.Count == 0 ? new List<string> { "-" } : choice.ToList());
         cfg.Save();
         if (rep != null) RunCover();
     }

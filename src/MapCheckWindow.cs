@@ -440,9 +440,9 @@ public partial class MapCheckWindow : Window
     if (src.Length == 0 || !File.Exists(src)) { Msg("Файл не выбран или не найден."); return; }
     // When the decode flag is set, saving as UTF-8 is itself a change, so a copy is offered even
     // with no text changes.
-    string text = MapCheck.Decode(File.ReadAllBytes(src), out _, out bool hadCyr);
+    string text = MapCheck.Decode(File.ReadAllBytes(src), out _, out bool fromCp1251);
     string fixedText = MapCheck.FixText(text, out var changes);
-    if (changes.Count == 0 && !hadCyr)
+    if (changes.Count == 0 && !fromCp1251)
     { Msg("Исправлять автоматически нечего.\n\nОставшиеся проблемы (пробелы вместо табуляции, "
         + "неизвестные классы и типы, сломанные заголовки) нужно поправить вручную — см. таблицу."); return; }
 
@@ -460,7 +460,7 @@ public partial class MapCheckWindow : Window
     // Lists at most 25 changes, e.g. 30 changes give 25 lines plus "… и ещё 5".
     var details = changes.Take(25).Select(c => "Строка " + c.Key + ": " + c.Value).ToList();
     if (changes.Count > 25) details.Add("… и ещё " + (changes.Count - 25));
-    if (hadCyr) details.Insert(0, "Кодировка Windows-1251 → UTF-8");
+    if (fromCp1251) details.Insert(0, "Кодировка Windows-1251 → UTF-8");
     // The fixed text is re-checked in memory to count what is left before asking.
     var check = MapCheck.CheckText(fixedText);
     string ask = "Сохранено: " + dlg.FileName + "\n\n" + string.Join("\n", details)
@@ -566,7 +566,7 @@ public partial class MapCheckWindow : Window
       // Each item's value is the reason text; its id is also stored in hidden h_id for selection.
       foreach (var p in r.Items) t.Add(p.Key.Id, p.Key.Category, p.Key.Name, p.Value, p.Key.Id);
       // When the list holds 5000 or more items, the status says only the first 5000 are shown.
-      if (r.Items.Count >= 5000) Status("Показаны первые " + 5000 + " элементов");
+      if (r.Items.Count >= MapData.LimitItems) Status("Показаны первые " + MapData.LimitItems + " элементов");
     }
     Bind(itemsGrid, t);
   }
@@ -709,18 +709,18 @@ public partial class MapCheckWindow : Window
     int sel = idsCombo.SelectedIndex;
     if (sel < 0 || sel >= idsChoices.Count) return [];
     // A null entry is resolved at call time, so files added later are included under "all".
-    var sel2 = idsChoices[sel] ?? cfg.IdsPaths.Where(idsFiles.ContainsKey).ToList();
-    return sel2.Select(p => idsFiles[p]).ToList();
+    var paths = idsChoices[sel] ?? cfg.IdsPaths.Where(idsFiles.ContainsKey).ToList();
+    return paths.Select(p => idsFiles[p]).ToList();
   }
 
   void OnIdsChanged(object s, SelectionChangedEventArgs e)
   {
     if (!readyIds) return;
     int sel = idsCombo.SelectedIndex;
-    var c = sel >= 0 && sel < idsChoices.Count ? idsChoices[sel] : null;
+    var choice = sel >= 0 && sel < idsChoices.Count ? idsChoices[sel] : null;
     // Stored as the reverse of FillIdsCombo: all → empty list, skip → ["-"], single file → that
     // path.
-    cfg.CoverIds = c == null ? [] : c.Count == 0 ? ["-"] : [.. c];
+    cfg.CoverIds = choice == null ? [] : choice.Count == 0 ? ["-"] : [.. choice];
     cfg.Save();
     if (rep != null) RunCover();
   }

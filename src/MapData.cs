@@ -49,8 +49,8 @@ namespace IxtaTix
         static readonly Dictionary<string, string> kindTitle = new Dictionary<string, string> {
             ["length"] = "длина", ["area"] = "площадь", ["volume"] = "объём", ["angle"] = "угол" };
 
-        static readonly string[] tru = { "да", "yes", "true", "1", "t", "y", "истина", ".t." };
-        static readonly string[] fals = { "нет", "no", "false", "0", "f", "n", "ложь", ".f." };
+        static readonly string[] trueWords = { "да", "yes", "true", "1", "t", "y", "истина", ".t." };
+        static readonly string[] falseWords = { "нет", "no", "false", "0", "f", "n", "ложь", ".f." };
 
         // классы сведений о проекте и уровней — в «не в маппинге» не попадают
         static readonly string[] projectLevel = { "ifcproject", "ifcsite", "ifcbuilding", "ifcbuildingstorey" };
@@ -108,7 +108,7 @@ namespace IxtaTix
                 if (p.Storage == "string")
                 {
                     string txt = Txt(p.Value).Trim().ToLowerInvariant();
-                    if (!tru.Contains(txt) && !fals.Contains(txt))
+                    if (!trueWords.Contains(txt) && !falseWords.Contains(txt))
                         return "не «да/нет»: «" + Txt(p.Value) + "»";
                 }
                 return "";
@@ -234,11 +234,11 @@ namespace IxtaTix
                 msgs.Add("У элементов есть параметр " + MapCheck.Q(twin[0]) + " — отличие: " + DiffKind(name, twin[0]) + ". Исправьте имя в маппинге.");
                 return string.Join(" ", msgs);
             }
-            Dictionary<string, Tuple<List<string>, bool>> pp = src.ProjectParams ?? new Dictionary<string, Tuple<List<string>, bool>>();
+            Dictionary<string, Tuple<List<string>, bool>> projectParams = src.ProjectParams ?? new Dictionary<string, Tuple<List<string>, bool>>();
             Tuple<List<string>, bool> hit;
-            if (!pp.TryGetValue(name, out hit))
+            if (!projectParams.TryGetValue(name, out hit))
             {
-                foreach (string k in pp.Keys) if (MapCheck.NormName(k) == key)
+                foreach (string k in projectParams.Keys) if (MapCheck.NormName(k) == key)
                 { msgs.Add("В проекте есть параметр " + MapCheck.Q(k) + " — отличие: " + DiffKind(name, k) + "."); break; }
             }
             else
@@ -373,22 +373,22 @@ namespace IxtaTix
             // A scope that does not apply to this document is dropped, so all elements are
             // collected.
             if (scope != null && !scope.Applies(doc)) scope = null;   // область не относится к этой модели
-            var by = new Dictionary<string, List<MElem>>();
+            var byClass = new Dictionary<string, List<MElem>>();
             Action<MElem> add = delegate(MElem e) {
                 List<MElem> l;
                 string k = e.Cls.ToLowerInvariant();
-                if (!by.TryGetValue(k, out l)) by[k] = l = new List<MElem>();
+                if (!byClass.TryGetValue(k, out l)) byClass[k] = l = new List<MElem>();
                 l.Add(e); };
             // сведения о проекте и уровни
-            Autodesk.Revit.DB.ProjectInfo pi0 = doc.ProjectInformation;
-            if (pi0 != null)
+            Autodesk.Revit.DB.ProjectInfo projectInfo = doc.ProjectInformation;
+            if (projectInfo != null)
                 foreach (string c in new[] { "IfcProject", "IfcSite", "IfcBuilding" })
-                    add(new MElem { Id = Rvt.Id(pi0), Uid = pi0.UniqueId, Cls = c, Category = "Сведения о проекте",
-                                    Name = "Сведения о проекте", H = new Autodesk.Revit.DB.Element[] { pi0, null } });
+                    add(new MElem { Id = Rvt.Id(projectInfo), Uid = projectInfo.UniqueId, Cls = c, Category = "Сведения о проекте",
+                                    Name = "Сведения о проекте", InstAndType = new Autodesk.Revit.DB.Element[] { projectInfo, null } });
             foreach (Autodesk.Revit.DB.Level lv in new Autodesk.Revit.DB.FilteredElementCollector(doc).OfClass(typeof(Autodesk.Revit.DB.Level)))
                 if (Extract.IsStorey(lv))
                     add(new MElem { Id = Rvt.Id(lv), Uid = lv.UniqueId, Cls = "IfcBuildingStorey", Category = "Уровни",
-                                    Name = lv.Name, H = new Autodesk.Revit.DB.Element[] { lv, null } });
+                                    Name = lv.Name, InstAndType = new Autodesk.Revit.DB.Element[] { lv, null } });
             var cache = new Dictionary<long, object>();    // кэш классов по категориям
             var list = new List<Autodesk.Revit.DB.Element>(new Autodesk.Revit.DB.FilteredElementCollector(doc).WhereElementIsNotElementType());
             for (int i = 0; i < list.Count; i++)
@@ -420,15 +420,15 @@ namespace IxtaTix
                     Autodesk.Revit.DB.Element t = (tid != null && tid != Autodesk.Revit.DB.ElementId.InvalidElementId) ? doc.GetElement(tid) : null;
                     string nm = Extract.FamilyTypeName(e, t);
                     if (string.IsNullOrEmpty(nm)) nm = e.Name;
-                    // H holds the instance and its type, which may be null; parameter lookup picks
+                    // InstAndType holds the instance and its type, which may be null; parameter lookup picks
                     // one by scope.
                     add(new MElem { Id = Rvt.Id(e), Uid = e.UniqueId, Cls = cls, Category = e.Category.Name,
-                                    Name = nm, H = new Autodesk.Revit.DB.Element[] { e, t } });
+                                    Name = nm, InstAndType = new Autodesk.Revit.DB.Element[] { e, t } });
                 }
                 catch (CancelledByUser) { throw; }
                 catch (Exception) {}    // битый элемент — пропускаем, проверка остальных важнее
             }
-            return by;
+            return byClass;
         }
     }
 

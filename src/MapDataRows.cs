@@ -8,7 +8,7 @@ namespace IxtaTix
     {
         public long Id;
         public string Uid = "", Cls = "", Category = "", Name = "";
-        public Autodesk.Revit.DB.Element[] H = new Autodesk.Revit.DB.Element[2];   // { экземпляр, тип или null }
+        public Autodesk.Revit.DB.Element[] InstAndType = new Autodesk.Revit.DB.Element[2];   // { экземпляр, тип или null }
     }
 
     // Найденный параметр: значение (null — пусто), хранение и вид величины.
@@ -56,6 +56,6 @@ namespace IxtaTix
     public partial class RevitParamSource
     {
         // "I" — экземпляр, "T" — его тип (может быть null)
-        Autodesk.Revit.DB.Element El(MElem e, string which) { return which == "T" ? e.H[1] : e.H[0]; }
+        Autodesk.Revit.DB.Element El(MElem e, string which) { return which == "T" ? e.InstAndType[1] : e.InstAndType[0]; }
     }
 }

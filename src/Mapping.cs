@@ -71,18 +71,18 @@ namespace IxtaTix
                 var seen = new HashSet<string>(res.Select(x => x.Pset + "\x1" + x.Name));
                 // Work on a copy so the class's own list in ByClass is never extended with type
                 // properties.
-                var m2 = new List<Prop>(res);
+                var merged = new List<Prop>(res);
                 foreach (Prop x in typed)
                 {
                     // Own properties win; a type property is added only when no own property has
                     // the same set and name.
                     if (seen.Add(x.Pset + "\x1" + x.Name))
-                        m2.Add(new Prop { Pset = x.Pset, Name = x.Name, DType = x.DType,
+                        merged.Add(new Prop { Pset = x.Pset, Name = x.Name, DType = x.DType,
                             Param = x.Param, Scope = "T", IfcClass = x.IfcClass });
                 }
                 withType[cls] = new Merged { Own = own, Typed = typed,
-                    OwnN = own?.Count ?? 0, TypedN = typed.Count, Res = m2 };
-                return m2;
+                    OwnN = own?.Count ?? 0, TypedN = typed.Count, Res = merged };
+                return merged;
             }
         }
 
@@ -150,15 +150,15 @@ namespace IxtaTix
                 }
                 // Empty cells are dropped, so a missing middle column shifts the Revit parameter
                 // into the type position.
-                var t = raw.Split('\t').Select(x => x.Trim()).Where(c => c.Length > 0).ToList();
-                if (t.Count < 2)
+                var cells = raw.Split('\t').Select(x => x.Trim()).Where(c => c.Length > 0).ToList();
+                if (cells.Count < 2)
                 {
                     m.Warnings.Add("Строка " + no + ": ожидается «свойство, тип, параметр Revit»");
                     continue;
                 }
-                string prop = t[0], dtype = t[1].ToLowerInvariant();
+                string prop = cells[0], dtype = cells[1].ToLowerInvariant();
                 // With no third column the Revit parameter name defaults to the property name.
-                string param = t.Count > 2 ? t[2] : prop;
+                string param = cells.Count > 2 ? cells[2] : prop;
                 foreach (string cls in ifcClasses)
                 {
                     string key = pset + "\x1" + prop + "\x1" + cls.ToUpperInvariant();
