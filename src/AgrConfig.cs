@@ -27,10 +27,10 @@ namespace IxtaTix
             {
                 if (File.Exists(FilePath))
                 {
-                    Dictionary<string, object> p = MiniJson.Parse(File.ReadAllText(FilePath, Encoding.UTF8)) as Dictionary<string, object>;
+                    Dictionary<string, object> parsed = MiniJson.Parse(File.ReadAllText(FilePath, Encoding.UTF8)) as Dictionary<string, object>;
                     // Only a top-level object replaces D, and any other parsed value keeps the
                     // empty dictionary.
-                    if (p != null) c.D = p;
+                    if (parsed != null) c.D = parsed;
                 }
             }
             catch (Exception) { }

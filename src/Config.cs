@@ -69,8 +69,8 @@ namespace IxtaTix
                 if (d == null) return c;
                 foreach (FieldInfo f in Keys())
                 {
-                    object v, x;
-                    if (d.TryGetValue(f.Name, out v) && (x = Read(v, f.FieldType)) != null) f.SetValue(c, x);
+                    object v, typed;
+                    if (d.TryGetValue(f.Name, out v) && (typed = Read(v, f.FieldType)) != null) f.SetValue(c, typed);
                 }
             }
             catch (Exception) { }
@@ -83,14 +83,14 @@ namespace IxtaTix
             if (t == typeof(string)) return v as string;
             if (t == typeof(bool)) return v is bool ? v : null;
             if (t == typeof(List<string>)) return Strings(v);
-            var m = v as Dictionary<string, object>;
-            if (m == null) return null;
+            var map = v as Dictionary<string, object>;
+            if (map == null) return null;
             if (t == typeof(Dictionary<string, string>))
-                return m.Where(kv => kv.Value is string).ToDictionary(kv => kv.Key, kv => (string)kv.Value);
+                return map.Where(kv => kv.Value is string).ToDictionary(kv => kv.Key, kv => (string)kv.Value);
             if (t == typeof(Dictionary<string, bool>))
-                return m.Where(kv => kv.Value is bool).ToDictionary(kv => kv.Key, kv => (bool)kv.Value);
+                return map.Where(kv => kv.Value is bool).ToDictionary(kv => kv.Key, kv => (bool)kv.Value);
             if (t == typeof(Dictionary<string, List<string>>))
-                return m.Where(kv => kv.Value is List<object>).ToDictionary(kv => kv.Key, kv => Strings(kv.Value));
+                return map.Where(kv => kv.Value is List<object>).ToDictionary(kv => kv.Key, kv => Strings(kv.Value));
             return null;
         }
 

@@ -89,26 +89,26 @@ namespace IxtaTix
 
         static double Num(string s, ref int i)
         {
-            int st = i;
+            int start = i;
             if (i < s.Length && s[i] == '-') i++;
-            int ds = i;
+            int intStart = i;
             while (i < s.Length && s[i] >= '0' && s[i] <= '9') i++;
-            if (i == ds || (s[ds] == '0' && i - ds > 1)) throw Bad(st);
+            if (i == intStart || (s[intStart] == '0' && i - intStart > 1)) throw Bad(start);
             if (i < s.Length && s[i] == '.')
             {
-                i++; int fs = i;
+                i++; int fracStart = i;
                 while (i < s.Length && s[i] >= '0' && s[i] <= '9') i++;
-                if (i == fs) throw Bad(st);
+                if (i == fracStart) throw Bad(start);
             }
             if (i < s.Length && (s[i] == 'e' || s[i] == 'E'))
             {
                 i++;
                 if (i < s.Length && (s[i] == '+' || s[i] == '-')) i++;
-                int es = i;
+                int expStart = i;
                 while (i < s.Length && s[i] >= '0' && s[i] <= '9') i++;
-                if (i == es) throw Bad(st);
+                if (i == expStart) throw Bad(start);
             }
-            return double.Parse(s.Substring(st, i - st), NumberStyles.Float, Inv);
+            return double.Parse(s.Substring(start, i - start), NumberStyles.Float, Inv);
         }
 
         static string Str(string s, ref int i)
@@ -123,8 +123,8 @@ namespace IxtaTix
                 if (c < ' ') throw Bad(i - 1);
                 if (c != '\\') { sb.Append(c); continue; }
                 if (i >= s.Length) throw Bad(i);
-                char e = s[i++];
-                switch (e)
+                char esc = s[i++];
+                switch (esc)
                 {
                     case '"': sb.Append('"'); break;
                     case '\\': sb.Append('\\'); break;

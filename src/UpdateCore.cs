@@ -173,20 +173,20 @@ finally { if ($mutex) { if ($own) { try { $mutex.ReleaseMutex() } catch { } } $m
             if (d == null) throw new UpdateException(UpdateErrorKind.BadManifest, "Файл обновлений имеет неверный формат.");
 
             var m = new UpdateManifest();
-            object sv; double sd;
+            object schemaVal; double schemaNum;
             // JSON numbers parse as double, so the schema must be a whole number; 1.5 or a string
             // is rejected.
-            if (!(d.TryGetValue("schema", out sv) && sv is double && ((double)sv) == Math.Floor((double)sv)))
+            if (!(d.TryGetValue("schema", out schemaVal) && schemaVal is double && ((double)schemaVal) == Math.Floor((double)schemaVal)))
                 throw new UpdateException(UpdateErrorKind.BadManifest, "В файле обновлений нет номера схемы.");
-            sd = (double)sv;
-            m.Schema = (int)sd;
+            schemaNum = (double)schemaVal;
+            m.Schema = (int)schemaNum;
             // Any schema other than 1 stops parsing, so an older add-in never misreads a newer
             // manifest format.
             if (m.Schema != 1)
                 throw new UpdateException(UpdateErrorKind.BadManifest, "Файл обновлений новее этой версии надстройки (схема " + m.Schema + "). Скачайте свежую версию вручную.");
 
-            object po; Dictionary<string, object> plugins;
-            if (!d.TryGetValue("plugins", out po) || (plugins = po as Dictionary<string, object>) == null)
+            object pluginsVal; Dictionary<string, object> plugins;
+            if (!d.TryGetValue("plugins", out pluginsVal) || (plugins = pluginsVal as Dictionary<string, object>) == null)
                 throw new UpdateException(UpdateErrorKind.BadManifest, "В файле обновлений нет списка плагинов.");
 
             foreach (var kv in plugins) {
@@ -214,12 +214,12 @@ finally { if ($mutex) { if ($own) { try { $mutex.ReleaseMutex() } catch { } } $m
                 // hex digits.
                 if (!Regex.IsMatch(e.Sha256, "^[0-9a-f]{64}$"))
                     throw new UpdateException(UpdateErrorKind.BadManifest, "У плагина «" + kv.Key + "» нет корректной контрольной суммы SHA-256.");
-                object so;
+                object sizeVal;
                 // The size field is optional: absent or null leaves Size 0, which disables the
                 // exact-size checks during download; a number outside 0..300 MB or a non-number is
                 // an error.
-                if (o.TryGetValue("size", out so) && so is double) {
-                    double sz = (double)so;
+                if (o.TryGetValue("size", out sizeVal) && sizeVal is double) {
+                    double sz = (double)sizeVal;
                     if (sz >= 0 && sz <= MaxPackageBytes) e.Size = (long)sz;
                     else throw new UpdateException(UpdateErrorKind.BadManifest, "У плагина «" + kv.Key + "» неверный размер.");
                 }
@@ -324,13 +324,13 @@ finally { if ($mutex) { if ($own) { try { $mutex.ReleaseMutex() } catch { } } $m
         static string Shorten(string s) { return s == null || s.Length <= 120 ? s : s.Substring(0, 120) + "…"; }
 
         public static UpdateManifest FetchManifest(CancellationToken ct = default(CancellationToken)) {
-            bool lb;
-            string url = EffectiveManifestUrl(out lb);
+            bool allowLoopback;
+            string url = EffectiveManifestUrl(out allowLoopback);
             string text;
             try {
                 // The manifest gets the short 20 s timeout; package downloads use 30 s because the
                 // body is far larger.
-                using (var resp = OpenGet(url, lb, 20000, ct))
+                using (var resp = OpenGet(url, allowLoopback, 20000, ct))
                 using (Stream s = resp.GetResponseStream()) {
                     var ms = new MemoryStream();
                     var buf = new byte[8192]; int n;
@@ -349,18 +349,18 @@ finally { if ($mutex) { if ($own) { try { $mutex.ReleaseMutex() } catch { } } $m
                 }
             } catch (WebException we) { throw MapWeb(we); }
               catch (IOException) { throw new UpdateException(UpdateErrorKind.Network, "Соединение прервано при загрузке файла обновлений."); }
-            return ParseManifest(text, lb);
+            return ParseManifest(text, allowLoopback);
         }
 
         // Скачивает во временный файл, считает SHA-256 на лету, проверяет размер. В destFile — только проверенный результат.
         public static string Download(string url, string destFile, long expectedSize, Action<long, long> progress, CancellationToken ct) {
             // The loopback flag is read only to pass the same allowlist mode that the manifest
             // fetch uses.
-            bool lb; EffectiveManifestUrl(out lb);
+            bool allowLoopback; EffectiveManifestUrl(out allowLoopback);
             Directory.CreateDirectory(Path.GetDirectoryName(destFile));
             string tmp = destFile + ".part";
             try {
-                using (var resp = OpenGet(url, lb, 30000, ct)) {
+                using (var resp = OpenGet(url, allowLoopback, 30000, ct)) {
                     // With no Content-Length, progress falls back to the manifest size; when both
                     // are zero the callback receives total 0.
                     long total = resp.ContentLength > 0 ? resp.ContentLength : expectedSize;
@@ -510,10 +510,10 @@ finally { if ($mutex) { if ($own) { try { $mutex.ReleaseMutex() } catch { } } $m
                 string f = Path.Combine(AddinsDir(revitYear, appData), p.DirName, p.Dll);
                 if (File.Exists(f)) {
                     FileVersionInfo fv = FileVersionInfo.GetVersionInfo(f);
-                    VersionInfo vd;
+                    VersionInfo parsed;
                     // ProductVersion is preferred; if it is not a valid version string,
                     // FileVersion is tried as a System.Version and cut to three parts.
-                    if (VersionInfo.TryParse(!string.IsNullOrEmpty(fv.ProductVersion) ? fv.ProductVersion : fv.FileVersion, out vd)) info.OnDisk = vd.ToString();
+                    if (VersionInfo.TryParse(!string.IsNullOrEmpty(fv.ProductVersion) ? fv.ProductVersion : fv.FileVersion, out parsed)) info.OnDisk = parsed.ToString();
                     else { Version v; if (System.Version.TryParse(fv.FileVersion, out v)) info.OnDisk = ShortVer(v); }
                 }
             } catch (Exception) { }
@@ -567,10 +567,10 @@ finally { if ($mutex) { if ($own) { try { $mutex.ReleaseMutex() } catch { } } $m
             Directory.CreateDirectory(workDir);
 
             string zip = Path.Combine(workDir, pkgName + ".zip");
-            string got = Download(e.Url, zip, e.Size, progress, ct);
+            string digest = Download(e.Url, zip, e.Size, progress, ct);
             // Download returns the digest of the file it kept; a mismatch deletes the archive so
             // it cannot be installed later.
-            if (!string.Equals(got, e.Sha256, StringComparison.OrdinalIgnoreCase)) {
+            if (!string.Equals(digest, e.Sha256, StringComparison.OrdinalIgnoreCase)) {
                 try { File.Delete(zip); } catch (Exception) { }
                 throw new UpdateException(UpdateErrorKind.Hash, "Контрольная сумма SHA-256 не совпадает с манифестом — архив отвергнут (возможна подмена или повреждение).");
             }
@@ -617,11 +617,11 @@ finally { if ($mutex) { if ($own) { try { $mutex.ReleaseMutex() } catch { } } $m
             File.WriteAllText(script, UpdateCore.InstallerScript.Replace("\r\n", "\n").Replace("\n", "\r\n"), utf8bom);
 
             // jobs: что ставить, архив с ожидаемой SHA-256, рабочая папка и годы Revit
-            var jarr = new List<object>();
-            foreach (var pk in pkgs) jarr.Add(new Dictionary<string, object> {
+            var jobList = new List<object>();
+            foreach (var pk in pkgs) jobList.Add(new Dictionary<string, object> {
                 ["name"] = pk.Title, ["version"] = pk.Version, ["zip"] = pk.Zip, ["sha256"] = pk.Sha256,
                 ["work"] = pk.WorkDir ?? Path.GetDirectoryName(pk.Dir), ["years"] = pk.RevitYears.Select(y => (object)(long)y).ToList() });
-            File.WriteAllText(jobs, MiniJson.Write(jarr, 0), utf8bom);
+            File.WriteAllText(jobs, MiniJson.Write(jobList, 0), utf8bom);
 
             // PowerShell — из подписанного Windows (System32), а не из PATH: защита на случай поддельного powershell в %PATH%
             string psExe = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "WindowsPowerShell", "v1.0", "powershell.exe");
@@ -632,8 +632,8 @@ finally { if ($mutex) { if ($own) { try { $mutex.ReleaseMutex() } catch { } } $m
             // or quotes.
             if (!Regex.IsMatch(processName, @"^[A-Za-z0-9_.\-]+$")) throw new ArgumentException("processName");
             return new ProcessStartInfo(psExe,
-                "-NoProfile -NonInteractive -ExecutionPolicy Bypass -WindowStyle Hidden -File " + Q(script)
-                + " -Jobs " + Q(jobs) + " -Log " + Q(log) + " -ProcessName " + processName
+                "-NoProfile -NonInteractive -ExecutionPolicy Bypass -WindowStyle Hidden -File " + Quote(script)
+                + " -Jobs " + Quote(jobs) + " -Log " + Quote(log) + " -ProcessName " + processName
                 + " -MaxWaitMinutes " + maxWaitMinutes.ToString(CultureInfo.InvariantCulture)) {
                 UseShellExecute = false, CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden };
         }
@@ -641,7 +641,7 @@ finally { if ($mutex) { if ($own) { try { $mutex.ReleaseMutex() } catch { } } $m
         /// Quotes are stripped rather than escaped, so a path can never close the argument early;
         /// paths containing quotes would change.
         /// </summary>
-        static string Q(string s) { return "\"" + s.Replace("\"", "") + "\""; }
+        static string Quote(string s) { return "\"" + s.Replace("\"", "") + "\""; }
 
         // Запускает установку обновлений.
         public static Process StartInstaller(IList<PreparedPackage> pkgs, string updatesRoot) {

@@ -26,28 +26,28 @@ namespace IxtaTix
         public string Installed
         {
             get { return installed; }
-            set { installed = value; P("Installed"); }
+            set { installed = value; Notify("Installed"); }
         }
 
         private string available = "—";
         public string Available
         {
             get { return available; }
-            set { available = value; P("Available"); }
+            set { available = value; Notify("Available"); }
         }
 
         private string status = "Не проверено";
         public string Status
         {
             get { return status; }
-            set { status = value; P("Status"); }
+            set { status = value; Notify("Status"); }
         }
 
-        private System.Windows.Media.Brush brush = System.Windows.Media.Brushes.Gray;
+        private System.Windows.Media.Brush statusBrush = System.Windows.Media.Brushes.Gray;
         public System.Windows.Media.Brush StatusBrush
         {
-            get { return brush; }
-            set { brush = value; P("StatusBrush"); }
+            get { return statusBrush; }
+            set { statusBrush = value; Notify("StatusBrush"); }
         }
 
         private string notes = "";
@@ -56,7 +56,7 @@ namespace IxtaTix
             get { return notes; }
             // Null becomes "", so NotesVisibility never sees null. Notes and NotesVisibility are
             // raised together because the visibility is derived from the notes text.
-            set { notes = value ?? ""; P("Notes"); P("NotesVisibility"); }
+            set { notes = value ?? ""; Notify("Notes"); Notify("NotesVisibility"); }
         }
 
         public System.Windows.Visibility NotesVisibility
@@ -75,7 +75,7 @@ namespace IxtaTix
             get { return canInstall; }
             // Clearing CanInstall also clears the selection, so a row can never stay ticked while
             // its checkbox is disabled. Both notifications fire so the bound checkbox redraws.
-            set { canInstall = value; if (!value) selected = false; P("CanInstall"); P("Selected"); }
+            set { canInstall = value; if (!value) selected = false; Notify("CanInstall"); Notify("Selected"); }
         }
 
         private bool selected;
@@ -84,11 +84,11 @@ namespace IxtaTix
             get { return selected; }
             // A row can only be selected while CanInstall is true. Callers must therefore set
             // CanInstall before Selected, or the selection is silently dropped.
-            set { selected = value && canInstall; P("Selected"); }
+            set { selected = value && canInstall; Notify("Selected"); }
         }
 
         public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
-        private void P(string n)
+        private void Notify(string n)
         {
             if (PropertyChanged != null) PropertyChanged(this, new System.ComponentModel.PropertyChangedEventArgs(n));
         }
@@ -195,8 +195,8 @@ namespace IxtaTix
         {
             foreach (UpdateRow r in rows)
             {
-                var i = Detect(r.Plugin);
-                r.Installed = i.Best ?? "не установлена";
+                var info = Detect(r.Plugin);
+                r.Installed = info.Best ?? "не установлена";
             }
         }
 
@@ -290,8 +290,8 @@ namespace IxtaTix
             int updates = 0;
             foreach (UpdateRow r in rows)
             {
-                var ii = Detect(r.Plugin);
-                r.Installed = ii.Best ?? "не установлена";
+                var info = Detect(r.Plugin);
+                r.Installed = info.Best ?? "не установлена";
                 // Every row is reset before the lookup, so an entry or status from an earlier
                 // check never survives into this one.
                 r.Entry = null;
@@ -314,7 +314,7 @@ namespace IxtaTix
                 VersionInfo inst = null;
                 // An installed version string that cannot be parsed is treated as not installed,
                 // so the published version is offered.
-                bool hasInst = ii.Best != null && VersionInfo.TryParse(ii.Best, out inst);
+                bool hasInst = info.Best != null && VersionInfo.TryParse(info.Best, out inst);
                 if (!hasInst)
                 {
                     r.Status = "Не установлена. Можно скачать и установить версию " + e.Version + ".";
@@ -333,9 +333,9 @@ namespace IxtaTix
                     VersionInfo onDisk;
                     // When the newer file is already on disk but the host still has the old one
                     // loaded, a restart is asked for instead of a second download.
-                    if (ii.PendingRestart && VersionInfo.TryParse(ii.OnDisk, out onDisk) && onDisk.CompareTo(e.Parsed) >= 0)
+                    if (info.PendingRestart && VersionInfo.TryParse(info.OnDisk, out onDisk) && onDisk.CompareTo(e.Parsed) >= 0)
                     {
-                        r.Status = "Версия " + ii.OnDisk + " уже установлена — перезапустите Revit.";
+                        r.Status = "Версия " + info.OnDisk + " уже установлена — перезапустите Revit.";
                         r.StatusBrush = Good;
                     }
                     else
@@ -347,7 +347,7 @@ namespace IxtaTix
                         updates++;
                     }
                 }
-                else if (ii.PendingRestart)
+                else if (info.PendingRestart)
                 {
                     r.Status = "Обновление уже установлено — перезапустите Revit.";
                     r.StatusBrush = Good;
@@ -421,7 +421,7 @@ namespace IxtaTix
             cts = src;
             var ct = src.Token;
 
-            var ok = new System.Collections.Generic.List<PreparedPackage>();
+            var prepared = new System.Collections.Generic.List<PreparedPackage>();
             var errors = new System.Collections.Generic.List<string>();
             try
             {
@@ -457,7 +457,7 @@ namespace IxtaTix
                         PreparedPackage pkg = await System.Threading.Tasks.Task.Run(
                             () => UpdateCore.Prepare(r.Entry, plugin, revitYear, UpdatesRoot, prog, ct, null))
                             .ConfigureAwait(true);
-                        ok.Add(pkg);
+                        prepared.Add(pkg);
                         r.Status = "Загружено и проверено (SHA-256 совпала). Ожидает закрытия Revit.";
                         r.StatusBrush = Good;
                     }
@@ -471,24 +471,24 @@ namespace IxtaTix
                     }
                     catch (Exception ex)
                     {
-                        string m = UpdateCore.Describe(ex);
-                        r.Status = "Ошибка: " + m;
+                        string msg = UpdateCore.Describe(ex);
+                        r.Status = "Ошибка: " + msg;
                         r.StatusBrush = Bad;
                         // Other failures are recorded, and the loop moves on to the remaining
                         // packages.
-                        errors.Add(r.Title + ": " + m);
+                        errors.Add(r.Title + ": " + msg);
                     }
                 }
 
                 // The installer runs with whatever packages succeeded, even if some failed. Those
                 // failures are listed in the message.
-                if (ok.Count > 0)
+                if (prepared.Count > 0)
                 {
                     try
                     {
                         // Dispose the returned handle right after Start():
                         // the process keeps running on its own.
-                        using (Launcher(ok, UpdatesRoot))
+                        using (Launcher(prepared, UpdatesRoot))
                         {
                         }
                         // scheduled is set only after the launcher returns without throwing. If it

@@ -45,7 +45,7 @@ namespace IxtaTix
         private string available = "—";
         private string status = "Не проверено";
         private string notes = "";
-        private Brush brush = Brushes.Gray;
+        private Brush statusBrush = Brushes.Gray;
 
         /// <summary>
         /// Raises no change notice, so it is fixed for the row's lifetime.
@@ -55,25 +55,25 @@ namespace IxtaTix
         public string Installed
         {
             get { return installed; }
-            set { installed = value; P("Installed"); }
+            set { installed = value; Notify("Installed"); }
         }
 
         public string Available
         {
             get { return available; }
-            set { available = value; P("Available"); }
+            set { available = value; Notify("Available"); }
         }
 
         public string Status
         {
             get { return status; }
-            set { status = value; P("Status"); }
+            set { status = value; Notify("Status"); }
         }
 
         public Brush StatusBrush
         {
-            get { return brush; }
-            set { brush = value; P("StatusBrush"); }
+            get { return statusBrush; }
+            set { statusBrush = value; Notify("StatusBrush"); }
         }
 
         public string Notes
@@ -81,7 +81,7 @@ namespace IxtaTix
             get { return notes; }
             // Null becomes an empty string. NotesVisibility is derived from notes and has no
             // setter, so it is raised here as well.
-            set { notes = value ?? ""; P("Notes"); P("NotesVisibility"); }
+            set { notes = value ?? ""; Notify("Notes"); Notify("NotesVisibility"); }
         }
 
         public Visibility NotesVisibility
@@ -97,7 +97,7 @@ namespace IxtaTix
             // Turning this off also clears selected and raises Selected, so the checkbox unticks.
             // Turning it on leaves selected false until it is set explicitly, which is why
             // ApplyManifest sets CanInstall first and Selected second.
-            set { canInstall = value; if (!value) { selected = false; } P("CanInstall"); P("Selected"); }
+            set { canInstall = value; if (!value) { selected = false; } Notify("CanInstall"); Notify("Selected"); }
         }
 
         public bool Selected
@@ -105,7 +105,7 @@ namespace IxtaTix
             get { return selected; }
             // A tick on a row that cannot install stores false but still raises Selected, so the
             // TwoWay checkbox snaps back to unticked.
-            set { selected = value && canInstall; P("Selected"); }
+            set { selected = value && canInstall; Notify("Selected"); }
         }
 
         public event PropertyChangedEventHandler PropertyChanged;
@@ -113,7 +113,7 @@ namespace IxtaTix
         /// Property names passed here must match the binding paths in the item template, or the UI
         /// will not refresh.
         /// </summary>
-        private void P(string n) { if (PropertyChanged != null) PropertyChanged(this, new PropertyChangedEventArgs(n)); }
+        private void Notify(string n) { if (PropertyChanged != null) PropertyChanged(this, new PropertyChangedEventArgs(n)); }
     }
 
     public partial class UpdateWindow : Window
@@ -456,7 +456,7 @@ namespace IxtaTix
             Say("", null);
             CancellationTokenSource src = cts = new CancellationTokenSource();
             CancellationToken ct = src.Token;
-            List<PreparedPackage> ok = new List<PreparedPackage>();
+            List<PreparedPackage> prepared = new List<PreparedPackage>();
             List<string> errors = new List<string>();
             try
             {
@@ -488,7 +488,7 @@ namespace IxtaTix
                         {
                             return UpdateCore.Prepare(r.Entry, r.Plugin, revitYear, UpdatesRoot, prog, ct);
                         });
-                        ok.Add(pkg);
+                        prepared.Add(pkg);
                         r.Status = "Загружено и проверено (SHA-256 совпала). Ожидает закрытия Revit.";
                         r.StatusBrush = Good;
                     }
@@ -511,13 +511,13 @@ namespace IxtaTix
                     }
                 }
 
-                if (ok.Count > 0)
+                if (prepared.Count > 0)
                 {
                     try
                     {
                         // Launcher is called once with every prepared package. The returned
                         // Process object is disposed at once, which does not end the process.
-                        using (Launcher(ok, UpdatesRoot)) { }
+                        using (Launcher(prepared, UpdatesRoot)) { }
                         scheduled = true;
                         // Every attempted row becomes uninstallable, failed ones included, because
                         // the window is now scheduled.

@@ -9,7 +9,7 @@ namespace IxtaTix
     /// <summary>Читаемая причина сбоя записи.</summary>
     public class WriteError : Exception
     {
-        public WriteError(string m) : base(m) { }
+        public WriteError(string message) : base(message) { }
     }
 
     /// <summary>Счётчики записи для итоговой сводки.</summary>
