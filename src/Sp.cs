@@ -157,15 +157,15 @@ namespace IxtaTix
                 if (e != null) return new SpHit { Model = mi, El = e, Link = LinkOf(mi) };
             }
             // уровень: «Этаж '<имя>'» — ни IfcGuid, ни Id для Revit-уровней в отчёте нет
-            Match lm = Regex.Match(issueText ?? "", @"Этаж '([^']+)'");
+            Match levelMatch = Regex.Match(issueText ?? "", @"Этаж '([^']+)'");
             // Levels are matched by exact name in the same model order, and only after no element
             // was found by GUID or Id.
-            if (lm.Success)
+            if (levelMatch.Success)
             {
                 foreach (ModelInfo mi in order)
                 {
                     Level lv = new FilteredElementCollector(mi.Doc).OfClass(typeof(Level)).Cast<Level>()
-                        .FirstOrDefault(l => l.Name == lm.Groups[1].Value);
+                        .FirstOrDefault(l => l.Name == levelMatch.Groups[1].Value);
                     if (lv != null) return new SpHit { Model = mi, El = lv, Link = LinkOf(mi) };
                 }
             }
@@ -273,24 +273,24 @@ namespace IxtaTix
             // The view is named per user, so each user reuses one view instead of creating a new
             // one on every call.
             string name = "PELRANO — замечание (" + Environment.UserName + ")";
-            View3D v3;
+            View3D view3d;
             using (Transaction t = new Transaction(doc, "PELRANO: 3D-вид замечания"))
             {
                 t.Start();
-                v3 = new FilteredElementCollector(doc).OfClass(typeof(View3D)).Cast<View3D>()
+                view3d = new FilteredElementCollector(doc).OfClass(typeof(View3D)).Cast<View3D>()
                     .FirstOrDefault(x => !x.IsTemplate && x.Name == name);
-                if (v3 == null)
+                if (view3d == null)
                 {
                     ViewFamilyType vft = new FilteredElementCollector(doc).OfClass(typeof(ViewFamilyType)).Cast<ViewFamilyType>()
                         .First(x => x.ViewFamily == ViewFamily.ThreeDimensional);
-                    v3 = View3D.CreateIsometric(doc, vft.Id);
+                    view3d = View3D.CreateIsometric(doc, vft.Id);
                     // If renaming fails (for example a name clash), the view keeps its default
                     // name. On the next call it will not be found, and another view will be
                     // created.
-                    try { v3.Name = name; } catch (Exception) { }
+                    try { view3d.Name = name; } catch (Exception) { }
                 }
-                v3.IsSectionBoxActive = true;
-                v3.SetSectionBox(new BoundingBoxXYZ
+                view3d.IsSectionBoxActive = true;
+                view3d.SetSectionBox(new BoundingBoxXYZ
                 {
                     Min = bb.Min - new XYZ(m, m, m),
                     Max = bb.Max + new XYZ(m, m, m)
@@ -299,12 +299,12 @@ namespace IxtaTix
             }
             // The active view cannot be changed inside an open transaction, so the switch happens
             // after Commit.
-            uiapp.ActiveUIDocument.ActiveView = v3;
+            uiapp.ActiveUIDocument.ActiveView = view3d;
             List<ElementId> ids = hits.Where(h => h.Host).Select(h => h.El.Id).ToList();
             if (ids.Count > 0) uiapp.ActiveUIDocument.Selection.SetElementIds(ids);
-            UIView uv = uiapp.ActiveUIDocument.GetOpenUIViews().FirstOrDefault(x => x.ViewId == v3.Id);
+            UIView uv = uiapp.ActiveUIDocument.GetOpenUIViews().FirstOrDefault(x => x.ViewId == view3d.Id);
             if (uv != null) uv.ZoomToFit();
-            return "3D-вид «" + v3.Name + "»: подрезка вокруг " + hits.Count + " эл.";
+            return "3D-вид «" + view3d.Name + "»: подрезка вокруг " + hits.Count + " эл.";
         }
 
         /// <summary>Подсвечивание элементов активного вида override'ом (проекция+разрез цветом);

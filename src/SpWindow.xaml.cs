@@ -29,14 +29,14 @@ namespace IxtaTix
         /// "(Площадь квартир) (атр: 120.5 / геом: 119.8 / xml: 118)" yields 120.5, 119.8 and 118.
         /// </summary>
         static readonly Regex AreaRe = new Regex(@"\(([^()]*(?:\([^()]*\)[^()]*)*)\)\s*\(атр:\s*([\d.]+)(?:\s*/\s*геом:\s*([\d.]+))?\s*/\s*xml:\s*([\d.]+)");
-        static readonly Brush Light = Fz(0xEF, 0xE2, 0xCC);
-        static readonly Brush Muted = Fz(0xA8, 0x9A, 0x82);
-        static readonly Brush OkC = Fz(0x8F, 0xD6, 0x8F);
-        static readonly Brush Bad = Fz(0xFF, 0x8F, 0x7A);
-        static readonly Brush Warn = Fz(0xF3, 0xC5, 0x53);
-        static readonly Brush BadBg = Fz(0x5A, 0x22, 0x19);
-        static readonly Brush OkBg = Fz(0x1F, 0x3D, 0x22);
-        static readonly Brush LineB = Fz(0x3D, 0x33, 0x25);
+        static readonly Brush Light = FrozenBrush(0xEF, 0xE2, 0xCC);
+        static readonly Brush Muted = FrozenBrush(0xA8, 0x9A, 0x82);
+        static readonly Brush OkC = FrozenBrush(0x8F, 0xD6, 0x8F);
+        static readonly Brush Bad = FrozenBrush(0xFF, 0x8F, 0x7A);
+        static readonly Brush Warn = FrozenBrush(0xF3, 0xC5, 0x53);
+        static readonly Brush BadBg = FrozenBrush(0x5A, 0x22, 0x19);
+        static readonly Brush OkBg = FrozenBrush(0x1F, 0x3D, 0x22);
+        static readonly Brush LineB = FrozenBrush(0x3D, 0x33, 0x25);
 
         readonly AgrApi api;
         readonly SpRevit rv;
@@ -452,7 +452,7 @@ namespace IxtaTix
 
         // ---------------- карточка ошибки ----------------
 
-        static Brush Fz(byte r, byte g, byte b)
+        static Brush FrozenBrush(byte r, byte g, byte b)
         {
             var x = new SolidColorBrush(System.Windows.Media.Color.FromRgb(r, g, b));
             // Frozen brushes are immutable and can be shared by every document.
@@ -542,7 +542,7 @@ namespace IxtaTix
                 var rows = g.Reqs.Select(q => new Inline[]
                 {
                     R(q.Prop, Light, true), R(AgrWindow.ParamFor(rv.Map, g.IfcClass, q.Prop), Muted),
-                    (Inline)(cs == null ? R("…", Muted) :
+                    (cs == null ? R("…", Muted) :
                         cs.Count(y => y.Results.Any(r => ReferenceEquals(r.Req, q) && r.Status != "ok")) == 0
                             ? R(" ✓ ", OkC, true, 12, OkBg)
                             : R(" " + cs.Count(y => y.Results.Any(r => ReferenceEquals(r.Req, q) && r.Status != "ok")) + " ", Bad, true, 12, BadBg)),
@@ -681,7 +681,7 @@ namespace IxtaTix
                 if (spaces.Count == 0) { Status("В модели нет помещений и зон, вошедших в этот показатель"); return; }
                 api.Run(app =>
                 {
-                    var hits = new List<SpHit>();
+                    var spaceHits = new List<SpHit>();
                     foreach (var sp in spaces)
                     {
                         Tuple<ModelInfo, ElementId> p;
@@ -690,9 +690,9 @@ namespace IxtaTix
                         var el = p.Item1.Doc.GetElement(p.Item2);
                         // For an element from a linked model, the link instance is passed along so
                         // the view can locate it in host coordinates.
-                        if (el != null) hits.Add(new SpHit { Model = p.Item1, El = el, Link = p.Item1.Kind == "link" ? p.Item1.LinkInstance : null });
+                        if (el != null) spaceHits.Add(new SpHit { Model = p.Item1, El = el, Link = p.Item1.Kind == "link" ? p.Item1.LinkInstance : null });
                     }
-                    act(app, hits);
+                    act(app, spaceHits);
                 });
             }
             else if (cat == "Параметры")    // все найденные элементы с нарушениями

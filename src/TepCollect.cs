@@ -47,11 +47,11 @@ namespace IxtaTix
             Extract.IgnoreNoExport = includeNoExport;
             try
             {
-                for (int mi = 0; mi < models.Count; mi++)
+                for (int i = 0; i < models.Count; i++)
                 {
-                    var mi0 = models[mi];
-                    var els = Extract.ExtractModel(mi0, opt,
-                        (msg, f) => progress?.Invoke(msg, (mi + f) / models.Count), null);
+                    var mi = models[i];
+                    var els = Extract.ExtractModel(mi, opt,
+                        (msg, f) => progress?.Invoke(msg, (i + f) / models.Count), null);
                     string fno = "";
                     // When a model has several IfcBuilding elements the last one's RUS_FNO wins;
                     // with none, its spaces get an empty Fno.
@@ -73,16 +73,16 @@ namespace IxtaTix
                         }
                         if (ifc == "IFCCIVILELEMENT")
                         {
-                            inp.Civil.Add(new TepCivil { Model = mi0.Title, Id = e.Id,
+                            inp.Civil.Add(new TepCivil { Model = mi.Title, Id = e.Id,
                                 Name = AgrWindow.TextOf(d, "RUS_Name"), Area = AgrWindow.NumOf(d, "RUS_Area") });
                             continue;
                         }
                         if (ifc != "IFCSPACE") continue;
                         var s = new TepSpace {
-                            Model = mi0.Title,
+                            Model = mi.Title,
                             Id = e.Id,
                             Uid = e.Uid,
-                            Host = mi0.Kind == "host",
+                            Host = mi.Kind == "host",
                             Number = e.Name,
                             RoomName = e.Attrs.TryGetValue("LongName", out string ln) ? ln : "",
                             RusName = AgrWindow.TextOf(d, "RUS_Name"),
@@ -106,7 +106,7 @@ namespace IxtaTix
                         if (s.Area <= 0 && areaRevit)
                             try
                             {
-                                var sp = mi0.Doc.GetElement(eid) as SpatialElement;
+                                var sp = mi.Doc.GetElement(eid) as SpatialElement;
                                 if (sp != null && sp.Area > 0)
                                 {
                                     // Revit returns internal units; the value is converted to SI
@@ -120,7 +120,7 @@ namespace IxtaTix
                         inp.Spaces.Add(s);
                         // Keyed by the space object itself, so each model element stays reachable
                         // later for recalculating areas from Revit.
-                        inp.Elements[s] = Tuple.Create(mi0, eid);
+                        inp.Elements[s] = Tuple.Create(mi, eid);
                     }
                 }
             }

@@ -104,16 +104,16 @@ namespace IxtaTix
             foreach (var s in spaces)
             {
                 s.Rows.Clear();
-                bool res = Residential(s.Fno);
+                bool residential = Residential(s.Fno);
                 if (Is(s.RusName, "СПП в ГНС"))
                 {
                     s.Rows.Add("3. СПП в ГНС");
-                    s.Rows.Add(!res ? "3.2 СПП нежилых зданий" : s.ResRoom == true ? "3.1.1 СПП жилых зданий: жилая часть" : "3.1.2 СПП жилых зданий: нежилая часть");
+                    s.Rows.Add(!residential ? "3.2 СПП нежилых зданий" : s.ResRoom == true ? "3.1.1 СПП жилых зданий: жилая часть" : "3.1.2 СПП жилых зданий: нежилая часть");
                 }
                 if (Is(s.RusName, "Общая площадь"))
                 {
                     s.Rows.Add(s.Basement == true ? "4.2 подземная"
-                        : !res ? "4.1 наземная (6. нежилые здания)"
+                        : !residential ? "4.1 наземная (6. нежилые здания)"
                         : s.ResRoom == true ? "4.1 наземная" : "4.1 наземная (5. нежилая часть жилых зданий)");
                 }
                 if (s.IsApt) s.Rows.Add(s.IsSummer ? "7. квартира: летнее помещение" : "8. квартира без летних помещений");
@@ -143,8 +143,8 @@ namespace IxtaTix
                 var inside = spaces.Where(x => TepCollect.InIndicator(x, ind.Key)).ToList();
                 r.Counts[ind.Key] = inside.Count;
                 r.Values[ind.Key] = ind.IsCount ? r.Apartments.Count(a => a.Num.Length > 0) : Math.Round(inside.Sum(x => x.Area), 4);
-                double fr = inside.Where(x => x.AreaFromRevit).Sum(x => x.Area);
-                if (fr > 0 && !ind.IsCount) r.FromRevit[ind.Key] = Math.Round(fr, 4);
+                double fromRevit = inside.Where(x => x.AreaFromRevit).Sum(x => x.Area);
+                if (fromRevit > 0 && !ind.IsCount) r.FromRevit[ind.Key] = Math.Round(fromRevit, 4);
             }
 
             // участок и благоустройство
