@@ -74,9 +74,9 @@ namespace IxtaTix {
             try {
                 // The window is clamped to the work area minus a 40 px margin. MinWidth is lowered
                 // too, otherwise it would force the window back over the screen edge.
-                Rect wa = SystemParameters.WorkArea;
-                Width = Math.Min(Width, wa.Width - 40);
-                Height = Math.Min(Height, wa.Height - 40);
+                Rect workArea = SystemParameters.WorkArea;
+                Width = Math.Min(Width, workArea.Width - 40);
+                Height = Math.Min(Height, workArea.Height - 40);
                 MinWidth = Math.Min(MinWidth, Width);
             } catch (Exception) {
             }
@@ -280,22 +280,22 @@ namespace IxtaTix {
                 } else if (editable) {
                     // редактируемые — двойной щелчок по ячейке, подпись заголовка — акцентным цветом
                     e.Column.HeaderStyle = EditHeader();
-                    DataGridTextColumn tc0 = e.Column as DataGridTextColumn;
-                    if (tc0 != null) {
+                    DataGridTextColumn editCol = e.Column as DataGridTextColumn;
+                    if (editCol != null) {
                         Style st = new Style(typeof(TextBlock));
                         st.Setters.Add(new Setter(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center));
                         st.Setters.Add(new Setter(FrameworkElement.MarginProperty, new Thickness(2, 3, 2, 3)));
-                        tc0.ElementStyle = st;
+                        editCol.ElementStyle = st;
                     }
                 }
             }
             DataGridTextColumn tc = e.Column as DataGridTextColumn;
             if (tc != null && !editable) {
                 // нередактируемые текстовые ячейки: по центру по вертикали, с отступом
-                Style dead = new Style(typeof(TextBlock));
-                dead.Setters.Add(new Setter(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center));
-                dead.Setters.Add(new Setter(FrameworkElement.MarginProperty, new Thickness(2, 3, 2, 3)));
-                tc.ElementStyle = dead;
+                Style readOnlyStyle = new Style(typeof(TextBlock));
+                readOnlyStyle.Setters.Add(new Setter(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center));
+                readOnlyStyle.Setters.Add(new Setter(FrameworkElement.MarginProperty, new Thickness(2, 3, 2, 3)));
+                tc.ElementStyle = readOnlyStyle;
             }
             object w;
             if (t.Widths.TryGetValue(name, out w)) {

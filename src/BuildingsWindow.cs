@@ -163,7 +163,7 @@ namespace IxtaTix
 
         /// <summary>
         /// Packs two cell indices into one key. Negative j is cast to uint so its sign bits do not
-        /// spill into i. Example: i = 1, j = -1 gives 0x1_FFFFFFFF, and line 187 splits it back
+        /// spill into i. Example: i = 1, j = -1 gives 0x1_FFFFFFFF, and SplitByGeometry splits it back
         /// into 1 and -1.
         /// </summary>
         static long Key(int i, int j) { return ((long)i << 32) ^ (uint)j; }
@@ -187,16 +187,16 @@ namespace IxtaTix
             long Find(long i) { while (parent[i] != i) { parent[i] = parent[parent[i]]; i = parent[i]; } return i; }
             Action<long, long> Union = (a, b) => { a = Find(a); b = Find(b); if (a != b) parent[a] = b; };
 
-            var norm = new List<Item>();          // обычные элементы
-            var nadst = new List<Item>();         // слишком крупные: к корпусу по попаданию
+            var regular = new List<Item>();       // обычные элементы
+            var oversized = new List<Item>();     // слишком крупные: к корпусу по попаданию
             foreach (Item it in items)
             {
                 int i0, j0, i1, j1; CellRange(it, out i0, out j0, out i1, out j1);
                 // A box spanning more than 50 cells (over 300 m at 6 m per cell) in X or Y is kept
                 // out of the grid. Otherwise a large element such as a site slab would merge every
                 // building it lies over into one.
-                if ((i1 - i0) > 50 || (j1 - j0) > 50) { nadst.Add(it); continue; }
-                norm.Add(it);
+                if ((i1 - i0) > 50 || (j1 - j0) > 50) { oversized.Add(it); continue; }
+                regular.Add(it);
                 long k0 = Key(i0, j0);
                 for (int i = i0; i <= i1; i++)
                     for (int j = j0; j <= j1; j++)
@@ -220,33 +220,33 @@ namespace IxtaTix
             }
 
             var byItem = new Dictionary<Item, long>();
-            foreach (Item it in norm)
+            foreach (Item it in regular)
             {
                 int i0, j0, i1, j1; CellRange(it, out i0, out j0, out i1, out j1);
                 // любая клетка из его диапазона — все они в одном корпусе
                 byItem[it] = Find(Key(i0, j0));
             }
-            foreach (Item it in nadst)
+            foreach (Item it in oversized)
             {
                 int i0, j0, i1, j1; CellRange(it, out i0, out j0, out i1, out j1);
-                var oks = new HashSet<long>();
+                var roots = new HashSet<long>();
                 // The search stops at two distinct roots, since by then the element already counts
                 // as spanning several buildings. Only the empty-versus-one-versus-many result
                 // matters here.
-                for (int i = i0; i <= i1 && oks.Count < 2; i++)
-                    for (int j = j0; j <= j1 && oks.Count < 2; j++)
-                        if (parent.ContainsKey(Key(i, j))) oks.Add(Find(Key(i, j)));
-                if (oks.Count == 1) byItem[it] = oks.First();
-                else { it.Bld = oks.Count == 0 ? "(вне корпусов)" : "(на несколько корпусов)"; multi++; }
+                for (int i = i0; i <= i1 && roots.Count < 2; i++)
+                    for (int j = j0; j <= j1 && roots.Count < 2; j++)
+                        if (parent.ContainsKey(Key(i, j))) roots.Add(Find(Key(i, j)));
+                if (roots.Count == 1) byItem[it] = roots.First();
+                else { it.Bld = roots.Count == 0 ? "(вне корпусов)" : "(на несколько корпусов)"; multi++; }
             }
 
             // нумерация корпусов: полосами по X шириной 30 м, внутри полосы — по Y
-            var levels = byItem.GroupBy(kv => kv.Value)
+            var clusters = byItem.GroupBy(kv => kv.Value)
                 .Select(g => new { Key = g.Key, X = g.Average(kv => (kv.Key.Box.Min.X + kv.Key.Box.Max.X) / 2),
                     Y = g.Average(kv => (kv.Key.Box.Min.Y + kv.Key.Box.Max.Y) / 2) })
                 .OrderBy(g => Math.Round(g.X / (30000.0 / 304.8))).ThenBy(g => g.Y).ToList();
             var nums = new Dictionary<long, string>();
-            for (int i = 0; i < levels.Count; i++) nums[levels[i].Key] = (i + 1).ToString(Inv);
+            for (int i = 0; i < clusters.Count; i++) nums[clusters[i].Key] = (i + 1).ToString(Inv);
             foreach (KeyValuePair<Item, long> kv in byItem) kv.Key.Bld = nums[kv.Value];
         }
 
@@ -261,7 +261,7 @@ namespace IxtaTix
                 // reads as having no section.
                 if (!doc.IsWorkshared) { foreach (var it in items) it.SecSrc = "(модель без рабочих наборов)"; return; }
                 WorksetTable wt = doc.GetWorksetTable();
-                var nm = new Dictionary<int, string>();
+                var worksetNames = new Dictionary<int, string>();
                 foreach (var it in items)
                 {
                     try
@@ -270,7 +270,7 @@ namespace IxtaTix
                         string name;
                         // Workset names are cached by id, so each workset is looked up once per
                         // run.
-                        if (!nm.TryGetValue(w.IntegerValue, out name)) nm[w.IntegerValue] = name = wt.GetWorkset(w).Name;
+                        if (!worksetNames.TryGetValue(w.IntegerValue, out name)) worksetNames[w.IntegerValue] = name = wt.GetWorkset(w).Name;
                         it.SecSrc = name;
                     }
                     catch { it.SecSrc = "(нет рабочего набора)"; }
@@ -299,11 +299,11 @@ namespace IxtaTix
                 {
                     BoundingBoxXYZ bb = v.get_BoundingBox(null);
                     if (bb == null) continue;
-                    XYZ s = bb.Max - bb.Min;
+                    XYZ size = bb.Max - bb.Min;
                     // The volume is floored at Z = 0.001 so flat boxes still get a nonzero size
                     // for sorting. Smaller boxes are tried first, so a nested scope or mass wins
                     // over the one around it.
-                    tops.Add(Tuple.Create(v.Name, bb, Math.Abs(s.X * s.Y * Math.Max(s.Z, 0.001))));
+                    tops.Add(Tuple.Create(v.Name, bb, Math.Abs(size.X * size.Y * Math.Max(size.Z, 0.001))));
                 }
                 tops.Sort((a, b) => a.Item3.CompareTo(b.Item3));
                 bool massMode = topCat == BuiltInCategory.OST_Mass;
@@ -388,16 +388,16 @@ namespace IxtaTix
                 // section parameter is only checked when sections are on.
                 int filled = g.Items.Count(it => Str(it.El, Target(it.Cls, false)).Length > 0 || (secOn && Str(it.El, Target(it.Cls, true)).Length > 0));
                 int nop = g.Items.Count(it => Find(it.El, Target(it.Cls, false)) == null || (secOn && Find(it.El, Target(it.Cls, true)) == null));
-                bool nob = g.BldKey.StartsWith("(", StringComparison.Ordinal);   // "(на несколько корпусов)", "(вне корпусов)"
+                bool noBld = g.BldKey.StartsWith("(", StringComparison.Ordinal);   // "(на несколько корпусов)", "(вне корпусов)"
                 // предупреждение: корпус не определен, нет параметра или по габаритам найден слишком мелкий корпус
-                string st = nob || nop > 0 || (g.Items.Count < 3 && bGeom.IsChecked == true) ? "warning" : "";
+                string st = noBld || nop > 0 || (g.Items.Count < 3 && bGeom.IsChecked == true) ? "warning" : "";
                 // The column h_i keeps the index into groups, so rows still map back after the
                 // user sorts the grid.
-                table.Add(nob ? "" : g.BldKey, secOn ? SecValue(g.SecSrc) : "", secOn ? g.SecSrc : "—",
+                table.Add(noBld ? "" : g.BldKey, secOn ? SecValue(g.SecSrc) : "", secOn ? g.SecSrc : "—",
                     g.Items.Count, filled, nop,
                     string.Join(", ", g.Items.GroupBy(it => it.El.Category.Name).OrderByDescending(x => x.Count()).Take(6)
                         .Select(x => x.Key + " " + x.Count())),
-                    nob ? g.BldKey + " — не пишется" : "", i, st);
+                    noBld ? g.BldKey + " — не пишется" : "", i, st);
             }
             Bind(grid, table);
             btnWrite.IsEnabled = groups.Count > 0;
@@ -408,16 +408,16 @@ namespace IxtaTix
             if (table == null) return;
             // Commits a pending cell edit so the edited obj/sub values are the ones read below.
             grid.CommitEdit(DataGridEditingUnit.Row, true);
-            bool overw = chkOverwrite.IsChecked == true;
+            bool overwrite = chkOverwrite.IsChecked == true;
             bool secOn = sNone.IsChecked != true;
             AgrConfig c = acfg;
-            c.Set("bld_overwrite", overw); c.Set("bld_num", chkNum.IsChecked == true);
+            c.Set("bld_overwrite", overwrite); c.Set("bld_num", chkNum.IsChecked == true);
             RememberMapping(mapCombo);
             c.Set("bld_own", rbOwn.IsChecked == true);
             c.Set("bld_own_obj", ownObj.Text.Trim()); c.Set("bld_own_sub", ownSub.Text.Trim());
             c.Save();
             string head = "Записать корпус" + (secOn ? " и секцию" : "") + " в " + groups.Sum(g => g.Items.Count) + " элементов?";
-            head += overw ? "\n\nЗаполненные значения будут перезаписаны." : "\n\nУже заполненные значения не меняются.";
+            head += overwrite ? "\n\nЗаполненные значения будут перезаписаны." : "\n\nУже заполненные значения не меняются.";
             if (!Ask(head)) return;
             int written = 0, kept = 0, failed = 0;
             var reasons = new Dictionary<string, int>();
@@ -430,10 +430,10 @@ namespace IxtaTix
                     Group g = groups[(int)row["h_i"]];
                     string obj = Convert.ToString(row["obj"], Inv).Trim();
                     string sub = secOn ? Convert.ToString(row["sub"], Inv).Trim() : "";
-                    int w = 0, keptRow = 0, failRow = 0;
+                    int writtenRow = 0, keptRow = 0, failRow = 0;
                     foreach (Item it in g.Items)
                     {
-                        bool writtenRow = false, keptCell = false, failCell = false;
+                        bool writtenCell = false, keptCell = false, failCell = false;
                         foreach (var tg in new[] { Tuple.Create("RUS_Object", obj), Tuple.Create("RUS_Object_Sub", sub) })
                         {
                             // An empty edited value means "leave this parameter alone".
@@ -442,19 +442,19 @@ namespace IxtaTix
                             string cur = Str(it.El, tName);
                             // A value that already matches counts as written, even with overwrite
                             // off.
-                            if (cur == tg.Item2) { writtenRow = true; continue; }
-                            if (cur.Length > 0 && !overw) { keptCell = true; continue; }
+                            if (cur == tg.Item2) { writtenCell = true; continue; }
+                            if (cur.Length > 0 && !overwrite) { keptCell = true; continue; }
                             string why = SetStr(it.El, tName, tg.Item2);
-                            if (why == null) { writtenRow = true; continue; }
+                            if (why == null) { writtenCell = true; continue; }
                             failCell = true;
-                            reasons[why] = (reasons.TryGetValue(why, out int cc) ? cc : 0) + 1;
+                            reasons[why] = (reasons.TryGetValue(why, out int count) ? count : 0) + 1;
                         }
                         // Each element is counted once. A failure takes precedence over a kept
                         // value, and a kept value counts only if nothing was written.
-                        if (failCell) failRow++; else if (keptCell && !writtenRow) keptRow++; else if (writtenRow) w++;
+                        if (failCell) failRow++; else if (keptCell && !writtenCell) keptRow++; else if (writtenCell) writtenRow++;
                     }
-                    written += w; kept += keptRow; failed += failRow;
-                    row["state"] = "записано " + w + (keptRow > 0 ? ", оставлено " + keptRow : "") + (failRow > 0 ? ", ошибок " + failRow : "");
+                    written += writtenRow; kept += keptRow; failed += failRow;
+                    row["state"] = "записано " + writtenRow + (keptRow > 0 ? ", оставлено " + keptRow : "") + (failRow > 0 ? ", ошибок " + failRow : "");
                     row["h_st"] = failRow > 0 ? "error" : keptRow > 0 ? "warning" : "ok";
                 }
                 // All rows go in one transaction. Per-parameter failures are collected instead of

@@ -171,12 +171,12 @@ namespace IxtaTix
 
             foreach (Row r in all.Where(Wants))
             {
-                string nn = NewName(r);
+                string suggested = NewName(r);
 
                 table.Add(
                     preSel ? (object)selected.Contains(Rvt.Id(r.View)) : false,
-                    r.View.Name, r.Type, r.Level, r.LevelIfc, nn, "",
-                    Rvt.Id(r.View), "", nn);
+                    r.View.Name, r.Type, r.Level, r.LevelIfc, suggested, "",
+                    Rvt.Id(r.View), "", suggested);
             }
 
             Bind(grid, table);
@@ -212,17 +212,17 @@ namespace IxtaTix
 
         void UpdateRows()
         {
-            int chg = 0, same = 0;
+            int changed = 0, same = 0;
             foreach (DataRow k in table.Dt.Rows)
             {
-                bool ok = Convert.ToString(k["newname"], Inv) == Convert.ToString(k["view"], Inv);
+                bool unchanged = Convert.ToString(k["newname"], Inv) == Convert.ToString(k["view"], Inv);
                 // Rows that already have a result keep its highlight; only rows with no result are
                 // re-marked by whether the name matches.
                 if (Convert.ToString(k["state"], Inv).Length == 0)
-                    k["h_st"] = ok ? "muted" : "";
-                if (ok) same++; else chg++;
+                    k["h_st"] = unchanged ? "muted" : "";
+                if (unchanged) same++; else changed++;
             }
-            summary.Text = "Планов: " + table.Dt.Rows.Count + " · имя изменится: " + chg + " · уже совпадает: " + same;
+            summary.Text = "Планов: " + table.Dt.Rows.Count + " · имя изменится: " + changed + " · уже совпадает: " + same;
         }
 
         void SetAll(Func<DataRow, bool> f)
@@ -273,7 +273,7 @@ namespace IxtaTix
                 return h;
             }
 
-            int done = 0, fail = 0, pass = 0;
+            int done = 0, fail = 0, skipped = 0;
 
             // All renames run in one transaction, which is committed even when some rows failed;
             // those rows have already been given back their old names.
@@ -299,7 +299,7 @@ namespace IxtaTix
                     {
                         k["state"] = "пустое имя — пропущено";
                         k["h_st"] = "warning";
-                        pass++;
+                        skipped++;
                         continue;
                     }
                     // This check is case-sensitive, so a change only in letter case still goes
@@ -308,7 +308,7 @@ namespace IxtaTix
                     {
                         k["state"] = "уже так называется";
                         k["h_st"] = "muted";
-                        pass++;
+                        skipped++;
                         continue;
                     }
                     // The view's current name is removed from the taken set, so the view can take
@@ -329,18 +329,18 @@ namespace IxtaTix
                 foreach (var t in list)
                 {
                     HashSet<string> h = Taken(t.Item2.ViewType);
-                    string name = t.Item3, baseN = t.Item3;
+                    string name = t.Item3, baseName = t.Item3;
                     int i = 2;
                     // A name already used by another view of this type gets a numeric suffix. For
                     // example, if "Этаж 1" and "Этаж 1 (2)" are taken, the result is "Этаж 1 (3)".
-                    while (h.Contains(name)) { name = baseN + " (" + i + ")"; i++; }
+                    while (h.Contains(name)) { name = baseName + " (" + i + ")"; i++; }
 
                     try
                     {
                         t.Item2.Name = name;
                         h.Add(name);
-                        t.Item1["state"] = name == baseN ? "переименован" : "переименован: «" + name + "» (имя было занято)";
-                        t.Item1["h_st"] = name == baseN ? "ok" : "warning";
+                        t.Item1["state"] = name == baseName ? "переименован" : "переименован: «" + name + "» (имя было занято)";
+                        t.Item1["h_st"] = name == baseName ? "ok" : "warning";
                         t.Item1["view"] = name;
                         done++;
                     }
@@ -362,7 +362,7 @@ namespace IxtaTix
                 tx.Commit();
             }
 
-            Status("Переименовано: " + done + (pass > 0 ? " · пропущено: " + pass : "") + (fail > 0 ? " · ошибок: " + fail : ""));
+            Status("Переименовано: " + done + (skipped > 0 ? " · пропущено: " + skipped : "") + (fail > 0 ? " · ошибок: " + fail : ""));
             UpdateRows();
         }
 

@@ -107,32 +107,32 @@ namespace IxtaTix
             using (ZipArchive zip = ZipFile.OpenRead(path))
             {
                 XDocument wb = Part(zip, "xl/workbook.xml");
-                XElement sh = Kids(wb, "sheet").FirstOrDefault(s => string.Equals(((string)s.Attribute("name") ?? "").Trim(), sheet, StringComparison.OrdinalIgnoreCase));
+                XElement sh = ByLocalName(wb, "sheet").FirstOrDefault(s => string.Equals(((string)s.Attribute("name") ?? "").Trim(), sheet, StringComparison.OrdinalIgnoreCase));
                 if (sh == null) throw new InvalidDataException("В файле нет листа «" + sheet + "» классификатора МССК.");
                 string rid = sh.Attributes().Where(a => a.Name.LocalName == "id").Select(a => a.Value).FirstOrDefault();
-                XElement rel = Kids(Part(zip, "xl/_rels/workbook.xml.rels"), "Relationship").First(x => (string)x.Attribute("Id") == rid);
+                XElement rel = ByLocalName(Part(zip, "xl/_rels/workbook.xml.rels"), "Relationship").First(x => (string)x.Attribute("Id") == rid);
                 string target = (string)rel.Attribute("Target");
                 target = target.StartsWith("/") ? target.Substring(1) : "xl/" + target;
                 List<string> shared = new List<string>();
                 if (zip.GetEntry("xl/sharedStrings.xml") != null)
-                    foreach (XElement si in Kids(Part(zip, "xl/sharedStrings.xml"), "si"))
+                    foreach (XElement si in ByLocalName(Part(zip, "xl/sharedStrings.xml"), "si"))
                         shared.Add(string.Concat(si.Descendants().Where(t => t.Name.LocalName == "t").Select(t => t.Value)));
-                rows = Kids(Part(zip, target), "row").Select(row => Cells(row, shared)).ToList();
+                rows = ByLocalName(Part(zip, target), "row").Select(row => Cells(row, shared)).ToList();
             }
             int head = rows.FindIndex(r => r.Any(v => Low(v).Contains("код")) && r.Any(v => Low(v).Contains("наимен")));
             if (head < 0) throw new InvalidDataException("На листе «" + sheet + "» нет столбцов «Код» и «Наименование».");
-            List<string> h = rows[head];
-            int ci = h.FindIndex(v => Low(v).Contains("код") && !Low(v).Contains("ifc"));
-            int ni = h.FindIndex(v => Low(v).Contains("наимен"));
-            int ii = h.FindIndex(v => Low(v).Contains("ifc"));
+            List<string> header = rows[head];
+            int codeCol = header.FindIndex(v => Low(v).Contains("код") && !Low(v).Contains("ifc"));
+            int nameCol = header.FindIndex(v => Low(v).Contains("наимен"));
+            int ifcCol = header.FindIndex(v => Low(v).Contains("ifc"));
             List<MsskCode> res = new List<MsskCode>();
             for (int i = head + 1; i < rows.Count; i++)
             {
                 List<string> r = rows[i];
-                string code = Regex.Replace(At(r, ci), "\\s+", " ").Trim().ToUpperInvariant(), name = At(r, ni).Trim();
+                string code = Regex.Replace(At(r, codeCol), "\\s+", " ").Trim().ToUpperInvariant(), name = At(r, nameCol).Trim();
                 if (code.Length == 0 || name.Length == 0) continue;
                 if (!code.StartsWith(prefix, StringComparison.Ordinal)) code = prefix + " " + code;
-                res.Add(Make(code, name, ii < 0 ? "" : At(r, ii).Trim()));
+                res.Add(Make(code, name, ifcCol < 0 ? "" : At(r, ifcCol).Trim()));
             }
             return res;
         }
@@ -144,7 +144,7 @@ namespace IxtaTix
             using (Stream s = e.Open()) return XDocument.Load(s);
         }
 
-        static IEnumerable<XElement> Kids(XContainer x, string local) { return x.Descendants().Where(e => e.Name.LocalName == local); }
+        static IEnumerable<XElement> ByLocalName(XContainer x, string local) { return x.Descendants().Where(e => e.Name.LocalName == local); }
 
         // Значения ячеек строки по столбцам (A=0, B=1 …); пропущенные ячейки — пустые строки.
         static List<string> Cells(XElement row, List<string> shared)
@@ -152,13 +152,13 @@ namespace IxtaTix
             List<string> r = new List<string>();
             foreach (XElement c in row.Elements().Where(e => e.Name.LocalName == "c"))
             {
-                string re = (string)c.Attribute("r") ?? "";
+                string cellRef = (string)c.Attribute("r") ?? "";
                 int col = 0;
-                foreach (char ch in re.TakeWhile(char.IsLetter)) col = col * 26 + (char.ToUpperInvariant(ch) - 'A' + 1);
+                foreach (char ch in cellRef.TakeWhile(char.IsLetter)) col = col * 26 + (char.ToUpperInvariant(ch) - 'A' + 1);
                 col = col > 0 ? col - 1 : r.Count;
                 string t = (string)c.Attribute("t") ?? "", v;
                 XElement ve = c.Elements().FirstOrDefault(e => e.Name.LocalName == "v");
-                if (t == "inlineStr") v = string.Concat(Kids(c, "t").Select(e => e.Value));
+                if (t == "inlineStr") v = string.Concat(ByLocalName(c, "t").Select(e => e.Value));
                 else if (t == "s" && ve != null) v = shared[int.Parse(ve.Value)];
                 else v = ve != null ? ve.Value : "";
                 while (r.Count <= col) r.Add("");
@@ -215,7 +215,7 @@ namespace IxtaTix
         // Запись с другим классом IFC теряет 25 баллов.
         public static List<CodeMatch> MatchElement(string[] names, string ifcClass, List<MsskCode> cls, Dictionary<string, string> dict, int max)
         {
-            double[] w = { 1.0, 0.95, 0.85 };
+            double[] weights = { 1.0, 0.95, 0.85 };
             string key = Normalize(names[0].Length > 0 ? names[0] : names[1]);
             List<CodeMatch> res = new List<CodeMatch>();
             string code;
@@ -224,10 +224,10 @@ namespace IxtaTix
             foreach (MsskCode c in cls)
             {
                 int best = 0; string bestSrc = "";
-                for (int i = 0; i < names.Length && i < w.Length; i++)
+                for (int i = 0; i < names.Length && i < weights.Length; i++)
                 {
                     string src;
-                    int sc = (int)Math.Round(Like(Normalize(names[i]), c, out src) * w[i]);
+                    int sc = (int)Math.Round(Like(Normalize(names[i]), c, out src) * weights[i]);
                     if (sc > best) { best = sc; bestSrc = src; }
                 }
                 if (c.Ifc.Length > 0 && !string.Equals(c.Ifc, ifcClass, StringComparison.OrdinalIgnoreCase)) best -= 25;
@@ -261,10 +261,10 @@ namespace IxtaTix
         {
             foreach (System.Text.RegularExpressions.Match m in Regex.Matches(name ?? "", "\\d+(?:[\\s.]+\\d+)+"))
             {
-                List<string> g = Regex.Split(m.Value.Trim(), "[\\s.]+").ToList();
-                for (; g.Count >= 2; g.RemoveAt(g.Count - 1))
+                List<string> parts = Regex.Split(m.Value.Trim(), "[\\s.]+").ToList();
+                for (; parts.Count >= 2; parts.RemoveAt(parts.Count - 1))
                 {
-                    string num = " " + string.Join(" ", g);
+                    string num = " " + string.Join(" ", parts);
                     MsskCode c = cls.FirstOrDefault(x => x.Code.EndsWith(num, StringComparison.Ordinal) && x.Code.IndexOf(' ') == x.Code.Length - num.Length);
                     if (c != null) return c;
                 }

@@ -57,10 +57,10 @@ namespace IxtaTix
         {
             string path = CurMapPath(mapCombo);
             map = TryLoadMapping(path);
-            var cs = new[] { "IfcWall", "IfcSlab", "IfcDoor", "IfcWindow" };
+            var classes = new[] { "IfcWall", "IfcSlab", "IfcDoor", "IfcWindow" };
             // Four common classes show which parameter names the current mapping resolves to.
             // Distinct collapses them when all classes share one name.
-            paramInfo.Text = (path.Length > 0 && map == null ? "Маппинг не прочитан. " : "") + "Код → «" + string.Join("», «", cs.Select(PCode).Distinct()) + "», наименование → «" + string.Join("», «", cs.Select(PName).Distinct()) + "» (для каждого класса IFC — по маппингу)" + (map == null ? " · без маппинга: параметры с именами свойств" : "");
+            paramInfo.Text = (path.Length > 0 && map == null ? "Маппинг не прочитан. " : "") + "Код → «" + string.Join("», «", classes.Select(PCode).Distinct()) + "», наименование → «" + string.Join("», «", classes.Select(PName).Distinct()) + "» (для каждого класса IFC — по маппингу)" + (map == null ? " · без маппинга: параметры с именами свойств" : "");
         }
         private void UseBuiltin()
         {
@@ -110,7 +110,7 @@ namespace IxtaTix
             IEnumerable<Element> els;
             if (chkSel.IsChecked.GetValueOrDefault()) els = uiapp.ActiveUIDocument.Selection.GetElementIds().Select(id => doc.GetElement(id)).Where(x => x != null);
             else els = new FilteredElementCollector(doc).WhereElementIsNotElementType().ToElements();
-            var by = new Dictionary<string, Grp>();
+            var byKey = new Dictionary<string, Grp>();
             var cache = new Dictionary<long, object>();
             foreach (var el in els)
             {
@@ -119,12 +119,12 @@ namespace IxtaTix
                     // Element types, view-specific elements and elements without a category never
                     // form groups.
                     if (el.Category == null || el.ViewSpecific || el is ElementType) continue;
-                    string ifcClass, _t;
-                    if (!Extract.ResolveIfcClass(doc, el, cache, cfg.CategoryMap, out ifcClass, out _t)) continue;
-                    string cu = ifcClass.ToUpperInvariant();
+                    string ifcClass, cat;
+                    if (!Extract.ResolveIfcClass(doc, el, cache, cfg.CategoryMap, out ifcClass, out cat)) continue;
+                    string clsUpper = ifcClass.ToUpperInvariant();
                     // Spatial and project-level classes are excluded because this window handles
                     // building elements only.
-                    if (cu == "IFCSPACE" || cu == "IFCBUILDINGSTOREY" || cu == "IFCSITE" || cu == "IFCBUILDING" || cu == "IFCPROJECT") continue;
+                    if (clsUpper == "IFCSPACE" || clsUpper == "IFCBUILDINGSTOREY" || clsUpper == "IFCSITE" || clsUpper == "IFCBUILDING" || clsUpper == "IFCPROJECT") continue;
                     // The current value is read from the parameter the mapping names for this IFC
                     // class. With "Только без кода" ticked, elements that already carry a code are
                     // dropped before grouping.
@@ -139,16 +139,16 @@ namespace IxtaTix
                     if (family.Length == 0 && et is ElementType) { try { family = ((ElementType)et).FamilyName; } catch (Exception) { } }
                     // The group key is upper-cased class, family and type, so the same type under
                     // different IFC classes gives separate rows.
-                    var key = cu + "|" + family + "|" + typeName;
+                    var key = clsUpper + "|" + family + "|" + typeName;
                     // Norm is the string that dictionary keys are built from. It uses the type
                     // name, or the family name when the type name is empty.
-                    Grp g; if (!by.TryGetValue(key, out g)) by[key] = g = new Grp { Cls = ifcClass, Category = el.Category.Name, Family = family, Type = typeName, Norm = RoomCodesCore.Normalize(typeName.Length > 0 ? typeName : family) };
+                    Grp g; if (!byKey.TryGetValue(key, out g)) byKey[key] = g = new Grp { Cls = ifcClass, Category = el.Category.Name, Family = family, Type = typeName, Norm = RoomCodesCore.Normalize(typeName.Length > 0 ? typeName : family) };
                     g.Els.Add(el);
                     if (cur.Length > 0) g.Cur.Add(cur);
                 }
                 catch (Exception) { }
             }
-            groups = by.Values.OrderBy(g => g.Category, StringComparer.CurrentCultureIgnoreCase).ThenBy(g => g.Title, StringComparer.CurrentCultureIgnoreCase).ToList();
+            groups = byKey.Values.OrderBy(g => g.Category, StringComparer.CurrentCultureIgnoreCase).ThenBy(g => g.Title, StringComparer.CurrentCultureIgnoreCase).ToList();
             Rematch();
             Status("Элементов: " + groups.Sum(g => g.Els.Count) + ", типов: " + groups.Count, 1);
         }
@@ -165,7 +165,7 @@ namespace IxtaTix
         /// is shown for review, and below 62 the code is left blank. For example, a score of 70
         /// gives "warning" with the code filled but unticked.
         /// </summary>
-        private static string St(int score) { return score >= 88 ? "ok" : score >= 62 ? "warning" : "error"; }
+        private static string StatusOf(int score) { return score >= 88 ? "ok" : score >= 62 ? "warning" : "error"; }
 
         private void Fill()
         {
@@ -183,9 +183,9 @@ namespace IxtaTix
                 int score = best != null ? best.Score : 0;
                 // Below 62 the best candidate is still shown as a percentage, but no code or name
                 // is proposed.
-                string code = best != null && score >= 62 ? best.Item.Code : "", nm = best != null && score >= 62 ? best.Item.Name : "";
-                table.Add(best != null && score >= 88, g.Title, g.Category, g.Cls, g.Els.Count, code, nm,
-                    best == null ? "—" : score + " %" + (best.Source == "словарь" ? " · словарь" : ""), string.Join(", ", g.Cur), "", i, best == null ? "error" : St(score));
+                string code = best != null && score >= 62 ? best.Item.Code : "", name = best != null && score >= 62 ? best.Item.Name : "";
+                table.Add(best != null && score >= 88, g.Title, g.Category, g.Cls, g.Els.Count, code, name,
+                    best == null ? "—" : score + " %" + (best.Source == "словарь" ? " · словарь" : ""), string.Join(", ", g.Cur), "", i, best == null ? "error" : StatusOf(score));
             }
             quiet = false;
             // The handler is attached only after all rows are added. Each Fill builds a new
@@ -264,11 +264,11 @@ namespace IxtaTix
             public string Pct { get; set; }
             public System.Windows.Media.Brush PctBrush { get; set; }
         }
-        private static readonly System.Windows.Media.Brush BrOk = Fz(143, 214, 143), BrWarn = Fz(243, 197, 83), BrBad = Fz(255, 143, 122);
-        private static System.Windows.Media.Brush Fz(byte r, byte g, byte b) { var q = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(r, g, b)); q.Freeze(); return q; }
-        private void ShowCands(List<CodeMatch> ms)
+        private static readonly System.Windows.Media.Brush BrOk = FrozenBrush(143, 214, 143), BrWarn = FrozenBrush(243, 197, 83), BrBad = FrozenBrush(255, 143, 122);
+        private static System.Windows.Media.Brush FrozenBrush(byte r, byte g, byte b) { var q = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(r, g, b)); q.Freeze(); return q; }
+        private void ShowCands(List<CodeMatch> matches)
         {
-            candList.ItemsSource = ms.Select(m => new Cand { Code = m.Item.Code + (m.Item.Ifc.Length > 0 ? "  ·  " + m.Item.Ifc : ""), Name = m.Item.Name,
+            candList.ItemsSource = matches.Select(m => new Cand { Code = m.Item.Code + (m.Item.Ifc.Length > 0 ? "  ·  " + m.Item.Ifc : ""), Name = m.Item.Name,
                 Pct = m.Source == "словарь" ? "словарь" : (m.Source == "код" || m.Source == "есть в имени" ? "" : m.Score + " %"),
                 PctBrush = m.Source == "словарь" || m.Score >= 88 ? BrOk : m.Score >= 62 ? BrWarn : BrBad }).ToList();
         }
@@ -313,11 +313,11 @@ namespace IxtaTix
             grid.CommitEdit(System.Windows.Controls.DataGridEditingUnit.Row, true);
             var rows = table.Dt.Rows.Cast<DataRow>().Where(r => ToBool(r["on"]) && Convert.ToString(r["code"], Inv).Length > 0).ToList();
             if (rows.Count == 0) { Msg("Нет отмеченных строк с кодом."); return; }
-            bool over = chkOverwrite.IsChecked.GetValueOrDefault(), byType = chkType.IsChecked.GetValueOrDefault();
-            acfg.Set("elcodes_overwrite", over); acfg.Set("elcodes_only_empty", chkOnlyEmpty.IsChecked.GetValueOrDefault()); acfg.Set("elcodes_type", byType);
+            bool overwrite = chkOverwrite.IsChecked.GetValueOrDefault(), byType = chkType.IsChecked.GetValueOrDefault();
+            acfg.Set("elcodes_overwrite", overwrite); acfg.Set("elcodes_only_empty", chkOnlyEmpty.IsChecked.GetValueOrDefault()); acfg.Set("elcodes_type", byType);
             RememberMapping(mapCombo);
             int nEls = rows.Sum(r => groups[(int)r["h_i"]].Els.Count);
-            if (!Ask("Записать коды МССК в " + nEls + " элементов (" + rows.Count + " типов)?" + (over ? "\nЗаполненные значения будут перезаписаны." : "\nУже заполненные коды не меняются."))) return;
+            if (!Ask("Записать коды МССК в " + nEls + " элементов (" + rows.Count + " типов)?" + (overwrite ? "\nЗаполненные значения будут перезаписаны." : "\nУже заполненные коды не меняются."))) return;
             int written = 0, kept = 0, failed = 0; var reasons = new Dictionary<string, int>(); var pickedTypes = new HashSet<long>();
             using (var tx = new Transaction(doc, "PELRANO: коды МССК элементов"))
             {
@@ -325,38 +325,38 @@ namespace IxtaTix
                 foreach (var r in rows)
                 {
                     var g = groups[(int)r["h_i"]];
-                    string code = Convert.ToString(r["code"], Inv), nm = Convert.ToString(r["mssk"], Inv);
+                    string code = Convert.ToString(r["code"], Inv), name = Convert.ToString(r["mssk"], Inv);
                     string pCode = PCode(g.Cls), pName = PName(g.Cls);
-                    int w = 0, k2 = 0, f = 0;
-                    foreach (var el0 in g.Els)
+                    int writtenRow = 0, keptRow = 0, failRow = 0;
+                    foreach (var el in g.Els)
                     {
-                        Element target = el0;
+                        Element target = el;
                         // у экземпляра нет параметра, а у типа есть — пишем на тип (каждый тип один раз)
-                        if (Find(el0, pCode) == null && byType)
+                        if (Find(el, pCode) == null && byType)
                         {
-                            var tid = el0.GetTypeId();
-                            var et2 = tid != null && tid != ElementId.InvalidElementId ? doc.GetElement(tid) : null;
+                            var tid = el.GetTypeId();
+                            var et = tid != null && tid != ElementId.InvalidElementId ? doc.GetElement(tid) : null;
                             // When several instances share one type, only the first writes the
                             // type. The rest are counted as written and skipped, because
                             // pickedTypes is shared across all rows of this run. A type reached
                             // from two groups is therefore written only with the first group's
                             // code.
-                            if (et2 != null && Find(et2, pCode) != null) { target = et2; if (!pickedTypes.Add(Rvt.Id(et2))) { w++; continue; } }
+                            if (et != null && Find(et, pCode) != null) { target = et; if (!pickedTypes.Add(Rvt.Id(et))) { writtenRow++; continue; } }
                         }
-                        string cur0 = Str(target, pCode);
+                        string cur = Str(target, pCode);
                         // An existing different value is kept unless overwrite is on. An equal
                         // value falls through and is rewritten, which counts it as written, not
                         // kept.
-                        if (cur0.Length > 0 && cur0 != code && !over) { k2++; continue; }
-                        string done = SetStr(target, pCode, code), doneNm = nm.Length > 0 && nm != "нет в классификаторе" ? SetStr(target, pName, nm) : null;
+                        if (cur.Length > 0 && cur != code && !overwrite) { keptRow++; continue; }
+                        string whyCode = SetStr(target, pCode, code), whyName = name.Length > 0 && name != "нет в классификаторе" ? SetStr(target, pName, name) : null;
                         // SetStr returns null on success and a reason text on failure. The element
                         // counts as written only if both the code write and the name write
                         // returned null. Each reason is tallied for the summary message.
-                        if (done == null && doneNm == null) w++;
-                        else { f++; foreach (var _wr in new[] { done, doneNm }.Where(x => x != null)) { int v; reasons[_wr] = reasons.TryGetValue(_wr, out v) ? v + 1 : 1; } }
+                        if (whyCode == null && whyName == null) writtenRow++;
+                        else { failRow++; foreach (var why in new[] { whyCode, whyName }.Where(x => x != null)) { int v; reasons[why] = reasons.TryGetValue(why, out v) ? v + 1 : 1; } }
                     }
-                    written += w; kept += k2; failed += f;
-                    r["state"] = "записано " + w + (k2 > 0 ? ", оставлено " + k2 : "") + (f > 0 ? ", ошибок " + f : "");
+                    written += writtenRow; kept += keptRow; failed += failRow;
+                    r["state"] = "записано " + writtenRow + (keptRow > 0 ? ", оставлено " + keptRow : "") + (failRow > 0 ? ", ошибок " + failRow : "");
                     // Only rows whose code was chosen by hand, typed or picked, are learned into
                     // the dictionary. Keys use class plus normalised type name, so later matches
                     // for the same class and name find the dictionary entry.

@@ -6,8 +6,8 @@ using System.Windows.Input; using System.Windows.Media; using Autodesk.Revit.DB;
 /// <summary>Подбор кода МССК для помещений и зон (IfcSpace): классификатор, пользовательский словарь,
 /// запись двумя параметрами — кодом и наименованием.</summary>
 public partial class RoomCodesWindow : AgrWindow {
-  static Brush Fz(byte r, byte g, byte b){ SolidColorBrush s=new SolidColorBrush(System.Windows.Media.Color.FromRgb(r,g,b)); s.Freeze(); return s; }
-  static readonly Brush BrOk=Fz(143,214,143), BrWarn=Fz(243,197,83), BrBad=Fz(255,143,122), BrMuted=Fz(168,154,130);
+  static Brush FrozenBrush(byte r, byte g, byte b){ SolidColorBrush s=new SolidColorBrush(System.Windows.Media.Color.FromRgb(r,g,b)); s.Freeze(); return s; }
+  static readonly Brush BrOk=FrozenBrush(143,214,143), BrWarn=FrozenBrush(243,197,83), BrBad=FrozenBrush(255,143,122), BrMuted=FrozenBrush(168,154,130);
   readonly Document doc;
   List<Grp> groups=new List<Grp>();
   List<MsskCode> cls;
@@ -25,10 +25,10 @@ public partial class RoomCodesWindow : AgrWindow {
     userDict=acfg.Map("codes_dict");
     FillMapCombo(mapCombo,"");
     chkOverwrite.IsChecked=acfg.B("codes_overwrite",false); chkOnlyEmpty.IsChecked=acfg.B("codes_only_empty",false);
-    string cp=acfg.S("codes_cls","");
+    string clsPath=acfg.S("codes_cls","");
     // A saved classifier path is reloaded without showing errors. If the file is missing or
     // unreadable, cls stays null and the built-in classifier is used instead.
-    if(cp.Length>0 && File.Exists(cp)) LoadCls(cp,true);
+    if(clsPath.Length>0 && File.Exists(clsPath)) LoadCls(clsPath,true);
     if(cls==null) UseBuiltin();
     // ready is set only after the combo is filled and the classifier is chosen. This makes
     // OnMapChanged and the other guarded handlers ignore events raised while the window is being
@@ -76,8 +76,8 @@ public partial class RoomCodesWindow : AgrWindow {
     if(chkAreas.IsChecked.GetValueOrDefault()) cats.Add(BuiltInCategory.OST_Areas);
     if(cats.Count==0){ Msg("Отметьте «Помещения» и/или «Зоны»."); return; }
     Status("Сбор помещений…",0.2);
-    Dictionary<string,Grp> gd=new Dictionary<string,Grp>();
-    string pc=PCode, pg=PGroup; int noName=0;
+    Dictionary<string,Grp> byKey=new Dictionary<string,Grp>();
+    string pCode=PCode, pGroup=PGroup; int noName=0;
     foreach(BuiltInCategory bic in cats)
       foreach(Element el in new FilteredElementCollector(doc).OfCategory(bic).WhereElementIsNotElementType()){
         try{
@@ -85,7 +85,7 @@ public partial class RoomCodesWindow : AgrWindow {
           // not SpatialElement. Per-element exceptions are swallowed, so one bad element does not
           // abort the whole scan.
           SpatialElement sp=el as SpatialElement; if(sp==null || sp.Area<=0) continue;
-          string cur=AgrWindow.Str(el,pc);
+          string cur=AgrWindow.Str(el,pCode);
           if(chkOnlyEmpty.IsChecked.GetValueOrDefault() && cur.Length>0) continue;
           string name=NameOf(el), norm=RoomCodesCore.Normalize(name);
           // Rooms with no usable name are grouped under the sentinel key "\x01", one group per
@@ -95,14 +95,14 @@ public partial class RoomCodesWindow : AgrWindow {
           // A group counts as an apartment when its group parameter contains "кварт" in any letter
           // case. The same name therefore yields two separate groups, one for apartments and one
           // for common areas.
-          bool apt=AgrWindow.Str(el,pg).ToLowerInvariant().Contains("кварт");
+          bool apt=AgrWindow.Str(el,pGroup).ToLowerInvariant().Contains("кварт");
           string k=RoomCodesCore.DictKey(norm,apt);
-          Grp g; if(!gd.TryGetValue(k,out g)) gd[k]=g=new Grp{Norm=norm,Name=name,Apt=apt};
+          Grp g; if(!byKey.TryGetValue(k,out g)) byKey[k]=g=new Grp{Norm=norm,Name=name,Apt=apt};
           g.Els.Add(el); g.Names.Add(name); if(cur.Length>0) g.Cur.Add(cur);
         }catch(Exception){}
       }
     // Apartment groups come first, then groups are sorted by name, ignoring case.
-    groups=gd.Values.OrderBy(g=>g.Apt?0:1).ThenBy(g=>g.Name,StringComparer.CurrentCultureIgnoreCase).ToList();
+    groups=byKey.Values.OrderBy(g=>g.Apt?0:1).ThenBy(g=>g.Name,StringComparer.CurrentCultureIgnoreCase).ToList();
     Rematch(); Status("Помещений: "+groups.Sum(g=>g.Els.Count)+", имён: "+groups.Count+(noName>0?" · без имени: "+noName:""),1);
   }
 
@@ -116,7 +116,7 @@ public partial class RoomCodesWindow : AgrWindow {
   /// The score thresholds drive both the row state and the candidate colours. For example, 95 is
   /// "ok", 75 is "warning" and 40 is "error".
   /// </summary>
-  static string St(int score){ return score>=88?"ok": score>=62?"warning":"error"; }
+  static string StatusOf(int score){ return score>=88?"ok": score>=62?"warning":"error"; }
 
   void Fill(){
     table=new AgrTable("on","✓",typeof(bool),"name","Имя помещения",typeof(string),"type","Тип",typeof(string),
@@ -133,15 +133,15 @@ public partial class RoomCodesWindow : AgrWindow {
       Grp g=groups[i]; CodeMatch m=g.Matches.FirstOrDefault();
       // The spelling-variant count shows the extra distinct raw names in the group. Two names give
       // "+1 вариант", three give "+2 варианта".
-      string nm=g.Names.Count>1? g.Name+"  (+"+(g.Names.Count-1)+" вариант"+(g.Names.Count==2?"":"а")+" написания)" : g.Name;
-      if(g.Norm=="\x01") nm="(без имени)";
-      int sc = m==null? 0 : m.Score;
+      string title=g.Names.Count>1? g.Name+"  (+"+(g.Names.Count-1)+" вариант"+(g.Names.Count==2?"":"а")+" написания)" : g.Name;
+      if(g.Norm=="\x01") title="(без имени)";
+      int score = m==null? 0 : m.Score;
       // A row is ticked only at a score of 88 or more. Its code and name are prefilled at 62 or
       // more. Below 62 the row stays empty with the "error" state.
-      table.Add(m!=null && sc>=88, nm, g.Apt?"Квартира":"МОП", g.Els.Count,
-        m!=null && sc>=62? m.Item.Code : "", m!=null && sc>=62? m.Item.Name : "",
-        m==null? "—" : sc+" %"+(m.Source=="словарь"?" · словарь":""),
-        string.Join(", ",g.Cur), "", i, m==null? "error" : St(sc));
+      table.Add(m!=null && score>=88, title, g.Apt?"Квартира":"МОП", g.Els.Count,
+        m!=null && score>=62? m.Item.Code : "", m!=null && score>=62? m.Item.Name : "",
+        m==null? "—" : score+" %"+(m.Source=="словарь"?" · словарь":""),
+        string.Join(", ",g.Cur), "", i, m==null? "error" : StatusOf(score));
     }
     quiet=false;
     table.Dt.ColumnChanged += OnCellChanged;
@@ -203,8 +203,8 @@ public partial class RoomCodesWindow : AgrWindow {
     Grp g=groups[(int)rows[0]["h_i"]];
     ShowCands(g.Matches);
   }
-  void ShowCands(List<CodeMatch> ms){
-    candList.ItemsSource=ms.Select(m=>new Cand{Code=m.Item.Code,Name=m.Item.Name,
+  void ShowCands(List<CodeMatch> matches){
+    candList.ItemsSource=matches.Select(m=>new Cand{Code=m.Item.Code,Name=m.Item.Name,
       Pct = m.Source=="словарь"? "словарь" : (m.Source=="код" || m.Source=="есть в имени")? "" : m.Score+" %",
       PctBrush = m.Source=="словарь"? BrOk : (m.Score>=88?BrOk: m.Score>=62?BrWarn:BrBad)}).ToList();
   }
@@ -239,20 +239,20 @@ public partial class RoomCodesWindow : AgrWindow {
     // The pending cell edit is committed first so the last typed code reaches the DataTable before
     // rows are read.
     if(table==null) return; grid.CommitEdit(DataGridEditingUnit.Row,true);
-    List<DataRow> target=table.Dt.Rows.Cast<DataRow>().Where(r=>r["on"] is bool && (bool)r["on"] && Convert.ToString(r["code"],AgrWindow.Inv).Length>0).ToList();
-    if(target.Count==0){ Msg("Нет отмеченных строк с кодом."); return; }
-    bool over=chkOverwrite.IsChecked.GetValueOrDefault();
-    acfg.Set("codes_overwrite",over); acfg.Set("codes_only_empty",chkOnlyEmpty.IsChecked.GetValueOrDefault());
+    List<DataRow> rows=table.Dt.Rows.Cast<DataRow>().Where(r=>r["on"] is bool && (bool)r["on"] && Convert.ToString(r["code"],AgrWindow.Inv).Length>0).ToList();
+    if(rows.Count==0){ Msg("Нет отмеченных строк с кодом."); return; }
+    bool overwrite=chkOverwrite.IsChecked.GetValueOrDefault();
+    acfg.Set("codes_overwrite",overwrite); acfg.Set("codes_only_empty",chkOnlyEmpty.IsChecked.GetValueOrDefault());
     RememberMapping(mapCombo);
-    int total=target.Sum(r=>groups[(int)r["h_i"]].Els.Count);
-    if(!Ask("Записать коды МССК в "+total+" помещений ("+target.Count+" имён)?\n\n"
-        +"Код → «"+PCode+"», наименование → «"+PName+"»"+(over?"\nЗаполненные значения будут перезаписаны.":"\nУже заполненные коды не меняются.")))
+    int total=rows.Sum(r=>groups[(int)r["h_i"]].Els.Count);
+    if(!Ask("Записать коды МССК в "+total+" помещений ("+rows.Count+" имён)?\n\n"
+        +"Код → «"+PCode+"», наименование → «"+PName+"»"+(overwrite?"\nЗаполненные значения будут перезаписаны.":"\nУже заполненные коды не меняются.")))
       return;
-    int ok=0,same=0,bad=0; Dictionary<string,int> reasons=new Dictionary<string,int>();
+    int written=0,kept=0,failed=0; Dictionary<string,int> reasons=new Dictionary<string,int>();
     string pCode=PCode, pName=PName;
     using(Transaction tr=new Transaction(doc,"PELRANO: коды помещений")){
       tr.Start();
-      foreach(DataRow r in target){
+      foreach(DataRow r in rows){
         Grp g=groups[(int)r["h_i"]];
         string code=Convert.ToString(r["code"],AgrWindow.Inv), mssk=Convert.ToString(r["mssk"],AgrWindow.Inv);
         int rOk=0,rKeep=0,rBad=0;
@@ -260,16 +260,16 @@ public partial class RoomCodesWindow : AgrWindow {
           string cur=AgrWindow.Str(el,pCode);
           // An existing code that differs from the new one is kept unless overwrite is on. An
           // equal code is written again and counts as written, not kept.
-          if(cur.Length>0 && cur!=code && !over){ rKeep++; continue; }
-          string r1=AgrWindow.SetStr(el,pCode,code);
+          if(cur.Length>0 && cur!=code && !overwrite){ rKeep++; continue; }
+          string whyCode=AgrWindow.SetStr(el,pCode,code);
           // The name parameter is written only for a code found in the classifier. A null result
           // from SetStr means success.
-          string r2=(mssk.Length>0 && mssk!="нет в классификаторе")? AgrWindow.SetStr(el,pName,mssk) : null;
-          if(r1==null && r2==null) rOk++;
-          else { rBad++; foreach(string reason in new[]{r1,r2}.Where(x=>x!=null)){ int c;
+          string whyName=(mssk.Length>0 && mssk!="нет в классификаторе")? AgrWindow.SetStr(el,pName,mssk) : null;
+          if(whyCode==null && whyName==null) rOk++;
+          else { rBad++; foreach(string reason in new[]{whyCode,whyName}.Where(x=>x!=null)){ int c;
             reasons[reason]=reasons.TryGetValue(reason,out c)?c+1:1; } }
         }
-        ok+=rOk; same+=rKeep; bad+=rBad;
+        written+=rOk; kept+=rKeep; failed+=rBad;
         r["state"]="записано "+rOk+(rKeep>0?", оставлено "+rKeep:"")+(rBad>0?", ошибок "+rBad:"");
         // Only manually chosen codes are learned, keyed by normalized name plus the apartment
         // flag. The entry is learned even if some elements failed to write.
@@ -280,7 +280,7 @@ public partial class RoomCodesWindow : AgrWindow {
     // The dictionary is saved after the transaction, so learned entries persist even though only
     // the model changes are transactional.
     acfg.Set("codes_dict",userDict.ToDictionary(k=>k.Key,k=>(object)k.Value)); acfg.Save(); UpdateDictInfo();
-    string msg="Записано: "+ok+" · оставлено (код уже был): "+same+" · не удалось: "+bad;
+    string msg="Записано: "+written+" · оставлено (код уже был): "+kept+" · не удалось: "+failed;
     Status(msg);
     // Failure reasons are counted per distinct message, and the 12 most frequent are shown.
     if(reasons.Count>0) Msg(msg+"\n\nПричины:\n"+string.Join("\n",reasons.OrderByDescending(kv=>kv.Value).Take(12).Select(kv=>"• "+kv.Key+" — "+kv.Value)));
