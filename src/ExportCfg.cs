@@ -104,9 +104,9 @@ namespace IxtaTix
             // other integer passes through unchanged.
             cfg.PhaseId = (phase.HasValue && phase.Value != -1 && phase.Value != 0) ? phase : null;
             cfg.RoomsInView = Bool(Get(d, "ExportRoomsInView"));
-            object lk = Get(d, "ExportLinkedFiles");
+            object linked = Get(d, "ExportLinkedFiles");
             // A missing key gives an empty string, the same as an explicitly empty value.
-            cfg.Linked = lk != null ? Txt(lk).Trim() : "";
+            cfg.Linked = linked != null ? Txt(linked).Trim() : "";
             cfg.CategoryTemplate = Txt(Get(d, "CategoryMapping")).Trim();
             // Commas and semicolons are both accepted as separators; empty items are dropped, so
             // an empty filter gives an empty list.

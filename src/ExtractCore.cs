@@ -354,22 +354,22 @@ namespace IxtaTix
                 // types are read only once for each extraction.
                 if (!typeCache.TryGetValue(k, out object cached))
                 {
-                    var ti2 = new TypeInfo();
+                    var info = new TypeInfo();
                     var te = doc.GetElement(tid);
                     if (te != null)
                     {
-                        SplitClass(ClassAs(te, true), out ti2.Cls, out ti2.Sfx);
-                        ti2.Pt = BipStr(te, "IFC_EXPORT_PREDEFINEDTYPE_TYPE").ToUpperInvariant();
-                        if (ti2.Pt.Length == 0) ti2.Pt = BipStr(te, "IFC_EXPORT_PREDEFINEDTYPE").ToUpperInvariant();
-                        ti2.Flag = BipStr(te, "IFC_EXPORT_ELEMENT_TYPE").ToLowerInvariant();
+                        SplitClass(ClassAs(te, true), out info.Cls, out info.Sfx);
+                        info.Pt = BipStr(te, "IFC_EXPORT_PREDEFINEDTYPE_TYPE").ToUpperInvariant();
+                        if (info.Pt.Length == 0) info.Pt = BipStr(te, "IFC_EXPORT_PREDEFINEDTYPE").ToUpperInvariant();
+                        info.Flag = BipStr(te, "IFC_EXPORT_ELEMENT_TYPE").ToLowerInvariant();
                     }
-                    typeCache[k] = ti2;
-                    cached = ti2;
+                    typeCache[k] = info;
+                    cached = info;
                 }
                 ti = (TypeInfo)cached;
             }
 
-            string pdfExp = BipStr(el, "IFC_EXPORT_PREDEFINEDTYPE").ToUpperInvariant();
+            string instPt = BipStr(el, "IFC_EXPORT_PREDEFINEDTYPE").ToUpperInvariant();
             string instClass, instSfx, instText = ClassAs(el, false);
             SplitClass(instText, out instClass, out instSfx);
             // The no-export words are matched before SplitClass adds its "Ifc" prefix.
@@ -378,7 +378,7 @@ namespace IxtaTix
             if (instClass.Length > 0)
             {
                 cls = instClass;
-                if (pdfExp.Length > 0) pt = pdfExp;
+                if (instPt.Length > 0) pt = instPt;
                 else if (ti.Pt.Length > 0) pt = (ti.Cls.Length == 0 || ti.Cls.ToLowerInvariant() == instClass.ToLowerInvariant()) ? ti.Pt : null;
                 else pt = instSfx;
                 return true;
@@ -392,11 +392,11 @@ namespace IxtaTix
                 cls = ti.Cls;
                 // An explicit instance predefined type beats the type's own predefined parameter,
                 // which beats the suffix after the dot in the type class.
-                pt = pdfExp.Length > 0 ? pdfExp : (ti.Pt.Length > 0 ? ti.Pt : ti.Sfx);
+                pt = instPt.Length > 0 ? instPt : (ti.Pt.Length > 0 ? ti.Pt : ti.Sfx);
                 return true;
             }
 
-            string ptEff = pdfExp.Length > 0 ? pdfExp : ti.Pt;
+            string ptEff = instPt.Length > 0 ? instPt : ti.Pt;
             string catName = "";
             try { catName = cat.Name; } catch (Exception) { }
             string mapped = null;
@@ -409,9 +409,9 @@ namespace IxtaTix
             if (mapped != null)
             {
                 if (mapped == "DontExport" || NoExportWords.Contains(mapped.Trim().ToLowerInvariant())) return false;
-                SplitClass(mapped, out string mc, out string msfx);
-                cls = mc;
-                pt = ptEff.Length > 0 ? ptEff : msfx;
+                SplitClass(mapped, out string mappedCls, out string mappedSfx);
+                cls = mappedCls;
+                pt = ptEff.Length > 0 ? ptEff : mappedSfx;
                 // A mapping whose text is empty after splitting is treated as "not exported".
                 return cls.Length > 0;
             }
@@ -539,8 +539,8 @@ namespace IxtaTix
             BoundingBoxXYZ bb = null;
             try { bb = el.get_BoundingBox(null); } catch (Exception) { }
             if (bb == null) return "";
-            var c = smap.ByZ.Where(s => s.Key <= bb.Min.Z + 0.001).ToList();
-            return c.Count > 0 ? c[c.Count - 1].Value : smap.ByZ[0].Value;
+            var below = smap.ByZ.Where(s => s.Key <= bb.Min.Z + 0.001).ToList();
+            return below.Count > 0 ? below[below.Count - 1].Value : smap.ByZ[0].Value;
         }
 
         public static string LevelName(Document doc, Element el, Dictionary<long, string> cache)
@@ -550,8 +550,8 @@ namespace IxtaTix
             long k = Rvt.Id(lid);
             if (!cache.TryGetValue(k, out string nm))
             {
-                var le = doc.GetElement(lid);
-                cache[k] = nm = le != null ? le.Name : "";
+                var level = doc.GetElement(lid);
+                cache[k] = nm = level != null ? level.Name : "";
             }
             return nm;
         }
@@ -583,7 +583,7 @@ namespace IxtaTix
             var outp = new List<El>();
 
             var smap = StoreyMap(doc);
-            var typeC = new Dictionary<long, object>();
+            var typeCache = new Dictionary<long, object>();
 
             // --- IfcProject / IfcSite / IfcBuilding ---
             var proj = doc.ProjectInformation;
@@ -627,24 +627,24 @@ namespace IxtaTix
             Tick("Сбор элементов: " + mi.Title, 0);
             var all = new FilteredElementCollector(doc).WhereElementIsNotElementType().ToElements();
             int total = all.Count;
-            for (int wi = 0; wi < total; wi++)
+            for (int i = 0; i < total; i++)
             {
                 // Progress is reported every 400 elements, which keeps UI callbacks cheap on large
                 // models. Math.Max prevents division by zero for empty models.
-                if (wi % 400 == 0) Tick(mi.Title + ": " + wi + " / " + total, (double)wi / Math.Max(total, 1));
-                Element el = all[wi];
+                if (i % 400 == 0) Tick(mi.Title + ": " + i + " / " + total, (double)i / Math.Max(total, 1));
+                Element el = all[i];
                 try
                 {
                 if (el.Category == null || el.ViewSpecific) continue;
-                if (!ResolveIfcClass(doc, el, typeC, opts.CategoryMap, out string cls, out string predefExp) || !opts.Wants(cls)) continue;
+                if (!ResolveIfcClass(doc, el, typeCache, opts.CategoryMap, out string cls, out string predefExp) || !opts.Wants(cls)) continue;
                 if (scope != null && scope.Skip(el, cls)) continue;
                 bool isSpace = cls.ToUpperInvariant() == "IFCSPACE";
                 if (isSpace)
                 {
-                    double sa = 0;
-                    try { sa = ((SpatialElement)el).Area; } catch (Exception) { }
+                    double area = 0;
+                    try { area = ((SpatialElement)el).Area; } catch (Exception) { }
                     // Rooms, spaces or areas with zero area are skipped.
-                    if (sa <= 0) continue;   // неразмещённые помещения геометрию не несут
+                    if (area <= 0) continue;   // неразмещённые помещения геометрию не несут
                 }
 
                 var tid = el.GetTypeId();
@@ -662,20 +662,20 @@ namespace IxtaTix
                 if (isSpace)
                 {
                     string num = BipStr(el, "ROOM_NUMBER");
-                    string rn = BipStr(el, "ROOM_NAME");
+                    string roomName = BipStr(el, "ROOM_NAME");
                     if (num.Length == 0 && el is Area ar)
                     {
                         // Areas without a number are named "name:id" so they stay distinguishable.
                         try { num = ar.Name + ":" + item.Id; } catch (Exception) { num = item.Id; }
                     }
-                    name = num; longName = rn;
+                    name = num; longName = roomName;
                 }
                 else
                 {
-                    string ft = FamilyTypeName(el, typeEl);
+                    string familyType = FamilyTypeName(el, typeEl);
                     // The element id is appended so names are unique per element, for example
                     // "Door:900x2100:12345".
-                    if (ft.Length > 0) name = ft + ":" + item.Id;
+                    if (familyType.Length > 0) name = familyType + ":" + item.Id;
                     else { try { name = el.Name; } catch (Exception) { name = "#" + item.Id; } }
                     longName = "";
                 }
@@ -745,8 +745,8 @@ namespace IxtaTix
         {
             // A value already present in IFC_GUID is returned unchanged, so it stays consistent
             // with earlier exports.
-            string card = BipStr(el, "IFC_GUID");
-            if (card.Length > 0) return card;
+            string stored = BipStr(el, "IFC_GUID");
+            if (stored.Length > 0) return stored;
             try
             {
                 var g = ExportUtils.GetExportId(doc, el.Id);

@@ -47,8 +47,8 @@ namespace IxtaTix
             {
                 var f = sc.GetField("MapField");
                 if (f == null) return null;
-                string j = ent.Get<string>(f);
-                return string.IsNullOrEmpty(j) ? null : ExportCfg.ParseJson(j, "");
+                string json = ent.Get<string>(f);
+                return string.IsNullOrEmpty(json) ? null : ExportCfg.ParseJson(json, "");
             }
             if (kind == "map")
             {
@@ -89,7 +89,7 @@ namespace IxtaTix
         // records carry the same config name, the first one found wins.
         public static List<ExportConfig> ReadConfigs(Document doc)
         {
-            var seen = new List<ExportConfig>();
+            var configs = new List<ExportConfig>();
             var names = new HashSet<string>();
 
             var schemas = new[] {
@@ -99,7 +99,7 @@ namespace IxtaTix
             }.Where(x => x.Item2 != null).ToList();
             // With none of the three schemas registered in the session there is nothing to read,
             // so an empty list is returned.
-            if (schemas.Count == 0) return seen;
+            if (schemas.Count == 0) return configs;
 
             var all = new FilteredElementCollector(doc).OfClass(typeof(DataStorage)).ToList();
             foreach (DataStorage d in all)
@@ -119,14 +119,13 @@ namespace IxtaTix
                     // A config is kept only with a non-empty name that has not been seen yet; the
                     // first record wins, so DataStorage order and schema order (json, map, old)
                     // decide which duplicate survives.
-                    if (c != null && c.Name.Length > 0 && names.Add(c.Name)) seen.Add(c);
+                    if (c != null && c.Name.Length > 0 && names.Add(c.Name)) configs.Add(c);
                 }
             }
 
             // Sorting uses a lower-cased key with ordinal comparison, so names that differ only in
             // case stay next to each other, in the order they were found.
-            seen = seen.OrderBy(c => c.Name.ToLowerInvariant(), StringComparer.Ordinal).ToList();
-            return seen;
+            return configs.OrderBy(c => c.Name.ToLowerInvariant(), StringComparer.Ordinal).ToList();
         }
 
         // Revit.ini `ExportToClassIFC` layers file path.
@@ -325,10 +324,9 @@ namespace IxtaTix
         {
             try
             {
-                // BuiltInCategory.OST_Rooms (= -2000160), safe across API
-                // revisions that don't ship the enum member.
+                // Any element in the Rooms category counts.
                 return new FilteredElementCollector(doc)
-                    .OfCategory((BuiltInCategory)(-2000160))
+                    .OfCategory(BuiltInCategory.OST_Rooms)
                     .GetElementCount() > 0;
             }
             catch (Exception) { return false; }
