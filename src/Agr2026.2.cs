@@ -24,27 +24,27 @@ namespace IxtaTix
             public RunResult rr;
         }
 
-        static Result EnsureResult(string name, string desc, ref RunState a)
+        static Result EnsureResult(string name, string desc, ref RunState state)
         {
             Result res;
             // A repeated name returns the existing Result, and the description of a later call is
             // ignored.
-            if (a.byName.TryGetValue(name, out res)) return res;
+            if (state.byName.TryGetValue(name, out res)) return res;
             res = new Result { Ids = Label, Name = name, Description = desc,
                 Instructions = "Требования к материалам в формате IFC для АГР (от 1 декабря): Приложения 2–3, табл. 4.3, п. 4.1.4, 5.1.6–5.1.10, 6.2.5.",
-                Requirements = 1, Ok = true, Models = a.models.Select(m => m.Name).ToList() };
+                Requirements = 1, Ok = true, Models = state.models.Select(m => m.Name).ToList() };
             // The order list keeps requirements in first-use order, because Dictionary enumeration
             // order is not guaranteed.
-            a.byName[name] = res; a.order.Add(name); a.groups[name] = new Dictionary<string, int>();
+            state.byName[name] = res; state.order.Add(name); state.groups[name] = new Dictionary<string, int>();
             return res;
         }
 
-        static void Record(Result r, Model m, El el, List<string> errs, ref RunState a)
+        static void Record(Result r, Model m, El el, List<string> errs, ref RunState state)
         {
             // Model "A" and element id 12 give the key "A|12", which identifies the element across
             // all requirements.
-            string ek = m.Name + "|" + el.Id;
-            if (!a.rr.CheckedKeys.ContainsKey(ek)) a.rr.CheckedKeys[ek] = el.CatId;
+            string key = m.Name + "|" + el.Id;
+            if (!state.rr.CheckedKeys.ContainsKey(key)) state.rr.CheckedKeys[key] = el.CatId;
             r.Total++;
             PerModel pm = r.PerModel.FirstOrDefault(x => x.Model == m.Name);
             if (pm == null) { pm = new PerModel { Model = m.Name }; r.PerModel.Add(pm); }
@@ -60,15 +60,15 @@ namespace IxtaTix
                 Name = string.IsNullOrEmpty(el.Name) ? "#" + el.Id : el.Name,
                 Level = el.Level, Category = el.Category, Errs = errs
             });
-            Dictionary<string, int> g = a.groups[r.Name];
+            Dictionary<string, int> g = state.groups[r.Name];
             // A message that appears twice in one list is counted twice.
             foreach (string e in errs) g[e] = g.TryGetValue(e, out int c) ? c + 1 : 1;
 
             ElementRecord rec;
             // The record is created once per key and then reused, so each failing requirement adds
             // one entry to it.
-            if (!a.rr.Elements.TryGetValue(ek, out rec))
-                a.rr.Elements[ek] = rec = new ElementRecord
+            if (!state.rr.Elements.TryGetValue(key, out rec))
+                state.rr.Elements[key] = rec = new ElementRecord
                 {
                     Model = m.Name, Id = el.Id, CatId = el.CatId, Category = el.Category,
                     Name = el.Name, Ifc = el.Ifc

@@ -143,13 +143,13 @@ namespace IxtaTix
         /// </summary>
         public static List<Agr26Issue> CheckValues(Agr26Table table, Dictionary<string, Agr26Val> values)
         {
-            var outp = new List<Agr26Issue>();
-            void Push(string param, string pset, string desc) => outp.Add(new Agr26Issue { Param = param, Pset = pset ?? "", Desc = desc });
+            var issues = new List<Agr26Issue>();
+            void Push(string param, string pset, string desc) => issues.Add(new Agr26Issue { Param = param, Pset = pset ?? "", Desc = desc });
             // Text is preferred. A value holding only Bool is turned into its ToString form, so
             // that When conditions can test logical values. An absent property gives null.
-            string Get(string z)
+            string Get(string prop)
             {
-                if (!values.TryGetValue(z, out var v)) return null;
+                if (!values.TryGetValue(prop, out var v)) return null;
                 string s = v.Text;
                 if (s == null && v.Bool.HasValue) s = v.Bool.Value.ToString();
                 return s;
@@ -167,7 +167,7 @@ namespace IxtaTix
                 // is reported, .T. and .F. pass, and the text checks never run on it.
                 if (kv.Value.Type == "IfcBoolean" || kv.Value.Bool != null)
                 {
-                    if ((int?)kv.Value.Bool == 'U') Push(nm, kv.Value.Pset, nm + ": логическое значение не определено (.U.) — укажите Да (.T.) или Нет (.F.)");
+                    if (kv.Value.Bool == 'U') Push(nm, kv.Value.Pset, nm + ": логическое значение не определено (.U.) — укажите Да (.T.) или Нет (.F.)");
                     continue;
                 }
                 if (kv.Value.Text != null)
@@ -202,7 +202,7 @@ namespace IxtaTix
                     Push(r.Param, pset, r.Param + ": неверный формат «" + s + "». " + r.Hint);
                 // Only the Bool field counts. A value stored as text, including the «Да» that
                 // ValOf makes from a text-typed logical, does not satisfy this rule.
-                if (r.IsTrue && (int?)v.Bool != 'T') Push(r.Param, pset, r.Param + ": для элемента «" + table.Name + "» должно быть Да (.T.)");
+                if (r.IsTrue && v.Bool != 'T') Push(r.Param, pset, r.Param + ": для элемента «" + table.Name + "» должно быть Да (.T.)");
                 // A comma is accepted as the decimal separator. «2,0» becomes 2.0 and passes,
                 // «1.5» fails as not whole, «0» fails as below 1, and text that does not parse
                 // fails too.
@@ -222,9 +222,9 @@ namespace IxtaTix
             // Applies only to tables with no rule of their own for RUS_Zone, so the zone is not
             // judged twice. A blank or non-text zone is ignored, and the match is exact after
             // trimming.
-            if (values.TryGetValue("RUS_Zone", out var zz) && !(table.Rules ?? new Agr26Rule[0]).Any(r => r.Param == "RUS_Zone") && zz.Text != null && Norm(zz.Text).Length > 0 && !ZoneSet.Contains(Norm(zz.Text)))
-                Push("RUS_Zone", zz.Pset, "RUS_Zone: «" + Norm(zz.Text) + "» нет в Приложении 1. Допустимо: " + string.Join(", ", ZoneCodes));
-            return outp;
+            if (values.TryGetValue("RUS_Zone", out var zone) && !(table.Rules ?? new Agr26Rule[0]).Any(r => r.Param == "RUS_Zone") && zone.Text != null && Norm(zone.Text).Length > 0 && !ZoneSet.Contains(Norm(zone.Text)))
+                Push("RUS_Zone", zone.Pset, "RUS_Zone: «" + Norm(zone.Text) + "» нет в Приложении 1. Допустимо: " + string.Join(", ", ZoneCodes));
+            return issues;
         }
 
         /// <summary>
@@ -269,15 +269,15 @@ namespace IxtaTix
         public static string ModelOf(string filename)
         {
             // раздел — сегмент перед «АГР» без номера; иначе — по суффиксу в имени файла
-            var pt = Regex.Replace(filename ?? "", @"\.(ifc|ifczip|rvt|rnp)$", "", RegexOptions.IgnoreCase).Split('_');
+            var parts = Regex.Replace(filename ?? "", @"\.(ifc|ifczip|rvt|rnp)$", "", RegexOptions.IgnoreCase).Split('_');
             // Trace: «Дом_АР2_АГР.ifc» loses its extension and splits into Дом, АР2 and АГР. The
             // segment before АГР is «АР2»; its part before any dash is kept and trailing digits
             // are removed, giving «АР». «АГР» must be a whole segment, found case-sensitively, and
             // not the first one.
-            int ai = Array.IndexOf(pt, "АГР");
-            string sec = Regex.Replace(Regex.Split(ai > 0 ? pt[ai - 1] : "", "[-–]")[0], "[0-9]+$", "").ToUpperInvariant();
-            if (sec == "ПС" || sec == "АР" || sec == "БФ") return sec;
-            if (sec == "БИО" || sec == "БО") return "БиО";
+            int agrIndex = Array.IndexOf(parts, "АГР");
+            string section = Regex.Replace(Regex.Split(agrIndex > 0 ? parts[agrIndex - 1] : "", "[-–]")[0], "[0-9]+$", "").ToUpperInvariant();
+            if (section == "ПС" || section == "АР" || section == "БФ") return section;
+            if (section == "БИО" || section == "БО") return "БиО";
             // Fallback on the lowercased name: a suffix after an underscore, followed by a digit,
             // an underscore or the end. The patterns are tried in the order ПС, БиО, АР, so the
             // first match decides. БФ is recognised only through the АГР segment.
@@ -316,7 +316,7 @@ namespace IxtaTix
                 var r = ValOf(pset, o, null);
                 r.Type = EngineType(token);
                 if (token == "IFCLOGICAL" && o is string s && s == "UNKNOWN") { r.Bool = 'U'; r.Text = null; return r; } // .U. = не определено
-                if (r.Type == "IfcText" && r.Bool.HasValue) { r.Text = (int?)r.Bool == 'T' ? "Да" : "Нет"; r.Bool = null; } // логическое значение с текстовым типом → Да/Нет
+                if (r.Type == "IfcText" && r.Bool.HasValue) { r.Text = r.Bool == 'T' ? "Да" : "Нет"; r.Bool = null; } // логическое значение с текстовым типом → Да/Нет
                 return r;
             }
             // Without a token, the type follows the .NET type. A bool is stored in Bool with no
@@ -376,13 +376,13 @@ namespace IxtaTix
             var props = table != null ? RequiredProps(table, p => values.TryGetValue(p, out var v) ? v.Text : null) : OtherProps.ToList();
             foreach (var pg in props.GroupBy(p => p.Pset))
             {
-                el.Ps.TryGetValue(pg.Key, out var psv);
+                el.Ps.TryGetValue(pg.Key, out var setProps);
                 foreach (var p in pg)
                 {
-                    if (psv == null || !psv.ContainsKey(p.Name))
+                    if (setProps == null || !setProps.ContainsKey(p.Name))
                     {
                         // пустое значение с типом NULL при проверке заполнения сообщает CheckValues
-                        if (fill && el.Types.TryGetValue(p.Pset + "\t" + p.Name, out var tNull) && tNull == "NULL") continue;
+                        if (fill && el.Types.TryGetValue(p.Pset + "\t" + p.Name, out var token) && token == "NULL") continue;
                         errs.Add(MissingText(el, p.Pset, p.Name, mapping));
                     }
                     else
@@ -390,9 +390,9 @@ namespace IxtaTix
                         // values is keyed by property name only, so its entry is used only when it
                         // comes from this set. Otherwise the value is rebuilt from this set's raw
                         // data.
-                        var av = values.TryGetValue(p.Name, out var vv) && vv.Pset == pg.Key ? vv : ValOf(pg.Key, psv[p.Name], el.Types.TryGetValue(pg.Key + "\t" + p.Name, out var tt) ? tt : null);
-                        if (av.IsNull) continue; // нарушение пустого значения выдаёт CheckValues
-                        if (!TypeOk(p, av.Type, av.Text)) errs.Add("Неверный тип данных: " + p.Pset + "." + p.Name + " — " + TypeName(av.Type).Replace("IFC", "") + ", нужен " + TypeName(p.Type) + " (Прил. 4)");
+                        var val = values.TryGetValue(p.Name, out var stored) && stored.Pset == pg.Key ? stored : ValOf(pg.Key, setProps[p.Name], el.Types.TryGetValue(pg.Key + "\t" + p.Name, out var token) ? token : null);
+                        if (val.IsNull) continue; // нарушение пустого значения выдаёт CheckValues
+                        if (!TypeOk(p, val.Type, val.Text)) errs.Add("Неверный тип данных: " + p.Pset + "." + p.Name + " — " + TypeName(val.Type).Replace("IFC", "") + ", нужен " + TypeName(p.Type) + " (Прил. 4)");
                     }
                 }
             }
@@ -421,13 +421,13 @@ namespace IxtaTix
             var byName = new Dictionary<string, Result>();
             var order = new List<string>();
             var groups = new Dictionary<string, Dictionary<string, int>>();
-            var a = new RunState { byName = byName, models = models, order = order, groups = groups, rr = rr };
+            var state = new RunState { byName = byName, models = models, order = order, groups = groups, rr = rr };
             foreach (var m in models)
             {
                 // ModelOf may return null; then only selection blocks without a model apply.
                 string model = ModelOf(m.Name);
                 if (model == "БиО") model = "ПС"; // БиО проверяется как ПС
-                bool sn = storeyNames(m);
+                bool checkNames = storeyNames(m);
                 foreach (var el in m.Elements)
                 {
                     if (cancelled != null && cancelled()) throw new CancelledException();
@@ -435,15 +435,15 @@ namespace IxtaTix
                     // Skipped elements are not recorded, and their storey names are not checked.
                     if (!skip)
                     {
-                        var spec = EnsureResult(ResultName(tbl, el.Ifc), tbl != null ? "Обязательные свойства и правила заполнения по табл. " + tbl.Id + " (" + tbl.Name + ")." : "Минимальный набор атрибутов для элементов вне табл. 5.4 (табл. 5.5).", ref a);
-                        Record(spec, m, el, errs, ref a);
+                        var spec = EnsureResult(ResultName(tbl, el.Ifc), tbl != null ? "Обязательные свойства и правила заполнения по табл. " + tbl.Id + " (" + tbl.Name + ")." : "Минимальный набор атрибутов для элементов вне табл. 5.4 (табл. 5.5).", ref state);
+                        Record(spec, m, el, errs, ref state);
                         // имена уровней проверяются отдельной группой (п. 4.8.8)
-                        if (sn && string.Equals(el.Ifc, "IfcBuildingStorey", StringComparison.OrdinalIgnoreCase))
+                        if (checkNames && string.Equals(el.Ifc, "IfcBuildingStorey", StringComparison.OrdinalIgnoreCase))
                         {
                             // A non-empty Name attribute takes precedence; el.Name is the
                             // fallback, and the name is trimmed before checking.
-                            var nm = (el.Attrs.TryGetValue("Name", out var n) && !string.IsNullOrEmpty(n) ? n : el.Name ?? "").Trim();
-                            Record(EnsureResult("Имена уровней (табл. 4.3)", "Секция_Номер_Наименование_Назначение_Отметка — 5 полей, отметка обязательна.", ref a), m, el, nm.Length > 0 ? StoreyNameErrors(nm) : new List<string> { "Имя уровня не задано" }, ref a);
+                            var storeyName = (el.Attrs.TryGetValue("Name", out var n) && !string.IsNullOrEmpty(n) ? n : el.Name ?? "").Trim();
+                            Record(EnsureResult("Имена уровней (табл. 4.3)", "Секция_Номер_Наименование_Назначение_Отметка — 5 полей, отметка обязательна.", ref state), m, el, storeyName.Length > 0 ? StoreyNameErrors(storeyName) : new List<string> { "Имя уровня не задано" }, ref state);
                         }
                     }
                 }

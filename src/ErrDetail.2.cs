@@ -179,16 +179,16 @@ namespace IxtaTix
             if (errs.Count > 0)
             {
                 // Summary line with the count up front, then one chip per problem type
-                var sum = P(8);
-                sum.Inlines.Add(R("Проблем: " + errs.Count.ToString() + "   ", Light, true));
+                var summary = P(8);
+                summary.Inlines.Add(R("Проблем: " + errs.Count.ToString() + "   ", Light, true));
                 // Chips follow the fixed Order array, not the group sizes, so the tooltips always
                 // list types in the same order.
                 foreach (var g in errs.GroupBy(KindOf).OrderBy(x => Array.IndexOf(Order, x.Key)))
                 {
-                    sum.Inlines.Add(Chip(g.Key, g.Key.Title + " " + g.Count()));
-                    sum.Inlines.Add(R("  "));
+                    summary.Inlines.Add(Chip(g.Key, g.Key.Title + " " + g.Count()));
+                    summary.Inlines.Add(R("  "));
                 }
-                doc.Blocks.Add(sum);
+                doc.Blocks.Add(summary);
 
                 var table = new Table
                 {
@@ -200,33 +200,33 @@ namespace IxtaTix
                     table.Columns.Add(new TableColumn { Width = new GridLength(w, GridUnitType.Star) });
 
                 var rows = new TableRowGroup();
-                var head2 = new TableRow();
+                var headerRow = new TableRow();
                 foreach (var h in new[] { "Проблема", "Параметр Revit", "Свойство IFC", "Пояснение" })
-                    head2.Cells.Add(new TableCell(new Paragraph(R(h, Muted, true, 12)) { Margin = new Thickness(0, 4, 8, 4) }));
-                rows.Rows.Add(head2);
+                    headerRow.Cells.Add(new TableCell(new Paragraph(R(h, Muted, true, 12)) { Margin = new Thickness(0, 4, 8, 4) }));
+                rows.Rows.Add(headerRow);
 
                 // OrderBy is stable, so messages of the same type keep their input order.
                 foreach (var s in errs.OrderBy(x => Array.IndexOf(Order, KindOf(x))))
                 {
                     Kind k = KindOf(s);
-                    string p, pr, t;
-                    Split(s, out p, out pr, out t);
-                    var tr = new TableRow();
-                    tr.Cells.Add(C(Chip(k, k.Title)));
-                    tr.Cells.Add(p.Length > 0 ? C(R(p, Light, true)) : C(R("—", Muted)));
-                    if (pr.Length > 0)
+                    string param, prop, note;
+                    Split(s, out param, out prop, out note);
+                    var row = new TableRow();
+                    row.Cells.Add(C(Chip(k, k.Title)));
+                    row.Cells.Add(param.Length > 0 ? C(R(param, Light, true)) : C(R("—", Muted)));
+                    if (prop.Length > 0)
                     {
                         // PropRef only matches text that has a dot, so the index is valid; the
                         // prefix up to and including the dot is drawn muted.
-                        int i = pr.IndexOf('.');
-                        tr.Cells.Add(C(R(pr.Substring(0, i + 1), Muted, false, 12.5, null, true),
-                                       R(pr.Substring(i + 1), Light, false, 12.5, null, true)));
+                        int i = prop.IndexOf('.');
+                        row.Cells.Add(C(R(prop.Substring(0, i + 1), Muted, false, 12.5, null, true),
+                                       R(prop.Substring(i + 1), Light, false, 12.5, null, true)));
                     }
-                    else tr.Cells.Add(C(R("—", Muted)));
+                    else row.Cells.Add(C(R("—", Muted)));
                     // When neither a parameter nor a property was found, the full original message
                     // is shown, because the cleaned text may have lost its headline.
-                    tr.Cells.Add(p.Length == 0 && pr.Length == 0 ? C(R(s, Light)) : C(R(t, Muted)));
-                    rows.Rows.Add(tr);
+                    row.Cells.Add(param.Length == 0 && prop.Length == 0 ? C(R(s, Light)) : C(R(note, Muted)));
+                    rows.Rows.Add(row);
                 }
                 table.RowGroups.Add(rows);
                 doc.Blocks.Add(table);
@@ -235,23 +235,23 @@ namespace IxtaTix
                 // border, so the rows line up under the headers.
                 TableCell C(params Inline[] ins)
                 {
-                    var c = new Paragraph { Margin = new Thickness(0, 4, 8, 4) };
-                    foreach (var i in ins) c.Inlines.Add(i);
-                    return new TableCell(c) { BorderBrush = Line, BorderThickness = new Thickness(0, 1, 0, 0) };
+                    var para = new Paragraph { Margin = new Thickness(0, 4, 8, 4) };
+                    foreach (var i in ins) para.Inlines.Add(i);
+                    return new TableCell(para) { BorderBrush = Line, BorderThickness = new Thickness(0, 1, 0, 0) };
                 }
             }
 
             if (ids != null && ids.Count > 0)
             {
-                var p = P(0);
-                p.Margin = new Thickness(0, 8, 0, 0);
-                p.Inlines.Add(R("ElementId (" + ids.Count + "):  ", Muted, true, 12));
+                var idLine = P(0);
+                idLine.Margin = new Thickness(0, 8, 0, 0);
+                idLine.Inlines.Add(R("ElementId (" + ids.Count + "):  ", Muted, true, 12));
                 // Shows at most idLimit IDs, then notes how many more there are: with 250 IDs and
                 // a limit of 200 it ends with "… ещё 50".
-                p.Inlines.Add(R(
+                idLine.Inlines.Add(R(
                     string.Join(", ", ids.Take(idLimit)) + (ids.Count > idLimit ? " … ещё " + (ids.Count - idLimit) : ""),
                     Light, false, 12.5, null, true));
-                doc.Blocks.Add(p);
+                doc.Blocks.Add(idLine);
             }
             return doc;
         }

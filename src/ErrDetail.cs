@@ -191,25 +191,25 @@ namespace IxtaTix
 
             if (errs.Count > 0)
             {
-                var sum = P(8);
-                sum.Inlines.Add(R("Проблем: " + errs.Count + "   ", Light, true));
+                var summary = P(8);
+                summary.Inlines.Add(R("Проблем: " + errs.Count + "   ", Light, true));
                 // One chip per kind present, in Order sequence, for example "нет параметра 2"
                 // before "не заполнен 3".
                 foreach (var g in errs.GroupBy(KindOf).OrderBy(x => Array.IndexOf(Order, x.Key)))
-                { sum.Inlines.Add(Chip(g.Key, g.Key.Title + " " + g.Count())); sum.Inlines.Add(R("  ")); }
-                doc.Blocks.Add(sum);
+                { summary.Inlines.Add(Chip(g.Key, g.Key.Title + " " + g.Count())); summary.Inlines.Add(R("  ")); }
+                doc.Blocks.Add(summary);
 
                 // Таблица «Код · Параметр Revit · Свойство IFC · Пояснение»: глазам удобнее
                 // сравнивать колонки, чем прыгать строка-за-строкой между разделами.
-                var tab = new Table { CellSpacing = 0, BorderBrush = Line, BorderThickness = new Thickness(0, 1, 0, 0) };
+                var table = new Table { CellSpacing = 0, BorderBrush = Line, BorderThickness = new Thickness(0, 1, 0, 0) };
                 // Star widths are relative: the four columns share the width as 1.2, 1.9, 2.4 and
                 // 2.2 parts of 7.7.
-                foreach (var w in new[] { 1.2, 1.9, 2.4, 2.2 }) tab.Columns.Add(new TableColumn { Width = new GridLength(w, GridUnitType.Star) });
-                var grp = new TableRowGroup();
-                var head2 = new TableRow();
+                foreach (var w in new[] { 1.2, 1.9, 2.4, 2.2 }) table.Columns.Add(new TableColumn { Width = new GridLength(w, GridUnitType.Star) });
+                var rows = new TableRowGroup();
+                var headerRow = new TableRow();
                 foreach (var t in new[] { "Проблема", "Параметр Revit", "Свойство IFC", "Пояснение" })
-                    head2.Cells.Add(new TableCell(new Paragraph(R(t, Muted, true, 12)) { Margin = new Thickness(0, 4, 8, 4) }));
-                grp.Rows.Add(head2);
+                    headerRow.Cells.Add(new TableCell(new Paragraph(R(t, Muted, true, 12)) { Margin = new Thickness(0, 4, 8, 4) }));
+                rows.Rows.Add(headerRow);
                 // OrderBy is stable, so messages of one kind keep their input order within the
                 // table.
                 foreach (var e in errs.OrderBy(x => Array.IndexOf(Order, KindOf(x))))
@@ -233,30 +233,30 @@ namespace IxtaTix
                     // When nothing was pulled out, the raw message goes into the explanation
                     // column unchanged, so an unrecognised message never shows an empty note.
                     row.Cells.Add(param.Length == 0 && prop.Length == 0 ? C(R(e, Light)) : C(R(note, Muted)));
-                    grp.Rows.Add(row);
+                    rows.Rows.Add(row);
                 }
-                tab.RowGroups.Add(grp);
-                doc.Blocks.Add(tab);
+                table.RowGroups.Add(rows);
+                doc.Blocks.Add(table);
 
                 // Every data cell gets the same padding and top border; the header row builds its
                 // cells separately without borders.
                 TableCell C(params Inline[] ins)
                 {
-                    var y = new Paragraph { Margin = new Thickness(0, 4, 8, 4) };
-                    foreach (var i in ins) y.Inlines.Add(i);
-                    return new TableCell(y) { BorderBrush = Line, BorderThickness = new Thickness(0, 1, 0, 0) };
+                    var para = new Paragraph { Margin = new Thickness(0, 4, 8, 4) };
+                    foreach (var i in ins) para.Inlines.Add(i);
+                    return new TableCell(para) { BorderBrush = Line, BorderThickness = new Thickness(0, 1, 0, 0) };
                 }
             }
 
             if (ids != null && ids.Count > 0)
             {
-                var s = P(0);
-                s.Margin = new Thickness(0, 8, 0, 0);
-                s.Inlines.Add(R("ElementId (" + ids.Count + "):  ", Muted, true, 12));
+                var idLine = P(0);
+                idLine.Margin = new Thickness(0, 8, 0, 0);
+                idLine.Inlines.Add(R("ElementId (" + ids.Count + "):  ", Muted, true, 12));
                 // Shows at most idLimit ids and counts the rest: 250 ids with the default 200 end
                 // with "… ещё 50".
-                s.Inlines.Add(R(string.Join(", ", ids.Take(idLimit)) + (ids.Count > idLimit ? " … ещё " + (ids.Count - idLimit) : ""), Light, false, 12.5, null, true));
-                doc.Blocks.Add(s);
+                idLine.Inlines.Add(R(string.Join(", ", ids.Take(idLimit)) + (ids.Count > idLimit ? " … ещё " + (ids.Count - idLimit) : ""), Light, false, 12.5, null, true));
+                doc.Blocks.Add(idLine);
             }
             return doc;
         }
@@ -266,17 +266,17 @@ namespace IxtaTix
         {
             var doc = new FlowDocument { PagePadding = new Thickness(0), FontFamily = new FontFamily("Segoe UI"), FontSize = 13.5, Foreground = Light };
             if (!string.IsNullOrEmpty(title)) { var h = P(6); h.Inlines.Add(R(title, Light, true, 15)); doc.Blocks.Add(h); }
-            foreach (var t in lines)
+            foreach (var line in lines)
             {
                 var p = P(3);
                 // Lines starting with the warning sign are shown whole in the accent colour and
                 // skip label splitting.
-                if (t.StartsWith("⚠", StringComparison.Ordinal)) { p.Inlines.Add(R(t, Accent)); doc.Blocks.Add(p); continue; }
-                var i = t.IndexOf(": ", StringComparison.Ordinal);
+                if (line.StartsWith("⚠", StringComparison.Ordinal)) { p.Inlines.Add(R(line, Accent)); doc.Blocks.Add(p); continue; }
+                var i = line.IndexOf(": ", StringComparison.Ordinal);
                 // Text before the first ": " becomes a label only when that separator is at index
                 // 1 to 29; "Вид: 3D" gives a bold muted "Вид: " and a light "3D".
-                if (i > 0 && i < 30) { p.Inlines.Add(R(t.Substring(0, i + 1) + " ", Muted, true)); p.Inlines.Add(R(t.Substring(i + 2), Light)); }
-                else p.Inlines.Add(R(t, Light));
+                if (i > 0 && i < 30) { p.Inlines.Add(R(line.Substring(0, i + 1) + " ", Muted, true)); p.Inlines.Add(R(line.Substring(i + 2), Light)); }
+                else p.Inlines.Add(R(line, Light));
                 doc.Blocks.Add(p);
             }
             return doc;

@@ -320,15 +320,15 @@ namespace IxtaTix
         // Properties of the element that the facet names: (set, property, value).
         static List<Tuple<string, string, object>> PropsOf(El el, IdsFacet f)
         {
-            var outp = new List<Tuple<string, string, object>>();
+            var props = new List<Tuple<string, string, object>>();
             foreach (var ps in el.Ps)
             {
                 if (!f.Pset.Test(ps.Key)) continue;
                 foreach (var p in ps.Value)
                     if (f.Name.Test(p.Key) && p.Value != null && !(p.Value is string s && s.Length == 0))
-                        outp.Add(Tuple.Create(ps.Key, p.Key, p.Value));
+                        props.Add(Tuple.Create(ps.Key, p.Key, p.Value));
             }
-            return outp;
+            return props;
         }
 
         static bool Fits(IdsFacet f, object v) => (f.DataType.Length == 0 || TypeFits(v, f.DataType)) && (f.Value == null || f.Value.Test(v));

@@ -62,12 +62,12 @@ namespace IxtaTix
                     try
                     {
                         string num = Extract.BipStr(el, "ROOM_NUMBER");
-                        string rname = Extract.BipStr(el, "ROOM_NAME");
+                        string roomName = Extract.BipStr(el, "ROOM_NAME");
                         double area = 0;
                         // Area failures leave 0, so an unreadable area looks the same as a
                         // zero-area room.
                         try { area = Rvt.ToSi(((SpatialElement)el).Area, Kind.Area); } catch (Exception) { }
-                        string label = (num + " " + rname).Trim();
+                        string label = (num + " " + roomName).Trim();
                         // With no number and no name, the label falls back to "#" plus the element
                         // id, so it is never empty.
                         var rec = Base(el, label.Length > 0 ? label : "#" + Rvt.Id(el).ToString(Inv), Extract.LevelName(doc, el, levelNames));
@@ -108,20 +108,20 @@ namespace IxtaTix
 
         static List<QRec> Grids(Document doc)
         {
-            var multi = new HashSet<long>();
-            var lines = new List<Element>();
+            var segmentIds = new HashSet<long>();
+            var multiGrids = new List<Element>();
             foreach (MultiSegmentGrid g in new FilteredElementCollector(doc).OfClass(typeof(MultiSegmentGrid)))
             {
-                lines.Add(g);
+                multiGrids.Add(g);
                 // Ids of the grids that belong to multi-segment grids go into the exclusion set.
-                try { foreach (ElementId id in g.GetGridIds()) multi.Add(Rvt.Id(id)); } catch (Exception) { }
+                try { foreach (ElementId id in g.GetGridIds()) segmentIds.Add(Rvt.Id(id)); } catch (Exception) { }
             }
             var recs = new List<QRec>();
             // Multi-segment grids are appended to the plain grids; their member segments are
             // dropped below, so each compound grid is reported once.
-            foreach (Element l in new FilteredElementCollector(doc).OfClass(typeof(Grid)).ToElements().Concat(lines))
+            foreach (Element grid in new FilteredElementCollector(doc).OfClass(typeof(Grid)).ToElements().Concat(multiGrids))
             {
-                if (!multi.Contains(Rvt.Id(l))) recs.Add(Base(l, l.Name));
+                if (!segmentIds.Contains(Rvt.Id(grid))) recs.Add(Base(grid, grid.Name));
             }
             return recs;
         }
@@ -150,23 +150,23 @@ namespace IxtaTix
                     string instPt = Extract.BipStr(el, "IFC_EXPORT_PREDEFINEDTYPE");
                     ElementId tid = el.GetTypeId();
                     long? key = tid != null && tid != ElementId.InvalidElementId ? (long?)Rvt.Id(tid) : null;
-                    Element ht = key != null ? doc.GetElement(tid) : null;
+                    Element typeEl = key != null ? doc.GetElement(tid) : null;
                     if (key != null && !typeCache.ContainsKey(key.Value))
                     {
-                        string pt = ht != null ? Extract.BipStr(ht, "IFC_EXPORT_PREDEFINEDTYPE_TYPE") : "";
+                        string pt = typeEl != null ? Extract.BipStr(typeEl, "IFC_EXPORT_PREDEFINEDTYPE_TYPE") : "";
                         // The type-level predefined-type parameter is preferred; the
                         // instance-named one is the fallback.
-                        if (ht != null && pt.Length == 0) pt = Extract.BipStr(ht, "IFC_EXPORT_PREDEFINEDTYPE");
-                        typeCache[key.Value] = ht != null
-                            ? new[] { Extract.ClassAs(ht, true),
-                                Off(Extract.BipStr(ht, "IFC_EXPORT_ELEMENT_TYPE")) ? "1" : "", pt }
+                        if (typeEl != null && pt.Length == 0) pt = Extract.BipStr(typeEl, "IFC_EXPORT_PREDEFINEDTYPE");
+                        typeCache[key.Value] = typeEl != null
+                            ? new[] { Extract.ClassAs(typeEl, true),
+                                Off(Extract.BipStr(typeEl, "IFC_EXPORT_ELEMENT_TYPE")) ? "1" : "", pt }
                             : new[] { "", "", "" };
                     }
-                    string[] tp = key != null ? typeCache[key.Value] : new[] { "", "", "" };
-                    bool typeOff = tp[1] == "1";
+                    string[] typeVals = key != null ? typeCache[key.Value] : new[] { "", "", "" };
+                    bool typeOff = typeVals[1] == "1";
                     // Elements without any instance or type override are skipped before the
                     // costlier class resolution.
-                    if (inst.Length == 0 && !instOff && instPt.Length == 0 && tp[0].Length == 0 && !typeOff) continue;
+                    if (inst.Length == 0 && !instOff && instPt.Length == 0 && typeVals[0].Length == 0 && !typeOff) continue;
                     // The category class is worked out once per category, on its first overridden
                     // element.
                     if (seen.Add(catId))
@@ -184,16 +184,16 @@ namespace IxtaTix
                     }
                     // A new cache is passed on every call, so nothing is shared between elements.
                     Extract.ResolveIfcClass(doc, el, new Dictionary<long, object>(), categoryMap, out string cls, out string source);
-                    string typeName = Extract.FamilyTypeName(el, ht);
+                    string typeName = Extract.FamilyTypeName(el, typeEl);
                     if (string.IsNullOrEmpty(typeName)) { try { typeName = el.Name; } catch (Exception) { typeName = ""; } }
                     var rec = Base(el, typeName ?? "");
                     rec.CatCls = catCache[catId];
                     rec.InstAs = inst;
-                    rec.TypeAs = tp[0];
+                    rec.TypeAs = typeVals[0];
                     rec.InstOff = instOff;
                     rec.TypeOff = typeOff;
                     rec.InstPt = instPt;
-                    rec.TypePt = tp[2];
+                    rec.TypePt = typeVals[2];
                     rec.Cls = cls ?? "";
                     rec.Type = typeName;
                     recs.Add(rec);

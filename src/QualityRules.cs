@@ -42,9 +42,9 @@ namespace IxtaTix
             "основной", "вспомогательный", "дополнительный",
         });
         // Ключевые поля этажа.
-        static readonly Regex P1 = new Regex(@"^[СсПп][0-9]{2}(-[СсПп][0-9]{2})*\z", RegexOptions.CultureInvariant);
-        static readonly Regex P2 = new Regex(@"^(-?[0-9]+|[ПпPp][0-9]+|[0-9]+/[0-9]+)\z", RegexOptions.CultureInvariant);
-        static readonly Regex P5 = new Regex(@"^[+\-]?[0-9]+[,.][0-9]{3}\z", RegexOptions.CultureInvariant);
+        static readonly Regex SectionRe = new Regex(@"^[СсПп][0-9]{2}(-[СсПп][0-9]{2})*\z", RegexOptions.CultureInvariant);
+        static readonly Regex NumberRe = new Regex(@"^(-?[0-9]+|[ПпPp][0-9]+|[0-9]+/[0-9]+)\z", RegexOptions.CultureInvariant);
+        static readonly Regex ElevRe = new Regex(@"^[+\-]?[0-9]+[,.][0-9]{3}\z", RegexOptions.CultureInvariant);
         // МОГЭ (ОКС): <Код уровня>_<Отметка>, напр. ТЭ1_+20,000
         static readonly Regex MogeLevel = new Regex(@"^(ПЭ|ПД|ЦЭ|ТП|ТЭ|МП|МЭ|ТЧ|ЧД|Ф|Э|К)([0-9]+)?\z", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
@@ -76,7 +76,7 @@ namespace IxtaTix
                         errs.Add("Поле 1 «" + parts[0] + "» — недопустимый код уровня "
                             + "(допустимо: Ф, ПЭ, ПД, ЦЭ, ТП, Э, ТЭ, МП, МЭ, ТЧ, ЧД, К, "
                             + "при необходимости с порядковым номером, например ПЭ1)");
-                    if (!P5.IsMatch(parts[1]))
+                    if (!ElevRe.IsMatch(parts[1]))
                         errs.Add("Поле 2 «" + parts[1] + "» — ожидается отметка вида 0,000 / +20,000 / -1,500");
                 }
                 return errs;
@@ -89,9 +89,9 @@ namespace IxtaTix
                     + "(С01_1_этаж_основной[_0,000]). Имя: «" + name + "»");
                 return errs;
             }
-            if (!P1.IsMatch(parts[0]))
+            if (!SectionRe.IsMatch(parts[0]))
                 errs.Add("Поле 1 «" + parts[0] + "» — ожидается С01, П02 или диапазон С01-С03 (кириллица)");
-            if (!P2.IsMatch(parts[1]))
+            if (!NumberRe.IsMatch(parts[1]))
                 errs.Add("Поле 2 «" + parts[1] + "» — ожидается число (1, -1, 0), П1/П2 или дробь (1/2)");
             // Field 3 is compared after ToLowerInvariant, so "Этаж" and "этаж" both pass; the set
             // holds lower-case entries only.
@@ -102,7 +102,7 @@ namespace IxtaTix
                 errs.Add("Поле 4 «" + parts[3] + "» — ожидается: основной / вспомогательный / дополнительный");
             // The fifth field is optional; when present it must be a three-decimal elevation such
             // as "-1,700" or "+3.000".
-            if (parts.Length == 5 && !P5.IsMatch(parts[4]))
+            if (parts.Length == 5 && !ElevRe.IsMatch(parts[4]))
                 errs.Add("Поле 5 «" + parts[4] + "» — ожидается отметка вида 0,000 / +3,000 / -1,700");
             return errs;
         }
@@ -110,11 +110,11 @@ namespace IxtaTix
         /// <summary>Замечания по помещению или пространству.</summary>
         public static List<string> RoomErrors(QRec r)
         {
-            string a = r.Kind == "space" ? "Пространство" : "Помещение";
-            if (!r.Placed) return new List<string> { a + " не размещено — в IFC не попадёт" };
+            string noun = r.Kind == "space" ? "Пространство" : "Помещение";
+            if (!r.Placed) return new List<string> { noun + " не размещено — в IFC не попадёт" };
             // A zero-area room is treated as unbounded or redundant; the 1e-6 tolerance absorbs
             // floating-point noise. An unplaced room is reported first and alone.
-            if (r.Area <= 1e-6) return new List<string> { a + " не окружено или избыточно (площадь 0) — в IFC не попадёт" };
+            if (r.Area <= 1e-6) return new List<string> { noun + " не окружено или избыточно (площадь 0) — в IFC не попадёт" };
             return new List<string>();
         }
 
@@ -126,8 +126,8 @@ namespace IxtaTix
             // A value that rounds to 0 mm prints without a sign; otherwise the sign is explicit,
             // e.g. -1.5 → "-1,500", 20 → "+20,000".
             if (mm == 0) return "0,000";
-            long a = Math.Abs(mm);
-            return (mm > 0 ? "+" : "-") + (a / 1000).ToString(Inv) + "," + (a % 1000).ToString("000", Inv);
+            long abs = Math.Abs(mm);
+            return (mm > 0 ? "+" : "-") + (abs / 1000).ToString(Inv) + "," + (abs % 1000).ToString("000", Inv);
         }
 
         /// <summary>Совпадение с точностью до регистра, пробелов и похожих букв.</summary>
@@ -265,34 +265,34 @@ namespace IxtaTix
         {
             // Records with duplicate ids are checked once, using the first; this also keeps
             // ToDictionary from throwing on repeated keys.
-            var one = recs.GroupBy(r => r.Id);
-            return one.ToDictionary(g => g.Key, g => f(g.First()));
+            var byId = recs.GroupBy(r => r.Id);
+            return byId.ToDictionary(g => g.Key, g => f(g.First()));
         }
 
         public static RunResult Run(List<Tuple<string, QData>> models, QOpts opts)
         {
-            var mlist = models.Select(m => m.Item1).ToList();
+            var modelNames = models.Select(m => m.Item1).ToList();
             var specs = new List<SpecDef>();
             if (opts.Rooms)
                 specs.Add(new SpecDef { Res = NewResult(SRooms,
                     "Неразмещённые и неокружённые помещения экспортёр IFC пропускает — их нет в IFC, хотя они есть в спецификациях Revit.",
                     "Разместите помещение или удалите его; для неокружённого — замкните границы (стены, линии разделения помещений).",
-                    "Помещения, Пространства", mlist), Src = "rooms", Ifc = "IfcSpace", Fn = d => PerRec(d.Rooms, RoomErrors) });
+                    "Помещения, Пространства", modelNames), Src = "rooms", Ifc = "IfcSpace", Fn = d => PerRec(d.Rooms, RoomErrors) });
             if (opts.Levels)
             {
                 specs.Add(new SpecDef { Res = NewResult(SElev,
                     "Этажи здания (уровни с отметкой «Этаж здания») на одной высоте дают в IFC два IfcBuildingStorey с одинаковой отметкой.",
                     "Снимите «Этаж здания» у лишнего уровня или разнесите отметки.",
-                    "Уровни с «Этаж здания»", mlist), Src = "storeys", Ifc = "IfcBuildingStorey", Fn = d => ElevErrors(d.Storeys.ToList()) });
+                    "Уровни с «Этаж здания»", modelNames), Src = "storeys", Ifc = "IfcBuildingStorey", Fn = d => ElevErrors(d.Storeys.ToList()) });
                 specs.Add(new SpecDef { Res = NewResult(SPlan,
                     "У этажа здания нет ни одного вида плана — обычно это уровень, созданный копированием, по ошибке оставленный этажом.",
                     "Создайте план этажа (Вид → Виды в плане) или снимите «Этаж здания».",
-                    "Уровни с «Этаж здания»", mlist), Src = "storeys", Ifc = "IfcBuildingStorey",
+                    "Уровни с «Этаж здания»", modelNames), Src = "storeys", Ifc = "IfcBuildingStorey",
                     Fn = d => PerRec(d.Storeys, s => s.HasPlan ? new List<string>() : new List<string> { "У этажа нет ни одного вида плана" }) });
                 specs.Add(new SpecDef { Res = NewResult(SGrids,
                     "Имена осей, одинаковые с точностью до регистра, пробелов и похожих букв (латинская «A» и кириллическая «А»), путают при выгрузке и сверке моделей.",
                     "Переименуйте оси: только кириллица или только латиница, без пробелов по краям.",
-                    "Оси", mlist), Src = "grids", Ifc = "IfcGrid", Fn = d => GridErrors(d.Grids) });
+                    "Оси", modelNames), Src = "grids", Ifc = "IfcGrid", Fn = d => GridErrors(d.Grids) });
             }
             if (opts.Names)
             {
@@ -303,14 +303,14 @@ namespace IxtaTix
                 specs.Add(new SpecDef { Res = NewResult(string.Format(SNames, t43 ? "табл. 4.3" : RuleTitle(rules)),
                     "Проверяются только уровни, которые выгрузятся в IFC как этажи (параметр «Этаж здания»). Правила — как в «Проверке IFC» на сайте.",
                     "АГР/МГЭ: <Секция>_<Номер>_<Название>_<Назначение>[_<Отметка>], например «С01_1_этаж_основной_0,000». МОГЭ (ОКС): <Код уровня>_<Отметка>, например «ТЭ1_+20,000».",
-                    "Уровни с «Этаж здания»", mlist), Src = "storeys", Ifc = "IfcBuildingStorey",
+                    "Уровни с «Этаж здания»", modelNames), Src = "storeys", Ifc = "IfcBuildingStorey",
                     Fn = d => PerRec(d.Storeys, s => t43 ? Agr2026.StoreyNameErrors(s.Name) : StoreyNameErrors(s.Name, rules)) });
             }
             if (opts.Overrides)
                 specs.Add(new SpecDef { Res = NewResult(SOverrides,
                     "Класс IFC или выгрузка элемента изменены параметром экземпляра («Экспорт в IFC как», «Экспорт в IFC») или типа («Экспорт типа в IFC как»), а не таблицей категорий; PredefinedType задан у экземпляра. Это не всегда ошибка, но такие изменения легко потерять из виду — проверка по IDS идёт уже по изменённому классу.",
                     "Если изменение случайное — очистите параметр у экземпляра или типа. Если намеренное — убедитесь, что для нового класса в файле маппинга есть нужные наборы свойств.",
-                    "Элементы с переназначением экспорта IFC", mlist), Src = "overrides", Ifc = "",
+                    "Элементы с переназначением экспорта IFC", modelNames), Src = "overrides", Ifc = "",
                     Fn = d => PerRec(d.Overrides, r => OverrideErrors(r, opts.TrustClass)) });
 
             var run = new RunResult();
@@ -325,8 +325,8 @@ namespace IxtaTix
                     QData d = m.Item2;
                     // Storeys are materialised once so counting and enumeration below see the same
                     // sequence.
-                    IEnumerable<QRec> recs = sp.Src == "storeys" ? (IEnumerable<QRec>)d.Storeys.ToList()
-                        : sp.Src == "rooms" ? d.Rooms : sp.Src == "overrides" ? d.Overrides : (IEnumerable<QRec>)d.Grids;
+                    IEnumerable<QRec> recs = sp.Src == "storeys" ? d.Storeys.ToList()
+                        : sp.Src == "rooms" ? d.Rooms : sp.Src == "overrides" ? d.Overrides : d.Grids;
                     // Findings are computed per model from that model's data; records not in the
                     // returned dictionary count as passed.
                     Dictionary<string, List<string>> errsById = sp.Fn(d);
@@ -403,9 +403,9 @@ namespace IxtaTix
             }
             // A rule applies when it checked something or is mandatory; only applicable rules
             // count toward SpecsFailed.
-            var a = res.Results.Where(r => r.Total > 0 || r.Mandatory).ToList();
-            res.Specs = res.Results.Count; res.Applicable = a.Count;
-            res.SpecsFailed = a.Count(r => !r.Ok);
+            var applicable = res.Results.Where(r => r.Total > 0 || r.Mandatory).ToList();
+            res.Specs = res.Results.Count; res.Applicable = applicable.Count;
+            res.SpecsFailed = applicable.Count(r => !r.Ok);
             res.Checked = res.CheckedKeys.Count; res.FailedCount = res.Elements.Count;
             return res;
         }

@@ -196,12 +196,12 @@ namespace IxtaTix
                 throw new WriteError("«" + name + "» — параметр типа; нужен параметр экземпляра");
             // Existing categories are carried into the new set, so rebinding only ever widens the
             // category list.
-            CategorySet set2 = CatSet(doc, catIds, inst.Categories, added, refused);
+            CategorySet newSet = CatSet(doc, catIds, inst.Categories, added, refused);
             if (added.Count > 0)
             {
                 // Rebinding happens only when a new category was accepted; otherwise the binding
                 // stays untouched.
-                msgs.Add(Rvt.Insert(doc, defn, doc.Application.Create.NewInstanceBinding(set2), true)
+                msgs.Add(Rvt.Insert(doc, defn, doc.Application.Create.NewInstanceBinding(newSet), true)
                     ? doc.Title + ": параметр «" + name + "» добавлен категориям: " + string.Join(", ", added)
                     : doc.Title + ": Revit не добавил параметр «" + name + "» категориям: " + string.Join(", ", added));
             }
@@ -387,36 +387,36 @@ namespace IxtaTix
                 }
                 catch (Exception) { }
             // Grouping column: category in the summary schedule, room number in per-category ones.
-            ScheduleField tField = multi
+            ScheduleField groupField = multi
                 ? AddBip(d, byPid, "ELEM_CATEGORY_PARAM", "ELEM_CATEGORY_PARAM_MT")
                 : AddBip(d, byPid, "ROOM_NUMBER");
             if (!multi) AddBip(d, byPid, "ROOM_NAME");
-            ScheduleField fField = AddBip(d, byPid, "ELEM_FAMILY_AND_TYPE_PARAM");
+            ScheduleField typeField = AddBip(d, byPid, "ELEM_FAMILY_AND_TYPE_PARAM");
             if (!multi)
             {
                 AddBip(d, byPid, "SCHEDULE_LEVEL_PARAM", "LEVEL_PARAM", "FAMILY_LEVEL_PARAM");
                 AddBip(d, byPid, "ALL_MODEL_MARK");
             }
-            SchedulableField tgt;
-            if (!byName.TryGetValue(paramName, out tgt))
+            SchedulableField target;
+            if (!byName.TryGetValue(paramName, out target))
                 throw new WriteError("Параметр «" + paramName + "» недоступен в спецификации «" + sched.Name + "»");
-            ScheduleField pf = d.AddField(tgt);
+            ScheduleField paramField = d.AddField(target);
             // Width 1 is a very narrow column; the setter may throw for some fields, and that is
             // ignored.
-            try { pf.GridColumnWidth = 1; } catch (Exception) { }
+            try { paramField.GridColumnWidth = 1; } catch (Exception) { }
             ScheduleFilterType ft;
             // The HasValue filter type is looked up by name so the code still runs where the enum
             // lacks it; not-equal-empty is the fallback.
             if (Enum.TryParse("HasValue", out ft))
-                try { d.AddFilter(new ScheduleFilter(pf.FieldId, ft)); }
-                catch (Exception) { d.AddFilter(new ScheduleFilter(pf.FieldId, ScheduleFilterType.NotEqual, "")); }
+                try { d.AddFilter(new ScheduleFilter(paramField.FieldId, ft)); }
+                catch (Exception) { d.AddFilter(new ScheduleFilter(paramField.FieldId, ScheduleFilterType.NotEqual, "")); }
             else
-                d.AddFilter(new ScheduleFilter(pf.FieldId, ScheduleFilterType.NotEqual, ""));
+                d.AddFilter(new ScheduleFilter(paramField.FieldId, ScheduleFilterType.NotEqual, ""));
             // Elements carrying only the pass text are kept out, so the schedule lists errors
             // only.
             if (!string.IsNullOrEmpty(okText))
-                d.AddFilter(new ScheduleFilter(pf.FieldId, ScheduleFilterType.NotEqual, okText));
-            foreach (ScheduleField sfld in new[] { tField, fField })
+                d.AddFilter(new ScheduleFilter(paramField.FieldId, ScheduleFilterType.NotEqual, okText));
+            foreach (ScheduleField sfld in new[] { groupField, typeField })
                 if (sfld != null)
                     d.AddSortGroupField(new ScheduleSortGroupField(sfld.FieldId));
             d.IsItemized = true;
