@@ -119,8 +119,8 @@ namespace IxtaTix
                     // Element types, view-specific elements and elements without a category never
                     // form groups.
                     if (el.Category == null || el.ViewSpecific || el is ElementType) continue;
-                    string ifcClass, cat;
-                    if (!Extract.ResolveIfcClass(doc, el, cache, cfg.CategoryMap, out ifcClass, out cat)) continue;
+                    string ifcClass;
+                    if (!Extract.ResolveIfcClass(doc, el, cache, cfg.CategoryMap, out ifcClass, out _)) continue;
                     string clsUpper = ifcClass.ToUpperInvariant();
                     // Spatial and project-level classes are excluded because this window handles
                     // building elements only.

@@ -1253,7 +1253,7 @@ namespace IxtaTix
                 foreach (var it in r.Items)
                 {
                     lines.Add(string.Join(";", new[] { r.Ids, OneLine(r.Name), it.Model, it.Category, it.Ifc, it.Name, it.Level,
-                                                      it.Id, string.IsNullOrEmpty(it.Uid) ? "" : it.Uid,
+                                                      it.Id, it.Uid ?? "",
                                                       string.Join(" • ", it.Errs) }.Select(q)));
                 }
             // Rows come only from result items. With none, no file dialog is shown.

@@ -1464,7 +1464,7 @@ namespace IxtaTix {
           // One semicolon-separated record per failing item per specification, every field quoted
           // by Q, errors joined with " • "; UniqueId is empty when the item has none.
           rows.Add(string.Join(";", new[]{ r.Ids, OneLine(r.Name), it.Model, it.Category, it.Ifc, it.Name,
-            it.Level, it.Id, string.IsNullOrEmpty(it.Uid) ? "" : it.Uid, string.Join(" • ", it.Errs) }.Select(Q)));
+            it.Level, it.Id, it.Uid ?? "", string.Join(" • ", it.Errs) }.Select(Q)));
         }
       // Rows are built before the dialog, so an empty result never asks for a file.
       if (rows.Count == 0) { Msg("Ошибок нет — сохранять нечего."); return; }
